@@ -1,0 +1,51 @@
+global using RalreVia.App.Services;
+global using RalreVia.App.Theme;
+global using RalreVia.App.Windows;
+using System.Data.Common;
+using System.Printing;
+using System.Text.Json.Serialization;
+using RalreVia.Common;
+using RalreVia.Common.Charting;
+using RalreVia.Common.ChartCalcs;
+using RalreVia.Common.ChartFiles;
+using RalreVia.Common.Dynamic;
+using RalreVia.Common.Hermetics;
+using RalreVia.Common.Houses;
+using RalreVia.Common.Planets;
+using RalreVia.Common.Settings;
+using RalreVia.Common.Subject;
+using RalreVia.Common.Synastry;
+using RalreVia.Common.TimelineAdmin;
+using RalreVia.Common.Utils;
+using RalreVia.Common.Vedic.Core;
+using RalreVia.Rendering;
+using RalreVia.SwissEph;
+using RalreVia.Rendering.Hellenistic;
+using Clipboard = System.Windows.Clipboard;
+using DataFormats = System.Windows.DataFormats;
+using DateTime = System.DateTime;
+using Environment = System.Environment;
+using MessageBox = System.Windows.MessageBox;
+using PrintDialog = System.Windows.Controls.PrintDialog;
+using TimeSpan = System.TimeSpan;
+
+namespace RalreVia.App.Controls;
+
+public enum ChartUpdateType
+{
+    ChartUpdateType_FixedChart,
+    ChartUpdateType_Transits
+}
+
+public enum CalloutArrowEdge
+{
+    Top,
+    Bottom
+}
+
+public enum PageTypeMainView
+{
+    PageType_ChartWheel,
+    PageType_Grid,
+    PageType_Dial
+}

@@ -1,0 +1,7 @@
+namespace RalreVia.App.Windows;
+
+public enum PaginatedPdfRenderMode
+{
+    Bitmap,
+    VectorPreferred
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Windows;
+using RalreVia.Common.ChartCalcs;
+using RalreVia.Common.Dynamic;
+using RalreVia.Common.Dynamic.Serialisation;
+using RalreVia.Common.Utility;
+using RalreVia.Rendering.Text;
+
+namespace RalreVia.Rendering.Pages;
+
+public sealed class AGPageObjectDynamicInterpsEventArgs : System.EventArgs {
+    public TDynamicEvent dynEvent { get; init; }
+    public DynamicRun dynamicRun { get; init; }
+    public TEventListColumns eventListColumns { get; init; }
+}

@@ -1,0 +1,9 @@
+namespace RalreVia.Rendering.Pages
+{
+    public class AGPageObjectListAspectsLunar : AGPageObjectList
+    {
+        public AGPageObjectListAspectsLunar()
+        {
+        }
+    }
+}

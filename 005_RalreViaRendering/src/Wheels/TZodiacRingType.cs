@@ -1,0 +1,16 @@
+using RalreVia.Common.ChartCalcs;
+using RalreVia.Common.Planets;
+using RalreVia.Common.Settings;
+using RalreVia.Common.UI;
+using RalreVia.Rendering.Wheels.Editing;
+
+namespace RalreVia.Rendering.Wheels
+{
+    public enum TZodiacRingType
+    {
+        zrChart = 0,
+        zrTropical,
+        zrSidereal,
+        zrHermetic = 4
+    }
+}

@@ -1,0 +1,8 @@
+namespace RalreVia.Rendering.Wheels
+{
+    public enum WheelType
+    {
+        WheelType_Wheel = 0,
+        WheelType_Dial
+    }
+}
