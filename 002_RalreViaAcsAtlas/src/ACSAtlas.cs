@@ -617,7 +617,7 @@ public class ACSAtlas : Atlas
         }
 
         var result = isDuplicateFromFlag(vecCoords[0])
-            ? TimezoneLookupResult.TZR_DuplicateName
+            ? TimezoneLookupResult.TZR_DuplicatePlace
             : TimezoneLookupResult.TZR_OK;
 
         if (refreshLatLon && personalEntry == null)

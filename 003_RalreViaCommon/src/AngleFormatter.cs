@@ -359,6 +359,7 @@ namespace RalreVia.Common
         }
     }
 
+#if false // duplicate left out of the build; the copy kept is in Enums.cs
     public enum AngleType
     {
         Angle_General,
@@ -370,5 +371,6 @@ namespace RalreVia.Common
         Angle_RightAscension,
         Angle_Declination
     }
+#endif
 
 }

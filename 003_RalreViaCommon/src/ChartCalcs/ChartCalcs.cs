@@ -301,7 +301,7 @@ public static class ChartCalcs
         var daytimeOrder = new[] { ChartPoint.Sun, ChartPoint.Venus, ChartPoint.Mercury, ChartPoint.Moon, 
                      ChartPoint.Saturn, ChartPoint.Jupiter, ChartPoint.Mars, ChartPoint.NorthNode, ChartPoint.SouthNode };
             
-        var nighttimeOrder = type == FirdariaType.greater
+        var nighttimeOrder = type == FirdariaType.FirdariaType_Normal
             ? new[] { ChartPoint.Moon, ChartPoint.Saturn, ChartPoint.Jupiter, ChartPoint.Mars, 
                      ChartPoint.Sun, ChartPoint.Venus, ChartPoint.Mercury, ChartPoint.NorthNode, ChartPoint.SouthNode }
             : new[] { ChartPoint.Moon, ChartPoint.Saturn, ChartPoint.Jupiter, ChartPoint.Mars, 

@@ -1,6 +1,5 @@
 using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.Planets;
-using RalreVia.Common.Utility;
 using System;
 using System.Collections.Generic;
 using System.Linq;

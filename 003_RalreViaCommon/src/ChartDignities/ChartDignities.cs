@@ -49,8 +49,8 @@ public static class ChartDignities
         break;
     }
 
-    TTripSect tripInSect = isDaytime ? TTripSect.tripDiurnal : TTripSect.tripNocturnal;
-    TTripSect tripOutSect = isDaytime ? TTripSect.tripNocturnal : TTripSect.tripDiurnal;
+    TTripSect tripInSect = isDaytime ? TTripSect.tripDay : TTripSect.tripNight;
+    TTripSect tripOutSect = isDaytime ? TTripSect.tripNight : TTripSect.tripDay;
 
     if (almuten.almutenStruct.HouseSystem > 0)
     {
@@ -84,8 +84,8 @@ public static class ChartDignities
     // Planet of the day and planet of the hour are used only when both scores are set.
     int planetOfDayID = 0;
     int planetOfHourID = 0;
-    if (almuten.almutenStruct.Scores[(int)AlmutenScoreIndex.Score_PlanetaryHour_AncientDay] != 0 &&
-        almuten.almutenStruct.Scores[(int)AlmutenScoreIndex.Score_PlanetaryHour_AncientHour] != 0)
+    if (almuten.almutenStruct.Scores[(int)AlmutenScoreType.as_DayPlanet] != 0 &&
+        almuten.almutenStruct.Scores[(int)AlmutenScoreType.as_HourPlanet] != 0)
     {
       PlanetaryHourResults planetaryHourResults = calcPlanetaryHourForChart(chart);
       if (planetaryHourResults.isValid)
@@ -201,27 +201,27 @@ public static class ChartDignities
       TTripDigs tripDigs = dignities.rulerships.triplicityDignities.triplicity;
       TDegDigs degDigs = dignities.rulerships.degreeDignities.degree;
 
-      tableItems[(int)AlmutenDignity.Dignity_SignRuler] = signDigs.Ruler;
-      tableItems[(int)AlmutenDignity.Dignity_SignExalted] = signDigs.Exalted;
-      tableItems[(int)AlmutenDignity.Dignity_TripRulerInSect] = tripDigs.GetRuler(tripInSect, (TTripOrigin)almuten.almutenStruct.TriplicityType);
-      tableItems[(int)AlmutenDignity.Dignity_TripRulerContrary] = tripDigs.GetRuler(tripOutSect, (TTripOrigin)almuten.almutenStruct.TriplicityType);
-      tableItems[(int)AlmutenDignity.Dignity_TripRulerParticipating] = tripDigs.GetRuler(TTripSect.tripParticipating, (TTripOrigin)almuten.almutenStruct.TriplicityType);
-      tableItems[(int)AlmutenDignity.Dignity_TermRuler] = (TTermType)almuten.almutenStruct.TermType switch
+      tableItems[(int)TDigTableType.dtRuler] = signDigs.Ruler;
+      tableItems[(int)TDigTableType.dtExalted] = signDigs.Exalted;
+      tableItems[(int)TDigTableType.dtTripIn] = tripDigs.GetRuler(tripInSect, (TTripOrigin)almuten.almutenStruct.TriplicityType);
+      tableItems[(int)TDigTableType.dtTripOut] = tripDigs.GetRuler(tripOutSect, (TTripOrigin)almuten.almutenStruct.TriplicityType);
+      tableItems[(int)TDigTableType.dtTripExtra] = tripDigs.GetRuler(TTripSect.tripParticipating, (TTripOrigin)almuten.almutenStruct.TriplicityType);
+      tableItems[(int)TDigTableType.dtTerm] = (TTermType)almuten.almutenStruct.TermType switch
       {
         TTermType.termPtolemy => degDigs.PtolTerm,
         TTermType.termEgyptian => degDigs.EgypTerm,
         TTermType.termUser => degDigs.UserTerm,
         _ => 0
       };
-      tableItems[(int)AlmutenDignity.Dignity_FaceRuler] = face0Based switch
+      tableItems[(int)TDigTableType.dtFace] = face0Based switch
       {
         0 => signDigs.Face0,
         1 => signDigs.Face1,
         _ => signDigs.Face2
       };
-      tableItems[(int)AlmutenDignity.Dignity_Detriment] = signDigs.Detriment;
-      tableItems[(int)AlmutenDignity.Dignity_Fall] = signDigs.Fall;
-      for (int i = 0; i <= (int)AlmutenDignity.Dignity_Fall; i++)
+      tableItems[(int)TDigTableType.dtDetriment] = signDigs.Detriment;
+      tableItems[(int)TDigTableType.dtFall] = signDigs.Fall;
+      for (int i = 0; i <= (int)TDigTableType.dtFall; i++)
         pntResult.tableItems[i] = tableItems[i];
 
       if (calcType == CalculationType.CalcType_Dignities)
@@ -247,12 +247,12 @@ public static class ChartDignities
             continue;
           }
 
-          for (int dg = (int)AlmutenDignity.Dignity_SignRuler;
-               dg <= (int)AlmutenDignity.Dignity_Fall;
+          for (int dg = (int)TDigTableType.dtRuler;
+               dg <= (int)TDigTableType.dtFall;
                dg++)
           {
-            if (dg == (int)AlmutenDignity.Dignity_TripRulerContrary ||
-                dg == (int)AlmutenDignity.Dignity_TripRulerParticipating)
+            if (dg == (int)TDigTableType.dtTripOut ||
+                dg == (int)TDigTableType.dtTripExtra)
             {
               // Skip mutual reception for these triplicity rulers.
               if (tableItems[dg] == point)
@@ -264,11 +264,11 @@ public static class ChartDignities
             {
               details[sf] += almuten.almutenStruct.Scores[dg];
               pntResult.specialItems[dg] = kSpecialStrings[dg];
-              if (dg is (int)AlmutenDignity.Dignity_SignRuler or
-                        (int)AlmutenDignity.Dignity_SignExalted or
-                        (int)AlmutenDignity.Dignity_TripRulerInSect or
-                        (int)AlmutenDignity.Dignity_TermRuler or
-                        (int)AlmutenDignity.Dignity_FaceRuler)
+              if (dg is (int)TDigTableType.dtRuler or
+                        (int)TDigTableType.dtExalted or
+                        (int)TDigTableType.dtTripIn or
+                        (int)TDigTableType.dtTerm or
+                        (int)TDigTableType.dtFace)
               {
                 peregrine[point] = false;
               }
@@ -285,7 +285,7 @@ public static class ChartDignities
           if (peregrine[point])
           {
             details[sf] += almuten.almutenStruct.PeregrineScore;
-            pntResult.specialItems[(int)AlmutenDignity.Dignity_PeregrineUse] = "p";
+            pntResult.specialItems[(int)TDigTableType.dtPeregrine] = "p";
           }
 
           pntResult.almutenPointScore.point = point;
@@ -466,7 +466,7 @@ public static class ChartDignities
 
     switch (cat)
     {
-      case (int)AlmutenDignity.Dignity_SignRuler:
+      case (int)TDigTableType.dtRuler:
       {
         dignities.rulerships.signRulerShips.signIndex = sign;
         itemI = dignities.rulerships.signRulerShips.signDigs.Ruler;
@@ -475,12 +475,12 @@ public static class ChartDignities
         itemJ = dignities.rulerships.signRulerShips.signDigs.Ruler;
         if (itemJ > 0 && SFPoint == itemJ) // cancels peregrine regardless of hasDignity
         {
-          pntScores[idx_0b] += almBits.Scores[(int)AlmutenScoreIndex.Score_MutualReceptionSignRulers];
+          pntScores[idx_0b] += almBits.Scores[(int)AlmutenScoreType.as_MRSign];
           if (almBits.CancelPeregrineMRs[0] == -1) peregrine[SFPoint] = false;
         }
         break;
       }
-      case (int)AlmutenDignity.Dignity_SignExalted:
+      case (int)TDigTableType.dtExalted:
       {
         dignities.rulerships.signRulerShips.signIndex = sign;
         itemI = dignities.rulerships.signRulerShips.signDigs.Exalted;
@@ -491,13 +491,13 @@ public static class ChartDignities
           itemJ = dignities.rulerships.signRulerShips.signDigs.Exalted;
           if (SFPoint == itemJ && hasDignity[itemI] && hasDignity[itemJ])
           {
-            pntScores[idx_0b] += almBits.Scores[(int)AlmutenScoreIndex.Score_MutualReceptionExaltedRulers];
+            pntScores[idx_0b] += almBits.Scores[(int)AlmutenScoreType.as_MRExaltation];
             if (almBits.CancelPeregrineMRs[1] == -1) peregrine[SFPoint] = false;
           }
         }
         break;
       }
-      case (int)AlmutenDignity.Dignity_TripRulerInSect:
+      case (int)TDigTableType.dtTripIn:
       {
         dignities.rulerships.triplicityIndex = trip;
         itemI = dignities.rulerships.triplicityDignities.triplicity.GetRuler(tripInSect, (TTripOrigin)almBits.TriplicityType);
@@ -506,12 +506,12 @@ public static class ChartDignities
         itemJ = dignities.rulerships.triplicityDignities.triplicity.GetRuler(tripInSect, (TTripOrigin)almBits.TriplicityType);
         if (SFPoint == itemJ)
         {
-          pntScores[idx_0b] += almBits.Scores[(int)AlmutenScoreIndex.Score_MutualReceptionTripRulers];
+          pntScores[idx_0b] += almBits.Scores[(int)AlmutenScoreType.as_MRTriplicityInTerm];
           if (almBits.CancelPeregrineMRs[2] == -1) peregrine[SFPoint] = false;
         }
         break;
       }
-      case (int)AlmutenDignity.Dignity_TermRuler:
+      case (int)TDigTableType.dtTerm:
       {
         dignities.rulerships.degreeIndex = degree;
         itemI = (TTermType)almBits.TermType switch
@@ -534,12 +534,12 @@ public static class ChartDignities
         };
         if (SFPoint == itemJ)
         {
-          pntScores[idx_0b] += almBits.Scores[(int)AlmutenScoreIndex.Score_MutualReceptionTermRulers];
+          pntScores[idx_0b] += almBits.Scores[(int)AlmutenScoreType.as_MRTerm];
           if (almBits.CancelPeregrineMRs[3] == -1) peregrine[SFPoint] = false;
         }
         break;
       }
-      case (int)AlmutenDignity.Dignity_FaceRuler:
+      case (int)TDigTableType.dtFace:
       {
         dignities.rulerships.signRulerShips.signIndex = sign;
         TSignDigs signDigs = dignities.rulerships.signRulerShips.signDigs;
@@ -551,15 +551,15 @@ public static class ChartDignities
         itemJ = phase switch { 0 => signDigs2.Face0, 1 => signDigs2.Face1, _ => signDigs2.Face2 };
         if (SFPoint == itemJ)
         {
-          pntScores[idx_0b] += almBits.Scores[(int)AlmutenScoreIndex.Score_MutualReceptionFaceRulers];
+          pntScores[idx_0b] += almBits.Scores[(int)AlmutenScoreType.as_MRFace];
           if (almBits.CancelPeregrineMRs[4] == -1) peregrine[SFPoint] = false;
         }
         break;
       }
     }
 
-    if (cat is (int)AlmutenDignity.Dignity_SignRuler or (int)AlmutenDignity.Dignity_SignExalted or (int)AlmutenDignity.Dignity_TripRulerInSect or (int)AlmutenDignity.Dignity_TermRuler or
-      (int)AlmutenDignity.Dignity_FaceRuler)
+    if (cat is (int)TDigTableType.dtRuler or (int)TDigTableType.dtExalted or (int)TDigTableType.dtTripIn or (int)TDigTableType.dtTerm or
+      (int)TDigTableType.dtFace)
     {
       // The "m" marker requires both hasDignity flags and CancelPeregrineMRs[0] == -1.
       if (itemI > 0 && SFPoint == itemJ && hasDignity[itemI] &&
@@ -576,7 +576,7 @@ public static class ChartDignities
     int[] sfScores = new int[51];
     if (results.almutenPointResults.Count == 0) return;
     AlmutenPointResult pntResult = results.almutenPointResults[0];
-    for (int dg = 0; dg <= (int)AlmutenDignity.Dignity_Fall; dg++)
+    for (int dg = 0; dg <= (int)TDigTableType.dtFall; dg++)
     {
       int ptRef = pntResult.tableItems[dg];
       if (ptRef >= 0 && ptRef <= MaxSF7)
@@ -613,7 +613,7 @@ public static class ChartDignities
   {
     int[] sfScores = new int[51];
     foreach (var pntResult in results.almutenPointResults)
-      for (int dg = 0; dg <= (int)AlmutenDignity.Dignity_Fall; dg++)
+      for (int dg = 0; dg <= (int)TDigTableType.dtFall; dg++)
       {
         int ptRef = pntResult.tableItems[dg];
         if (ptRef >= 0 && ptRef <= MaxSF7)
@@ -621,9 +621,9 @@ public static class ChartDignities
       }
 
     if (planetOfDay > 0 && planetOfDay <= MaxSF7)
-      sfScores[planetOfDay] += almuten.almutenStruct.Scores[(int)AlmutenScoreIndex.Score_PlanetaryHour_AncientDay];
+      sfScores[planetOfDay] += almuten.almutenStruct.Scores[(int)AlmutenScoreType.as_DayPlanet];
     if (planetOfHour > 0 && planetOfHour <= MaxSF7)
-      sfScores[planetOfHour] += almuten.almutenStruct.Scores[(int)AlmutenScoreIndex.Score_PlanetaryHour_AncientHour];
+      sfScores[planetOfHour] += almuten.almutenStruct.Scores[(int)AlmutenScoreType.as_HourPlanet];
 
     for (int pt = 1; pt < 12; pt++)
     {
@@ -836,7 +836,7 @@ public static class ChartDignities
           _ => 30.436849922500002
         };
       case ProfectionLevel.ProfectionLevel_Day:
-        return dayType == ProfectionDayType.ProfectionDay_24Hour ? 1d : 2.5364041602083334;
+        return dayType == ProfectionDayType.ProfectionDay_Calendar ? 1d : 2.5364041602083334;
       default:
         return 0d;
     }

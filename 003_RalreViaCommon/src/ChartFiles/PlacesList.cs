@@ -119,7 +119,7 @@ namespace RalreVia.Common.ChartFiles
         private void LoadFromDisk()
         {
             var store = AppSettings.LoadOrDefault<PlacesListsStore>(SettingsPaths.PlacesFile);
-            var src = placesListType == PlacesListType.PlacesListType_MRU ? store.Mru : store.Favorites;
+            var src = placesListType == PlacesListType.PlacesList_MRU ? store.Mru : store.Favorites;
             places.Clear();
             if (src is not null) places.AddRange(src);
             // Re-derive the null-place flag of each loaded place.
@@ -129,7 +129,7 @@ namespace RalreVia.Common.ChartFiles
         private void saveToDisk()
         {
             var store = AppSettings.LoadOrDefault<PlacesListsStore>(SettingsPaths.PlacesFile);
-            if (placesListType == PlacesListType.PlacesListType_MRU)
+            if (placesListType == PlacesListType.PlacesList_MRU)
                 store.Mru = new List<ETPlace>(places);
             else
                 store.Favorites = new List<ETPlace>(places);

@@ -252,7 +252,7 @@ namespace RalreVia.Common.ChartInterps {
             for (int i2 = 0; i2 < chart.chartPoints.points.Count; i2++) {
                 if (i2 == p1Index) continue;
 
-                for (AspectCoordType coord = 0; coord <= AspectCoordType.ACT_Dec; coord++) {
+                for (AspectCoordType coord = 0; coord <= AspectCoordType.AspectCoord_DeclinationOnly; coord++) {
                     TFoundAspectWithPoints asp = chartAspectGrid!.foundAspectExForPointIndex1(p1Index, i2, coord);
                     if (!asp.anAspectWasFound) continue;
                     TChartPoint point2 = chart.chartPoints.points[i2];

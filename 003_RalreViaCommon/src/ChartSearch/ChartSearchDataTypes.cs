@@ -478,7 +478,7 @@ namespace RalreVia.Common.ChartSearch
             {
                 ChartGenericSearchCriterion criterion = criteria[i];
                 ChartSearchNestingAndBooleanType nesting = nestingAndBooleanTypes[i];
-                bool result = criterion.searchType == ChartSearchType.ChartSearchType_Chart
+                bool result = criterion.searchType == ChartSearchType.ChartSearchType_Details
                                   ? evaluateDetailsCriterion((ChartDetailsSearchCriterion)criterion, chart)
                                   : calculatedChart != null && evaluateAstroCriterion((ChartAstroSearchCriterion)criterion, calculatedChart);
                 if (nesting.negate) result = !result;

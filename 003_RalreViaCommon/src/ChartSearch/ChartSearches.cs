@@ -195,7 +195,7 @@ namespace RalreVia.Common.ChartSearch
                 {
                     // Calculate the chart, so we can use calculated chart search criteria
                     var calculatedChart = new CalculatedChart();
-                    calculatedChart.calculateChart(masterChart, AppDefaults.shared.defPlanetOptions, planetDefs: searchCriteria.requiredPointDefinitions, searchCriteria.aspectSet);
+                    calculatedChart.calculateChart(masterChart, AppDefaults.shared.defPlanetOptions, pointDefinitions: searchCriteria.requiredPointDefinitions, searchCriteria.aspectSet);
                     searchResult = searchCriteria.resultForCalculatedChart(calculatedChart);
                 }
                 else

@@ -275,6 +275,7 @@ namespace RalreVia.Common.Dignities
 		/// Hierarchical rulership algorithm for dignities.
 		/// </summary>
 		RulershipType_Hierachical,
+		RulershipType_Hellenistic,
 		/// <summary>
 		/// Constant values that identify the first rulership type.
 		/// </summary>

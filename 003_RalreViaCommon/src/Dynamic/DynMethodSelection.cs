@@ -330,7 +330,7 @@ public class DynMethodSelection
                     TDirType.Dir_Firdaria2 => "F2",
                     _ => result
                 };
-                if (dynType.dirArcMultiplier != TDirArcMultiplier.Dirm_Zero)
+                if (dynType.dirArcMultiplier != TDirectionArcMultiplier.mult_None)
                     result += PointTables.DirectionArcMultiplierAbbr[(int)dynType.dirArcMultiplier];
                 break;
         }

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using RalreVia.Common.Settings;
+using RalreVia.Common.ChartSearch;
 
 namespace RalreVia.Common.Dynamic;
 
@@ -295,8 +296,8 @@ internal class MethodSelectionDto {
     public DynTypeDto DynTypeFrom { get; set; } = new DynTypeDto();
     public DynTypeDto DynTypeTo { get; set; } = new DynTypeDto();
     public List<int> DynEvents { get; set; } = new List<int>();
-    public List<PointDefinitionDto> PointsFrom { get; set; } = new List<PointDefinitionDto>();
-    public List<PointDefinitionDto> PointsTo { get; set; } = new List<PointDefinitionDto>();
+    public List<ChartPointDto> PointsFrom { get; set; } = new List<ChartPointDto>();
+    public List<ChartPointDto> PointsTo { get; set; } = new List<ChartPointDto>();
     public string AspectBlob { get; set; } = "";
 
     public static MethodSelectionDto FromSelection(DynMethodSelection dms) {
@@ -304,8 +305,8 @@ internal class MethodSelectionDto {
             DynTypeFrom = DynTypeDto.FromDynType(dms.dynTypeFrom),
             DynTypeTo = DynTypeDto.FromDynType(dms.dynTypeTo),
             DynEvents = dms.dynEvents.Select(e => (int)e).ToList(),
-            PointsFrom = dms.pointDefinitionsFrom.Select(PointDefinitionDto.FromPointDefinition).ToList(),
-            PointsTo = dms.pointDefinitionsTo.Select(PointDefinitionDto.FromPointDefinition).ToList(),
+            PointsFrom = dms.pointDefinitionsFrom.Select(ChartPointDto.FromPoint).ToList(),
+            PointsTo = dms.pointDefinitionsTo.Select(ChartPointDto.FromPoint).ToList(),
             AspectBlob = dms.aspectSet == null ? "" : Convert.ToBase64String(dms.aspectSet.toData())
         };
     }
@@ -315,8 +316,8 @@ internal class MethodSelectionDto {
             dynTypeFrom = DynTypeFrom.ToDynType(),
             dynTypeTo = DynTypeTo.ToDynType(),
             dynEvents = new HashSet<TDynEvent>(DynEvents.Select(e => (TDynEvent)e)),
-            pointDefinitionsFrom = PointsFrom.Select(p => p.ToPointDefinition()).ToList(),
-            pointDefinitionsTo = PointsTo.Select(p => p.ToPointDefinition()).ToList()
+            pointDefinitionsFrom = PointsFrom.Select(p => p.ToPoint()).ToList(),
+            pointDefinitionsTo = PointsTo.Select(p => p.ToPoint()).ToList()
         };
         if (!string.IsNullOrEmpty(AspectBlob)) {
             RalreVia.Common.Aspects.TAspectSet aspectSet = new RalreVia.Common.Aspects.TAspectSet();

@@ -1,6 +1,4 @@
-using RalreVia.Common.EPH;
 using RalreVia.Common.Settings;
-using RalreVia.Common.Utilities;
 
 namespace RalreVia.Common.Dynamic
 {

@@ -1,10 +1,6 @@
 using RalreVia.Common.Aspects;
-using RalreVia.Common.EPH;
 using RalreVia.Common.Planets;
-using RalreVia.Common.QuickAccess;
 using RalreVia.Common.Settings;
-using RalreVia.Common.SPhereIng;
-using RalreVia.Common.Utilities;
 
 namespace RalreVia.Common.Dynamic
 {

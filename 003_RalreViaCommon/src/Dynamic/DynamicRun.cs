@@ -1998,9 +1998,9 @@ namespace RalreVia.Common.Dynamic
                     double num52 = eclipse.longitudeTropicalExactPhase +
                                    tChartPoints.getSDForZodiac(tChartPoints.calcOptions.Zodiac);
                     TReportEvent tReportEvent =
-                        eclipse.isSolarEclipse ? TReportEvent.Hit_SolarEclipse : TReportEvent.Hit_LunarEclipse;
+                        eclipse.isSolarEclipse ? TReportEvent.Hit_EclipseSolar : TReportEvent.Hit_EclipseLunar;
                     ChartPoint chartPoint =
-                        eclipse.isSolarEclipse ? ChartPoint.SouthNodeTrue : ChartPoint.NorthNodeMean;
+                        eclipse.isSolarEclipse ? ChartPoint.SouthNode : ChartPoint.NorthNode;
                     addDynamicEvent(tReportEvent, (int)chartPoint, -1, -1, jdut, num52, -1.0, 0.0, 0.0, num51,
                         num51, 1f, 1f, TPositionCoordinate.PC_Long);
                     jdut = isRunningBackward ? (jdut - 1.0) : (jdut + 1.0);
@@ -2313,9 +2313,9 @@ namespace RalreVia.Common.Dynamic
                     double num51 = eclipse.longitudeTropicalExactPhase +
                                    chartPoints.getSDForZodiac(chartPoints.calcOptions.Zodiac);
                     TReportEvent tReportEvent =
-                        eclipse.isSolarEclipse ? TReportEvent.Hit_SolarEclipse : TReportEvent.Hit_LunarEclipse;
+                        eclipse.isSolarEclipse ? TReportEvent.Hit_EclipseSolar : TReportEvent.Hit_EclipseLunar;
                     ChartPoint chartPoint =
-                        eclipse.isSolarEclipse ? ChartPoint.SouthNodeTrue : ChartPoint.NorthNodeMean;
+                        eclipse.isSolarEclipse ? ChartPoint.SouthNode : ChartPoint.NorthNode;
                     addDynamicEvent(tReportEvent, -1, (int)chartPoint, -1, jdut, num51, -1.0, 0.0, 0.0, num50,
                         num50, 1f, 1f, TPositionCoordinate.PC_Long);
                     jdut = isRunningBackward ? (jdut - 1.0) : (jdut + 1.0);

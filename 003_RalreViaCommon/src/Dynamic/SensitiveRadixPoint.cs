@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 namespace RalreVia.Common.Dynamic
 {
+#if false // duplicate left out of the build; the copy kept is in Dynamic/AstroTypes.cs
     public enum TSensitiveRadixPointType
     {
         /// <summary>
@@ -20,6 +21,7 @@ namespace RalreVia.Common.Dynamic
         /// </summary>
         SRP_SignCusp
     }
+#endif
 
     /// <summary>
     /// Represents the positions used in secondary progressions
@@ -121,7 +123,7 @@ namespace RalreVia.Common.Dynamic
                 }
                 else
                 {
-                    aspectingBody = chartPoint.pointID1 is 1 or 3 ? TAspPlanetType.AS_Luminary : TAspPlanetType.AS_PlanetOrLuminary;
+                    aspectingBody = chartPoint.pointID1 is 1 or 3 ? TAspPlanetType.AS_Luminary : TAspPlanetType.AS_Other;
                     var orbRatioIndex = Math.Clamp(chartPoint.pointID1 - 1, 0, aspects?.OrbRatios.Ratio?.Length - 1 ?? 1 - 1);
                     orbRatio = aspects?.OrbRatios.Ratio?[orbRatioIndex] ?? 1f;
                 }
@@ -137,7 +139,7 @@ namespace RalreVia.Common.Dynamic
                     orbAdjustment = 1.0;
                 }
 
-                foreach (var asp in aspects?.AspectRecsLongitude ?? Array.Empty<TAspectDefn>())
+                foreach (var asp in aspects?.AspectRecsLongitude ?? new List<TAspectDefn>())
                 {
                     if (asp.IsOn && positionCoordinate is not (TPositionCoordinate.PC_Lat or TPositionCoordinate.PC_Decl))
                     {

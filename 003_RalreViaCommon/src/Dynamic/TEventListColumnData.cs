@@ -130,7 +130,7 @@ public class TEventListLocation {
     }
 
     private static DateTime WallClockFromFields(RalreVia.Common.ChartFiles.ETDateTime dt) {
-        return new DateTime(System.Math.Max(dt.Year, 1), System.Math.Max(dt.Month, 1), System.Math.Max(dt.Day, 1),
+        return new DateTime(System.Math.Max((int)dt.Year, 1), System.Math.Max((int)dt.Month, 1), System.Math.Max((int)dt.Day, 1),
             dt.Hour, dt.Minute, dt.Second);
     }
 

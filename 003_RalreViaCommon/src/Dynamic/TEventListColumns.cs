@@ -814,7 +814,7 @@ public class TEventListColumns
 				if (colDef.columnType == TEventListColumnType.elct_Date)
 					data.text = dt.dateAsStringWithoutEra();
 				else
-					data.text = dt.timeAsString(false);
+					data.text = dt.timeAsString(false, false);
 				break;
 
 			case TEventListColumnType.elct_ZoneAbbr:
@@ -1167,8 +1167,8 @@ public class TEventListColumns
 
 		switch( pointDefinition.pointType )
 		{
-			case TChartPointType.CP_Sky:
-			case TChartPointType.CP_Arabic:
+			case TChartPointType.CP_Point:
+			case TChartPointType.CP_Part:
 			case TChartPointType.CP_NodeApside:
 
 				standardColor = TColorsGenericSet.LongIntToArgb(AppDefaults.shared.currentPointColors.colorForPoint((ChartPoint)pointDefinition.pointID1));

@@ -5,8 +5,11 @@ using RalreVia.Common.ChartFiles;
 
 namespace RalreVia.Common.Dynamic
 {
+#if false // duplicate left out of the build; the copy kept is in Dynamic/AstroTypes.cs
     public enum TDurationUnits { DU_Years, DU_Months, DU_Days, DU_Hours, DU_Minutes, DU_Seconds }
+#endif
 
+#if false // duplicate left out of the build; the copy kept is in Dynamic/AstroTypes.cs
     public enum TimeSpanBaseDateType
     {
         /// <summary>
@@ -19,6 +22,7 @@ namespace RalreVia.Common.Dynamic
         /// </summary>
         TimeSpanBaseDate_UseSpecifiedDate
     };
+#endif
 
     public class TimeSpan
     {
@@ -272,9 +276,9 @@ namespace RalreVia.Common.Dynamic
                     break;
             }
 
-            var startYear = startDate.Year;
-            var startMonth = startDate.Month;
-            var startDay = startDate.Day;
+            int startYear = startDate.Year;
+            int startMonth = startDate.Month;
+            int startDay = startDate.Day;
             int startHour = 0;
             int startMinute = 0;
             int startSecond = 1;
@@ -387,7 +391,7 @@ namespace RalreVia.Common.Dynamic
 
             newTimeSpan.duration = pointDef.pointType switch
             {
-                TChartPointType.CP_Point or TChartPointType.ST_FixStar => pointDef.pointID1 switch
+                TChartPointType.CP_Point or TChartPointType.CP_Star => pointDef.pointID1 switch
                 {
                     5 => 4,
                     6 => 24,

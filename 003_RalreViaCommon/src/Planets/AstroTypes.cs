@@ -473,7 +473,9 @@ namespace RalreVia.Common.Planets
     PC_PVLat,
     PC_DiurnalArc,
     PC_LongHelio,
-    PC_RadiusHelio
+    PC_RadiusHelio,
+    PC_RAlat,
+    PC_DecSolstice
   }
 
   public enum TPrimRateMethod

@@ -1,8 +1,8 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RalreVia.Common.Apps;
 using RalreVia.Common.Settings;
+using RalreVia.Common.ChartSearch;
 
 namespace RalreVia.Common.Planets;
 
@@ -655,13 +655,13 @@ internal class PointSetsStore
 internal class PointSetDto
 {
     public string Name { get; set; } = "";
-    public List<PointDefinitionDto> PointDefinitions { get; set; } = new();
+    public List<ChartPointDto> PointDefinitions { get; set; } = new();
 
     public static PointSetDto From(TChartPointSet set)
     {
         var dto = new PointSetDto { Name = set.name };
         foreach (var d in set.pointDefinitions)
-            dto.PointDefinitions.Add(PointDefinitionDto.FromPointDefinition(d));
+            dto.PointDefinitions.Add(ChartPointDto.FromPoint(d));
         return dto;
     }
 
@@ -677,7 +677,7 @@ internal class PointSetDto
     {
         var set = new TChartPointSet { name = Name };
         foreach (var d in PointDefinitions)
-            set.pointDefinitions.Add(d.ToPointDefinition());
+            set.pointDefinitions.Add(d.ToPoint());
         set.sortIntoDefaultPointOrder();
         return set;
     }

@@ -1,5 +1,4 @@
 using System.Globalization;
-using RalreVia.Common.Apps;
 
 namespace RalreVia.Common.Planets;
 

@@ -328,6 +328,12 @@ public static class SEExtraBodies
         return false;
     }
     
+    /// <summary>Tells the Swiss Ephemeris, once and before Common first calculates, where its files are.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void setEphemerisPath() =>
+        RalreVia.SwissEph.Swe.swe_set_ephe_path(string.Join(System.IO.Path.PathSeparator,
+            ephemerisSearchFolders().Append("/usr/share/libswe/ephe")));
+
     private static IEnumerable<string> ephemerisSearchFolders()
     {
         yield return SettingsPaths.EphemerisFolder;

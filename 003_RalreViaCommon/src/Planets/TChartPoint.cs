@@ -420,8 +420,8 @@ public class TChartPoint : TChartPointDefinition
                 if( isStationary )
                     speedStatus =
                         positionCelestial.dLongitude < 0
-                            ? TChartPointSpeedStatus.SpeedStatus_Stationary_Rx
-                            : TChartPointSpeedStatus.SpeedStatus_Stationary_Direct;
+                            ? TChartPointSpeedStatus.SpeedStatus_StationaryRetro
+                            : TChartPointSpeedStatus.SpeedStatus_StationaryDirect;
             }
             return speedStatus;
         }

@@ -192,7 +192,7 @@ public class TChartPoints
         int gregflag = 1;
         switch ((DateStyle)ev.DateEntryStyle)
         {
-            case DateStyle.DS_UserDefined:
+            case DateStyle.DS_Default:
                 if (!ETDateTime.IsNewStyleDate(ev.DateTime.Year, ev.DateTime.Month, ev.DateTime.Day))
                 {
                     gregflag = 0;
@@ -772,7 +772,7 @@ public class TChartPoints
                     {
                         int signOfDegs = AngleMath.InSign(pos.longitude);
                         Rulerships rulerships = Rulerships.shared;
-                        rulerships.rulershipType = ((partDefinition.rulershipType != 0) ? RulershipType.RT_Hellenistic : RulershipType.RT_Traditional);
+                        rulerships.rulershipType = ((partDefinition.rulershipType != 0) ? RulershipType.RulershipType_Hellenistic : RulershipType.RulershipType_Traditional);
                         rulerships.signRulerShips.signIndex = signOfDegs - 1;
                         int ruler = rulerships.signRulerShips.signDigs.Ruler;
                         pos = basicPointPositions.position[ruler].celestial.Clone();

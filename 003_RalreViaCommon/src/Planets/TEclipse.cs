@@ -1,6 +1,5 @@
 using System;
 using System.Buffers.Binary;
-using RalreVia.Common.Chart;
 using RalreVia.Common.ChartFiles;
 using RalreVia.Common.Settings;
 using RalreVia.SwissEph;

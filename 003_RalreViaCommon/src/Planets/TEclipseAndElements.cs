@@ -66,7 +66,7 @@ namespace RalreVia.Common.Planets
                 double dy = elements.y[1] + 2.0 * elements.y[2] * t + 3.0 * elements.y[3] * t2;
                 double l1 = 0.0;
                 double l2 = 0.0;
-                if (curveSide != EclipseCurveSide.bd_MidLine)
+                if (curveSide != EclipseCurveSide.EclipseCurve_Center)
                 {
                     l1 = elements.l1[0] + elements.l1[1] * t + elements.l1[2] * t2;
                     l2 = elements.l2[0] + elements.l2[1] * t + elements.l2[2] * t2;
@@ -105,7 +105,7 @@ namespace RalreVia.Common.Planets
                 if (Math.Abs(qz) <= 1e-12)
                     break;
 
-                if (curveSide != EclipseCurveSide.bd_MidLine)
+                if (curveSide != EclipseCurveSide.EclipseCurve_Center)
                 {
                     double z = l1 - l1b * elements.tanf[0];
                     double w = l2 - l1b * elements.tanf[1];
