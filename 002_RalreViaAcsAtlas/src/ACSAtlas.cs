@@ -516,7 +516,7 @@ public class ACSAtlas : Atlas
         DateTime evDateTime = ETEventDetails.dateFromJDUT(jdUT);
         if (ev.DateTime.Year < 1880)
         {
-            float zone = (float)(-ev.Place.Longi / 15.0);
+            float zone = (float)(ev.Place.Longi / 15.0);
             ev.TimeZone.Zone = zone;
             ev.TimeZone.ZoneMnemonic = "LMT";
             if (dateIsUT)
