@@ -47,7 +47,10 @@ namespace RalreVia.Common.Aspects
         {
         }
 
-        /// <summary>The aspect between two points in either order, of longitude or of declination.</summary>
+        /// <summary>
+        /// The aspect between two points in either order, of longitude or of declination, seen from the first point:
+        /// asked in reverse order, a longitude aspect's angle and dexter side turn round.
+        /// </summary>
         public TFoundAspectWithPoints foundAspectExForPointIndex1(int pointIndex1, int pointIndex2,
             AspectCoordType coordType = AspectCoordType.AspectCoord_LongitudeOnly)
         {
@@ -55,6 +58,11 @@ namespace RalreVia.Common.Aspects
             TFoundAspectWithPoints result = coordType == AspectCoordType.AspectCoord_LongitudeOnly
                 ? foundAspectForPointIndex1(low, high)
                 : foundAspectForPointIndex1(high, low);
+            if (coordType == AspectCoordType.AspectCoord_LongitudeOnly && pointIndex1 > pointIndex2 && result.anAspectWasFound)
+            {
+                result.isDexter = !result.isDexter;
+                result.angle = (360f - result.angle) % 360f;
+            }
             result.pointIndex1 = pointIndex1;
             result.pointIndex2 = pointIndex2;
             return result;

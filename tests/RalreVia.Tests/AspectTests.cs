@@ -1,0 +1,84 @@
+using RalreVia.Common;
+using RalreVia.Common.Aspects;
+using RalreVia.Common.ChartCalcs;
+using RalreVia.Common.Planets;
+using RalreVia.Common.Settings;
+
+namespace RalreVia.Tests;
+
+public class AspectTests
+{
+    private static int IndexOf(CalculatedChart chart, ChartPoint point) =>
+        chart.chartPoints.points.FindIndex(p => p.pointType == TChartPointType.CP_Point && p.pointID1 == (int)point);
+
+    private static TFoundAspectWithPoints SunMoon(int hour)
+    {
+        var chart = TestCharts.Calculate(TestCharts.Chart("Greenwich", 2000, 1, 21, hour, 40, 51.48, 0));
+        var found = chart.aspectInfoGrid.foundAspectExForPointIndex1(IndexOf(chart, ChartPoint.Sun), IndexOf(chart, ChartPoint.Moon));
+        double separation = Math.Abs(AngleMath.range180(TestCharts.Longitude(chart, ChartPoint.Moon) - TestCharts.Longitude(chart, ChartPoint.Sun)));
+        Assert.Equal(180 - separation, Math.Abs(found.orbDegs), 3);
+        return found;
+    }
+
+    [Fact]
+    public void FullMoonIsAnOppositionApplyingBeforeAndSeparatingAfter()
+    {
+        var atFullMoon = SunMoon(4);
+        Assert.True(atFullMoon.anAspectWasFound);
+        Assert.Equal(TAspectID.Opposition, atFullMoon.aspectID);
+        Assert.True(Math.Abs(atFullMoon.orbDegs) < 0.1);
+        Assert.True(atFullMoon.isApplying);
+
+        var later = SunMoon(10);
+        Assert.Equal(TAspectID.Opposition, later.aspectID);
+        Assert.False(later.isApplying);
+    }
+
+    [Fact]
+    public void SynastryGridFindsAspectsBetweenTwoCharts()
+    {
+        var natal = TestCharts.Calculate(TestCharts.Chart("Greenwich", 2000, 1, 1, 12, 0, 51.48, 0));
+        var sixMonthsOn = TestCharts.Calculate(TestCharts.Chart("Greenwich", 2000, 7, 2, 12, 0, 51.48, 0));
+        var grid = new CalculatedSynastryGrid();
+        grid.calculateAspects(Aspects.shared.defaultAspectSet, sixMonthsOn, natal, 999f, true);
+        var sunToSun = grid.aspectInfoGridLongitude.foundAspectForPointIndex1(IndexOf(sixMonthsOn, ChartPoint.Sun), IndexOf(natal, ChartPoint.Sun));
+        Assert.True(sunToSun.anAspectWasFound);
+        Assert.Equal(TAspectID.Opposition, sunToSun.aspectID);
+    }
+
+    [Fact]
+    public void GrandTrineNeedsThreePointsInTrine()
+    {
+        var grandTrine = AspectPatternCollection.aspectPatternDefinitionByAbbr("GTr")!;
+        int PatternsFor(params double[] positions)
+        {
+            var points = new TChartPoints();
+            points.addPointDefinitions(positions.Select(TChartPointDefinition.AsFixedPos));
+            var chart = new CalculatedChart();
+            chart.calculateChart(TestCharts.Chart("Greenwich", 2000, 1, 1, 12, 0, 51.48, 0), AppDefaults.shared.defPlanetOptions, points,
+                Aspects.shared.defaultAspectSet);
+            return new AspectPatternSearch(grandTrine, chart.aspectInfoGrid, chart.chartPoints).patternInstances.Count;
+        }
+        Assert.Equal(1, PatternsFor(10, 131, 248));
+        Assert.Equal(0, PatternsFor(10, 131, 200));
+    }
+
+    [Fact]
+    public void AspectSetFilesRoundTripAndTruncatedFilesAreRefused()
+    {
+        var set = Aspects.shared.aspectSetForFilename("MinorsOnly.asp");
+        Assert.Equal("MinorsOnly.asp", set.filename);
+        Assert.Contains(set.AspectRecs, a => a.AspectID == TAspectID.Quintile && a.IsOn);
+        set.setOptions(AspectOptionsAG.AspectOptionsAG_MoietiesBySign);
+
+        string path = Path.Combine(SettingsPaths.Root, "RoundTrip.asp");
+        File.WriteAllBytes(path, set.toData());
+        var read = TAspectSet.FromFile(path)!;
+        Assert.Equal(set, read);
+        Assert.Equal(AspectOptionsAG.AspectOptionsAG_MoietiesBySign, read.aspectOptions);
+        Assert.NotEqual(Aspects.shared.standardAspectSet, read);
+
+        File.WriteAllBytes(path, set.toData()[..^10]);
+        Assert.Null(TAspectSet.FromFile(path));
+    }
+}
