@@ -92,31 +92,13 @@ public class AlmutenDefn
             almutenStruct.SummationPoints[i] = (short)points[i];
     }
 
-    private static readonly string[] DispositorPrefixes =
-        ["", "Ruler of ", "1st Trip Ruler of ", "Term Ruler of ", "Face Ruler of ", "2nd Trip Ruler of ", "3rd Trip Ruler of "];
-
-    private static readonly string[] SpecialPointNames =
-        ["Dsc", "IC", "Prenatal Lunation", "Prenatal Lunation Opposite", "Prenatal Syzygy", "Prenatal New Moon", "Prenatal Full Moon", "Prenatal Full Moon Opposite"];
-
-    /// <summary>The name of each summation point in use, e.g. "Asc", "Ruler of H2".</summary>
+    /// <summary>The name of each summation point in use, as the text export writes it (e.g. "Asc", "Ruler of H2").</summary>
     public List<string> summationPointNames()
     {
-        var names = new List<string>();
-        foreach (short value in almutenStruct.SummationPoints ?? [])
-        {
-            if (value == 0) break;
-            int type = value / 1000, point = value % 1000;
-            string name = point switch
-            {
-                >= 1 and <= 50 => PointTables.PointAbbr[point],
-                >= 101 and <= 108 => SpecialPointNames[point - 101],
-                >= 201 and <= 212 => $"H{point - 200}",
-                > 300 when arabicPartsSet != null && point - 300 <= arabicPartsSet.parts.Count => arabicPartsSet.parts[point - 301].name,
-                _ => point.ToString()
-            };
-            names.Add((type < DispositorPrefixes.Length ? DispositorPrefixes[type] : "") + name);
-        }
-        return names;
+        var partNames = new HashSet<string>(arabicPartsSet?.parts.Select(p => p.nameWithoutPrefix) ?? []);
+        return (almutenStruct.SummationPoints ?? []).TakeWhile(v => v != 0)
+            .Select(v => AlmutenDefnSet.SummationPointTextForExport(v, this, partNames))
+            .Where(name => name.Length > 0).ToList();
     }
 
     public static AlmutenDefn FromBytes(ReadOnlySpan<byte> record)

@@ -665,7 +665,7 @@ public class AlmutenDefnSet {
         return string.Join(", ", points);
     }
 
-    private static string SummationPointTextForExport(short value, AlmutenDefn almuten,
+    internal static string SummationPointTextForExport(short value, AlmutenDefn almuten,
         HashSet<string> exportedArabicPartNames) {
         int factor = value / 1000;
         int pointValue = value % 1000;
