@@ -1730,6 +1730,10 @@ public class TChartPoints
         {
             default:
                 return;
+            case TDynamicType.Dyn_Radix:
+                setJDUTCalc(jdUTCalc);
+                calcParameters.dynType = dynType;
+                return;
             case TDynamicType.Dyn_Transits:
             {
                 double jdut = jdUTCalcFromParams(jdUTCalc, jdUTDyn, 1.0, dynType.converse);
