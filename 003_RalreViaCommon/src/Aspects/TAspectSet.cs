@@ -73,6 +73,12 @@ namespace RalreVia.Common.Aspects
         private static Dictionary<string, object> MinorAspect(TAspectID id, string name, string abbr, double angle) =>
             new() { ["id"] = (int)id, ["name"] = name, ["abbr"] = abbr, ["angle"] = angle, ["orb"] = 2.0 };
 
+        /// <summary>A set read from .asp data (see <see cref="setFromData"/>).</summary>
+        private TAspectSet(byte[] data)
+        {
+            setFromData(data);
+        }
+
         /// <summary>A set of the major aspects with the usual orbs, and parallels.</summary>
         public TAspectSet()
         {
@@ -184,13 +190,12 @@ namespace RalreVia.Common.Aspects
         {
             if (data.Length < kHeaderLength + kOrbRatiosLength)
                 throw new InvalidDataException("Aspect set data too short");
-            int offset = 0;
             var defn = new TSFAspectSetDefn
             {
                 Version = BinaryIO.ReadInt16(data, 0),
                 Desc = BinaryIO.ReadAsciiPadded(data, 2, kDescLength),
             };
-            offset = 2 + kDescLength;
+            int offset = 2 + kDescLength;
             defn.OrbTypes = BinaryIO.ReadInt16(data, offset);
             defn.UseMoeity = BinaryIO.ReadInt16(data, offset + 2);
             defn.TrueBody = BinaryIO.ReadInt16(data, offset + 4);
@@ -218,10 +223,7 @@ namespace RalreVia.Common.Aspects
         {
             try
             {
-                var set = new TAspectSet();
-                set.setFromData(File.ReadAllBytes(path));
-                set.filename = Path.GetFileName(path);
-                return set;
+                return new TAspectSet(File.ReadAllBytes(path)) { filename = Path.GetFileName(path) };
             }
             catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException)
             {
@@ -229,12 +231,7 @@ namespace RalreVia.Common.Aspects
             }
         }
 
-        public TAspectSet Clone()
-        {
-            var clone = new TAspectSet { filename = filename };
-            clone.setFromData(toData());
-            return clone;
-        }
+        public TAspectSet Clone() => new(toData()) { filename = filename };
 
         public override bool Equals(object? obj) =>
             obj is TAspectSet other

@@ -10,16 +10,20 @@ public static class SettingsPaths
 {
     private static string? _root;
 
-    /// <summary>The per-user settings folder (created on first use).</summary>
+    /// <summary>The per-user settings folder (created when first used or set).</summary>
     public static string Root
     {
         get
         {
-            _root ??= Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RalreVia");
-            Directory.CreateDirectory(_root);
-            return _root;
+            if (_root == null)
+                Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RalreVia");
+            return _root!;
         }
-        set => _root = value;
+        set
+        {
+            Directory.CreateDirectory(value);
+            _root = value;
+        }
     }
 
     private static string Folder(string name)
