@@ -7,14 +7,10 @@ using System.Windows.Media;
 using RalreVia.Common;
 using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.ChartFiles;
-using RalreVia.Common.Dates;
 using RalreVia.Common.Planets;
 using RalreVia.Common.Settings;
-using RalreVia.Common.Utilities;
 using RalreVia.Common.Dignities;
 using RalreVia.Common.Dynamic;
-using RalreVia.Common.Movement;
-using RalreVia.Common.Stars;
 
 namespace RalreVia.Rendering.Pages
 {
@@ -147,6 +143,10 @@ namespace RalreVia.Rendering.Pages
 		#endregion
 
 		#region Public Methods
+
+		public AGPage() : this(PageType.PageType_WheelUni)
+		{
+		}
 
 		public AGPage(PageType type)
 		{

@@ -13,7 +13,6 @@ using RalreVia.Common.Dignities;
 using RalreVia.Common.Dynamic;
 using RalreVia.Common.Planets;
 using RalreVia.Common.Settings;
-using RalreVia.Common.Textual;
 using RalreVia.Rendering.Pages;
 using RalreVia.Rendering.Wheels;
 using PdfSharp.Drawing;
@@ -520,9 +519,9 @@ public class AGPageObjectWheel : AGPageObject
         cwv.CustomAspectSet = customAspectSet;
         cwv.PositionCoordinate = wheelCoordinate switch
         {
-            WheelCoordinateType.WheelCoordinate_RA => TPositionCoordinate.RightAscension,
-            WheelCoordinateType.WheelCoordinate_Azimuth => TPositionCoordinate.Azimuth,
-            _ => TPositionCoordinate.Tropical
+            WheelCoordinateType.WheelCoordinate_RA => TPositionCoordinate.PC_RA,
+            WheelCoordinateType.WheelCoordinate_Azimuth => TPositionCoordinate.PC_Azi,
+            _ => TPositionCoordinate.PC_Long
         };
 
         DrawFrameworkElement(context, cwv, innerRect);

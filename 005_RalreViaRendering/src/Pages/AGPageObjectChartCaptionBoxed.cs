@@ -6,8 +6,6 @@ using RalreVia.Common.Settings;
 using RalreVia.Common.ChartFiles;
 using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.Planets;
-using RalreVia.Common.Rendering;
-using RalreVia.Resources;
 using PdfSharp.Drawing;
 using System.Windows.Controls;
 

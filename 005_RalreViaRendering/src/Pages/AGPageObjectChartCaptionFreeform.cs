@@ -118,7 +118,7 @@ public class AGPageObjectChartCaptionFreeform : AGPageObject
             ? FontWeights.Bold
             : FontWeights.Normal;
 
-    private static FontStyle CaptionFontStyle(CaptionLineStyle style) =>
+    private static System.Windows.FontStyle CaptionFontStyle(CaptionLineStyle style) =>
         style == CaptionLineStyle.Italic
             ? FontStyles.Italic
             : FontStyles.Normal;

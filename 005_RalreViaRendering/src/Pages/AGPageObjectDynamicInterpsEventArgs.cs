@@ -2,9 +2,6 @@ using System;
 using System.Windows;
 using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.Dynamic;
-using RalreVia.Common.Dynamic.Serialisation;
-using RalreVia.Common.Utility;
-using RalreVia.Rendering.Text;
 
 namespace RalreVia.Rendering.Pages;
 

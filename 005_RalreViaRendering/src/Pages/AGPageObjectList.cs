@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using RalreVia.Common.ChartCalcs;
-using RalreVia.Common.Utility;
 
 namespace RalreVia.Rendering.Pages;
 

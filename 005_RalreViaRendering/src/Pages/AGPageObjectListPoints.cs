@@ -36,18 +36,18 @@ namespace RalreVia.Rendering.Pages
             SetDef(ListPointItemTypeId.ListPointItem_Abbr, "Point Abbr", "Pt", 3.0, PointSortOrder.byNumCategoryIdType);
             SetDef(ListPointItemTypeId.ListPointItem_Name, "Point Name", "Name", 6.0, PointSortOrder.byNames);
             SetDef(ListPointItemTypeId.ListPointItem_PointID, "Point ID", "Number", 4.0, PointSortOrder.byNumCategoryIdType);
-            SetDef(ListPointItemTypeId.ListPointItem_LonMins, "Longitude (Mins)", "Long", 4.0, PointSortOrder.byPosition, TPositionCoordinate.northEclInclLon);
-            SetDef(ListPointItemTypeId.ListPointItem_LonSecs, "Longitude (Secs)", "Long", 5.0, PointSortOrder.byPosition, TPositionCoordinate.northEclInclLon);
-            SetDef(ListPointItemTypeId.ListPointItem_LatMins, "Latitude (Mins)", "Lat", 4.0, PointSortOrder.byPosition, TPositionCoordinate.northEclInclLat);
-            SetDef(ListPointItemTypeId.ListPointItem_LatSecs, "Latitude (Secs)", "Lat", 4.0, PointSortOrder.byPosition, TPositionCoordinate.northEclInclLat);
-            SetDef(ListPointItemTypeId.ListPointItem_RAMins, "R.A. (Mins)", "R.A.", 4.0, PointSortOrder.byPosition, TPositionCoordinate.rtAsc);
-            SetDef(ListPointItemTypeId.ListPointItem_RASecs, "R.A. (Secs)", "R.A.", 4.0, PointSortOrder.byPosition, TPositionCoordinate.rtAsc);
-            SetDef(ListPointItemTypeId.ListPointItem_DeclMins, "Decl. (Mins)", "Decl", 4.0, PointSortOrder.byPosition, TPositionCoordinate.decl);
-            SetDef(ListPointItemTypeId.ListPointItem_DeclSecs, "Decl. (Secs)", "Decl", 4.0, PointSortOrder.byPosition, TPositionCoordinate.decl);
-            SetDef(ListPointItemTypeId.ListPointItem_AziMins, "Azimuth (Mins)", "Azi", 4.0, PointSortOrder.byPosition, TPositionCoordinate.azimuth);
-            SetDef(ListPointItemTypeId.ListPointItem_AziSecs, "Azimuth (Secs)", "Azi", 4.0, PointSortOrder.byPosition, TPositionCoordinate.azimuth);
-            SetDef(ListPointItemTypeId.ListPointItem_AltMins, "Altitude (Mins)", "Alt", 4.0, PointSortOrder.byPosition, TPositionCoordinate.altitude);
-            SetDef(ListPointItemTypeId.ListPointItem_AltSecs, "Altitude (Secs)", "Alt", 5.0, PointSortOrder.byPosition, TPositionCoordinate.altitude);
+            SetDef(ListPointItemTypeId.ListPointItem_LonMins, "Longitude (Mins)", "Long", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Long);
+            SetDef(ListPointItemTypeId.ListPointItem_LonSecs, "Longitude (Secs)", "Long", 5.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Long);
+            SetDef(ListPointItemTypeId.ListPointItem_LatMins, "Latitude (Mins)", "Lat", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Lat);
+            SetDef(ListPointItemTypeId.ListPointItem_LatSecs, "Latitude (Secs)", "Lat", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Lat);
+            SetDef(ListPointItemTypeId.ListPointItem_RAMins, "R.A. (Mins)", "R.A.", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_RA);
+            SetDef(ListPointItemTypeId.ListPointItem_RASecs, "R.A. (Secs)", "R.A.", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_RA);
+            SetDef(ListPointItemTypeId.ListPointItem_DeclMins, "Decl. (Mins)", "Decl", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Decl);
+            SetDef(ListPointItemTypeId.ListPointItem_DeclSecs, "Decl. (Secs)", "Decl", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Decl);
+            SetDef(ListPointItemTypeId.ListPointItem_AziMins, "Azimuth (Mins)", "Azi", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Azi);
+            SetDef(ListPointItemTypeId.ListPointItem_AziSecs, "Azimuth (Secs)", "Azi", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Azi);
+            SetDef(ListPointItemTypeId.ListPointItem_AltMins, "Altitude (Mins)", "Alt", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Alt);
+            SetDef(ListPointItemTypeId.ListPointItem_AltSecs, "Altitude (Secs)", "Alt", 5.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Alt);
             SetDef(ListPointItemTypeId.ListPointItem_dLongitude, "Travel", "Travel", 4.0, PointSortOrder.byDirection);
             SetDef(ListPointItemTypeId.ListPointItem_Direction, "Direction", "D/R", 2.0, PointSortOrder.byDirection);
             SetDef(ListPointItemTypeId.ListPointItem_SpeedStatus, "Speed Status", "Speed", 3.0, PointSortOrder.byDirection);
@@ -64,13 +64,13 @@ namespace RalreVia.Rendering.Pages
             SetDef(ListPointItemTypeId.ListPointItem_Aphelion_Secs, "Aphelion", "Aphe", 5.0, PointSortOrder.byAphelion);
             SetDef(ListPointItemTypeId.ListPointItem_Perihelion_Dist, "Perihelion Distance", "Peri Dist", 4.0, PointSortOrder.byPerihelionDistance);
             SetDef(ListPointItemTypeId.ListPointItem_Aphelion_Dist, "Aphelion Distance", "Aphe Dist", 4.0, PointSortOrder.byAphelionDistance);
-            SetDef(ListPointItemTypeId.ListPointItem_DistGeo, "Geocentric Distance", "Geo Dist", 4.0, PointSortOrder.byPosition, TPositionCoordinate.earthDist);
-            SetDef(ListPointItemTypeId.ListPointItem_DistHelio, "Heliocentric Distance", "Hel Dist", 4.0, PointSortOrder.byPosition, TPositionCoordinate.earthDistHelio);
+            SetDef(ListPointItemTypeId.ListPointItem_DistGeo, "Geocentric Distance", "Geo Dist", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Radius);
+            SetDef(ListPointItemTypeId.ListPointItem_DistHelio, "Heliocentric Distance", "Hel Dist", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_RadiusHelio);
             SetDef(ListPointItemTypeId.ListPointItem_AsteroidNumber, "Asteroid Number", "Number", 4.0, PointSortOrder.byAsteroidNumber);
             SetDef(ListPointItemTypeId.ListPointItem_StarMagnitude, "Star Magnitude", "Mag", 3.0, PointSortOrder.byStarMag);
         }
 
-        private void SetDef(ListPointItemTypeId id, string desc, string headerText, double width, PointSortOrder sortOrder, TPositionCoordinate sortCoordinate = TPositionCoordinate.northEclInclLon, TextAlignment alignment = TextAlignment.Center)
+        private void SetDef(ListPointItemTypeId id, string desc, string headerText, double width, PointSortOrder sortOrder, TPositionCoordinate sortCoordinate = TPositionCoordinate.PC_Long, TextAlignment alignment = TextAlignment.Center)
         {
             listItemColumnDefinitions[(int)id] = AGPageObjectColumnDefinition.columnDefinitionWith(desc, headerText, width, sortOrder, sortCoordinate, alignment);
         }
@@ -130,29 +130,29 @@ namespace RalreVia.Rendering.Pages
                 case ListPointItemTypeId.ListPointItem_PointID:
                     return AGPageObjectDataItem.Text(point.pointID1.ToString(CultureInfo.InvariantCulture), null);
                 case ListPointItemTypeId.ListPointItem_LonMins:
-                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.northEclInclLon, false, true, false), null);
+                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.PC_Long, false, true, false), null);
                 case ListPointItemTypeId.ListPointItem_LonSecs:
-                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.northEclInclLon, false, false, true), null);
+                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.PC_Long, false, false, true), null);
                 case ListPointItemTypeId.ListPointItem_LatMins:
-                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.northEclInclLat, false, true, false), null);
+                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.PC_Lat, false, true, false), null);
                 case ListPointItemTypeId.ListPointItem_LatSecs:
-                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.northEclInclLat, false, false, true), null);
+                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.PC_Lat, false, false, true), null);
                 case ListPointItemTypeId.ListPointItem_RAMins:
-                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.rtAsc, false, true, false), null);
+                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.PC_RA, false, true, false), null);
                 case ListPointItemTypeId.ListPointItem_RASecs:
-                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.rtAsc, false, false, true), null);
+                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.PC_RA, false, false, true), null);
                 case ListPointItemTypeId.ListPointItem_DeclMins:
                     return DeclinationDataItem(points, point, true);
                 case ListPointItemTypeId.ListPointItem_DeclSecs:
                     return DeclinationDataItem(points, point, false);
                 case ListPointItemTypeId.ListPointItem_AziMins:
-                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.azimuth, false, true, false), null);
+                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.PC_Azi, false, true, false), null);
                 case ListPointItemTypeId.ListPointItem_AziSecs:
-                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.azimuth, false, false, true), null);
+                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.PC_Azi, false, false, true), null);
                 case ListPointItemTypeId.ListPointItem_AltMins:
-                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.altitude, false, true, false), null);
+                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.PC_Alt, false, true, false), null);
                 case ListPointItemTypeId.ListPointItem_AltSecs:
-                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.altitude, false, false, true), null);
+                    return AGPageObjectDataItem.Text(PositionText(point, TPositionCoordinate.PC_Alt, false, false, true), null);
                 case ListPointItemTypeId.ListPointItem_dLongitude:
                     return AGPageObjectDataItem.Text(TravelText(point), null);
                 case ListPointItemTypeId.ListPointItem_Direction:
@@ -163,7 +163,7 @@ namespace RalreVia.Rendering.Pages
                     return SignGlyphDataItemForPoint(point);
                 case ListPointItemTypeId.ListPointItem_HouseNumber:
                 case ListPointItemTypeId.ListPointItem_House:
-                    return AGPageObjectDataItem.Text(points.isInHouse(point.positionValue(TPositionCoordinate.northEclInclLon)).ToString(CultureInfo.InvariantCulture), null);
+                    return AGPageObjectDataItem.Text(points.isInHouse(point.positionValue(TPositionCoordinate.PC_Long)).ToString(CultureInfo.InvariantCulture), null);
                 case ListPointItemTypeId.ListPointItem_NodAsc_Mins:
                     return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.northNodeApside, false, false), null);
                 case ListPointItemTypeId.ListPointItem_NodDsc_Mins:
@@ -253,13 +253,13 @@ namespace RalreVia.Rendering.Pages
             {
                 return "-";
             }
-            var travel = point.speedValue(TPositionCoordinate.northEclInclLon);
+            var travel = point.speedValue(TPositionCoordinate.PC_Long);
             return Math.Abs(travel) < 1000 ? TChartPoint.angleAsText(travel, AngleType.deltaR, false, false, true) : "> 1000°";
         }
 
         private static AGPageObjectDataItem DirectionDataItem(TChartPoint point)
         {
-            var letter = point.speedValue(TPositionCoordinate.northEclInclLon) < 0 ? "R" : "D";
+            var letter = point.speedValue(TPositionCoordinate.PC_Long) < 0 ? "R" : "D";
             var color = (letter == "R") ? AGPageObject.ColorFromLongInt(ColorCatalog.shared.currentSignColors.colorForSign(13)) : (Color?)null;
             return AGPageObjectDataItem.Text(letter, color);
         }
@@ -281,7 +281,7 @@ namespace RalreVia.Rendering.Pages
             }
         }
 
-        public virtual void headerWasClickedForColumnIndex(int columnIndex, bool rightButton)
+        public override void headerWasClickedForColumnIndex(int columnIndex, bool rightButton)
         {
             if (rightButton || !allowsColumnHeaderSorting)
             {

@@ -7,8 +7,6 @@ using RalreVia.Common.Settings;
 using RalreVia.Common.ChartFiles;
 using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.Planets;
-using RalreVia.Common.Rendering;
-using RalreVia.Resources;
 using PdfSharp.Drawing;
 using System.Runtime.InteropServices;
 

@@ -2,7 +2,6 @@ using System.Windows;
 using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.ChartFiles;
 using RalreVia.Common.Settings;
-using RalreVia.Common.UI;
 using RalreVia.Rendering.Pages;
 using RalreVia.Rendering.Wheels;
 

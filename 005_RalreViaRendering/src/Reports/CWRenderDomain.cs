@@ -16,7 +16,7 @@ public sealed class CWTextStyle
     public string        FontFamily  { get; set; } = "Arial";
     public double        FontSize    { get; set; } = 12.0;
     public FontWeight    FontWeight  { get; set; } = FontWeights.Normal;
-    public FontStyle     FontStyle   { get; set; } = FontStyles.Normal;
+    public System.Windows.FontStyle FontStyle   { get; set; } = FontStyles.Normal;
     public Brush         Foreground  { get; set; } = Brushes.Black;
     public TextAlignment Alignment    { get; set; } = TextAlignment.Left;
     public double        SpacingBefore { get; set; }

@@ -2,7 +2,6 @@ using System.Text.Json;
 using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.Planets;
 using RalreVia.Common.Settings;
-using RalreVia.Common.UI;
 using RalreVia.Rendering.Pages;
 using RalreVia.Rendering.Wheels;
 using RalreVia.Rendering.Wheels.Editing;

@@ -1,7 +1,6 @@
 using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.Planets;
 using RalreVia.Common.Settings;
-using RalreVia.Common.UI;
 using RalreVia.Rendering.Wheels.Editing;
 
 namespace RalreVia.Rendering.Wheels

@@ -98,7 +98,7 @@ namespace RalreVia.Rendering.Wheels
         private static WheelDefinition? _default;
         public static WheelDefinition Default => _default ??= FromBuiltin("RalreVia.wh1");
 
-        public static WheelDefinition PickForChartCount(int chartCount, bool isDial)
+        public static WheelDefinition PickForChartCount(int chartCount, bool isDial = false)
         {
             if (chartCount < 1) chartCount = 1;
             if (chartCount > 4) chartCount = 4;

@@ -1,5 +1,4 @@
 using RalreVia.Common;
-using RalreVia.Common.BinFiles;
 using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.Planets;
 

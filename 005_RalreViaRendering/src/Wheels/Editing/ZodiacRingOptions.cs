@@ -1,11 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using RalreVia.Common;
-using RalreVia.Common.BinFiles;
 using RalreVia.Common.Dynamic;
-using RalreVia.Common.Physics;
 using RalreVia.Common.Planets;
-using RalreVia.Common.UI;
 using PdfSharp.Drawing;
 
 namespace RalreVia.Rendering.Wheels.Editing
