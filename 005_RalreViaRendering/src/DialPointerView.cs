@@ -322,7 +322,7 @@ public class DialPointerView : FrameworkElement
                         if (chart.aspectInfoGrid?.foundAspectForPointIndex1(pi1, pi2) is { } foundAspect &&
                             foundAspect.anAspectWasFound &&
                             !foundAspect.aspectDefn.isAspectOfDeclination &&
-                            foundAspect.aspectID != TAspectID.pConjunction &&
+                            foundAspect.aspectID != TAspectID.Conjunction &&
                             Math.Abs(foundAspect.orbDegs) < _maxOrb)
                         {
                             DrawAspectV(dc, foundAspect, p1Pos, p2Pos);
@@ -346,7 +346,7 @@ public class DialPointerView : FrameworkElement
     }
 
     private static bool IsDialPointCandidate(TChartPoint point) =>
-        !point.isNonPrimaryAxisPoint && point.pointType != TChartPointType.ptHouseCusp;
+        !point.isNonPrimaryAxisPoint && point.pointType != TChartPointType.CP_HouseCusp;
 
     private void DrawAspectV(DrawingContext dc, TFoundAspectWithPoints found, double pos1, double pos2)
     {
@@ -354,9 +354,9 @@ public class DialPointerView : FrameworkElement
         color.Freeze();
         var thickness = found.aspectDefn.DrawStyle switch
         {
-            TDrawStyle.dsThickest => 4,
-            TDrawStyle.dsHeavy => 3,
-            TDrawStyle.dsMed => 2,
+            TDrawStyle.DrawStyle_Quadruple => 4,
+            TDrawStyle.DrawStyle_Triple => 3,
+            TDrawStyle.DrawStyle_Double => 2,
             _ => 1
         };
 
@@ -435,7 +435,7 @@ public class DialPointerView : FrameworkElement
                     dc.DrawLine(linePen, new Point(tableRect.X + (tableRect.Width * 0.22), rowY), new Point(tableRect.X + (tableRect.Width * 0.28), rowY));
                 }
 
-                if (hit.AspectID != TAspectID.pNone)
+                if (hit.AspectID != TAspectID.NoAspect)
                 {
                     var aspectDefn = hit.AspectDefn ??
                         _customAspectSet?.aspectDefnForID(hit.AspectID) ??
@@ -471,7 +471,7 @@ public class DialPointerView : FrameworkElement
 
     private static Color PointColorFor(TChartPoint point)
     {
-        if (point.pointType == TChartPointType.ptPlanet)
+        if (point.pointType == TChartPointType.CP_Point)
         {
             return WheelColor.FromLongInt(
                 ColorCatalog.shared.currentPointColors.colorForPoint((ChartPoint)point.pointID1));

@@ -21,15 +21,15 @@ public static class TChartPointDefinitionImages
 		{
 			switch (pointDefinition.pointType)
 			{
-			case TChartPointType.Object:
-			case TChartPointType.Midpoint:
-			case TChartPointType.ApsideLine:
+			case TChartPointType.CP_Point:
+			case TChartPointType.CP_MidPoint:
+			case TChartPointType.CP_NodeApside:
 				if (pointDefinition.pointID1 > 0 && Enum.IsDefined(typeof(ChartPoint), pointDefinition.pointID1))
 				{
 					return WheelColor.FromLongInt(ColorCatalog.shared.currentPointColors.colorForPoint((ChartPoint)pointDefinition.pointID1));
 				}
 				break;
-			case TChartPointType.Sign:
+			case TChartPointType.CP_SignBoundary:
 				return WheelColor.FromLongInt(ColorCatalog.shared.currentSignColors.colorForSign(pointDefinition.pointID1));
 			}
 			return Colors.Black;
@@ -110,15 +110,15 @@ public static class TChartPointDefinitionImages
 		{
 			switch (pointDefinition.pointType)
 			{
-			case TChartPointType.Midpoint:
+			case TChartPointType.CP_MidPoint:
 				return CreateMidpointImage(pointDefinition, wide: false);
-			case TChartPointType.ApsideLine:
+			case TChartPointType.CP_NodeApside:
 				return createImageNodeApsideReversed(pointDefinition, reversed: false, wide: false);
-			case TChartPointType.Asteroid:
+			case TChartPointType.CP_SwissEphBody:
 				return CreateSwissEphBodyImage(pointDefinition);
-			case TChartPointType.FixedStar:
-			case TChartPointType.Syntheme:
-			case TChartPointType.ArabicPart:
+			case TChartPointType.CP_FixedPoint:
+			case TChartPointType.CP_Star:
+			case TChartPointType.CP_Part:
 				return CreateUserPointImage(pointDefinition, wide: false);
 			default:
 				return null;
@@ -127,7 +127,7 @@ public static class TChartPointDefinitionImages
 
 		private static ImageSource? BuildImageSquareReversed(TChartPointDefinition pointDefinition)
 		{
-			if (pointDefinition.pointType == TChartPointType.ApsideLine)
+			if (pointDefinition.pointType == TChartPointType.CP_NodeApside)
 			{
 				return createImageNodeApsideReversed(pointDefinition, reversed: true, wide: false);
 			}
@@ -145,16 +145,16 @@ public static class TChartPointDefinitionImages
 		{
 			return pointDefinition.pointType switch
 			{
-				TChartPointType.Midpoint => CreateMidpointImage(pointDefinition, wide: true),
-				TChartPointType.ApsideLine => createImageNodeApsideReversed(pointDefinition, reversed: false, wide: true),
-				TChartPointType.FixedStar or TChartPointType.Syntheme or TChartPointType.ArabicPart => CreateUserPointImage(pointDefinition, wide: true),
+				TChartPointType.CP_MidPoint => CreateMidpointImage(pointDefinition, wide: true),
+				TChartPointType.CP_NodeApside => createImageNodeApsideReversed(pointDefinition, reversed: false, wide: true),
+				TChartPointType.CP_FixedPoint or TChartPointType.CP_Star or TChartPointType.CP_Part => CreateUserPointImage(pointDefinition, wide: true),
 				_ => null,
 			};
 		}
 
 		private static ImageSource? BuildImageWideReversed(TChartPointDefinition pointDefinition)
 		{
-			if (pointDefinition.pointType == TChartPointType.ApsideLine)
+			if (pointDefinition.pointType == TChartPointType.CP_NodeApside)
 			{
 				return createImageNodeApsideReversed(pointDefinition, reversed: true, wide: true);
 			}
@@ -179,10 +179,10 @@ public static class TChartPointDefinitionImages
 				TNodeApsideType pointType = (TNodeApsideType)Math.Clamp(pointDefinition.pointID2, 0, 3);
 				string prefix = pointType switch
 				{
-					TNodeApsideType.Ascending => GlyphHelper.StringFromGlyphAsChar(PointTables.BasicPointGlyph[20]),
-					TNodeApsideType.Descending => GlyphHelper.StringFromGlyphAsChar(PointTables.BasicPointGlyph[21]),
-					TNodeApsideType.Perihelion => "P",
-					TNodeApsideType.Apoapsis => "A",
+					TNodeApsideType.NodeAsc => GlyphHelper.StringFromGlyphAsChar(PointTables.BasicPointGlyph[20]),
+					TNodeApsideType.NodeDsc => GlyphHelper.StringFromGlyphAsChar(PointTables.BasicPointGlyph[21]),
+					TNodeApsideType.ApsidePeri => "P",
+					TNodeApsideType.ApsideApo => "A",
 					_ => "?",
 				};
 				string symbol = GlyphHelper.StringFromGlyphAsChar(PointTables.BasicPointGlyph[pointDefinition.pointID1]);
@@ -351,7 +351,7 @@ public static class TChartPointDefinitionImages
 			{
 				return;
 			}
-			if (pointType == TChartPointType.ArabicPart || pointType == TChartPointType.FixedStar)
+			if (pointType == TChartPointType.CP_Part || pointType == TChartPointType.CP_FixedPoint)
 			{
 				rect.Inflate(-rect.Width * 0.1, -rect.Width * 0.1);
 			}
@@ -362,9 +362,9 @@ public static class TChartPointDefinitionImages
 		{
 			string imageName = pointType switch
 			{
-				TChartPointType.Syntheme => "UserPointStar.png",
-				TChartPointType.ArabicPart => "UserPointPart.png",
-				TChartPointType.FixedStar => "UserPointFixed.png",
+				TChartPointType.CP_Star => "UserPointStar.png",
+				TChartPointType.CP_Part => "UserPointPart.png",
+				TChartPointType.CP_FixedPoint => "UserPointFixed.png",
 				_ => "",
 			};
 			return Path.Combine(AppContext.BaseDirectory, "UserPoints", imageName);
@@ -372,9 +372,9 @@ public static class TChartPointDefinitionImages
 
 		private static string UserPointLabel(TChartPointDefinition pointDefinition)
 		{
-			if (pointDefinition.pointType == TChartPointType.FixedStar)
+			if (pointDefinition.pointType == TChartPointType.CP_FixedPoint)
 			{
-				return AngleFormatter.angleAsText(pointDefinition.fixedPos, AngleType.NoLetterWithFiveDigits, false, true, false);
+				return AngleFormatter.angleAsText(pointDefinition.fixedPos, AngleType.Angle_LongitudeDegsOnly, false, true, false);
 			}
 
 			if (!string.IsNullOrWhiteSpace(pointDefinition.abbrFull))
@@ -384,9 +384,9 @@ public static class TChartPointDefinitionImages
 
 			switch (pointDefinition.pointType)
 			{
-			case TChartPointType.Syntheme:
+			case TChartPointType.CP_Star:
 				return FirstCharacters(string.IsNullOrWhiteSpace(pointDefinition.nameFullNoThe) ? pointDefinition.nameFull : pointDefinition.nameFullNoThe, 3);
-			case TChartPointType.ArabicPart:
+			case TChartPointType.CP_Part:
 				return FirstCharacters(pointDefinition.arabicPart?.nameWithoutPrefix ?? pointDefinition.nameFull, 3);
 			default:
 				return "";

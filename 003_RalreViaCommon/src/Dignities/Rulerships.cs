@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using RalreVia.Common.Settings;
 
 namespace RalreVia.Common.Dignities;
 
@@ -30,6 +31,16 @@ public class Rulerships
         get => rulershipType == RulershipType.RulershipType_Modern ? 0 : 1;
         set => rulershipType = value == 0 ? RulershipType.RulershipType_Modern : RulershipType.RulershipType_Traditional;
     }
+
+    public int indexRulershipsTraditional => 1;
+
+    /// <summary>The rulership scheme the user chose last, kept in the settings.</summary>
+    public static RulershipType defaultRulershipType() => constrainedRulershipType((int)AppDefaults.shared.defaultRulershipType);
+
+    public static void setDefaultRulershipType(RulershipType type) => AppDefaults.shared.defaultRulershipType = type;
+
+    public static RulershipType constrainedRulershipType(int type) =>
+        (RulershipType)Math.Clamp(type, (int)RulershipType.RulershipType_First, (int)RulershipType.RulershipType_Last);
 
     public SignRulerships signRulerShips { get; }
 

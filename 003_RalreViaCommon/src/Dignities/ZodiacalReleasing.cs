@@ -11,6 +11,8 @@ public class ZodiacalReleasingItem
     public int signPeak0Based { get; set; }
     public double durationDays { get; set; }
     public bool isLoosingOfBond { get; set; }
+    /// <summary>A peak period: the sign is angular to the Lot of Fortune's sign.</summary>
+    public bool isPeakPeriod => sign_0Based % 3 == signPeak0Based;
 }
 
 public class ZodiacalReleasingListForLevel

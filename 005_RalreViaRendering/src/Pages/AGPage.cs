@@ -137,7 +137,7 @@ namespace RalreVia.Rendering.Pages
 					return "";
 
 				return string.Join(" / ", calculatedCharts.Select(calc =>
-					calc.chart?.StoredChart.captionStringForItem(ChartCaptionItemType.ChartCaptionItem_FullName) ?? "?"));
+					calc.chart?.StoredChart.captionStringForItem(ChartCaptionItemType.ccName) ?? "?"));
 			}
 		}
 		#endregion
@@ -413,18 +413,18 @@ namespace RalreVia.Rendering.Pages
 						title = "Syzygys & Eclipses";
 						explanation = "A list of nearest full and new moons and eclipses before and after the chart date.";
 						aspectRatioXOverY = 1.3;
-						chartCoordinatesToUse = [ChartCoords.geocentric];
+						chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 						objects.Add(MakeCaptionBoxed(new Rect(0, 0, 1, 0.12), 1));
 						var syzygyList = ConfigureList(new AGPageObjectListImminentLunarPhases
 						{
-							lunPhaseObjectType = LunPhaseObjectType.LunPhaseObjectType_Syzygy,
+							lunPhaseObjectType = LunPhaseObjectType.LunPhaseObject_Phases,
 							harmonic = 2,
 							preferredPastEventsCount = 2
 						}, "Nearest Syzygys", new Rect(0, 0.12, 1, 0.22), 1, 4, 1);
 						objects.Add(syzygyList);
 						var eclipseList = ConfigureList(new AGPageObjectListImminentLunarPhases
 						{
-							lunPhaseObjectType = LunPhaseObjectType.LunPhaseObjectType_Eclipse,
+							lunPhaseObjectType = LunPhaseObjectType.LunPhaseObject_Eclipses,
 							preferredPastEventsCount = 2
 						}, "Nearest Eclipses", new Rect(0, 0.12 + 0.22, 1, 0.66), 1, 4, 1);
 						objects.Add(eclipseList);
@@ -436,7 +436,7 @@ namespace RalreVia.Rendering.Pages
 						explanation = "Lifetime progressed lunar phases.";
 						aspectRatioXOverY = 1.3;
 						aspectRatioMin = 0.0;
-						chartCoordinatesToUse = [ChartCoords.geocentric];
+						chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 						objects.Add(MakeCaptionBoxed(new Rect(0, 0, 1, 0.12), 1));
 						var progList = ConfigureList(new AGPageObjectListProgressedLunarPhases
 						{
@@ -597,7 +597,7 @@ namespace RalreVia.Rendering.Pages
 					title = "House Cusps";
 					explanation = "House Cusp longitudes and list of their nearest aspects to chart points";
 					aspectRatioXOverY = 1.3;
-					chartCoordinatesToUse = [ChartCoords.geocentric];
+					chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 					objects.Add(MakeCaptionBoxed(new Rect(0, 0, 1, 0.12), 1));
 					var houseList = ConfigureList(new AGPageObjectListHouses(), "", new Rect(0, 0.12, 1, 1.55 / 10.0), 1, 12, 4);
 					houseList.setColumnsFromArrayOfListItems([0, 2]);
@@ -613,7 +613,7 @@ namespace RalreVia.Rendering.Pages
 						aspectRatioXOverY = 1.3;
 						aspectRatioMin = 0.0;
 						aspectRatioMax = 1.30;
-						chartCoordinatesToUse = [ChartCoords.geocentric];
+						chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 						objects.Add(MakeCaptionBoxed(new Rect(0, 0, 1, 0.12), 1));
 						var hourDayList = ConfigureList(new AGPageObjectListPlanetaryHourDaySingleLine(), "", new Rect(0, 0.12, 1, 0.10), 1, 1, 1);
 						hourDayList.alignmentPositionHorizontal = AlignmentPosition.AlignmentPositionCentre;
@@ -630,7 +630,7 @@ namespace RalreVia.Rendering.Pages
 						title = "House Dignities";
 						explanation = "A table of house cusps and their dispositors and almutens";
 						aspectRatioXOverY = 1.3;
-						chartCoordinatesToUse = [ChartCoords.geocentric];
+						chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 						objects.Add(MakeCaptionBoxed(new Rect(0, 0, 1, 0.12), 1));
 						var houseDignityList = ConfigureList(new AGPageObjectListHouses(), "", new Rect(0, 0.12, 1, 0.88), 1, 12, 2);
 						houseDignityList.setColumnsFromArrayOfListItems([0, 1, 3, 4, 5, 6]);
@@ -644,7 +644,7 @@ namespace RalreVia.Rendering.Pages
 						title = "Planetary Sect";
 						explanation = "A table showing an analysis of planetary sect and associated conditions";
 						aspectRatioXOverY = 1.3;
-						chartCoordinatesToUse = [ChartCoords.geocentric];
+						chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 						objects.Add(MakeCaptionBoxed(new Rect(0, 0, 1, 0.12), 1));
 						var sectList = ConfigureList(new AGPageObjectListPlanetarySect(), "", new Rect(0, 0.12, 1, 0.88), 1, 7, 1);
 						sectList.alignmentPositionHorizontal = AlignmentPosition.AlignmentPositionCentre;
@@ -657,7 +657,7 @@ namespace RalreVia.Rendering.Pages
 						title = "Almutens";
 						explanation = "Tables showing selected chart almutens, with scores per planet";
 						aspectRatioXOverY = 1.3;
-						chartCoordinatesToUse = [ChartCoords.geocentric];
+						chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 						objects.Add(MakeCaptionBoxed(new Rect(0, 0, 1, 0.12), 1));
 						int almutenIndex = 0;
 						for (int column = 0; column < 2; column++)
@@ -684,7 +684,7 @@ namespace RalreVia.Rendering.Pages
 						title = "Dignities/Horary";
 						explanation = "A uniwheel with various other listings and tabulations often used by horary astrologers.";
 						aspectRatioXOverY = 1.3;
-						chartCoordinatesToUse = [ChartCoords.geocentric];
+						chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 						const double rightWidth = 0.55;
 						const double leftWidth = 1.0 - rightWidth;
 						const double wheelHeight = 0.55 + 0.20;
@@ -788,7 +788,7 @@ namespace RalreVia.Rendering.Pages
 						title = "Dignities/Sects";
 						explanation = "A uniwheel with various other listings and tabulations often used by traditional astrologers.";
 						aspectRatioXOverY = 1.3;
-						chartCoordinatesToUse = [ChartCoords.geocentric];
+						chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 						const double rightWidth = 0.55;
 						const double leftWidth = 1.0 - rightWidth;
 						const double wheelHeight = 0.55 + 0.20;
@@ -896,7 +896,7 @@ namespace RalreVia.Rendering.Pages
 						title = "Firdaria";
 						explanation = "A Firdaria table showing astrological periods from birth to age 100";
 						aspectRatioXOverY = 1.3;
-						chartCoordinatesToUse = [ChartCoords.geocentric];
+						chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 						var caption = new AGPageObjectChartCaptionBoxed
 						{
 							chartCount = 1,
@@ -911,7 +911,7 @@ namespace RalreVia.Rendering.Pages
 						objects.Add(caption);
 						var periodsList = new AGPageObjectListPeriods
 						{
-							periodsType = AppDefaults.shared.firdariaType,
+							periodsType = (PeriodsType)AppDefaults.shared.firdariaType,
 							chartCount = 1,
 							maxDataItems = 69,
 							fontSizeMaximum = 14,
@@ -932,7 +932,7 @@ namespace RalreVia.Rendering.Pages
 						title = "Profections";
 						explanation = "A table showing annual and monthly profection periods from birth onwards";
 						aspectRatioXOverY = 1.3;
-						chartCoordinatesToUse = [ChartCoords.geocentric];
+						chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 						var caption = new AGPageObjectChartCaptionBoxed
 						{
 							chartCount = 1,
@@ -967,7 +967,7 @@ namespace RalreVia.Rendering.Pages
 						title = "Zodiacal Releasings";
 						explanation = "A table showing zodiacal releasing periods from birth onwards";
 						aspectRatioXOverY = 1.3;
-						chartCoordinatesToUse = [ChartCoords.geocentric];
+						chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 						var caption = new AGPageObjectChartCaptionBoxed
 						{
 							chartCount = 1,
@@ -982,7 +982,7 @@ namespace RalreVia.Rendering.Pages
 						objects.Add(caption);
 						var zrList = new AGPageObjectListZodiacalReleasings
 						{
-							releasingType = ZodiacalReleasingType.ZodiacalReleasingType_DayTime,
+							releasingType = ZodiacalReleasingType.ZodiacalReleasing_LotOfSpirit,
 							chartCount = 1,
 							maxDataItems = 30,
 							fontSizeMaximum = 14,
@@ -1005,7 +1005,7 @@ namespace RalreVia.Rendering.Pages
 						aspectRatioXOverY = 1.3;
 						aspectRatioMin = 0.0;
 						aspectRatioMax = 1.30;
-						chartCoordinatesToUse = [ChartCoords.geocentric];
+						chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 						var caption = new AGPageObjectChartCaptionBoxed
 						{
 							chartCount = 1,
@@ -1039,7 +1039,7 @@ namespace RalreVia.Rendering.Pages
 						break;
 					}
 				case PageType.PageType_StarParans:
-					chartCoordinatesToUse = [ChartCoords.geocentric];
+					chartCoordinatesToUse = [ChartCoords.coordsGeocentric];
 					BuildDefaultPage(objects);
 					break;
 				default:

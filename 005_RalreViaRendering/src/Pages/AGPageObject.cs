@@ -392,7 +392,7 @@ public class AGPageObjectWheel : AGPageObject
     public WheelDialType wheelDialType { get; set; }
     public double pointerPos360 { get; set; }
     public double radiusRatio { get; set; } = 1;
-    public RulershipType rulershipType { get; set; } = RulershipType.Modern;
+    public RulershipType rulershipType { get; set; } = RulershipType.RulershipType_Modern;
     public string wheelDefinitionFilename { get; set; } = "";
     public WheelCoordinateType wheelCoordinate { get; set; }
     public TAspectSet customAspectSet { get; set; }
@@ -435,7 +435,7 @@ public class AGPageObjectWheel : AGPageObject
                 if (chart.chart != null && chart.chartPoints != null && chart.aspectSet != null)
                 {
                     TPlanetOptions options = chart.options;
-                    options.HSystem = THouseSystem.Equal;
+                    options.HSystem = THouseSystem.EqualHouses;
                     options.HEqualCuspOffset = sunSignCuspOffsetIndex;
                     var calc = new CalculatedChart();
                     calc.calculateChart(chart.chart, options, chart.chartPoints, chart.aspectSet);
@@ -569,7 +569,7 @@ public class AGPageObjectGrid : AGPageObject
         cgv.FillBackground = false;
         cgv.Background = Brushes.Transparent;
         cgv.CustomAspectSet = customAspectSet;
-        cgv.GridType = calculatedCharts.Count >= 2 ? TGridType.Custom : (uniGridHalfOnly ? TGridType.SNHalf : TGridType.SNOnly);
+        cgv.GridType = calculatedCharts.Count >= 2 ? TGridType.GridType_FullTwoCharts : (uniGridHalfOnly ? TGridType.GridType_HalfSingleChart : TGridType.GridType_FullSingleChart);
         cgv.AlignmentHorizontal = alignmentPositionHorizontal switch
         {
             AlignmentPosition.AlignmentPositionRightOrBottom => TGridAlignmentHorizontal.gaRight,

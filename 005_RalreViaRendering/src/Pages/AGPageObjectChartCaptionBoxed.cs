@@ -41,21 +41,21 @@ namespace RalreVia.Rendering.Pages
             {
                 new List<AGPageObjectDataItem>
                 {
-                    text( chart.captionStringForItem( ChartCaptionItemType.Date ) ),
-                    text( chart.captionStringForItem( ChartCaptionItemType.Time ) ),
-                    text( chart.captionStringForItem( ChartCaptionItemType.SunSign ) )
+                    text( chart.captionStringForItem( ChartCaptionItemType.ccDate ) ),
+                    text( chart.captionStringForItem( ChartCaptionItemType.ccTime ) ),
+                    text( chart.captionStringForItem( ChartCaptionItemType.ccZodiac ) )
                 },
                 new List<AGPageObjectDataItem>
                 {
-                    text( chart.captionStringForItem( ChartCaptionItemType.Location ) ),
-                    text( chart.captionStringForItem( ChartCaptionItemType.MarsSign ) ),
-                    text( chart.captionStringForItem( ChartCaptionItemType.MoonSign ) )
+                    text( chart.captionStringForItem( ChartCaptionItemType.ccPlace ) ),
+                    text( chart.captionStringForItem( ChartCaptionItemType.ccHouses ) ),
+                    text( chart.captionStringForItem( ChartCaptionItemType.ccNode ) )
                 },
                 new List<AGPageObjectDataItem>
                 {
-                    text( chart.captionStringForItem( ChartCaptionItemType.GMTOffset ) ),
-                    text( chart.Coords == 1 ? "" : chart.captionStringForItem( ChartCaptionItemType.Timezone ) ),
-                    text( chart.captionStringForItem( ChartCaptionItemType.SystemType ) )
+                    text( chart.captionStringForItem( ChartCaptionItemType.ccLatLong ) ),
+                    text( chart.Coords == 1 ? "" : chart.captionStringForItem( ChartCaptionItemType.ccCoords ) ),
+                    text( chart.captionStringForItem( ChartCaptionItemType.ccChartType ) )
                 }
             };
         }

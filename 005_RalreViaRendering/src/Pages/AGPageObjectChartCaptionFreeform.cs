@@ -64,35 +64,35 @@ public class AGPageObjectChartCaptionFreeform : AGPageObject
         switch (type)
         {
             case ChartCaptionType.ChartCaption_FullNoLatLon:
-                yield return Line(ChartCaptionItemType.Name, CaptionLineStyle.BoldLarge);
-                yield return Line(ChartCaptionItemType.ChartType, CaptionLineStyle.Bold);
-                yield return Line(ChartCaptionItemType.DateTime, CaptionLineStyle.Regular);
-                yield return Line(ChartCaptionItemType.PlaceTimeZone, CaptionLineStyle.Regular);
-                yield return Line(ChartCaptionItemType.Notes, CaptionLineStyle.Regular);
-                yield return Line(ChartCaptionItemType.Event, CaptionLineStyle.Italic);
-                yield return Line(ChartCaptionItemType.ListOfQuestions, CaptionLineStyle.Italic);
+                yield return Line(ChartCaptionItemType.ccName, CaptionLineStyle.BoldLarge);
+                yield return Line(ChartCaptionItemType.ccChartType, CaptionLineStyle.Bold);
+                yield return Line(ChartCaptionItemType.ccDateWithDayOfWeek, CaptionLineStyle.Regular);
+                yield return Line(ChartCaptionItemType.ccTime, CaptionLineStyle.Regular);
+                yield return Line(ChartCaptionItemType.ccPlace, CaptionLineStyle.Regular);
+                yield return Line(ChartCaptionItemType.ccZodiacAndHouses, CaptionLineStyle.Italic);
+                yield return Line(ChartCaptionItemType.ccNode, CaptionLineStyle.Italic);
                 break;
             case ChartCaptionType.ChartCaption_NameDateTime:
-                yield return Line(ChartCaptionItemType.Name, CaptionLineStyle.BoldLarge);
-                yield return Line(ChartCaptionItemType.DateTime, CaptionLineStyle.Regular);
-                yield return Line(ChartCaptionItemType.PlaceTimeZone, CaptionLineStyle.Regular);
+                yield return Line(ChartCaptionItemType.ccName, CaptionLineStyle.BoldLarge);
+                yield return Line(ChartCaptionItemType.ccDateWithDayOfWeek, CaptionLineStyle.Regular);
+                yield return Line(ChartCaptionItemType.ccTime, CaptionLineStyle.Regular);
                 break;
             case ChartCaptionType.ChartCaption_Event:
-                yield return Line(ChartCaptionItemType.Name, CaptionLineStyle.BoldLarge);
-                yield return Line(ChartCaptionItemType.DateTime, CaptionLineStyle.Regular);
-                yield return Line(ChartCaptionItemType.PlaceTimeZone, CaptionLineStyle.Regular);
-                yield return Line(ChartCaptionItemType.Notes, CaptionLineStyle.Regular);
-                yield return Line(ChartCaptionItemType.LatLon, CaptionLineStyle.Regular);
+                yield return Line(ChartCaptionItemType.ccName, CaptionLineStyle.BoldLarge);
+                yield return Line(ChartCaptionItemType.ccDateWithDayOfWeek, CaptionLineStyle.Regular);
+                yield return Line(ChartCaptionItemType.ccTime, CaptionLineStyle.Regular);
+                yield return Line(ChartCaptionItemType.ccPlace, CaptionLineStyle.Regular);
+                yield return Line(ChartCaptionItemType.ccLatLong, CaptionLineStyle.Regular);
                 break;
             default:
-                yield return Line(ChartCaptionItemType.Name, CaptionLineStyle.BoldLarge);
-                yield return Line(ChartCaptionItemType.ChartType, CaptionLineStyle.Bold);
-                yield return Line(ChartCaptionItemType.DateTime, CaptionLineStyle.Regular);
-                yield return Line(ChartCaptionItemType.PlaceTimeZone, CaptionLineStyle.Regular);
-                yield return Line(ChartCaptionItemType.Notes, CaptionLineStyle.Regular);
-                yield return Line(ChartCaptionItemType.LatLon, CaptionLineStyle.Regular);
-                yield return Line(ChartCaptionItemType.Event, CaptionLineStyle.Italic);
-                yield return Line(ChartCaptionItemType.ListOfQuestions, CaptionLineStyle.Italic);
+                yield return Line(ChartCaptionItemType.ccName, CaptionLineStyle.BoldLarge);
+                yield return Line(ChartCaptionItemType.ccChartType, CaptionLineStyle.Bold);
+                yield return Line(ChartCaptionItemType.ccDateWithDayOfWeek, CaptionLineStyle.Regular);
+                yield return Line(ChartCaptionItemType.ccTime, CaptionLineStyle.Regular);
+                yield return Line(ChartCaptionItemType.ccPlace, CaptionLineStyle.Regular);
+                yield return Line(ChartCaptionItemType.ccLatLong, CaptionLineStyle.Regular);
+                yield return Line(ChartCaptionItemType.ccZodiacAndHouses, CaptionLineStyle.Italic);
+                yield return Line(ChartCaptionItemType.ccNode, CaptionLineStyle.Italic);
                 break;
         }
     }

@@ -9,8 +9,8 @@ public class AGPageObjectColumnDefinition
     public string headerText { get; set; } = "";
     public double relativeWidth { get; set; }
     public TextAlignment alignment { get; set; } = TextAlignment.Center;
-    public int? sortOrder { get; set; }
-    public int? sortCoordinate { get; set; }
+    public PointSortOrder? sortOrder { get; set; }
+    public TPositionCoordinate? sortCoordinate { get; set; }
 
     public static AGPageObjectColumnDefinition columnDefinitionWith(string description, string header, double width) =>
         new()
@@ -32,8 +32,8 @@ public class AGPageObjectColumnDefinition
             desc = description,
             headerText = header,
             relativeWidth = width,
-            sortOrder = (int)sortOrder,
-            sortCoordinate = (int)sortCoordinate,
+            sortOrder = sortOrder,
+            sortCoordinate = sortCoordinate,
             alignment = alignment,
         };
 

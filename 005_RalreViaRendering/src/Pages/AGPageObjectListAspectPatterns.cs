@@ -194,7 +194,7 @@ namespace RalreVia.Rendering.Pages
 
         private static Color PointColor(TChartPoint point)
         {
-            if (point.pointType == TChartPointType.ChartPointType_Ephemeris && point.pointID1 >= 1 && point.pointID1 <= 50)
+            if (point.pointType == TChartPointType.CP_Point && point.pointID1 >= 1 && point.pointID1 <= 50)
             {
                 return AGPageObject.ColorFromLongInt(RalreVia.Common.Colors.ColorCatalog.shared.currentPointColors.colorForPoint((ChartPoint)point.pointID1));
             }

@@ -38,7 +38,7 @@ public class AGPageObjectListAspectTypes : AGPageObjectList
             [
                 AGPageObjectDataItem.Glyph(GlyphHelper.StringFromGlyphAsChar(aspectDefn.Glyph), color),
                 AGPageObjectDataItem.Text(aspectDefn.Name, color),
-                AGPageObjectDataItem.Text(TChartPoint.angleAsText(aspectDefn.Angle, AngleType.AngleType_180, false, true), color)
+                AGPageObjectDataItem.Text(TChartPoint.angleAsText(aspectDefn.Angle, AngleType.Angle_General, false, true, false), color)
             ]);
         }
 

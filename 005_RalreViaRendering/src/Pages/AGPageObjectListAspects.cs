@@ -72,7 +72,7 @@ namespace RalreVia.Rendering.Pages
                 _aspectInfoGrid = firstCalculatedChart.aspectInfoGrid;
             }
 
-            _aspectInfoGrid?.sortIntoOrder(AspectSortOrder.aspectSortOrder_SepApp__PointIndex1);
+            _aspectInfoGrid?.sortIntoOrder(AspectSortOrder.AspectSort_ByPoint1);
 
             int itemCount = _aspectInfoGrid?.numAspectsOfLongitude ?? 0;
 
@@ -102,7 +102,7 @@ namespace RalreVia.Rendering.Pages
 
         private static System.Windows.Media.Color PointColor(TChartPoint point)
         {
-            if (point.pointType == TChartPointType.ChartPointType_Ephemeris && point.pointID1 >= 1 && point.pointID1 <= 50)
+            if (point.pointType == TChartPointType.CP_Point && point.pointID1 >= 1 && point.pointID1 <= 50)
             {
                 return AGPageObject.ColorFromLongInt(RalreVia.Common.Colors.ColorCatalog.shared.currentPointColors.colorForPoint((ChartPoint)point.pointID1));
             }

@@ -113,7 +113,7 @@ public class AGPageObjectListAsteroidAspects : AGPageObjectList
             var grid = new CalculatedSynastryGrid();
             grid.calculateAspects(chart.aspectSet, chart, extraBodiesChart, 999.9f, false);
             aspectInfoGrid = grid.aspectInfoGridLongitude;
-            aspectInfoGrid?.sortIntoOrder(AspectSortOrder.AspectSortOrder_Time);
+            aspectInfoGrid?.sortIntoOrder(AspectSortOrder.AspectSort_Unsorted);
         }
 
         foundAspectsForDisplay.Clear();
@@ -266,7 +266,7 @@ public class AGPageObjectListAsteroidAspects : AGPageObjectList
 
     static Color PointColor(TChartPoint point)
     {
-        if (point.pointType is TChartPointType.ChartPoint_Planet or TChartPointType.ChartPoint_Luminary or TChartPointType.ChartPoint_Sensitive_Point)
+        if (point.pointType == TChartPointType.CP_Point)
         {
             if (point.pointID1 >= 1 && point.pointID1 <= 50)
             {

@@ -72,7 +72,7 @@ public class AGPageObjectListAsteroids : AGPageObjectListPoints
         if (sortedByColumnIndex >= 0 && sortedByColumnIndex < columns.Count)
         {
             var column = columns[sortedByColumnIndex];
-            if (column.sortIndicatorType != ColumnSortIndicatorType.ColumnSortIndicatorType_None)
+            if (column.sortIndicatorType != ColumnSortIndicatorType.ColumnSortIndicator_None)
             {
                 AGPageObjectColumnDefinition columnDefn = listItemColumnDefinitions[Math.Clamp(column.columnTypeId, 0, listItemColumnDefinitions.Count - 1)];
                 extraText = string.Format(System.Globalization.CultureInfo.CurrentCulture, " - By {0}", columnDefn.headerText);
@@ -155,8 +155,8 @@ public class AGPageObjectListAsteroids : AGPageObjectListPoints
         bool showPointInfo =
             columnTypeId == ListPointItemTypeId.ListPointItem_Name ||
             columnTypeId == ListPointItemTypeId.ListPointItem_Glyph ||
-            columnTypeId == ListPointItemTypeId.ListPointItem_Position ||
-            columnTypeId == ListPointItemTypeId.ListPointItem_Graphic ||
+            columnTypeId == ListPointItemTypeId.ListPointItem_LonMins ||
+            columnTypeId == ListPointItemTypeId.ListPointItem_GlyphUnsortable ||
             columnTypeId == ListPointItemTypeId.ListPointItem_AsteroidNumber;
 
         if (!showPointInfo)
@@ -190,11 +190,11 @@ public class AGPageObjectListAsteroids : AGPageObjectListPoints
         string interpRootPath = System.IO.Path.Combine(SettingsPaths.Root, "Interpretations");
         var pointInterps = new InterpsWithUserEdits(AppContext.BaseDirectory, interpRootPath)
         {
-            interpsType = InterpsType.oneForGenericPoint
+            interpsType = InterpsType.InterpsType_Natal
         };
         var sabianInterps = new InterpsWithUserEdits(AppContext.BaseDirectory, interpRootPath)
         {
-            interpsType = InterpsType.sabianForAllPoints
+            interpsType = InterpsType.InterpsType_Natal
         };
         string interpString = ChartInterps.pointDefInterpForAnyPoint(point, pointInterps, sabianInterps);
         showPopupInterpsWithMainHeader("", infoText, interpString);
@@ -237,7 +237,7 @@ public class AGPageObjectListAsteroids : AGPageObjectListPoints
         {
             var column = columns[i];
             var columnDefn = listItemColumnDefinitions[Math.Clamp(column.columnTypeId, 0, listItemColumnDefinitions.Count - 1)];
-            if ((PointSortOrder)columnDefn.sortOrder.GetValueOrDefault() == PointSortOrder.PointSortOrder_None)
+            if ((PointSortOrder)columnDefn.sortOrder.GetValueOrDefault() == PointSortOrder.PSO_None)
             {
                 continue;
             }
@@ -288,8 +288,8 @@ public class AGPageObjectListAsteroids : AGPageObjectListPoints
         for (int i = 0; i < columns.Count; i++)
         {
             columns[i].sortIndicatorType = i == sortedByColumnIndex
-                ? ColumnSortIndicatorType.ColumnSortIndicatorType_Ascending
-                : ColumnSortIndicatorType.ColumnSortIndicatorType_None;
+                ? ColumnSortIndicatorType.ColumnSortIndicator_Downwards
+                : ColumnSortIndicatorType.ColumnSortIndicator_None;
         }
 
         setHeaderText();
@@ -330,7 +330,7 @@ public class AGPageObjectListAsteroids : AGPageObjectListPoints
             var column = columns[sortedByColumnIndex];
             var columnDefn = listItemColumnDefinitions[Math.Clamp(column.columnTypeId, 0, listItemColumnDefinitions.Count - 1)];
             var sortOrder = (PointSortOrder?)columnDefn.sortOrder;
-            if (sortOrder != null && sortOrder != PointSortOrder.PointSortOrder_None)
+            if (sortOrder != null && sortOrder != PointSortOrder.PSO_None)
             {
                 chartPoints.sortOptions = new TPointSortOptions
                 {

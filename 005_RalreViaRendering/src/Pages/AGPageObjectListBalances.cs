@@ -134,7 +134,7 @@ namespace RalreVia.Rendering.Pages
 
         private static int WeightForPoint( TChartPoint point )
         {
-            if ( point.pointType != TChartPointType.Base )
+            if ( point.pointType != TChartPointType.CP_Point )
             {
                 return 0;
             }
@@ -143,8 +143,6 @@ namespace RalreVia.Rendering.Pages
             {
                 case ChartPoint.Sun:
                 case ChartPoint.Moon:
-                case ChartPoint.Eff_Sun:
-                case ChartPoint.Eff_Moon:
                     return 3;
                 case ChartPoint.Mercury:
                 case ChartPoint.Venus:

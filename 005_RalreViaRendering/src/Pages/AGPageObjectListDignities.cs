@@ -56,7 +56,7 @@ namespace RalreVia.Rendering.Pages
                 {
                     continue;
                 }
-                if (chart.chartPoints.points[pointIndex].pointType != TChartPointType.ChartPointType_Ephemeris)
+                if (chart.chartPoints.points[pointIndex].pointType != TChartPointType.CP_Point)
                 {
                     continue;
                 }

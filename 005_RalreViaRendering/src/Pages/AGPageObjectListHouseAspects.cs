@@ -62,7 +62,7 @@ public class AGPageObjectListHouseAspects : AGPageObjectList
             false);
 
         _aspectInfoGrid = calcs.aspectInfoGridLongitude;
-        _aspectInfoGrid?.sortIntoOrder(AspectSortOrder.AspectSortOrder_breadth);
+        _aspectInfoGrid?.sortIntoOrder(AspectSortOrder.AspectSort_ByOrb);
 
         var rows = new List<IList<AGPageObjectDataItem>>();
         var aspectCount = _aspectInfoGrid?.numAspectsOfLongitude ?? 0;
@@ -157,8 +157,8 @@ public class AGPageObjectListHouseAspects : AGPageObjectList
         var customInterpsFolder = Path.Combine(SettingsPaths.Root, "Interpretations");
         var adminInterps = new InterpsWithUserEdits(AppContext.BaseDirectory, customInterpsFolder);
         var userInterps = new InterpsWithUserEdits(AppContext.BaseDirectory, customInterpsFolder);
-        adminInterps.interpsType = InterpsType.InterpsType_PointPosition;
-        userInterps.interpsType = InterpsType.InterpsType_PointPositionUserEdits;
+        adminInterps.interpsType = InterpsType.InterpsType_Natal;
+        userInterps.interpsType = InterpsType.InterpsType_MidpointDefinitions;
         var firstInterp = ChartInterps.pointDefInterpForAnyPoint(firstPoint, adminInterps, userInterps);
         var secondInterp = ChartInterps.pointDefInterpForAnyPoint(secondPoint, adminInterps, userInterps);
         var body = string.Format(
@@ -180,7 +180,7 @@ public class AGPageObjectListHouseAspects : AGPageObjectList
 
     private static Color PointColor(TChartPoint point)
     {
-        if (point.pointType == TChartPointType.TChartPointType_Basic && point.pointID1 >= (int)ChartPoint.ChartPoint_Sun && point.pointID1 <= (int)ChartPoint.ChartPoint_PartOfSpirit)
+        if (point.pointType == TChartPointType.CP_Point && point.pointID1 >= (int)ChartPoint.FirstChartPoint && point.pointID1 <= (int)ChartPoint.MaxChartPointsSF7)
         {
             return ColorFromLongInt(RalreVia.Common.Colors.ColorCatalog.shared.currentPointColors.colorForPoint((ChartPoint)point.pointID1));
         }

@@ -101,7 +101,7 @@ public class AGPageObjectListHouses : AGPageObjectList
         var rulershipMenu = new MenuItem { Header = "Dispositors" };
 
         // Create menu items
-        for (var tableIndex = RulershipType.RulershipType_traditional; tableIndex <= RulershipType.RulershipType_synthesis_modern; tableIndex++)
+        for (var tableIndex = RulershipType.RulershipType_First; tableIndex <= RulershipType.RulershipType_Last; tableIndex++)
         {
             var typeIndex = (int)tableIndex;
             var name = typeIndex >= 0 && typeIndex < DignityNames.RulershipTypeName.Length ? DignityNames.RulershipTypeName[typeIndex] : tableIndex.ToString();
@@ -157,10 +157,10 @@ public class AGPageObjectListHouses : AGPageObjectList
                 return AGPageObjectDataItem.Text(house.ToString(CultureInfo.InvariantCulture));
 
             case ListHouseItemTypeId.ListHouseItem_LonMins:
-                return AGPageObjectDataItem.Text(TChartPoint.angleAsText(cuspPos, AngleType.AngleType_360, false, true));
+                return AGPageObjectDataItem.Text(TChartPoint.angleAsText(cuspPos, AngleType.Angle_Longitude, false, true, false));
 
             case ListHouseItemTypeId.ListHouseItem_LonSecs:
-                return AGPageObjectDataItem.Text(TChartPoint.angleAsText(cuspPos, AngleType.AngleType_360, false, false, true));
+                return AGPageObjectDataItem.Text(TChartPoint.angleAsText(cuspPos, AngleType.Angle_Longitude, false, false, true));
 
             case ListHouseItemTypeId.ListHouseItem_DispositorGlyph:
                 var inSign = AngleMath.InSign(cuspPos);

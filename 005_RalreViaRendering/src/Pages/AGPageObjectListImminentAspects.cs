@@ -167,13 +167,13 @@ namespace RalreVia.Rendering.Pages
             var jobTimeSpan = new RalreVia.Common.Dynamic.TimeSpan()
             {
                 duration = 3,
-                durationUnits = TDurationUnits.Duration_Days,
+                durationUnits = TDurationUnits.DU_Days,
                 gotoStartOf = true,
-                startOfUnit = TTimeAdjustUnits.TimeAdjust_Days,
+                startOfUnit = TTimeAdjustUnits.TA_Days,
                 thenAdjust = true,
                 adjustAmount = -1,
-                adjustUnits = TTimeAdjustUnits.TimeAdjust_Days,
-                baseDateType = TimeSpanBaseDateType.TimeSpanBaseDateType_specificDate,
+                adjustUnits = TTimeAdjustUnits.TA_Days,
+                baseDateType = TimeSpanBaseDateType.TimeSpanBaseDate_UseSpecifiedDate,
                 timezoneHours = chartDetails.TimeZone.Zone,
                 specifiedDateTime = chartDetails.dateUtc,
             };
@@ -188,8 +188,8 @@ namespace RalreVia.Rendering.Pages
                 if (!point.isChartAngle)
                     dynMethodAll.pointDefinitionsTo.Add(point.Clone());
             dynMethodAll.aspectSet = calculatedChart.aspectSet?.Clone() ?? new TAspectSet();
-            dynMethodAll.dynTypeFrom = new TDynType() { dynamicType = TDynamicType.DynamicType_Transit };
-            dynMethodAll.dynTypeTo = new TDynType() { dynamicType = TDynamicType.DynamicType_Transit };
+            dynMethodAll.dynTypeFrom = new TDynType() { dynamicType = TDynamicType.Dyn_Transits };
+            dynMethodAll.dynTypeTo = new TDynType() { dynamicType = TDynamicType.Dyn_Transits };
 
             var mundaneAspects = new DynMethodSelection();
             mundaneAspects.pointDefinitionsFrom.Clear();
@@ -197,9 +197,9 @@ namespace RalreVia.Rendering.Pages
                 if (!point.isChartAngle)
                     mundaneAspects.pointDefinitionsFrom.Add(point.Clone());
             mundaneAspects.pointDefinitionsTo.Clear();
-            mundaneAspects.dynTypeFrom = new TDynType() { dynamicType = TDynamicType.DynamicType_Transit };
-            mundaneAspects.dynTypeTo = new TDynType() { dynamicType = TDynamicType.DynamicType_MundaneLocation };
-            mundaneAspects.dynEvents.Add(TDynEvent.DynEvent_Enter);
+            mundaneAspects.dynTypeFrom = new TDynType() { dynamicType = TDynamicType.Dyn_Transits };
+            mundaneAspects.dynTypeTo = new TDynType() { dynamicType = TDynamicType.Dyn_Radix };
+            mundaneAspects.dynEvents.Add(TDynEvent.Evt_EnterLeave);
             var aspectSet = new TAspectSet();
             foreach (var aspectDefn in aspectSet.AspectRecs)
                 aspectDefn.setIsOn(false);
@@ -216,7 +216,7 @@ namespace RalreVia.Rendering.Pages
                 return;
             }
 
-            this.dynamicRun.dynReportEvents.setSortOrder(TSortOrder.SortOrder_DateAsc, null);
+            this.dynamicRun.dynReportEvents.setSortOrder(TSortOrder.Sort_Date, null);
             this.eventListColumns.eventListLocations.Clear();
             if (this.dynamicRun.reportLocation != null)
                 this.eventListColumns.eventListLocations.Add(this.dynamicRun.createEventListForLocation(this.dynamicRun.reportLocation, false));

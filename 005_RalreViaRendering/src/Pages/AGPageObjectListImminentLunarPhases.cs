@@ -114,13 +114,13 @@ namespace RalreVia.Rendering.Pages
                     var colData = new TEventListColumnData();
                     this.eventListColumns.getEventListColumnDataForColumnDef(colDef, dynEvent, dynReportRun, colData);
 
-                    if (this.lunPhaseObjectType == LunPhaseObjectType.LunPhaseObject_Moon &&
-                        colDef.columnType == TEventListColumnType.EventListColumn_alignedPhaseword)
+                    if (this.lunPhaseObjectType == LunPhaseObjectType.LunPhaseObject_Phases &&
+                        colDef.columnType == TEventListColumnType.elct_ReportEventName)
                     {
                         colData.text = dynEvent.dynAspectID switch
                         {
-                            TAspectID.AspectID_Conjunction => "New Moon",
-                            TAspectID.AspectID_Opposition => "Full Moon",
+                            TAspectID.Conjunction => "New Moon",
+                            TAspectID.Opposition => "Full Moon",
                             _ => "Unset",
                         };
                     }
@@ -170,7 +170,7 @@ namespace RalreVia.Rendering.Pages
                 return;
             }
 
-            this.dynamicRun.dynReportEvents.setSortOrder(TSortOrder.SortOrder_DateAsc, null);
+            this.dynamicRun.dynReportEvents.setSortOrder(TSortOrder.Sort_Date, null);
             this.eventListColumns.eventListLocations.Clear();
             if (this.dynamicRun.reportLocation != null)
                 this.eventListColumns.eventListLocations.Add(this.dynamicRun.createEventListForLocation(this.dynamicRun.reportLocation, false));
@@ -185,31 +185,31 @@ namespace RalreVia.Rendering.Pages
             if (data.useGlyphFont && data.text == "SR")
                 return AGPageObject.ColorFromLongInt(ColorCatalog.shared.currentSignColors.colorForSign(13));
 
-            var isSignColumn = (colDef.columnType == TEventListColumnType.EventListColumn_point ||
-                                colDef.columnType == TEventListColumnType.EventListColumn_pointname ||
-                                colDef.columnType == TEventListColumnType.EventListColumn_pointDetails) &&
+            var isSignColumn = (colDef.columnType == TEventListColumnType.elct_PointGlyph ||
+                                colDef.columnType == TEventListColumnType.elct_PointName ||
+                                colDef.columnType == TEventListColumnType.elct_PointAbbr) &&
                                colDef.PID == 1 &&
-                               (dynEvent.dynEventType == TReportEvent.ReportEvent_SignIngress ||
-                                dynEvent.dynEventType == TReportEvent.ReportEvent_Retrograding ||
-                                dynEvent.dynEventType == TReportEvent.ReportEvent_Directing ||
-                                dynEvent.dynEventType == TReportEvent.ReportEvent_StartARevolution);
+                               (dynEvent.dynEventType == TReportEvent.Hit_SignIngress ||
+                                dynEvent.dynEventType == TReportEvent.Hit_StationRetro ||
+                                dynEvent.dynEventType == TReportEvent.Hit_StationDirect ||
+                                dynEvent.dynEventType == TReportEvent.Hit_SignAtStart);
             if (isSignColumn)
                 return AGPageObject.ColorFromLongInt(ColorCatalog.shared.currentSignColors.colorForSign(Math.Clamp(dynEvent.dynPointID[1], 1, 12)));
 
             switch (colDef.columnType)
             {
-                case TEventListColumnType.EventListColumn_endpoint1Name:
-                case TEventListColumnType.EventListColumn_aspect:
-                case TEventListColumnType.EventListColumn_endpoint2Name:
+                case TEventListColumnType.elct_AspectName:
+                case TEventListColumnType.elct_AspectGlyph:
+                case TEventListColumnType.elct_AspectAbbr:
                     return ColorForAspectColumn(dynEvent, dynReportRun);
-                case TEventListColumnType.EventListColumn_point:
-                case TEventListColumnType.EventListColumn_pointname:
-                case TEventListColumnType.EventListColumn_pointDetails:
+                case TEventListColumnType.elct_PointGlyph:
+                case TEventListColumnType.elct_PointName:
+                case TEventListColumnType.elct_PointAbbr:
                     return ColorForPointDefinition(data.pointDefinition);
-                case TEventListColumnType.EventListColumn_signTransitions:
-                case TEventListColumnType.EventListColumn_houseCuspOrPlanetHouse:
-                case TEventListColumnType.EventListColumn_aspectingPlanets:
-                case TEventListColumnType.EventListColumn_rulerList:
+                case TEventListColumnType.elct_SignGlyph:
+                case TEventListColumnType.elct_House:
+                case TEventListColumnType.elct_Direction:
+                case TEventListColumnType.elct_Speed:
                 {
                     var pointIndex = colDef.PID;
                     return dynEvent.dynSpeed[pointIndex] < 0.0
@@ -224,11 +224,11 @@ namespace RalreVia.Rendering.Pages
         internal static Color ColorForAspectColumn(TDynamicEvent dynEvent, DynReportRun dynReportRun)
         {
             TAspectDefn? aspectDefn;
-            if (dynEvent.dynEventType == TReportEvent.ReportEvent_ExactRSLPALunar ||
-                dynEvent.dynEventType == TReportEvent.ReportEvent_ExactRSLPASolar)
+            if (dynEvent.dynEventType == TReportEvent.Hit_EclipseLunar ||
+                dynEvent.dynEventType == TReportEvent.Hit_EclipseSolar)
             {
                 aspectDefn = dynReportRun.dynReportJob?.dynMethodSelections
-                    .ElementAtOrDefault(Math.Max(0, dynEvent.methodID))?.aspectSet?.aspectDefnForID(TAspectID.AspectID_Opposition);
+                    .ElementAtOrDefault(Math.Max(0, dynEvent.methodID))?.aspectSet?.aspectDefnForID(TAspectID.Opposition);
                 return aspectDefn != null ? AGPageObject.ColorFromArgbInt(Aspects.colorForAspectDefn(aspectDefn)) : System.Windows.Media.Colors.Black;
             }
 
@@ -240,7 +240,7 @@ namespace RalreVia.Rendering.Pages
         internal static Color ColorForPointDefinition(TChartPointDefinition? point)
         {
             if (point != null &&
-                point.pointType == TChartPointType.ChartPointType_ChartPoint &&
+                point.pointType == TChartPointType.CP_Point &&
                 Enum.IsDefined(typeof(ChartPoint), point.pointID1))
             {
                 return AGPageObject.ColorFromLongInt(ColorCatalog.shared.currentPointColors.colorForPoint((ChartPoint)point.pointID1));

@@ -79,11 +79,10 @@ namespace RalreVia.Rendering.Pages
             live.setPointsFromChartPoints(
                 chartPoints,
                 sourceChart.aspectSet,
-                TPositionCoordinate.Longitude,
+                TPositionCoordinate.PC_Long,
                 new HashSet<TDynEvent>
                 {
-                    TDynEvent.DynEvent_Transit,
-                    TDynEvent.DynEvent_Progressed,
+                    TDynEvent.Evt_EnterLeave,
                 });
             if (live.sensitivePoints.Count == 0)
             {
@@ -105,13 +104,13 @@ namespace RalreVia.Rendering.Pages
 
             RalreVia.Common.Dynamic.SensitiveRadixPoint startPoint =
                 live.sensitivePoints[eventStartIndex];
-            if (startPoint.RadixPointType != RalreVia.Common.Dynamic.TSensitiveRadixPointType.RadixCusp ||
+            if (startPoint.RadixPointType != RalreVia.Common.Dynamic.TSensitiveRadixPointType.SRP_HouseCusp ||
                 startPoint.RadixPointID != 9)
             {
                 // The MC sensitive point is expected to coincide with the
                 // MC radix cusp; if not, fall back to that cusp when present.
                 int preferredStart = live.sensitivePoints.FindIndex(sp =>
-                    sp.RadixPointType == RalreVia.Common.Dynamic.TSensitiveRadixPointType.RadixCusp &&
+                    sp.RadixPointType == RalreVia.Common.Dynamic.TSensitiveRadixPointType.SRP_HouseCusp &&
                     sp.RadixPointID == 9);
                 if (preferredStart >= 0)
                 {
@@ -148,13 +147,13 @@ namespace RalreVia.Rendering.Pages
                 TAspectDefn? aspectDefn = sourceChart.aspectSet.aspectDefnForID(sensitivePoint.DynamicAspectID);
                 TAspectID aspectID = aspectDefn?.AspectID ?? default(TAspectID);
                 if (ageYears < 0 && showLessDetailPrenatal &&
-                        aspectID != TAspectID.AspectConjunction)
+                        aspectID != TAspectID.Conjunction)
                 {
                     continue;
                 }
 
                 if (sensitivePoint.RadixPointType ==
-                        RalreVia.Common.Dynamic.TSensitiveRadixPointType.RadixCusp &&
+                        RalreVia.Common.Dynamic.TSensitiveRadixPointType.SRP_HouseCusp &&
                     sensitivePoint.RadixPointID == 1)
                 {
                     continue;
@@ -177,13 +176,13 @@ namespace RalreVia.Rendering.Pages
                     AGPageObjectDataItem.Text(
                         RalreVia.Common.Planets.TChartPoint.angleAsText(
                             sensitivePoint.longitude,
-                            RalreVia.Common.AngleType.atZodiacSignPos,
-                            bLongitudeOnly: false,
-                            bHideSeconds: false,
-                            bHideRetrogression: true)),
+                            RalreVia.Common.AngleType.Angle_Longitude,
+                            useSignGlyph: false,
+                            minutesOnly: false,
+                            forceSeconds: true)),
                 };
 
-                if (aspectID == TAspectID.AspectConjunction)
+                if (aspectID == TAspectID.Conjunction)
                 {
                     foreach (AGPageObjectDataItem dataItem in row)
                     {
@@ -279,17 +278,17 @@ namespace RalreVia.Rendering.Pages
         {
             switch (sensitivePoint.RadixPointType)
             {
-                case RalreVia.Common.Dynamic.TSensitiveRadixPointType.RadixPlanet:
+                case RalreVia.Common.Dynamic.TSensitiveRadixPointType.SRP_ChartPoint:
                     TChartPoints? chartPoints = sourceChart.chartPoints;
                     TChartPoint? toRow = chartPoints?.points.ElementAtOrDefault(
                         sensitivePoint.RadixPointID);
                     string fullName = toRow?.nameFullNoThe ?? "";
                     return fullName.Length <= 10 ? fullName : toRow?.abbrFull ?? fullName;
-                case RalreVia.Common.Dynamic.TSensitiveRadixPointType.RadixCusp:
+                case RalreVia.Common.Dynamic.TSensitiveRadixPointType.SRP_HouseCusp:
                     return $"{RalreVia.Common.GlyphHelper.OrdinalString(sensitivePoint.RadixPointID)} Cusp";
-                case RalreVia.Common.Dynamic.TSensitiveRadixPointType.RadixWxElement:
-                    return RalreVia.Common.Planets.PointTables.WxElementName(
-                        sensitivePoint.RadixPointID);
+                case RalreVia.Common.Dynamic.TSensitiveRadixPointType.SRP_SignCusp:
+                    return RalreVia.Common.Planets.PointTables.SignName[
+                        sensitivePoint.RadixPointID];
                 default:
                     return "";
             }

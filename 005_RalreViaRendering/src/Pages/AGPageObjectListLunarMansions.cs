@@ -207,12 +207,12 @@ namespace RalreVia.Rendering.Pages
             if (idx < 0 || idx >= PointTables.ZodiacName.Length) return "";
 
             string name = PointTables.ZodiacName[idx];
-            if (type == TZodiacType.kLahiri)
+            if (type == TZodiacType.zodLahiri)
             {
                 name = name + " " + AngleFormatter.angleAsText(
                     AppDefaults.shared.defPlanetOptions.UserSVP1900,
-                    AngleType.kLatitude,
-                    positiveOnly: false, HMSseconds: false, threeDigits: false);
+                    AngleType.Angle_Latitude,
+                    useSignGlyph: false, minutesOnly: false, forceSeconds: false);
             }
             return name;
         }

@@ -106,7 +106,7 @@ namespace RalreVia.Rendering.Pages
                     for (int indexB = indexA; indexB < cChart.chartPoints.points.Count; indexB++)
                     {
                         TChartPointDefinition pointDefB = cChart.chartPoints.points[indexB];
-                        if (pointDefA.pointType == TChartPointType.ChartPoint_Actual && pointDefB.pointType == TChartPointType.ChartPoint_Actual)
+                        if (pointDefA.pointType == TChartPointType.CP_Point && pointDefB.pointType == TChartPointType.CP_Point)
                         {
                             TChartPointDefinition pointDef = TChartPointDefinition.AsMidpoint(pointDefA.pointID1,pointDefB.pointID1);
                             chartPointsWithMidpoints.Add(pointDef);
@@ -121,29 +121,29 @@ namespace RalreVia.Rendering.Pages
                 {
                     sortAscending = true,
                     modulusDegs = 360.0,
-                    sortCoordinate = TPositionCoordinate.positionCoordinate_longitude,
+                    sortCoordinate = TPositionCoordinate.PC_Long,
                 };
                 
                 switch (_sortType)
                 {
                     case MidpointsSortType.MidPointsSort_ByPoint:
-                        chartPointsSortOptions.sortOrder = PointSortOrder.withPairOfPoints;
+                        chartPointsSortOptions.sortOrder = PointSortOrder.PSO_None;
                         chartPointsSortOptions.modulusDegs = modulusDegs;
                         break;
                     case MidpointsSortType.MidPointsSort_ByModulus:
-                        chartPointsSortOptions.sortOrder = PointSortOrder.longitudeByModulus;
+                        chartPointsSortOptions.sortOrder = PointSortOrder.PSO_Modulus;
                         chartPointsSortOptions.modulusDegs = modulusDegs;
                         break;
                     case MidpointsSortType.MidPointsSort_BySign:
-                        chartPointsSortOptions.sortOrder = PointSortOrder.longitudeBySign;
+                        chartPointsSortOptions.sortOrder = PointSortOrder.PSO_PositionCoordinate;
                         chartPointsSortOptions.modulusDegs = 30.0;
                         break;
                     case MidpointsSortType.MidPointsSort_ByMode:
-                        chartPointsSortOptions.sortOrder = PointSortOrder.longitudeByMode;
+                        chartPointsSortOptions.sortOrder = PointSortOrder.PSO_ModeModulus;
                         chartPointsSortOptions.modulusDegs = 30.0;
                         break;
                     case MidpointsSortType.MidPointsSort_ByModeSign:
-                        chartPointsSortOptions.sortOrder = PointSortOrder.longitudeByModeSign;
+                        chartPointsSortOptions.sortOrder = PointSortOrder.PSO_ModeSign;
                         chartPointsSortOptions.modulusDegs = 30.0;
                         break;
                     default:
@@ -231,14 +231,14 @@ namespace RalreVia.Rendering.Pages
                             break;
                         case 4: // Longitude
                             {
-                                itemDataItem.text = pt.longitudeAsTextWithSignGlyph(hideArcMinutes:false,hideZodiacMinutesSeconds:false, true);
+                                itemDataItem.text = pt.longitudeAsTextWithSignGlyph(useSignGlyph:false,minutesOnly:false, true);
                                 itemDataItem.rawValue = ptDegs;
                             }
                             break;
                         case 5: // Modulus
                             {
                                 double ptModulus = AngleMath.modulus(ptDegs,chartPointsCust.sortOptions.modulusDegs);
-                                itemDataItem.text = TChartPoint.angleAsText(ptModulus,AngleType.angleType_signZDMZS,false,true,false);
+                                itemDataItem.text = TChartPoint.angleAsText(ptModulus,AngleType.Angle_Longitude,false,true,false);
                                 itemDataItem.rawValue = ptModulus;
                             }
                             break;
@@ -282,15 +282,15 @@ namespace RalreVia.Rendering.Pages
                         {
                             return;
                         }
-                        if (pt.pointType == TChartPointType.ChartPoint_Midpoint)
+                        if (pt.pointType == TChartPointType.CP_MidPoint)
                         {
                             string title = string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0}\n at {1}", pt.nameFull, pt.longitudeAsTextWithSignGlyph(false, false, true));
 
                             string interpFolderPath = Path.Combine(SettingsPaths.Root, "Interpretations");
-                            InterpsWithUserEdits intFixed = new InterpsWithUserEdits(AppContext.BaseDirectory, interpFolderPath) { interpsType = InterpsType.MidpointIntFixed };
+                            InterpsWithUserEdits intFixed = new InterpsWithUserEdits(AppContext.BaseDirectory, interpFolderPath) { interpsType = InterpsType.InterpsType_MidpointDefinitions };
 
                             StringBuilder content = new StringBuilder();
-                            intFixed.getInterpText(TInterpKey300.ChartInterps_MidpointIndividual,pt.pointID1,pt.pointID2,placidusHousePlainIndex:0,content);
+                            intFixed.getInterpText(TInterpKey300.MidPointKey,pt.pointID1,pt.pointID2,item3:0,content);
                             showPopupInterpsWithMainHeader("", title, content.ToString());
                         }
                     }

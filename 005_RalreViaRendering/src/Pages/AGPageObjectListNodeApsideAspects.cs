@@ -120,7 +120,7 @@ public class AGPageObjectListNodeApsideAspects : AGPageObjectList
 
             foreach (TChartPoint point in nativeChart.chartPoints.points)
             {
-                if (!point.hasNodeApside || point.pointType != TChartPointType.VP_ChartPoint)
+                if (!point.hasNodeApside || point.pointType != TChartPointType.CP_Point)
                     continue;
                 for (int i = 0; i <= 3; i++)
                 {
@@ -138,7 +138,7 @@ public class AGPageObjectListNodeApsideAspects : AGPageObjectList
 			CalculatedSynastryGrid synastryGrid = new CalculatedSynastryGrid();
 			synastryGrid.calculateAspects(nativeChart.aspectSet, nativeChart, extraBodiesChart, 999.9f, false);
 			aspectInfoGrid = synastryGrid.aspectInfoGridLongitude;
-			aspectInfoGrid?.sortIntoOrder(AspectSortOrder.ByAspectTightness);
+			aspectInfoGrid?.sortIntoOrder(AspectSortOrder.AspectSort_ByOrb);
         }
 
         foundAspectsForDisplay.Clear();
@@ -258,8 +258,8 @@ public class AGPageObjectListNodeApsideAspects : AGPageObjectList
         if (menuItem.Tag is not int rawNodeType)
             return;
 
-            TNodeApsideType nodeType = (TNodeApsideType)Math.Clamp(rawNodeType, (int)TNodeApsideType.NatNode,
-                (int)TNodeApsideType.NatApoapse);
+            TNodeApsideType nodeType = (TNodeApsideType)Math.Clamp(rawNodeType, (int)TNodeApsideType.NodeAsc,
+                (int)TNodeApsideType.ApsideApo);
         _nodeApsideTypesEnabled[(int)nodeType] = !_nodeApsideTypesEnabled[(int)nodeType];
         validateNodeApsideTypes();
         setDefaultNodeApsideTypes();

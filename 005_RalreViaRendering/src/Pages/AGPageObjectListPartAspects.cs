@@ -82,9 +82,9 @@ namespace RalreVia.Rendering.Pages
 
             for (int ix = 0; ix < partsSet.parts!.Count; ix++) {
                 TArabicPartDefinition arabicPart = partsSet.parts![ix];
-                if (arabicPart.dayNightType == DayNightType.DayNightType_WhenDayIsYourLifeExceptSun && !isDaytimeChart)
+                if (arabicPart.dayNightType == DayNightType.DayNight_DayOnly && !isDaytimeChart)
                     continue;
-                if (arabicPart.dayNightType == DayNightType.DayNightType_WhenNightIsYourLifeExceptMoon && isDaytimeChart)
+                if (arabicPart.dayNightType == DayNightType.DayNight_NightOnly && isDaytimeChart)
                     continue;
                 points.addPointDefinition(TChartPointDefinition.AsArabicPart(arabicPart));
             }
@@ -98,7 +98,7 @@ namespace RalreVia.Rendering.Pages
             CalculatedSynastryGrid synastryGrid = new CalculatedSynastryGrid();
             synastryGrid.calculateAspects(mainChart.aspectSet, mainChart, extraBodiesChart, 999.9f, false);
             aspectInfoGrid = synastryGrid.aspectInfoGridLongitude;
-            aspectInfoGrid?.sortIntoOrder(AspectSortOrder.AspectSortOrder_ByAspectType);
+            aspectInfoGrid?.sortIntoOrder(AspectSortOrder.AspectSort_Unsorted);
 
             int numAspects = aspectInfoGrid?.numAspectsOfLongitude ?? 0;
 

@@ -55,7 +55,7 @@ namespace RalreVia.Rendering.Pages
             string sortDesc = " - In File Order";
             if (sortedByColumnIndex >= 0 && sortedByColumnIndex < columns!.Count) {
                 AGPageObjectColumn ourColumn = columns![sortedByColumnIndex];
-                if (ourColumn.sortIndicatorType != ColumnSortIndicatorType.SortIndicatorType_None) {
+                if (ourColumn.sortIndicatorType != ColumnSortIndicatorType.ColumnSortIndicator_None) {
                     AGPageObjectColumnDefinition columnDefinition = listItemColumnDefinitions![Math.Clamp(ourColumn.columnTypeId, 0, listItemColumnDefinitions!.Count - 1)];
                     sortDesc = string.Format(CultureInfo.CurrentCulture, " - By {0}", columnDefinition.headerText);
                 }
@@ -84,9 +84,9 @@ namespace RalreVia.Rendering.Pages
                 for (int ix = 0; ix < partsSet.parts!.Count; ix++)
                 {
                     TArabicPartDefinition arabicPart = partsSet.parts![ix];
-                    if (arabicPart.dayNightType == DayNightType.DayNightType_WhenDayIsYourLifeExceptSun && !isDaytimeChart)
+                    if (arabicPart.dayNightType == DayNightType.DayNight_DayOnly && !isDaytimeChart)
                         continue;
-                    if (arabicPart.dayNightType == DayNightType.DayNightType_WhenNightIsYourLifeExceptMoon && isDaytimeChart)
+                    if (arabicPart.dayNightType == DayNightType.DayNight_NightOnly && isDaytimeChart)
                         continue;
                     points.addPointDefinition(TChartPointDefinition.AsArabicPart(arabicPart));
                 }
@@ -142,7 +142,7 @@ namespace RalreVia.Rendering.Pages
             {
                 AGPageObjectColumn column = columns![ix];
                 AGPageObjectColumnDefinition columnDefinition = listItemColumnDefinitions![Math.Clamp(column.columnTypeId, 0, listItemColumnDefinitions!.Count - 1)];
-                if ((columnDefinition.sortOrder ?? PointSortOrder.PointSortOrder_None) == PointSortOrder.PointSortOrder_None)
+                if ((columnDefinition.sortOrder ?? PointSortOrder.PSO_None) == PointSortOrder.PSO_None)
                     continue;
                 MenuItem subItem = new MenuItem { Header = columnDefinition.headerText, Tag = ix, IsCheckable = true, IsChecked = sortedByColumnIndex == ix };
                 subItem.Click += (_, _) => { actionConfigureSortOrderForMenuItem(subItem); };
@@ -177,7 +177,7 @@ namespace RalreVia.Rendering.Pages
             }
 
             for (int ix = 0; ix < columns!.Count; ix++) {
-                columns![ix].sortIndicatorType = ix == sortedByColumnIndex ? ColumnSortIndicatorType.SortIndicatorType_Up : ColumnSortIndicatorType.SortIndicatorType_None;
+                columns![ix].sortIndicatorType = ix == sortedByColumnIndex ? ColumnSortIndicatorType.ColumnSortIndicator_Downwards : ColumnSortIndicatorType.ColumnSortIndicator_None;
             }
             setHeaderText();
 
@@ -198,13 +198,13 @@ namespace RalreVia.Rendering.Pages
             {
                 AGPageObjectColumn ourColumn = columns![sortedByColumnIndex];
                 AGPageObjectColumnDefinition columnDefinition = listItemColumnDefinitions![Math.Clamp(ourColumn.columnTypeId, 0, listItemColumnDefinitions!.Count - 1)];
-                PointSortOrder sortOrder = columnDefinition.sortOrder ?? PointSortOrder.PointSortOrder_None;
-                if (sortOrder != PointSortOrder.PointSortOrder_None)
+                PointSortOrder sortOrder = columnDefinition.sortOrder ?? PointSortOrder.PSO_None;
+                if (sortOrder != PointSortOrder.PSO_None)
                 {
                     points.sortOptions = new TPointSortOptions
                     {
                         sortOrder = sortOrder,
-                        sortCoordinate = columnDefinition.sortCoordinate ?? TPositionCoordinate.PositionNumber_Longitude,
+                        sortCoordinate = columnDefinition.sortCoordinate ?? TPositionCoordinate.PC_Long,
                         sortAscending = !sortedInReverseOrder,
                         modulusDegs = 360
                     };

@@ -57,7 +57,7 @@ namespace RalreVia.Rendering.Pages
             var menu = new ContextMenu();
             var standard = new MenuItem {
                 Header = "Firdaria - Standard",
-                Tag = FirdariaType.FirdariaType_Standard,
+                Tag = FirdariaType.FirdariaType_Normal,
                 IsCheckable = true,
                 IsChecked = periodsType == PeriodsType.PeriodsType_Firdaria
             };
@@ -66,7 +66,7 @@ namespace RalreVia.Rendering.Pages
 
             var nodal = new MenuItem {
                 Header = "Firdaria - Nodal Variant",
-                Tag = FirdariaType.FirdariaType_NodalVariant,
+                Tag = FirdariaType.FirdariaType_NodalVariation,
                 IsCheckable = true,
                 IsChecked = periodsType == PeriodsType.PeriodsType_FirdariaNodalVariation
             };

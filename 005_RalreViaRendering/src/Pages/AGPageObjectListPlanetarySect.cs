@@ -17,13 +17,13 @@ namespace RalreVia.Rendering.Pages
     {
         private static readonly ChartPoint[] SectPoints =
         {
-            ChartPoint.SunPoint,
-            ChartPoint.MoonPoint,
-            ChartPoint.MercuryPoint,
-            ChartPoint.VenusPoint,
-            ChartPoint.MarsPoint,
-            ChartPoint.JupiterPoint,
-            ChartPoint.SaturnPoint,
+            ChartPoint.Sun,
+            ChartPoint.Moon,
+            ChartPoint.Mercury,
+            ChartPoint.Venus,
+            ChartPoint.Mars,
+            ChartPoint.Jupiter,
+            ChartPoint.Saturn,
         };
 
         private static System.Windows.Media.Color ColorDiurnal => ColorFromArgbInt(NamedAppearanceColors.ColorDiurnalArgb);
@@ -54,19 +54,19 @@ namespace RalreVia.Rendering.Pages
             if (chartPoints == null)
                 return new List<IList<AGPageObjectDataItem>>();
 
-            var mercuryLongitude = chartPoints.getBasicPosition(ChartPoint.MercuryPoint).longitude;
+            var mercuryLongitude = chartPoints.getBasicPosition(ChartPoint.Mercury).longitude;
             var diurnalPoints = new HashSet<ChartPoint>
             {
-                ChartPoint.SunPoint,
-                ChartPoint.JupiterPoint,
-                ChartPoint.SaturnPoint,
+                ChartPoint.Sun,
+                ChartPoint.Jupiter,
+                ChartPoint.Saturn,
             };
             if (chartPoints.isOriental(mercuryLongitude))
-                diurnalPoints.Add(ChartPoint.MercuryPoint);
+                diurnalPoints.Add(ChartPoint.Mercury);
 
             var isDaytimeChart = chartPoints.isDaytimeChart;
-            var ascendantLongitude = chartPoints.getBasicPosition(ChartPoint.AscendantPoint).longitude;
-            var rulerships = new Rulerships { rulershipType = RulershipType.Ruler };
+            var ascendantLongitude = chartPoints.getBasicPosition(ChartPoint.Ascendant).longitude;
+            var rulerships = new Rulerships { rulershipType = RulershipType.RulershipType_Traditional };
 
             var out_ = new List<IList<AGPageObjectDataItem>>();
             foreach (var pointId in SectPoints)
@@ -75,7 +75,7 @@ namespace RalreVia.Rendering.Pages
                 var nature = diurnalPoints.Contains(pointId);
                 var sectorDiurnal = AngleMath.range180(longitude - ascendantLongitude) < 0;
                 if (!isDaytimeChart) sectorDiurnal = !sectorDiurnal;
-                if (pointId == ChartPoint.SunPoint) sectorDiurnal = isDaytimeChart;
+                if (pointId == ChartPoint.Sun) sectorDiurnal = isDaytimeChart;
                 var signDiurnal = AngleMath.InSign(longitude) % 2 == 1;
                 var munakara = isMunakara(pointId, nature, chartPoints, rulerships, diurnalPoints);
 

@@ -31,43 +31,43 @@ namespace RalreVia.Rendering.Pages
             listItemColumnDefinitions = Enumerable.Range(0, 37)
                 .Select(_ => AGPageObjectColumnDefinition.columnDefinitionWith("", "", 2.0))
                 .ToList();
-            SetDef(ListPointItemTypeId.ListPointItem_Glyph, "Point Glyph", "Pt", 2.0, PointSortOrder.byNumCategoryIdType);
-            SetDef(ListPointItemTypeId.ListPointItem_GlyphUnsortable, "Point Glyph", "Pt", 2.0, PointSortOrder.unsortable);
-            SetDef(ListPointItemTypeId.ListPointItem_Abbr, "Point Abbr", "Pt", 3.0, PointSortOrder.byNumCategoryIdType);
-            SetDef(ListPointItemTypeId.ListPointItem_Name, "Point Name", "Name", 6.0, PointSortOrder.byNames);
-            SetDef(ListPointItemTypeId.ListPointItem_PointID, "Point ID", "Number", 4.0, PointSortOrder.byNumCategoryIdType);
-            SetDef(ListPointItemTypeId.ListPointItem_LonMins, "Longitude (Mins)", "Long", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Long);
-            SetDef(ListPointItemTypeId.ListPointItem_LonSecs, "Longitude (Secs)", "Long", 5.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Long);
-            SetDef(ListPointItemTypeId.ListPointItem_LatMins, "Latitude (Mins)", "Lat", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Lat);
-            SetDef(ListPointItemTypeId.ListPointItem_LatSecs, "Latitude (Secs)", "Lat", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Lat);
-            SetDef(ListPointItemTypeId.ListPointItem_RAMins, "R.A. (Mins)", "R.A.", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_RA);
-            SetDef(ListPointItemTypeId.ListPointItem_RASecs, "R.A. (Secs)", "R.A.", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_RA);
-            SetDef(ListPointItemTypeId.ListPointItem_DeclMins, "Decl. (Mins)", "Decl", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Decl);
-            SetDef(ListPointItemTypeId.ListPointItem_DeclSecs, "Decl. (Secs)", "Decl", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Decl);
-            SetDef(ListPointItemTypeId.ListPointItem_AziMins, "Azimuth (Mins)", "Azi", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Azi);
-            SetDef(ListPointItemTypeId.ListPointItem_AziSecs, "Azimuth (Secs)", "Azi", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Azi);
-            SetDef(ListPointItemTypeId.ListPointItem_AltMins, "Altitude (Mins)", "Alt", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Alt);
-            SetDef(ListPointItemTypeId.ListPointItem_AltSecs, "Altitude (Secs)", "Alt", 5.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Alt);
-            SetDef(ListPointItemTypeId.ListPointItem_dLongitude, "Travel", "Travel", 4.0, PointSortOrder.byDirection);
-            SetDef(ListPointItemTypeId.ListPointItem_Direction, "Direction", "D/R", 2.0, PointSortOrder.byDirection);
-            SetDef(ListPointItemTypeId.ListPointItem_SpeedStatus, "Speed Status", "Speed", 3.0, PointSortOrder.byDirection);
-            SetDef(ListPointItemTypeId.ListPointItem_SignGlyph, "Sign Glyph", "Sg", 2.0, PointSortOrder.byPosition);
-            SetDef(ListPointItemTypeId.ListPointItem_HouseNumber, "House Number", "Hs", 2.0, PointSortOrder.byHouse);
-            SetDef(ListPointItemTypeId.ListPointItem_House, "House", "Hs", 3.0, PointSortOrder.byHouse);
-            SetDef(ListPointItemTypeId.ListPointItem_NodAsc_Mins, "Ascending Node", "Asc Node", 4.0, PointSortOrder.byNodeAscending);
-            SetDef(ListPointItemTypeId.ListPointItem_NodDsc_Mins, "Descending Node", "Desc Node", 4.0, PointSortOrder.byNodeDescending);
-            SetDef(ListPointItemTypeId.ListPointItem_Perihelion_Mins, "Perihelion", "Peri", 4.0, PointSortOrder.byPerihelion);
-            SetDef(ListPointItemTypeId.ListPointItem_Aphelion_Mins, "Aphelion", "Aphe", 4.0, PointSortOrder.byAphelion);
-            SetDef(ListPointItemTypeId.ListPointItem_NodAsc_Secs, "Ascending Node", "Asc Node", 5.0, PointSortOrder.byNodeAscending);
-            SetDef(ListPointItemTypeId.ListPointItem_NodDsc_Secs, "Descending Node", "Desc Node", 5.0, PointSortOrder.byNodeDescending);
-            SetDef(ListPointItemTypeId.ListPointItem_Perihelion_Secs, "Perihelion", "Peri", 5.0, PointSortOrder.byPerihelion);
-            SetDef(ListPointItemTypeId.ListPointItem_Aphelion_Secs, "Aphelion", "Aphe", 5.0, PointSortOrder.byAphelion);
-            SetDef(ListPointItemTypeId.ListPointItem_Perihelion_Dist, "Perihelion Distance", "Peri Dist", 4.0, PointSortOrder.byPerihelionDistance);
-            SetDef(ListPointItemTypeId.ListPointItem_Aphelion_Dist, "Aphelion Distance", "Aphe Dist", 4.0, PointSortOrder.byAphelionDistance);
-            SetDef(ListPointItemTypeId.ListPointItem_DistGeo, "Geocentric Distance", "Geo Dist", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_Radius);
-            SetDef(ListPointItemTypeId.ListPointItem_DistHelio, "Heliocentric Distance", "Hel Dist", 4.0, PointSortOrder.byPosition, TPositionCoordinate.PC_RadiusHelio);
-            SetDef(ListPointItemTypeId.ListPointItem_AsteroidNumber, "Asteroid Number", "Number", 4.0, PointSortOrder.byAsteroidNumber);
-            SetDef(ListPointItemTypeId.ListPointItem_StarMagnitude, "Star Magnitude", "Mag", 3.0, PointSortOrder.byStarMag);
+            SetDef(ListPointItemTypeId.ListPointItem_Glyph, "Point Glyph", "Pt", 2.0, PointSortOrder.PSO_PointID);
+            SetDef(ListPointItemTypeId.ListPointItem_GlyphUnsortable, "Point Glyph", "Pt", 2.0, PointSortOrder.PSO_None);
+            SetDef(ListPointItemTypeId.ListPointItem_Abbr, "Point Abbr", "Pt", 3.0, PointSortOrder.PSO_PointID);
+            SetDef(ListPointItemTypeId.ListPointItem_Name, "Point Name", "Name", 6.0, PointSortOrder.PSO_Name);
+            SetDef(ListPointItemTypeId.ListPointItem_PointID, "Point ID", "Number", 4.0, PointSortOrder.PSO_PointID);
+            SetDef(ListPointItemTypeId.ListPointItem_LonMins, "Longitude (Mins)", "Long", 4.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_Long);
+            SetDef(ListPointItemTypeId.ListPointItem_LonSecs, "Longitude (Secs)", "Long", 5.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_Long);
+            SetDef(ListPointItemTypeId.ListPointItem_LatMins, "Latitude (Mins)", "Lat", 4.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_Lat);
+            SetDef(ListPointItemTypeId.ListPointItem_LatSecs, "Latitude (Secs)", "Lat", 4.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_Lat);
+            SetDef(ListPointItemTypeId.ListPointItem_RAMins, "R.A. (Mins)", "R.A.", 4.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_RA);
+            SetDef(ListPointItemTypeId.ListPointItem_RASecs, "R.A. (Secs)", "R.A.", 4.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_RA);
+            SetDef(ListPointItemTypeId.ListPointItem_DeclMins, "Decl. (Mins)", "Decl", 4.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_Decl);
+            SetDef(ListPointItemTypeId.ListPointItem_DeclSecs, "Decl. (Secs)", "Decl", 4.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_Decl);
+            SetDef(ListPointItemTypeId.ListPointItem_AziMins, "Azimuth (Mins)", "Azi", 4.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_Azi);
+            SetDef(ListPointItemTypeId.ListPointItem_AziSecs, "Azimuth (Secs)", "Azi", 4.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_Azi);
+            SetDef(ListPointItemTypeId.ListPointItem_AltMins, "Altitude (Mins)", "Alt", 4.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_Alt);
+            SetDef(ListPointItemTypeId.ListPointItem_AltSecs, "Altitude (Secs)", "Alt", 5.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_Alt);
+            SetDef(ListPointItemTypeId.ListPointItem_dLongitude, "Travel", "Travel", 4.0, PointSortOrder.PSO_SpeedCoordinate);
+            SetDef(ListPointItemTypeId.ListPointItem_Direction, "Direction", "D/R", 2.0, PointSortOrder.PSO_SpeedCoordinate);
+            SetDef(ListPointItemTypeId.ListPointItem_SpeedStatus, "Speed Status", "Speed", 3.0, PointSortOrder.PSO_SpeedCoordinate);
+            SetDef(ListPointItemTypeId.ListPointItem_SignGlyph, "Sign Glyph", "Sg", 2.0, PointSortOrder.PSO_PositionCoordinate);
+            SetDef(ListPointItemTypeId.ListPointItem_HouseNumber, "House Number", "Hs", 2.0, PointSortOrder.PSO_House);
+            SetDef(ListPointItemTypeId.ListPointItem_House, "House", "Hs", 3.0, PointSortOrder.PSO_House);
+            SetDef(ListPointItemTypeId.ListPointItem_NodAsc_Mins, "Ascending Node", "Asc Node", 4.0, PointSortOrder.PSO_NodeAsc);
+            SetDef(ListPointItemTypeId.ListPointItem_NodDsc_Mins, "Descending Node", "Desc Node", 4.0, PointSortOrder.PSO_NodeDsc);
+            SetDef(ListPointItemTypeId.ListPointItem_Perihelion_Mins, "Perihelion", "Peri", 4.0, PointSortOrder.PSO_PeriGeo);
+            SetDef(ListPointItemTypeId.ListPointItem_Aphelion_Mins, "Aphelion", "Aphe", 4.0, PointSortOrder.PSO_ApoGeo);
+            SetDef(ListPointItemTypeId.ListPointItem_NodAsc_Secs, "Ascending Node", "Asc Node", 5.0, PointSortOrder.PSO_NodeAsc);
+            SetDef(ListPointItemTypeId.ListPointItem_NodDsc_Secs, "Descending Node", "Desc Node", 5.0, PointSortOrder.PSO_NodeDsc);
+            SetDef(ListPointItemTypeId.ListPointItem_Perihelion_Secs, "Perihelion", "Peri", 5.0, PointSortOrder.PSO_PeriGeo);
+            SetDef(ListPointItemTypeId.ListPointItem_Aphelion_Secs, "Aphelion", "Aphe", 5.0, PointSortOrder.PSO_ApoGeo);
+            SetDef(ListPointItemTypeId.ListPointItem_Perihelion_Dist, "Perihelion Distance", "Peri Dist", 4.0, PointSortOrder.PSO_PeriHelDist);
+            SetDef(ListPointItemTypeId.ListPointItem_Aphelion_Dist, "Aphelion Distance", "Aphe Dist", 4.0, PointSortOrder.PSO_ApoHelDist);
+            SetDef(ListPointItemTypeId.ListPointItem_DistGeo, "Geocentric Distance", "Geo Dist", 4.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_Radius);
+            SetDef(ListPointItemTypeId.ListPointItem_DistHelio, "Heliocentric Distance", "Hel Dist", 4.0, PointSortOrder.PSO_PositionCoordinate, TPositionCoordinate.PC_RadiusHelio);
+            SetDef(ListPointItemTypeId.ListPointItem_AsteroidNumber, "Asteroid Number", "Number", 4.0, PointSortOrder.PSO_AsteroidID);
+            SetDef(ListPointItemTypeId.ListPointItem_StarMagnitude, "Star Magnitude", "Mag", 3.0, PointSortOrder.PSO_StarMagnitude);
         }
 
         private void SetDef(ListPointItemTypeId id, string desc, string headerText, double width, PointSortOrder sortOrder, TPositionCoordinate sortCoordinate = TPositionCoordinate.PC_Long, TextAlignment alignment = TextAlignment.Center)
@@ -90,7 +90,7 @@ namespace RalreVia.Rendering.Pages
                 var column = columns[sortedByColumnIndex];
                 var colDef = listItemColumnDefinitions[Math.Clamp(column.columnTypeId, 0, listItemColumnDefinitions.Count - 1)];
                 var sortOrder = colDef.sortOrder.GetValueOrDefault();
-                if (sortOrder != PointSortOrder.unsortable)
+                if (sortOrder != PointSortOrder.PSO_None)
                 {
                     points.sortOptions = new TPointSortOptions
                     {
@@ -165,25 +165,25 @@ namespace RalreVia.Rendering.Pages
                 case ListPointItemTypeId.ListPointItem_House:
                     return AGPageObjectDataItem.Text(points.isInHouse(point.positionValue(TPositionCoordinate.PC_Long)).ToString(CultureInfo.InvariantCulture), null);
                 case ListPointItemTypeId.ListPointItem_NodAsc_Mins:
-                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.northNodeApside, false, false), null);
+                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.NodeAsc, false, false), null);
                 case ListPointItemTypeId.ListPointItem_NodDsc_Mins:
-                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.southNodeApside, false, false), null);
+                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.NodeDsc, false, false), null);
                 case ListPointItemTypeId.ListPointItem_Perihelion_Mins:
-                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.perihelionApside, false, false), null);
+                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.ApsidePeri, false, false), null);
                 case ListPointItemTypeId.ListPointItem_Aphelion_Mins:
-                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.aphelionApside, false, false), null);
+                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.ApsideApo, false, false), null);
                 case ListPointItemTypeId.ListPointItem_NodAsc_Secs:
-                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.northNodeApside, true, false), null);
+                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.NodeAsc, true, false), null);
                 case ListPointItemTypeId.ListPointItem_NodDsc_Secs:
-                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.southNodeApside, true, false), null);
+                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.NodeDsc, true, false), null);
                 case ListPointItemTypeId.ListPointItem_Perihelion_Secs:
-                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.perihelionApside, true, false), null);
+                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.ApsidePeri, true, false), null);
                 case ListPointItemTypeId.ListPointItem_Aphelion_Secs:
-                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.aphelionApside, true, false), null);
+                    return AGPageObjectDataItem.Text(NodeApsideText(point, TNodeApsideType.ApsideApo, true, false), null);
                 case ListPointItemTypeId.ListPointItem_Perihelion_Dist:
-                    return AGPageObjectDataItem.Text(DistanceText(point.positionNodesApsidesCelestial.nodeApside[(int)TNodeApsideType.perihelionApside].distance), null);
+                    return AGPageObjectDataItem.Text(DistanceText(point.positionNodesApsidesCelestial.nodeApside[(int)TNodeApsideType.ApsidePeri].distance), null);
                 case ListPointItemTypeId.ListPointItem_Aphelion_Dist:
-                    return AGPageObjectDataItem.Text(DistanceText(point.positionNodesApsidesCelestial.nodeApside[(int)TNodeApsideType.aphelionApside].distance), null);
+                    return AGPageObjectDataItem.Text(DistanceText(point.positionNodesApsidesCelestial.nodeApside[(int)TNodeApsideType.ApsideApo].distance), null);
                 case ListPointItemTypeId.ListPointItem_DistGeo:
                     return AGPageObjectDataItem.Text(DistanceText(point.positionCelestial.distance), null);
                 case ListPointItemTypeId.ListPointItem_DistHelio:
@@ -195,6 +195,26 @@ namespace RalreVia.Rendering.Pages
                 default:
                     return AGPageObjectDataItem.Text("", null);
             }
+        }
+
+        private static string PositionText(TChartPoint point, TPositionCoordinate coordinate, bool useSignGlyph, bool minutesOnly, bool forceSeconds)
+        {
+            var value = point.positionValue(coordinate);
+            if (value == -1)
+            {
+                return "-";
+            }
+            var angleType = coordinate switch
+            {
+                TPositionCoordinate.PC_Long => AngleType.Angle_Longitude,
+                TPositionCoordinate.PC_Lat => AngleType.Angle_Latitude,
+                TPositionCoordinate.PC_RA => AngleType.Angle_RightAscension,
+                TPositionCoordinate.PC_Decl => AngleType.Angle_Declination,
+                TPositionCoordinate.PC_Azi => AngleType.Angle_Azimith,
+                TPositionCoordinate.PC_Alt => AngleType.Angle_Altitude,
+                _ => AngleType.Angle_General
+            };
+            return TChartPoint.angleAsText(value, angleType, useSignGlyph, minutesOnly, forceSeconds);
         }
 
         private static AGPageObjectDataItem SignGlyphDataItemForPoint(TChartPoint point)
@@ -226,7 +246,7 @@ namespace RalreVia.Rendering.Pages
             {
                 return AGPageObjectDataItem.Text("-", null);
             }
-            var dataItem = AGPageObjectDataItem.Text(TChartPoint.angleAsText(decl, AngleType.western, false, minutesOnly, !minutesOnly), null);
+            var dataItem = AGPageObjectDataItem.Text(TChartPoint.angleAsText(decl, AngleType.Angle_Declination, false, minutesOnly, !minutesOnly), null);
             dataItem.rawValue = decl;
             if (points.isOutOfBounds(decl) && !AppDefaults.shared.monochromeOverrideIsOn)
             {
@@ -239,7 +259,7 @@ namespace RalreVia.Rendering.Pages
         {
             var nodeApside = heliocentric ? point.positionNodesApsidesCelestialHelio : point.positionNodesApsidesCelestial;
             var lng = nodeApside.nodeApside[(int)nodeApsideType].longitude;
-            return lng != -1 ? TChartPoint.angleAsText(lng, AngleType.northern, false, !seconds, seconds) : "-";
+            return lng != -1 ? TChartPoint.angleAsText(lng, AngleType.Angle_Longitude, false, !seconds, seconds) : "-";
         }
 
         private static string DistanceText(double distance)
@@ -254,7 +274,7 @@ namespace RalreVia.Rendering.Pages
                 return "-";
             }
             var travel = point.speedValue(TPositionCoordinate.PC_Long);
-            return Math.Abs(travel) < 1000 ? TChartPoint.angleAsText(travel, AngleType.deltaR, false, false, true) : "> 1000°";
+            return Math.Abs(travel) < 1000 ? TChartPoint.angleAsText(travel, AngleType.Angle_General, false, false, true) : "> 1000°";
         }
 
         private static AGPageObjectDataItem DirectionDataItem(TChartPoint point)
@@ -268,13 +288,13 @@ namespace RalreVia.Rendering.Pages
         {
             switch (status)
             {
-                case TChartPointSpeedStatus.retrograde:
+                case TChartPointSpeedStatus.SpeedStatus_Retrograde:
                     return "Retro";
-                case TChartPointSpeedStatus.slow:
+                case TChartPointSpeedStatus.SpeedStatus_Slow:
                     return "Slow";
-                case TChartPointSpeedStatus.stationFromDirect:
+                case TChartPointSpeedStatus.SpeedStatus_StationaryDirect:
                     return "Stat D";
-                case TChartPointSpeedStatus.stationFromRetro:
+                case TChartPointSpeedStatus.SpeedStatus_StationaryRetro:
                     return "Stat R";
                 default:
                     return "Fast";
@@ -292,7 +312,7 @@ namespace RalreVia.Rendering.Pages
                 return;
             }
             var column = columns[columnIndex];
-            if (listItemColumnDefinitions[Math.Clamp(column.columnTypeId, 0, listItemColumnDefinitions.Count - 1)].sortOrder.GetValueOrDefault() == PointSortOrder.unsortable)
+            if (listItemColumnDefinitions[Math.Clamp(column.columnTypeId, 0, listItemColumnDefinitions.Count - 1)].sortOrder.GetValueOrDefault() == PointSortOrder.PSO_None)
             {
                 return;
             }

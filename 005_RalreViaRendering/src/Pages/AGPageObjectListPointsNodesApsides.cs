@@ -166,14 +166,14 @@ public class AGPageObjectListPointsNodesApsides : AGPageObjectListPoints
 	    {
 	        AGPageObjectColumn overallColumn = columns[sortedByColumnIndex];
 	        AGPageObjectColumnDefinition definition = listItemColumnDefinitions[Math.Clamp(overallColumn.columnTypeId, 0, listItemColumnDefinitions.Count - 1)];
-	        PointSortOrder effectiveSortOrder = definition.sortOrder ?? PointSortOrder.ZodiacalOrder;
+	        PointSortOrder effectiveSortOrder = definition.sortOrder ?? PointSortOrder.PSO_None;
 
-	        if (effectiveSortOrder != PointSortOrder.ZodiacalOrder)
+	        if (effectiveSortOrder != PointSortOrder.PSO_None)
 	        {
 	            listPoints.sortOptions = new TPointSortOptions()
 	            {
 	                sortOrder = effectiveSortOrder,
-	                sortCoordinate = definition.sortCoordinate ?? TPositionCoordinate.Longitude,
+	                sortCoordinate = definition.sortCoordinate ?? TPositionCoordinate.PC_Long,
 	                sortAscending = !sortedInReverseOrder,
 	                modulusDegs = 360.0
 	            };

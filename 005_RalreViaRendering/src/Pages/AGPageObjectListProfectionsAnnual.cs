@@ -59,8 +59,8 @@ namespace RalreVia.Rendering.Pages
         {
             pageObjectCategory = PageObjectCategory.PageObject_PeriodsList;
 
-            _profectionBaseType = ProfectionBaseType.AgeUnEven_FromChartPoint;
-            _profectionHouseType = ProfectionHouseType.Hellenistic;
+            _profectionBaseType = ProfectionBaseType.ProfectionBase_PartFortune;
+            _profectionHouseType = ProfectionHouseType.ProfectionHouse_WholeSign;
 
             columns = new List<AGPageObjectColumn>()
             {
@@ -113,10 +113,10 @@ namespace RalreVia.Rendering.Pages
         {
             ProfectionLevel level = typeId switch
             {
-                1 or 2 => ProfectionLevel.Level_12Year, // Year 12
-                3 or 4 or 5 or 6 or 7 => ProfectionLevel.Level_Annual, // Annual
-                8 or 9 or 10 or 11 or 12 => ProfectionLevel.Level_Monthly, // Monthly
-                _ => ProfectionLevel.Level_Undefined
+                1 or 2 => ProfectionLevel.ProfectionLevel_12Year, // Year 12
+                3 or 4 or 5 or 6 or 7 => ProfectionLevel.ProfectionLevel_Year, // Annual
+                8 or 9 or 10 or 11 or 12 => ProfectionLevel.ProfectionLevel_Month, // Monthly
+                _ => (ProfectionLevel)(-1)
             };
 
             return level;
@@ -137,7 +137,7 @@ namespace RalreVia.Rendering.Pages
             }
 
             // House type
-            var houseType = profectionHouseType == ProfectionHouseType.Hellenistic ? "Hellenistic" : "Medieval";
+            var houseType = profectionHouseType == ProfectionHouseType.ProfectionHouse_WholeSign ? "Hellenistic" : "Medieval";
             header.text = $"Annual & Monthly Profections ({houseType}) - {baseType}";
         }
 
@@ -163,20 +163,20 @@ namespace RalreVia.Rendering.Pages
 
             switch (profectionBaseType)
             {
-                case ProfectionBaseType.AgeUnEven_FromChartPoint:
-                    basePoint = ChartPoint.PartOfFortune;
+                case ProfectionBaseType.ProfectionBase_PartFortune:
+                    basePoint = ChartPoint.PartFortune;
                     break;
-                case ProfectionBaseType.AgeUnEven_FromMidheaven:
-                    basePoint = ChartPoint.MC;
+                case ProfectionBaseType.ProfectionBase_Midheaven:
+                    basePoint = ChartPoint.Midheaven;
                     break;
-                case ProfectionBaseType.AgeUnEven_FromSun:
+                case ProfectionBaseType.ProfectionBase_Sun:
                     basePoint = ChartPoint.Sun;
                     break;
-                case ProfectionBaseType.AgeUnEven_FromMoon:
+                case ProfectionBaseType.ProfectionBase_Moon:
                     basePoint = ChartPoint.Moon;
                     break;
-                case ProfectionBaseType.AgeUnEven_FromNorthNode:
-                    basePoint = ChartPoint.NorthNode;
+                case ProfectionBaseType.ProfectionBase_Ascendant:
+                    basePoint = ChartPoint.Ascendant;
                     break;
                 default:
                     houseIndex = ((int)profectionBaseType - 5) + 1;
@@ -195,9 +195,9 @@ namespace RalreVia.Rendering.Pages
 
             // Copmute and store the actual profection periods
             allLevels = ChartDignities.calcProfectionsForYearType(
-                ProfectionYearType.AgeEvenYear_AgeDurationYears,
-                ProfectionMonthType.DivideHouseDurationBy12,
-                ProfectionDayType.EvenSplit,
+                ProfectionYearType.ProfectionYear_Calendar,
+                ProfectionMonthType.ProfectionMonth_OneTwelthYear,
+                ProfectionDayType.ProfectionDay_OneTwelthMonth,
                 profectionHouseType,
                 calcDateUtc,
                 selectedDate,
@@ -213,7 +213,7 @@ namespace RalreVia.Rendering.Pages
 
             // Current Lord of Year
             var currentLord_0Based = -1;
-            var annualsForLevel = ListForLevel(ProfectionLevel.Level_Annual);
+            var annualsForLevel = ListForLevel(ProfectionLevel.ProfectionLevel_Year);
             if (annualsForLevel is not null && annualsForLevel.indexofCurrentItem >= 0 && annualsForLevel.indexofCurrentItem < annualsForLevel.items.Count)
             {
                 var item = annualsForLevel.items[annualsForLevel.indexofCurrentItem];
@@ -262,7 +262,7 @@ namespace RalreVia.Rendering.Pages
                                     dataItem.text = DateText(timeStart);
 
                                     var markString = "";
-                                    if (profectionLevelNumber == ProfectionLevel.Level_Monthly && (profectionItem.sign_0Based == currentLord_0Based - 1))
+                                    if (profectionLevelNumber == ProfectionLevel.ProfectionLevel_Month && (profectionItem.sign_0Based == currentLord_0Based - 1))
                                     {
                                         markString += "+";
                                     }
@@ -383,8 +383,8 @@ namespace RalreVia.Rendering.Pages
             {
                 var profectionHouseName = ((ProfectionHouseType)i) switch
                 {
-                    ProfectionHouseType.Hellenistic => "Hellenistic (Wholesign)",
-                    ProfectionHouseType.SignIndex => "Medieval (Sign)",
+                    ProfectionHouseType.ProfectionHouse_WholeSign => "Hellenistic (Wholesign)",
+                    ProfectionHouseType.ProfectionHouse_NonWholeSign => "Medieval (Sign)",
                     _ => ""
                 };
 

@@ -98,21 +98,21 @@ namespace RalreVia.Rendering.Pages
                 {
                     var columnData = new TEventListColumnData();
                     eventListColumns.getEventListColumnDataForColumnDef(columnDef, eventDetails, reportRun, columnData);
-                    if (columnDef.columnType == TEventListColumnType.LegacyMoonPhase)
+                    if (columnDef.columnType == TEventListColumnType.elct_ReportEventName)
                     {
                         var isCrescent = AngleMath.range180(eventDetails.dynPos[1] - eventDetails.dynPos[0]) < 0.0;
                         columnData.text = eventDetails.dynAspectID switch
                         {
-                            TAspectID.AspectID_0Conj => "New Moon",
-                            TAspectID.AspectID_45Oct => isCrescent ? "Crescent" : "Balsamic",
-                            TAspectID.AspectID_90Sqr => isCrescent ? "First Quarter" : "Last Quarter",
-                            TAspectID.AspectID_135Oct => isCrescent ? "Gibbous" : "Disseminating",
-                            TAspectID.AspectID_180Opp => "Full Moon",
+                            TAspectID.Conjunction => "New Moon",
+                            TAspectID.Semisquare => isCrescent ? "Crescent" : "Balsamic",
+                            TAspectID.Square => isCrescent ? "First Quarter" : "Last Quarter",
+                            TAspectID.Sesquisquare => isCrescent ? "Gibbous" : "Disseminating",
+                            TAspectID.Opposition => "Full Moon",
                             _ => "Unset"
                         };
                     }
                     // 潮位は 100 未満なら小数 1 桁、それ以上は整数で表示。
-                    if (columnDef.columnType == TEventListColumnType.LegacyTideHeight
+                    if (columnDef.columnType == TEventListColumnType.elct_Age
                         && double.TryParse(columnData.text, NumberStyles.Float, CultureInfo.InvariantCulture, out var rawValue))
                     {
                         columnData.text = Math.Abs(rawValue) < 100
@@ -160,7 +160,7 @@ namespace RalreVia.Rendering.Pages
         private void RunFinished()
         {
             if (dynamicRun?.dynReportEvents == null) return;
-            dynamicRun.dynReportEvents.setSortOrder(TSortOrder.TSortOrderJDUTOnly, null);
+            dynamicRun.dynReportEvents.setSortOrder(TSortOrder.Sort_Date, null);
             eventListColumns.eventListLocations.Clear();
             if (dynamicRun.reportLocation != null)
                 eventListColumns.eventListLocations.Add(

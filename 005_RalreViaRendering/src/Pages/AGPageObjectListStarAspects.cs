@@ -102,7 +102,7 @@ public class AGPageObjectListStarAspects : AGPageObjectList
 
 		lastChart = c;
 		aspectInfoGrid = ChartCalcs.aspectsWithStars(fixedStarSet, c);
-		aspectInfoGrid.sortIntoOrder(AspectSortOrder.bestFirst);
+		aspectInfoGrid.sortIntoOrder(AspectSortOrder.AspectSort_ByOrb);
 		int n = aspectInfoGrid.numAspectsOfLongitude;
 		var outList = new List<IList<AGPageObjectDataItem>>();
 		for (int a = 0; a < n; a++)
@@ -130,7 +130,7 @@ public class AGPageObjectListStarAspects : AGPageObjectList
 					AGPageObjectListColumnType.StarGlyph => AGPageObject.PointGlyphDataItem(pPlanet),
 					AGPageObjectListColumnType.OrbText => new AGPageObjectDataItem
 					{
-						text = Aspects.orbAsText(ag, isConventionalPointOrb: false, showAppliesAt: true),
+						text = Aspects.orbAsText(ag, useAstroFont: false, minutesOnly: true),
 						rawValue = Math.Abs(ag.orbDegs)
 					},
 					_ => new AGPageObjectDataItem()

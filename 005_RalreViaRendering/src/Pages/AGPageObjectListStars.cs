@@ -88,7 +88,7 @@ namespace RalreVia.Rendering.Pages
             if (sortedByColumnIndex >= 0 && sortedByColumnIndex < columns.Count)
             {
                 var colObject = columns[sortedByColumnIndex];
-                if (colObject.sortIndicatorType != ColumnSortIndicatorType.none)
+                if (colObject.sortIndicatorType != ColumnSortIndicatorType.ColumnSortIndicator_None)
                 {
                     AGPageObjectColumnDefinition colDef = listItemColumnDefinitions[Math.Clamp(colObject.columnTypeId, 0, listItemColumnDefinitions.Count - 1)];
                     subHeader = string.Format(System.Globalization.CultureInfo.CurrentCulture, " - By {0}", colDef.headerText);
@@ -182,8 +182,8 @@ namespace RalreVia.Rendering.Pages
 
                         string interpFolderPath = Path.Combine(SettingsPaths.Root, "Interpretations");
                         
-                        InterpsWithUserEdits intFixedUser = new InterpsWithUserEdits(AppContext.BaseDirectory, interpFolderPath) { interpsType = InterpsType.FixedStarUser };
-                        InterpsWithUserEdits intOrbUser = new InterpsWithUserEdits(AppContext.BaseDirectory, interpFolderPath) { interpsType = InterpsType.FixedStarOrb };
+                        InterpsWithUserEdits intFixedUser = new InterpsWithUserEdits(AppContext.BaseDirectory, interpFolderPath) { interpsType = InterpsType.InterpsType_Natal };
+                        InterpsWithUserEdits intOrbUser = new InterpsWithUserEdits(AppContext.BaseDirectory, interpFolderPath) { interpsType = InterpsType.InterpsType_MidpointDefinitions };
                         string content = ChartInterps.pointDefInterpForAnyPoint(pt, intFixedUser,intOrbUser);
                         showPopupInterpsWithMainHeader("", title, content);
                     }
@@ -300,8 +300,8 @@ namespace RalreVia.Rendering.Pages
             for (int columnIndex = 0; columnIndex < columns.Count; columnIndex++)
             {
                 columns[columnIndex].sortIndicatorType = (columnIndex == sortedByColumnIndex)
-                    ? ColumnSortIndicatorType.primary
-                    : ColumnSortIndicatorType.none;
+                    ? ColumnSortIndicatorType.ColumnSortIndicator_Downwards
+                    : ColumnSortIndicatorType.ColumnSortIndicator_None;
             }
             setHeaderText();
 
@@ -332,7 +332,7 @@ namespace RalreVia.Rendering.Pages
                 AGPageObjectColumn colObject = columns[sortedByColumnIndex];
                 AGPageObjectColumnDefinition colDef = listItemColumnDefinitions[Math.Clamp(colObject.columnTypeId, 0, listItemColumnDefinitions.Count - 1)];
                 PointSortOrder sortOrder = (PointSortOrder)(colDef.sortOrder ?? 0);
-                if (sortOrder != PointSortOrder.withNoSort)
+                if (sortOrder != PointSortOrder.PSO_None)
                 {
                     TPointSortOptions sortOpt = new TPointSortOptions
                     {

@@ -48,7 +48,7 @@ namespace RalreVia.Rendering.Pages
         {
             pageObjectCategory = PageObjectCategory.PageObject_PeriodsList;
 
-            releasingType = ZodiacalReleasingType.LOTFortune;
+            releasingType = ZodiacalReleasingType.ZodiacalReleasing_LotOfFortune;
 
             columns = new List<AGPageObjectColumn>()
             {

@@ -83,7 +83,7 @@ namespace RalreVia.Rendering.Pages
 
             double iconSizeMax;
             double scaleOffset;
-            if (orientation == ObjectOrientationType.Horizontal)
+            if (orientation == ObjectOrientationType.ObjectOrientation_Horizontal)
             {
                 iconSizeMax = drawRect.Width / (tickCount * 2.0);
                 scaleOffset = iconSizeMax;
@@ -111,7 +111,7 @@ namespace RalreVia.Rendering.Pages
             var plottedPoints = new TPlottedPoints();
             foreach (TChartPoint chartPoint in chart.chartPoints.points)
             {
-                if ((chartPoint.pointType == TChartPointType.ChartPoint_Planet) && (chartPoint.pointID1 == 21))
+                if ((chartPoint.pointType == TChartPointType.CP_Point) && (chartPoint.pointID1 == 21))
                 {
                     continue;
                 }
@@ -142,7 +142,7 @@ namespace RalreVia.Rendering.Pages
 
             plotStripAdjust(plottedPoints);
 
-            if (orientation == ObjectOrientationType.Horizontal)
+            if (orientation == ObjectOrientationType.ObjectOrientation_Horizontal)
             {
                 Rect scaleRect = Inset(drawRect, iconSizeMax, 0);
                 DrawStripPoints(context, scaleRect, modulus, iconSizeMax, linePen, plottedPoints);
@@ -243,7 +243,7 @@ namespace RalreVia.Rendering.Pages
 
         private System.Windows.Media.Color PointColor(TChartPoint point)
         {
-            System.Windows.Media.Color color = (point.pointType == TChartPointType.ChartPoint_Planet)
+            System.Windows.Media.Color color = (point.pointType == TChartPointType.CP_Point)
                 ? PointColorForPointId(point.pointID1)
                 : System.Windows.Media.Colors.Black;
 

@@ -9,6 +9,15 @@ namespace RalreVia.Rendering.Pages
         AGPageObjectHotSpot_Footer
     }
 
+    /// <summary>Column type ids of the fixed-star aspects list.</summary>
+    public static class AGPageObjectListColumnType
+    {
+        public const int StarGlyph = 0;
+        public const int AspectGlyph = 1;
+        public const int FixedStarName = 2;
+        public const int OrbText = 3;
+    }
+
     public enum AlignmentPosition
     {
         AlignmentPositionLeftOrTop = 0,

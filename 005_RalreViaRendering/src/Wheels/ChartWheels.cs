@@ -63,9 +63,9 @@ namespace RalreVia.Rendering.Wheels
 
         public void reloadChartWheels(bool sendNotification)
         {
-            for (WheelType type = WheelType.Wheel; (int)type < 2; ++type)
+            for (WheelType type = WheelType.WheelType_Wheel; (int)type < 2; ++type)
             {
-                string extension = type == WheelType.Wheel ? "wh" : "di";
+                string extension = type == WheelType.WheelType_Wheel ? "wh" : "di";
                 for (int chartCount = 1; chartCount <= 4; ++chartCount)
                 {
                     var filenames = filenamesForExtension($"{extension}{chartCount}");
@@ -177,7 +177,7 @@ namespace RalreVia.Rendering.Wheels
         static void writeDefaultDesignToAppDefaults(WheelType type, int chartCount, string filename)
         {
             var defaults = AppDefaults.shared;
-            if (type == WheelType.Wheel)
+            if (type == WheelType.WheelType_Wheel)
             {
                 switch (chartCount)
                 {
