@@ -2,6 +2,7 @@
 using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.Planets;
 using RalreVia.Common.Settings;
+using RalreVia.Rendering;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

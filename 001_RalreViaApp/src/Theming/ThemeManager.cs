@@ -1,4 +1,3 @@
-using RalreVia.Common.Theming;
 using System;
 using System.Collections.ObjectModel;
 using System.Runtime.InteropServices;

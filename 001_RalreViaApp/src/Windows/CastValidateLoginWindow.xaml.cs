@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Windows;
-using RalreVia.App.Services.Entitlements;
 using Microsoft.Win32;
 using Forms = System.Windows.Forms;
 

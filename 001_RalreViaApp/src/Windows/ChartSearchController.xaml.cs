@@ -1,6 +1,4 @@
-using RalreVia.App.Analytics;
 using RalreVia.Common.ChartFiles;
-using RalreVia.App.Common;
 using RalreVia.Common;
 using RalreVia.Common.ChartSearch;
 using System;
