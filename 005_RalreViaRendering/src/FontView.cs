@@ -91,7 +91,7 @@ namespace RalreVia.Rendering
 		/// <summary>
 		/// Glyph rendering is for the bundled symbol fonts only — never Segoe or other system fonts.
 		/// </summary>
-		private static Uri? ResolveGlyphFontUri(string fontName)
+		internal static Uri? ResolveGlyphFontUri(string fontName)
 		{
 			if (string.Equals(fontName, kFontGlyphsRalreVia, StringComparison.Ordinal))
 				return AppDefaults.shared.defAstroSymbolsFontFile == "RalreVia2.ttf"

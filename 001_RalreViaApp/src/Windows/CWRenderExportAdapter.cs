@@ -34,7 +34,7 @@ internal static class CWRenderExportAdapter
             PageCount = renderedDocument.PageCount,
             SavePdfDialogTitle = savePdfDialogTitle,
             CreatePageVisual = renderedDocument.CreatePageVisual,
-            PdfRenderMode = preferVectorPdf ? PaginatedPdfRenderMode.VectorOnly : PaginatedPdfRenderMode.AutoPreferVector,
+            PdfRenderMode = preferVectorPdf ? PaginatedPdfRenderMode.VectorOnly : PaginatedPdfRenderMode.VectorPreferred,
             SaveVectorPdfToFile = preferVectorPdf
                 ? filePath =>
                 {

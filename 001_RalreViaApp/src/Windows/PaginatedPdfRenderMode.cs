@@ -3,5 +3,6 @@ namespace RalreVia.App.Windows;
 public enum PaginatedPdfRenderMode
 {
     Bitmap,
-    VectorPreferred
+    VectorPreferred,
+    VectorOnly
 }

@@ -205,7 +205,7 @@ namespace RalreVia.Rendering.Reports
             return new Rect(_page.Margins.Left, _page.Margins.Top, Math.Max(1, _pageSize.Width - _page.Margins.Left - _page.Margins.Right), Math.Max(1, _pageSize.Height - _page.Margins.Top - _page.Margins.Bottom));
         }
 
-        private static string DecodeBasicHtmlEntities(string text)
+        internal static string DecodeBasicHtmlEntities(string text)
         {
             return text
                 .Replace("&amp;", "&", StringComparison.Ordinal)
