@@ -1,7 +1,9 @@
 using RalreVia.Common;
+using RalreVia.Common.Aspects;
 using RalreVia.Common.ChartDignities;
 using RalreVia.Common.Dignities;
 using RalreVia.Common.Planets;
+using RalreVia.Common.Reports;
 
 namespace RalreVia.Tests;
 
@@ -49,11 +51,32 @@ public class DignityTests
         var figuris = dignities.almutenDefinitions.First(d => d.brief == "Almuten Figuris");
         Assert.Equal(["Asc", "Sun", "Mon", "PF", "SyzygyElevated"], figuris.summationPointNames());
 
+        // By day, ruler 5, exaltation 4, triplicity 3, Egyptian term 2, face 1 at each place: Asc 12°29' Scorpio (Mars 5, Venus 3,
+        // Mercury 2, Sun 1), Sun 22°51' Cancer (Moon 5, Jupiter 4, Venus 3, Jupiter 2, Moon 1), Moon 24°43' Aries (Mars 5, Sun 4,
+        // Sun 3, Mars 2, Venus 1), Part of Fortune Asc + Moon - Sun = 14°22' Leo (Sun 5, Sun 3, Saturn 2, Jupiter 1), prenatal
+        // full Moon 15°39' Cancer, the end nearer the MC (Moon 5, Jupiter 4, Venus 3, Mercury 2, Mercury 1).
+        // Sun 1 + 4 + 3 + 5 + 3 = 16 comes first, then Mars 5 + 5 + 2 = 12.
         var chart = TestCharts.Calculate(TestCharts.Chart("London", 1990, 7, 15, 14, 30, 51.5, -0.1166667));
         var results = ChartDignities.calcAlmuten(figuris, chart, dignities, -1).almutenPointResults;
-        Assert.NotEmpty(results);
-        Assert.InRange(results[0].almutenPointScore.point, Sun - 2, (int)ChartPoint.Saturn);
-        Assert.Equal(results.Max(r => r.almutenPointScore.score), results[0].almutenPointScore.score);
+        Assert.Equal([(Sun, 16), ((int)ChartPoint.Mars, 12)], results.Take(2).Select(r => (r.almutenPointScore.point, r.almutenPointScore.score)));
+    }
+
+    [Fact]
+    public void EssentialDignitiesReportScoresEachPlanetAtItsOwnPlace()
+    {
+        // A day chart, the shipped essdig.alm: ruler 5, exaltation 4, day triplicity 3, Egyptian term 2, face 1 (detriment, fall 0).
+        // Sun 8°59' Leo: ruler + triplicity = 8; Moon 10°54' Sagittarius: face 1; Mercury 4°15' Virgo: ruler + exaltation + term = 11;
+        // Venus 14°54' Cancer: triplicity 3; Mars 12°58' Taurus: 0; Jupiter 26°21' Cancer: exaltation 4 (the term is Saturn's
+        // from 26°); Saturn 20°44' Capricorn: ruler 5. Sorted by score.
+        var chart = TestCharts.Calculate(TestCharts.Chart("Greenwich", 1990, 8, 1, 12, 0, 51.48, 0));
+        var report = new Report(ReportType.RT_EssDigList, [chart], chart, Aspects.shared.defaultAspectSet,
+            ReportSortOrderBasic.RSOB_ByLongitude, ReportSortOrderAspects.RSOA_ByOrb, ReportSortOrderEssDig.RSOE_ByScore);
+        var scores = Enumerable.Range(0, report.numItems).Select(report.reportRowItemForRow)
+            .Where(r => r.reportRowType == ReportRowType.RR_EssDigPointDetails)
+            .Select(r => chart.chartPoints.points[r.itemId].pointID1).Where(p => p <= (int)ChartPoint.Saturn)
+            .Select(p => ((ChartPoint)p, report.dignityResultsForSelChartId(0).almutenPointResults[p - 1].almutenPointScore.score));
+        Assert.Equal([(ChartPoint.Mercury, 11), (ChartPoint.Sun, 8), (ChartPoint.Saturn, 5), (ChartPoint.Jupiter, 4), (ChartPoint.Venus, 3),
+            (ChartPoint.Moon, 1), (ChartPoint.Mars, 0)], scores);
     }
 
     [Fact]

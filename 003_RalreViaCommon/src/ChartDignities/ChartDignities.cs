@@ -172,7 +172,7 @@ public static class ChartDignities
       }
     }
 
-    if (calcType == CalculationType.CalcType_Dignities)
+    if (calcType == CalculationType.CalcType_Degree)
     {
       numberOfPlaces = 1;
       places[0] = degreePos;
