@@ -134,11 +134,8 @@ namespace RalreVia.Common.ChartFiles
 		// methods named by the chart code that the SF list above lacks
 		cmProfectedReturn = 86,
 		cmDirectedReturn = 87,
-		cmWholeSign = 88,    // profected by whole sign ...
-		cmEqualHouse2 = 89,  // ... to profected by equal house
 		cmWorldClock = 90,
 		cmWindowsClock = 91,
-		cmAgeYrsHarm = 92,
 
 		// new methods need to be updated here
 		cmLast = cmVanDam // last standard method

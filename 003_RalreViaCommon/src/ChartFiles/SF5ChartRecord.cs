@@ -454,7 +454,7 @@ namespace RalreVia.Common.ChartFiles
                 case SFChartType.ctTrueTertProg:
                     return "Progressed";
                 case SFChartType.ctArcDirected:
-                    return chartMethodIdx == SFChartMethod.cmProfectedAnnual || (chartMethodIdx >= SFChartMethod.cmWholeSign  && chartMethodIdx <= SFChartMethod.cmEqualHouse2)
+                    return chartMethodIdx == SFChartMethod.cmProfectedAnnual || (chartMethodIdx >= SFChartMethod.cmProfectedMonthly  && chartMethodIdx <= SFChartMethod.cmProfectedMonthlyWholeSign)
                         ? "Profected" : "Directed";
                 case SFChartType.ctCombined:
                     switch (chartMethodIdx)
