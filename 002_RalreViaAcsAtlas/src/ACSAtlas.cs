@@ -521,7 +521,7 @@ public class ACSAtlas : Atlas
             ev.TimeZone.ZoneMnemonic = "LMT";
             if (dateIsUT)
             {
-                var offset = zone * 3600.0 + 0.1;
+                var offset = -zone * 3600.0 + 0.1;
                 double newJD = jdUT + offset / (3600.0 * 24);
                 ev.DateTime.setFromJD(newJD);
             }

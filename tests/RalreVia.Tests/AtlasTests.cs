@@ -54,6 +54,13 @@ public class AtlasTests
         Assert.Equal("LMT", old.TimeZone.ZoneMnemonic);
         Assert.Equal(old.Place.Longi / 15f, old.TimeZone.Zone, 4);
         Assert.Equal(4.9338f, old.TimeZone.Zone, 3);
+
+        // Given in UT, local mean time at 75° W is 5 h earlier: 12:00 UT is 07:00 LMT.
+        var givenInUT = Event("New York", "NY", 1850, 6, 1, 12);
+        givenInUT.Place.Longi = 75;
+        Assert.Equal(TimezoneLookupResult.TZR_OK, Atlas.lookupOlsenTimeZoneForEvent(givenInUT, "America/New_York", true));
+        Assert.Equal((5f, 1850, 6, 1, 7, 0), (givenInUT.TimeZone.Zone, givenInUT.DateTime.Year, givenInUT.DateTime.Month,
+            givenInUT.DateTime.Day, givenInUT.DateTime.Hour, givenInUT.DateTime.Minute));
     }
 
     [Fact]
