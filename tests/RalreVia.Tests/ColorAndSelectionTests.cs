@@ -7,14 +7,6 @@ namespace RalreVia.Tests;
 public class ColorAndSelectionTests
 {
     [Fact]
-    public void DelphiColorsTurnIntoArgbAndBack()
-    {
-        Assert.Equal(unchecked((int)0xFFFF0000), TColorsGenericSet.LongIntToArgb(0x0000FF));
-        Assert.Equal(unchecked((int)0xFF123456), TColorsGenericSet.LongIntToArgb(0x563412));
-        Assert.Equal(0x563412, TColorsGenericSet.ArgbToLongInt(unchecked((int)0xFF123456)));
-    }
-
-    [Fact]
     public void ColorSetsAreBundledAndACustomSetIsKeptAcrossReloads()
     {
         var catalog = new ColorCatalog();

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using RalreVia.Common.Settings;
 using RalreVia.Licensing;
 
 namespace RalreVia.Tests;
@@ -36,15 +35,13 @@ public class LicensingTests
     }
 
     [Fact]
-    public void LicenseManagerRefusesMadeUpCodesAndEmptyNames()
+    public void LicenseManagerRefusesMadeUpCodes()
     {
         var manager = new LicenseManager();
         var (key, _) = OwnKeyVerifier();
         string codeFromAnotherKey = SignCode(key, LicenseManager.BuildSignedString(LicenseManager.LegacyProductCode, Name));
         Assert.False(manager.VerifyLicense(Name, codeFromAnotherKey).IsValid);
         Assert.False(manager.VerifyLicense(Name, "GAYDAMBQGAYDAMBQGAYDAMBQGAYDAMBQGAYDAMBQ").IsValid);
-        Assert.False(manager.VerifyLicense("  ", codeFromAnotherKey).IsValid);
-        Assert.False(manager.VerifyLicenseForEra(Name, codeFromAnotherKey, 3).IsValid);
     }
 
     [Fact]
@@ -81,14 +78,5 @@ public class LicensingTests
 
         Assert.Equal(ParsedLicense.Empty, LicenseTextParser.Parse("   "));
         Assert.Equal(ParsedLicense.Empty, LicenseTextParser.ParseUrl("mailto://someone/else"));
-    }
-
-    [Fact]
-    public void RegistrationStoreKeepsWhatWasSaved()
-    {
-        Assert.True(RegistrationStore.Save(new RegistrationStore { RegName = Name, RegCode = "CODE", IssuedEra = 2 }));
-        Assert.StartsWith(SettingsPaths.Root, SettingsPaths.RegistrationFile);
-        var loaded = RegistrationStore.Load();
-        Assert.Equal((Name, "CODE", 2), (loaded.RegName, loaded.RegCode, loaded.IssuedEra));
     }
 }

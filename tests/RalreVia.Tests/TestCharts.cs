@@ -10,10 +10,15 @@ namespace RalreVia.Tests;
 /// <summary>Charts made and calculated the way AppController.computeCalculatedChart does.</summary>
 public static class TestCharts
 {
-    /// <summary>Every test's settings go to a fresh folder, never the user's.</summary>
+    /// <summary>Every test's settings and data go to a fresh folder, never the user's: the per-user folders are pointed
+    /// there before RalreVia.Common loads, since Common reads its settings root as it loads (the ephemeris path).</summary>
     [ModuleInitializer]
-    internal static void UseTestSettingsFolder() =>
-        SettingsPaths.Root = Directory.CreateTempSubdirectory("ralrevia-tests").FullName;
+    internal static void UseTestSettingsFolder()
+    {
+        string folder = Directory.CreateTempSubdirectory("ralrevia-tests").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", folder);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
+    }
 
     /// <summary>A natal chart for a UT moment; longitude in degrees east.</summary>
     public static TSF6Chart Chart(string name, int year, int month, int day, int hour, int minute, double latitude, double longitudeEast)
