@@ -148,9 +148,9 @@ namespace RalreVia.App
 
         public ObservableCollection<SelectedChart> selectedCharts { get; } = new();
 
-        public SelectedChartsList mruSelCharts { get; } = new(SelectedChartsListType.MRUChartsList);
-        public SelectedChartsList wrkSelCharts { get; } = new(SelectedChartsListType.WorkChartsList);
-        public SelectedChartsList favSelCharts { get; } = new(SelectedChartsListType.FavChartsList);
+        public SelectedChartsList mruSelCharts { get; } = new(SelectedChartsListType.MRU);
+        public SelectedChartsList wrkSelCharts { get; } = new(SelectedChartsListType.Working);
+        public SelectedChartsList favSelCharts { get; } = new(SelectedChartsListType.Favorites);
 
         // -------------------------------------------------------------------------
         // Files list
@@ -160,14 +160,14 @@ namespace RalreVia.App
         // -------------------------------------------------------------------------
         // Places lists
         // -------------------------------------------------------------------------
-        public PlacesList mruPlaces { get; } = new(PlacesListType.MRUPlacesList);
-        public PlacesList favPlaces { get; } = new(PlacesListType.FavPlacesList);
+        public PlacesList mruPlaces { get; } = new(PlacesListType.PlacesList_MRU);
+        public PlacesList favPlaces { get; } = new(PlacesListType.PlacesList_Favorites);
 
         // -------------------------------------------------------------------------
         // Pages window lists
         // -------------------------------------------------------------------------
-        public PagesWindowStatesList mruPages { get; } = new(PagesListType.MRUPagesList);
-        public PagesWindowStatesList favPages { get; } = new(PagesListType.FavPagesList);
+        public PagesWindowStatesList mruPages { get; } = new(PagesListType.PagesList_MRU);
+        public PagesWindowStatesList favPages { get; } = new(PagesListType.PagesList_Favourites);
 
         // -------------------------------------------------------------------------
         // Calculated charts
@@ -301,7 +301,7 @@ namespace RalreVia.App
             // Wire up the timezone lookup helper so TEventListLocation can call it
             // without taking a hard dependency on the AcsAtlas assembly.
             TEventListLocation.atlasLookupTimeZoneForEvent = (ev) =>
-                ACSAtlas.shared.lookupTimeZoneForEvent(ev, false, false) == TimezoneLookupResult.NoError;
+                ACSAtlas.shared.lookupTimeZoneForEvent(ev, false, false) == TimezoneLookupResult.TZR_OK;
             TEventListLocation.atlasNextDaylightSavingTimeTransitionAfterDate = (date, place) =>
                 ACSAtlas.shared.nextDaylightSavingTimeTransitionAfterDate(date, place);
         }
@@ -400,10 +400,10 @@ namespace RalreVia.App
             var menu = new ContextMenu();
 
             // Favorites submenu — always first.
-            menu.Items.Add(createPlacesListMenuItem("Favorites", favPlaces, PlacesListType.FavPlacesList, place, selectPlace));
+            menu.Items.Add(createPlacesListMenuItem("Favorites", favPlaces, PlacesListType.PlacesList_Favorites, place, selectPlace));
 
             // Recently Used submenu.
-            menu.Items.Add(createPlacesListMenuItem("Recently Used", mruPlaces, PlacesListType.MRUPlacesList, place, selectPlace));
+            menu.Items.Add(createPlacesListMenuItem("Recently Used", mruPlaces, PlacesListType.PlacesList_MRU, place, selectPlace));
 
             // Home and UT timezone shortcuts (only on the "Set Chart Place" top-level items).
             if (includeHome)
@@ -461,7 +461,7 @@ namespace RalreVia.App
 
                 if (menuItem.IsChecked)
                 {
-                    if (placesListType == PlacesListType.FavPlacesList)
+                    if (placesListType == PlacesListType.PlacesList_Favorites)
                         indexInFavorites = index;
                 }
                 else
@@ -471,7 +471,7 @@ namespace RalreVia.App
                         var p = placesList.placeAtIndex(index);
                         if (p == null) return;
                         selectPlace((ETPlace)p.Clone());
-                        if (placesListType == PlacesListType.MRUPlacesList)
+                        if (placesListType == PlacesListType.PlacesList_MRU)
                             mruPlaces.setAsLatestUsedPlace((ETPlace)p.Clone());
                     };
                 }
@@ -483,7 +483,7 @@ namespace RalreVia.App
                 submenu.Items.Add(new MenuItem { Header = "None", IsEnabled = false });
 
             // Favorites-only: Add/Remove current place.
-            if (placesListType == PlacesListType.FavPlacesList)
+            if (placesListType == PlacesListType.PlacesList_Favorites)
             {
                 submenu.Items.Add(new Separator());
                 var favoritesItem = new MenuItem
@@ -506,7 +506,7 @@ namespace RalreVia.App
                 submenu.Items.Add(new Separator());
                 var clearItem = new MenuItem
                 {
-                    Header = placesListType == PlacesListType.MRUPlacesList ? "Clear Recently Used" : "Clear Favorites",
+                    Header = placesListType == PlacesListType.PlacesList_MRU ? "Clear Recently Used" : "Clear Favorites",
                 };
                 clearItem.Click += (_, _) => placesList.clear();
                 submenu.Items.Add(clearItem);
@@ -1171,15 +1171,15 @@ namespace RalreVia.App
                 {
                     switch (unit)
                     {
-                        case StepUnit.StepUnit_Seconds:
-                        case StepUnit.StepUnit_Minutes:
-                        case StepUnit.StepUnit_Hours:
-                        case StepUnit.StepUnit_Days:
-                        case StepUnit.StepUnit_Weeks:
+                        case StepUnit.StepUnit_Second:
+                        case StepUnit.StepUnit_Minute:
+                        case StepUnit.StepUnit_Hour:
+                        case StepUnit.StepUnit_Day:
+                        case StepUnit.StepUnit_Week:
                             dt.addTimeIntervalStaticTZ(searchIntervalSecs);
                             break;
 
-                        case StepUnit.StepUnit_Months:
+                        case StepUnit.StepUnit_Month:
                         {
                             int newMonth = dt.Month + number;
                             while (newMonth > 12) { newMonth -= 12; dt.Year += 1; }
@@ -1190,7 +1190,7 @@ namespace RalreVia.App
                                 dt.Day = (byte)daysInMonth;
                             break;
                         }
-                        case StepUnit.StepUnit_Years:
+                        case StepUnit.StepUnit_Year:
                             dt.Year += number;
                             break;
                     }
@@ -1224,13 +1224,13 @@ namespace RalreVia.App
             const double secondsPerDay = 86400.0;
             return unit switch
             {
-                StepUnit.StepUnit_Seconds => number,
-                StepUnit.StepUnit_Minutes => number * 60.0,
-                StepUnit.StepUnit_Hours   => number * 3600.0,
-                StepUnit.StepUnit_Days    => number * secondsPerDay,
-                StepUnit.StepUnit_Weeks   => number * secondsPerDay * 7,
-                StepUnit.StepUnit_Months  => number * secondsPerDay * 30,
-                StepUnit.StepUnit_Years   => number * secondsPerDay * 365,
+                StepUnit.StepUnit_Second => number,
+                StepUnit.StepUnit_Minute => number * 60.0,
+                StepUnit.StepUnit_Hour   => number * 3600.0,
+                StepUnit.StepUnit_Day    => number * secondsPerDay,
+                StepUnit.StepUnit_Week   => number * secondsPerDay * 7,
+                StepUnit.StepUnit_Month  => number * secondsPerDay * 30,
+                StepUnit.StepUnit_Year   => number * secondsPerDay * 365,
                 _ => 0.0,
             };
         }
@@ -1264,10 +1264,10 @@ namespace RalreVia.App
             if (record.EventDetails.ChartName == newName)
                 return;
 
-            record.ChartType   = SFChartType.SFChartTypeNatal;
-            record.ChartMethod = SFChartMethod.SFChartMethodNatal;
+            record.ChartType   = SFChartType.ctNatal;
+            record.ChartMethod = SFChartMethod.cmNoMethod;
             record.EventDetails.ChartName = newName;
-            record.EventType   = SFEventType.Custom;
+            record.EventType   = SFEventType.EventType_Event;
             sc.saveToTempFile();
             invalidateSelectedCharts();
         }
@@ -1285,7 +1285,7 @@ namespace RalreVia.App
             if (record is null || !record.isNatalType())
                 return false;
             var u = AppDefaults.shared.defStepUnit;
-            return u == StepUnit.StepUnit_Seconds || u == StepUnit.StepUnit_Minutes || u == StepUnit.StepUnit_Hours;
+            return u == StepUnit.StepUnit_Second || u == StepUnit.StepUnit_Minute || u == StepUnit.StepUnit_Hour;
         }
 
         public bool inSingleChartLargeStepMode()
@@ -1295,7 +1295,7 @@ namespace RalreVia.App
             var record = selectedCharts[0].chart?.StoredChart;
             if (record is null || !record.isNatalType())
                 return false;
-            return AppDefaults.shared.stepSingleNatal == StepSingleNatal.StepLargeAmounts;
+            return AppDefaults.shared.stepSingleNatal == StepSingleNatal.StepSingleNatal_Allow;
         }
 
         public bool inNatalChartsAnyStepSizeMode()
@@ -1382,9 +1382,9 @@ namespace RalreVia.App
             sc.removeAnyCustomPointsAndAspects();
 
             var record = sc.chart.StoredChart;
-            record.ChartType = SFChartType.SFChartTypeNatal;
-            record.ChartMethod = SFChartMethod.SFChartMethodNatal;
-            record.EventType = SFEventType.Custom;
+            record.ChartType = SFChartType.ctNatal;
+            record.ChartMethod = SFChartMethod.cmNoMethod;
+            record.EventType = SFEventType.EventType_Event;
 
             ETEventDetails? locationEvent = null;
             if (useLocationOfInnermostNatalChart)
@@ -1416,7 +1416,7 @@ namespace RalreVia.App
             {
                 var record = selectedCharts[0].chart?.StoredChart;
                 if (record is not null && record.isNatalType())
-                    hasDynamic = AppDefaults.shared.stepSingleNatal == StepSingleNatal.StepLargeAmounts;
+                    hasDynamic = AppDefaults.shared.stepSingleNatal == StepSingleNatal.StepSingleNatal_Allow;
             }
 
             if (hasDynamic)
@@ -1443,25 +1443,25 @@ namespace RalreVia.App
 
         public static StepUnit stepUnitFromIndex(int index) => index switch
         {
-            0 => StepUnit.StepUnit_Seconds,
-            1 => StepUnit.StepUnit_Minutes,
-            2 => StepUnit.StepUnit_Hours,
-            3 => StepUnit.StepUnit_Days,
-            4 => StepUnit.StepUnit_Weeks,
-            5 => StepUnit.StepUnit_Months,
-            6 => StepUnit.StepUnit_Years,
-            _ => StepUnit.StepUnit_Days,
+            0 => StepUnit.StepUnit_Second,
+            1 => StepUnit.StepUnit_Minute,
+            2 => StepUnit.StepUnit_Hour,
+            3 => StepUnit.StepUnit_Day,
+            4 => StepUnit.StepUnit_Week,
+            5 => StepUnit.StepUnit_Month,
+            6 => StepUnit.StepUnit_Year,
+            _ => StepUnit.StepUnit_Day,
         };
 
         public static int indexFromStepUnit(StepUnit unit) => unit switch
         {
-            StepUnit.StepUnit_Seconds => 0,
-            StepUnit.StepUnit_Minutes => 1,
-            StepUnit.StepUnit_Hours   => 2,
-            StepUnit.StepUnit_Days    => 3,
-            StepUnit.StepUnit_Weeks   => 4,
-            StepUnit.StepUnit_Months  => 5,
-            StepUnit.StepUnit_Years   => 6,
+            StepUnit.StepUnit_Second => 0,
+            StepUnit.StepUnit_Minute => 1,
+            StepUnit.StepUnit_Hour   => 2,
+            StepUnit.StepUnit_Day    => 3,
+            StepUnit.StepUnit_Week   => 4,
+            StepUnit.StepUnit_Month  => 5,
+            StepUnit.StepUnit_Year   => 6,
             _ => 3,
         };
 
@@ -1474,13 +1474,13 @@ namespace RalreVia.App
         {
             string units = unit switch
             {
-                StepUnit.StepUnit_Seconds => "Second",
-                StepUnit.StepUnit_Minutes => "Minute",
-                StepUnit.StepUnit_Hours   => "Hour",
-                StepUnit.StepUnit_Days    => "Day",
-                StepUnit.StepUnit_Weeks   => "Week",
-                StepUnit.StepUnit_Months  => "Month",
-                StepUnit.StepUnit_Years   => "Year",
+                StepUnit.StepUnit_Second => "Second",
+                StepUnit.StepUnit_Minute => "Minute",
+                StepUnit.StepUnit_Hour   => "Hour",
+                StepUnit.StepUnit_Day    => "Day",
+                StepUnit.StepUnit_Week   => "Week",
+                StepUnit.StepUnit_Month  => "Month",
+                StepUnit.StepUnit_Year   => "Year",
                 _ => "Day",
             };
             if (number != 1) units += "s";

@@ -331,7 +331,7 @@ public sealed class SolarWriterLauncher
         using var stream = File.Create(path);
         var header = new SF5ChartHeader
         {
-            Version = SFChartFileType.SFChartFileType_SF5,
+            Version = SFChartFileType.SF_v5,
             Description = "SF5 Charts"
         }.toData();
 

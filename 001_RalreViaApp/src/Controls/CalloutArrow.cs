@@ -38,5 +38,6 @@ public enum PageTypeMainView
 {
     PageType_ChartWheel,
     PageType_Grid,
-    PageType_Dial
+    PageType_Dial,
+    PageType_Unknown
 }

@@ -99,10 +99,10 @@ namespace RalreVia.App.Controls
     public static TSortOrder? SortOrderForHeaderPoint(Point point, double width)
     {
       var columns = ColumnsForWidth(width);
-      if (WithHeight(columns.P1, HeaderHeight).Contains(point)) return TSortOrder.byJD1;
-      if (WithHeight(columns.Aspect, HeaderHeight).Contains(point)) return TSortOrder.byAspectType;
-      if (WithHeight(columns.P2, HeaderHeight).Contains(point)) return TSortOrder.byJD2;
-      if (WithHeight(columns.Method, HeaderHeight).Contains(point)) return TSortOrder.byMethodDescription;
+      if (WithHeight(columns.P1, HeaderHeight).Contains(point)) return TSortOrder.Sort_P1;
+      if (WithHeight(columns.Aspect, HeaderHeight).Contains(point)) return TSortOrder.Sort_Aspect;
+      if (WithHeight(columns.P2, HeaderHeight).Contains(point)) return TSortOrder.Sort_P2;
+      if (WithHeight(columns.Method, HeaderHeight).Contains(point)) return TSortOrder.Sort_Method;
       return null;
     }
 
@@ -306,25 +306,25 @@ namespace RalreVia.App.Controls
 
         switch (dynEvent.dynEventType)
         {
-          case TReportEvent.reportStart:
+          case TReportEvent.Hit_InOrbAtStart:
             priorPoint = point;
             drawGlyph = false;
             drawDate = false;
             break;
-          case TReportEvent.intercept:
+          case TReportEvent.Hit_EnterAsp:
             priorPoint = point;
             drawDate = false;
             break;
-          case TReportEvent.correlation:
+          case TReportEvent.Hit_ExactAsp:
             if (priorPoint is not null && eventDays <= 366) dc.DrawLine(pen, priorPoint.Value, point);
             priorPoint = point;
             break;
-          case TReportEvent.exactAspect:
+          case TReportEvent.Hit_LeaveAsp:
             if (priorPoint is not null) dc.DrawLine(pen, priorPoint.Value, point);
             priorPoint = null;
             drawDate = false;
             break;
-          case TReportEvent.reportEnd:
+          case TReportEvent.Hit_InOrbAtEnd:
             if (priorPoint is not null) dc.DrawLine(pen, priorPoint.Value, point);
             priorPoint = null;
             drawGlyph = false;
@@ -358,15 +358,15 @@ namespace RalreVia.App.Controls
         var point = new Point(x, lineY);
         switch (dynEvent.dynEventType)
         {
-          case TReportEvent.intercept:
-          case TReportEvent.exactAspect:
+          case TReportEvent.Hit_EnterAsp:
+          case TReportEvent.Hit_LeaveAsp:
             dc.DrawLine(pen, new Point(point.X, point.Y - 3), new Point(point.X, point.Y + 3));
             break;
-          case TReportEvent.correlation:
+          case TReportEvent.Hit_ExactAsp:
             DrawDiamond(dc, point, pointBrush, 5, 2);
             break;
-          case TReportEvent.reportStart:
-          case TReportEvent.reportEnd:
+          case TReportEvent.Hit_InOrbAtStart:
+          case TReportEvent.Hit_InOrbAtEnd:
             break;
           default:
             DrawDiamond(dc, point, pointBrush, 5, 2);
@@ -436,7 +436,7 @@ namespace RalreVia.App.Controls
       if (string.IsNullOrEmpty(text) || rect.Width <= 0 || rect.Height <= 0) return;
 
       var fontView = new FontView { text = text, textColor = ColorFromBrush(brush) };
-      fontView.loadFont("RalreVia", fontSize, RalreVia.Rendering.FontStyle.Regular, WTextAlignment.Center, FVTextAlignmentVertical.middle);
+      fontView.loadFont("RalreVia", fontSize, RalreVia.Rendering.FontStyle.FontStyle_Normal, WTextAlignment.Center, FVTextAlignmentVertical.Centre);
       fontView.Draw(dc, rect);
     }
 
@@ -504,7 +504,7 @@ namespace RalreVia.App.Controls
     private static Brush ColorForPoint(TChartPointDefinition point)
     {
       if (point is not null &&
-          point.pointType == TChartPointType.planet &&
+          point.pointType == TChartPointType.CP_Point &&
           Enum.IsDefined(typeof(ChartPoint), point.pointID1))
       {
         var longColor = ColorCatalog.shared.currentPointColors.colorForPoint((ChartPoint)point.pointID1);
@@ -528,9 +528,9 @@ namespace RalreVia.App.Controls
     private static Brush BrushForMethod(DynMethodSelection method)
       => method?.dynTypeFrom.dynamicType switch
       {
-        TDynamicType.property => GreenBrush,
-        TDynamicType.key => BlueBrush,
-        TDynamicType.dirns => DirnsBrush,
+        TDynamicType.Dyn_Transits => GreenBrush,
+        TDynamicType.Dyn_Progs => BlueBrush,
+        TDynamicType.Dyn_Dirns => DirnsBrush,
         _ => BlackBrush
       };
 

@@ -229,7 +229,7 @@ public sealed class GEphemView : FrameworkElement
         DrawTopAxis(dc, topAxisRow);
         DrawLeftAxis(dc, leftModulusRow);
 
-        bool haveData = _dynamicRun?.runStatus == DynamicRunStatus.Complete;
+        bool haveData = _dynamicRun?.runStatus == DynamicRunStatus.DynamicRun_Complete;
         bool includeRadix = _ephemSettings.showRadixPositions && haveData;
         DrawData(dc, plot, includeRadix);
 
@@ -600,7 +600,7 @@ public sealed class GEphemView : FrameworkElement
                 var radixDash = new DashStyle(new double[] { 4.0, 4.0 }, 0.0);
                 foreach (TChartPoint point in radixPoints.points)
                 {
-                    double value = point.positionValue(TPositionCoordinate.posTropical);
+                    double value = point.positionValue(TPositionCoordinate.PC_Long);
                     if (!PositionValid(value))
                         continue;
                     double y = YForPosition(rect, value);
@@ -618,7 +618,7 @@ public sealed class GEphemView : FrameworkElement
         {
             TChartPointDefinition pointDef = method.pointDefinitionsFrom[pIndex];
             var pointEvents = _dynamicRun?.dynGEphemEvents?.ephemEvents
-                .Where(e => e.eventType == GEphemEventType.GEphemEvent_SeriesPoint && e.itemID == pIndex && e.methodID == _dynamicMethodID)
+                .Where(e => e.eventType == GEphemEventType.GEphemEvent_Point && e.itemID == pIndex && e.methodID == _dynamicMethodID)
                 .OrderBy(e => e.julDayUT)
                 .ToList();
             if (pointEvents is { Count: > 0 })
@@ -656,12 +656,12 @@ public sealed class GEphemView : FrameworkElement
                 {
                     stc.BeginFigure(new Point(x, y), false, false);
                     beginFigure = true;
-                    AddEdgePoint(evt, pIndex, GEphemEventType.GEphemEvent_EnteredFromLeftEdge, evt.positionValue);
+                    AddEdgePoint(evt, pIndex, GEphemEventType.GEphemEvent_AxisCrossLeft, evt.positionValue);
                 }
                 else
                 {
                     if (k == pointEvents.Count - 1)
-                        AddEdgePoint(evt, pIndex, GEphemEventType.GEphemEvent_ExitToRightEdge, evt.positionValue);
+                        AddEdgePoint(evt, pIndex, GEphemEventType.GEphemEvent_AxisCrossRight, evt.positionValue);
 
                     double dy = y - prevY;
                     if (Math.Abs(dy) > rect.Height * 0.5)
@@ -671,12 +671,12 @@ public sealed class GEphemView : FrameworkElement
                         GEphemEventType edgeType;
                         if (dy > 0.0)
                         {
-                            edgeType = GEphemEventType.GEphemEvent_ExitToTopEdge;
+                            edgeType = GEphemEventType.GEphemEvent_AxisCrossRising;
                             edgePos = _modulusDegrees * (wholeRevol + 1);
                         }
                         else
                         {
-                            edgeType = GEphemEventType.GEphemEvent_EnteredFromBottomEdge;
+                            edgeType = GEphemEventType.GEphemEvent_AxisCrossFalling;
                             edgePos = _modulusDegrees * wholeRevol;
                         }
 
@@ -768,7 +768,7 @@ public sealed class GEphemView : FrameworkElement
         double fontSize = 14.0 * _fontScaleFactor;
         foreach (TDynamicEvent dynEvent in _dynamicRun.dynReportEvents.dynamicEvents)
         {
-            if (dynEvent.methodID != _dynamicMethodID || dynEvent.dynEventType != TReportEvent.TReportEvent_Aspect)
+            if (dynEvent.methodID != _dynamicMethodID || dynEvent.dynEventType != TReportEvent.Hit_ExactAsp)
                 continue;
             TAspectDefn? aspect = method.aspectSet?.aspectDefnForID(dynEvent.dynAspectID);
             if (aspect is null || aspect.Glyph == 0)
@@ -820,7 +820,7 @@ public sealed class GEphemView : FrameworkElement
         var events = new List<GEphemEvent>();
         for (int k = 0; k < radixPoints.points.Count; k++)
         {
-            double value = radixPoints.points[k].positionValue(TPositionCoordinate.posTropical);
+            double value = radixPoints.points[k].positionValue(TPositionCoordinate.PC_Long);
             if (!PositionValid(value))
                 continue;
             events.Add(new GEphemEvent
@@ -866,8 +866,8 @@ public sealed class GEphemView : FrameworkElement
 
             Rect rect = i == 0 ? leftRect with { X = leftRect.X + leftRect.Width * 0.5, Width = leftRect.Width * 0.5 } : rightRect;
             GEphemEventType eventType = i == 0
-                ? GEphemEventType.GEphemEvent_EnteredFromLeftEdge
-                : GEphemEventType.GEphemEvent_ExitToRightEdge;
+                ? GEphemEventType.GEphemEvent_AxisCrossLeft
+                : GEphemEventType.GEphemEvent_AxisCrossRight;
 
             List<GEphemEvent> events = _edgeCrossPoints
                 .Where(e => e.eventType == eventType && e.methodID == _dynamicMethodID)
@@ -917,7 +917,7 @@ public sealed class GEphemView : FrameworkElement
     private void DrawEdgeCrossPointsTopBottom(DrawingContext dc, Rect topRect, Rect bottomRect)
     {
         var edgeTimeEvents = _edgeCrossPoints
-            .Where(e => (e.eventType == GEphemEventType.GEphemEvent_EnteredFromBottomEdge || e.eventType == GEphemEventType.GEphemEvent_ExitToTopEdge) && e.methodID == _dynamicMethodID)
+            .Where(e => (e.eventType == GEphemEventType.GEphemEvent_AxisCrossFalling || e.eventType == GEphemEventType.GEphemEvent_AxisCrossRising) && e.methodID == _dynamicMethodID)
             .OrderBy(e => e.julDayUT)
             .ToList();
 
@@ -1093,7 +1093,7 @@ public sealed class GEphemView : FrameworkElement
 
     private Color ColorForPoint(TChartPointDefinition? point)
     {
-        if (point is not null && point.pointType == TChartPointType.TChartPointType_ChartPoint && Enum.IsDefined(typeof(ChartPoint), point.pointID1))
+        if (point is not null && point.pointType == TChartPointType.CP_Point && Enum.IsDefined(typeof(ChartPoint), point.pointID1))
         {
             int longInt = ColorCatalog.shared.currentPointColors.colorForPoint((ChartPoint)point.pointID1);
             return Fore(WheelColor.FromLongInt(longInt));
@@ -1169,7 +1169,7 @@ public sealed class GEphemView : FrameworkElement
             text = text,
             textColor = color,
         };
-        view.loadFont("RalreVia", fontSize, RalreVia.Rendering.FontStyle.FontStyle_Normal, alignment, FVTextAlignmentVertical.FVTextAlignmentVertical_Center);
+        view.loadFont("RalreVia", fontSize, RalreVia.Rendering.FontStyle.FontStyle_Normal, alignment, FVTextAlignmentVertical.Centre);
         view.Draw(dc, rect);
     }
 

@@ -238,7 +238,7 @@ namespace RalreVia.App.Controls {
                 return;
             }
 
-            var gridType = app.numChartsSelected >= 2 ? TGridType.Grid_SelectedChart : TGridType.Grid_SelectedChart_AndK1;
+            var gridType = app.numChartsSelected >= 2 ? TGridType.GridType_FullTwoCharts : TGridType.GridType_FullSingleChart;
 
             if (cgv == null) {
                 cgv = new ChartGridView {
@@ -395,11 +395,11 @@ namespace RalreVia.App.Controls {
                 return;
             }
 
-            if (view == _dialView && found.HotSpotType == HotSpotType.PointInRing) {
+            if (view == _dialView && found.HotSpotType == HotSpotType.Point) {
                 SetDialPointerFromPointHotSpot(found);
                 e.Handled = true;
-            } else if (found.HotSpotType == HotSpotType.PointInRing || found.HotSpotType == HotSpotType.AspectLine) {
-                if (found.HotSpotType == HotSpotType.PointInRing
+            } else if (found.HotSpotType == HotSpotType.Point || found.HotSpotType == HotSpotType.AspectLine) {
+                if (found.HotSpotType == HotSpotType.Point
                     && TryRequestChartInfoPoint(view, found)) {
                     e.Handled = true;
                     return;
@@ -417,7 +417,7 @@ namespace RalreVia.App.Controls {
             }
 
             FoundHotSpot found = view.HitTestHotSpot(e.GetPosition(view));
-            if (found.HotSpotType != HotSpotType.PointInRing
+            if (found.HotSpotType != HotSpotType.Point
                 && found.HotSpotType != HotSpotType.AspectLine) {
                 CancelPendingWheelHotSpotInfo();
                 return;
@@ -433,7 +433,7 @@ namespace RalreVia.App.Controls {
 
             CancelPendingWheelHotSpotInfo();
             DismissHintPopup();
-            if (view == _dialView && found.HotSpotType == HotSpotType.PointInRing) {
+            if (view == _dialView && found.HotSpotType == HotSpotType.Point) {
                 SetDialPointerFromPointHotSpot(found);
             }
 
@@ -519,7 +519,7 @@ namespace RalreVia.App.Controls {
             }
 
             FoundHotSpot found = _dialView.HitTestHotSpot(e.GetPosition(_dialView));
-            if (found.HotSpotType != HotSpotType.PointInRing) {
+            if (found.HotSpotType != HotSpotType.Point) {
                 return;
             }
 
@@ -536,7 +536,7 @@ namespace RalreVia.App.Controls {
             }
 
             FoundHotSpot found = _dialView.HitTestHotSpot(e.GetPosition(_dialView));
-            if (found.HotSpotType == HotSpotType.PointInRing) {
+            if (found.HotSpotType == HotSpotType.Point) {
                 SetDialPointerFromPointHotSpot(found);
                 e.Handled = true;
             }
@@ -657,7 +657,7 @@ namespace RalreVia.App.Controls {
             }
 
             switch (found.HotSpotType) {
-            case HotSpotType.PointInRing:
+            case HotSpotType.Point:
                 if (found.HotSpotIndex < view.HotSpots.PointInRingHotSpots.Count) {
                     return view.HotSpots.PointInRingHotSpots[found.HotSpotIndex].ChartIndex;
                 }
@@ -933,7 +933,7 @@ namespace RalreVia.App.Controls {
 
         private static IEnumerable<string> WheelStyleFilesFor(int chartCount, bool isDial)
         {
-            return ChartWheels.shared.wheelFilenamesOfType(isDial ? WheelType.Dial : WheelType.Regular, chartCount);
+            return ChartWheels.shared.wheelFilenamesOfType(isDial ? WheelType.WheelType_Dial : WheelType.WheelType_Wheel, chartCount);
         }
 
         private static bool WheelStyleFilenameMatchesChartCount(string name, int chartCount, bool isDial)
@@ -975,10 +975,10 @@ namespace RalreVia.App.Controls {
                 case PageTypeMainView.PageType_ChartWheel:
                 case PageTypeMainView.PageType_Dial:
                     pageOut = AGPage.pageWithType(numCharts switch {
-                        2 => PageType.ChartWheel2,
-                        3 => PageType.ChartWheel3,
-                        4 => PageType.ChartWheel4,
-                        _ => PageType.ChartWheel1
+                        2 => PageType.PageType_WheelBi,
+                        3 => PageType.PageType_WheelTri,
+                        4 => PageType.PageType_WheelQuad,
+                        _ => PageType.PageType_WheelUni
                     });
                     var wheelObject = pageOut.pageObjects.OfType<AGPageObjectWheel>().FirstOrDefault();
                     if (wheelObject != null) {
@@ -992,7 +992,7 @@ namespace RalreVia.App.Controls {
                     }
                     break;
                 case PageTypeMainView.PageType_Grid:
-                    pageOut = AGPage.pageWithType(numCharts >= 2 ? PageType.ChartGrid2 : PageType.ChartGrid1);
+                    pageOut = AGPage.pageWithType(numCharts >= 2 ? PageType.PageType_GridBi : PageType.PageType_GridUni);
                     var gridObject = pageOut.pageObjects.OfType<AGPageObjectGrid>().FirstOrDefault();
                     if (gridObject != null) {
                         if (cgv?.CustomAspectSet != null) {
@@ -1004,7 +1004,7 @@ namespace RalreVia.App.Controls {
                     return null;
             }
 
-            pageOut.setAllWheelObjectsToWheelDialType(isDial ? WheelDialType.Dial : WheelDialType.Wheel);
+            pageOut.setAllWheelObjectsToWheelDialType(isDial ? WheelDialType.WheelDial_Dial : WheelDialType.WheelDial_Wheel);
             pageOut.setAllWheelObjectsToPointerPos360(AppDefaults.shared.dialPointerPos);
 
             // all objects are the same chart set; use a copy of the current view charts.
@@ -1100,7 +1100,7 @@ namespace RalreVia.App.Controls {
 
         private static string ChartName(CalculatedChart? chart)
         {
-            return chart?.chart?.StoredChart.captionStringForItem(ChartCaptionItemType.Name) ?? "Chart";
+            return chart?.chart?.StoredChart.captionStringForItem(ChartCaptionItemType.ccName) ?? "Chart";
         }
 
         private static string AspectSetTitle(TAspectSet set)
@@ -1114,12 +1114,12 @@ namespace RalreVia.App.Controls {
         private static string ChartTypeMethodMenuName(ChartTypeMethod ctm)
         {
             return ctm switch {
-                ChartTypeMethod.Transits => "Transits",
-                ChartTypeMethod.Progressed => "Progressed",
-                ChartTypeMethod.Directed => "Directed",
-                ChartTypeMethod.ReturnIngress => "Return/Ingress",
-                ChartTypeMethod.Combined => "Combined",
-                ChartTypeMethod.Transform => "Transform",
+                ChartTypeMethod.ChartTypeMethod_Transits => "Transits",
+                ChartTypeMethod.ChartTypeMethod_Progressions => "Progressed",
+                ChartTypeMethod.ChartTypeMethod_Directions => "Directed",
+                ChartTypeMethod.ChartTypeMethod_ReturnOrIngress => "Return/Ingress",
+                ChartTypeMethod.ChartTypeMethod_Combined => "Combined",
+                ChartTypeMethod.ChartTypeMethod_Transform => "Transform",
                 _ => "Displayed",
             };
         }
@@ -1145,7 +1145,7 @@ namespace RalreVia.App.Controls {
         private void ShowWheelHotSpotInfo(ChartWheelView view, FoundHotSpot found)
         {
             switch (found.HotSpotType) {
-            case HotSpotType.PointInRing:
+            case HotSpotType.Point:
                 if (found.HotSpotIndex >= 0 && found.HotSpotIndex < view.HotSpots.PointInRingHotSpots.Count) {
                     ShowPointInfo(view, found, view.HotSpots.PointInRingHotSpots[found.HotSpotIndex]);
                 }
@@ -1161,7 +1161,7 @@ namespace RalreVia.App.Controls {
         private bool ShowWheelHotSpotInterpretation(ChartWheelView view, FoundHotSpot found)
         {
             switch (found.HotSpotType) {
-            case HotSpotType.PointInRing:
+            case HotSpotType.Point:
                 return ShowWheelPointInterpretation(view, found);
             case HotSpotType.AspectLine:
                 return ShowWheelAspectInterpretation(view, found);
@@ -1229,11 +1229,11 @@ namespace RalreVia.App.Controls {
 
             string title = string.IsNullOrWhiteSpace(point.nameFull) ? point.abbrFull : point.nameFull;
             string body;
-            if (view.PositionCoordinate == TPositionCoordinate.Topocentric) {
+            if (view.PositionCoordinate == TPositionCoordinate.PC_Azi) {
                 string azimuth = TChartPoint.angleAsText(point.positionTopocentric.Azimuth,
-                    AngleType.Azimuthal, false, false, true);
+                    AngleType.Angle_Azimith, false, false, true);
                 string altitude = TChartPoint.angleAsText(point.positionTopocentric.Altitude,
-                    AngleType.Altitude, false, false, true);
+                    AngleType.Angle_Altitude, false, false, true);
                 string longitude = point.longitudeAsTextWithSignGlyph(false, false, true);
                 body = $"Azi: {azimuth}\nAlt: {altitude}\nLong: {longitude}";
             } else {

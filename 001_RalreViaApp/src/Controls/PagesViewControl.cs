@@ -270,7 +270,7 @@ public class PagesViewControl : FrameworkElement
 			if (pageObject is AGPageObjectGrid gridPageObject)
 			{
 				var hotSpotType = gridPageObject.cgv.HitTestHotSpot(localPoint).HotSpotType;
-				if (hotSpotType == HotSpotType.GridCaption)
+				if (hotSpotType == HotSpotType.ChartCaption)
 				{
 					ClearListScrollHover();
 					if (_hoverWheelView is not null)
@@ -490,7 +490,7 @@ public class PagesViewControl : FrameworkElement
 			return false;
 		}
 
-		if (found.HotSpotType is HotSpotType.PointInRing or HotSpotType.AspectLine)
+		if (found.HotSpotType is HotSpotType.Point or HotSpotType.AspectLine)
 		{
 			ScheduleWheelHotSpotInfo(pageObject, wheelView, found);
 			return true;
@@ -503,7 +503,7 @@ public class PagesViewControl : FrameworkElement
 	{
 		var wheelView = pageObject.cwv;
 		var found = wheelView.HitTestHotSpot(localPoint);
-		if (found.HotSpotType is not (HotSpotType.PointInRing or HotSpotType.AspectLine))
+		if (found.HotSpotType is not (HotSpotType.Point or HotSpotType.AspectLine))
 		{
 			CancelPendingWheelHotSpotInfo();
 			return false;
@@ -530,7 +530,7 @@ public class PagesViewControl : FrameworkElement
 	{
 		var gridView = pageObject.cgv;
 		var found = gridView.HitTestHotSpot(localPoint);
-		if (found.HotSpotType != HotSpotType.GridCaption)
+		if (found.HotSpotType != HotSpotType.ChartCaption)
 		{
 			return false;
 		}
@@ -614,7 +614,7 @@ public class PagesViewControl : FrameworkElement
 	private void ShowWheelContextMenu(AGPageObjectWheel pageObject, Point localPoint)
 	{
 		var view = pageObject.cwv;
-		var isDial = pageObject.wheelDialType == WheelDialType.Dial;
+		var isDial = pageObject.wheelDialType == WheelDialType.WheelDial_Dial;
 
 		var menu = new ContextMenu();
 		var chartIndex = WheelChartIndexForHotSpot(view, view.HitTestHotSpot(localPoint));
@@ -700,8 +700,8 @@ public class PagesViewControl : FrameworkElement
 		var sets = TChartPointSets.shared.pointSetsDisplayed;
 		var currentIndex = TChartPointSets.shared.indexOfSelectedPointsInDisplayedPointSets(selected.customPointDefinitions);
 		var defaultHeader = currentIndex == int.MaxValue ? "Apply Default" : "Follow Default";
-		var ctm = selected.chart?.getChartTypeMethod() ?? ChartTypeMethod.ctmNatal;
-		if (ctm != ChartTypeMethod.ctmNatal)
+		var ctm = selected.chart?.getChartTypeMethod() ?? ChartTypeMethod.ChartTypeMethod_Static;
+		if (ctm != ChartTypeMethod.ChartTypeMethod_Static)
 		{
 			defaultHeader += $" ({ChartTypeMethodMenuName(ctm)})";
 		}
@@ -834,7 +834,7 @@ public class PagesViewControl : FrameworkElement
 		}
 		return found.HotSpotType switch
 		{
-			HotSpotType.PointInRing when found.HotSpotIndex < view.HotSpots.PointInRingHotSpots.Count =>
+			HotSpotType.Point when found.HotSpotIndex < view.HotSpots.PointInRingHotSpots.Count =>
 				view.HotSpots.PointInRingHotSpots[found.HotSpotIndex].ChartIndex,
 			HotSpotType.ChartRing when found.HotSpotIndex < view.HotSpots.ChartRingHotSpots.Count =>
 				view.HotSpots.ChartRingHotSpots[found.HotSpotIndex].ChartIndex,
@@ -922,7 +922,7 @@ public class PagesViewControl : FrameworkElement
 
 	private static string ChartName(CalculatedChart? chart)
 	{
-		return chart?.chart?.StoredChart.captionStringForItem(ChartCaptionItemType.fullName) ?? "Chart";
+		return chart?.chart?.StoredChart.captionStringForItem(ChartCaptionItemType.ccName) ?? "Chart";
 	}
 
 	private static string AspectSetTitle(TAspectSet set)
@@ -932,18 +932,18 @@ public class PagesViewControl : FrameworkElement
 
 	private static string ChartTypeMethodMenuName(ChartTypeMethod ctm) => ctm switch
 	{
-		ChartTypeMethod.ctmTransitAsInput => "Transits",
-		ChartTypeMethod.ctmProgressedAsInput => "Progressed",
-		ChartTypeMethod.ctmDirectedAsInput => "Directed",
-		ChartTypeMethod.ctmReturnAsInput => "Return/Ingress",
-		ChartTypeMethod.ctmCombinedAsInput => "Combined",
-		ChartTypeMethod.ctmTransformAsOne => "Transform",
+		ChartTypeMethod.ChartTypeMethod_Transits => "Transits",
+		ChartTypeMethod.ChartTypeMethod_Progressions => "Progressed",
+		ChartTypeMethod.ChartTypeMethod_Directions => "Directed",
+		ChartTypeMethod.ChartTypeMethod_ReturnOrIngress => "Return/Ingress",
+		ChartTypeMethod.ChartTypeMethod_Combined => "Combined",
+		ChartTypeMethod.ChartTypeMethod_Transform => "Transform",
 		_ => "Displayed"
 	};
 
 	private static IEnumerable<string> WheelStyleFilesFor(int chartCount, bool isDial)
 	{
-		return ChartWheels.shared.wheelFilenamesOfType(isDial ? WheelType.dial : WheelType.wheel, chartCount);
+		return ChartWheels.shared.wheelFilenamesOfType(isDial ? WheelType.WheelType_Dial : WheelType.WheelType_Wheel, chartCount);
 	}
 
 	private static bool WheelStyleFilenameMatchesChartCount(string name, int chartCount, bool isDial)
@@ -974,7 +974,7 @@ public class PagesViewControl : FrameworkElement
 	{
 		switch (found.HotSpotType)
 		{
-			case HotSpotType.PointInRing:
+			case HotSpotType.Point:
 				if (found.HotSpotIndex >= 0 && found.HotSpotIndex < view.HotSpots.PointInRingHotSpots.Count)
 				{
 					ShowPointInfo(pageObject, view, found, view.HotSpots.PointInRingHotSpots[found.HotSpotIndex]);
@@ -993,7 +993,7 @@ public class PagesViewControl : FrameworkElement
 	{
 		return found.HotSpotType switch
 		{
-			HotSpotType.PointInRing => ShowWheelPointInterpretation(view, found),
+			HotSpotType.Point => ShowWheelPointInterpretation(view, found),
 			HotSpotType.AspectLine => ShowWheelAspectInterpretation(pageObject, view, found),
 			_ => false
 		};
@@ -1128,10 +1128,10 @@ public class PagesViewControl : FrameworkElement
 		}
 		var title = string.IsNullOrWhiteSpace(point.nameFull) ? point.abbrFull : point.nameFull;
 		string body;
-		if (view.PositionCoordinate == TPositionCoordinate.poAzimAlt)
+		if (view.PositionCoordinate == TPositionCoordinate.PC_Azi)
 		{
-			var azimuth = TChartPoint.angleAsText(point.positionTopocentric.Azimuth, AngleType.atAzimuth, false, false, true);
-			var altitude = TChartPoint.angleAsText(point.positionTopocentric.Altitude, AngleType.atLatitude, false, false, true);
+			var azimuth = TChartPoint.angleAsText(point.positionTopocentric.Azimuth, AngleType.Angle_Azimith, false, false, true);
+			var altitude = TChartPoint.angleAsText(point.positionTopocentric.Altitude, AngleType.Angle_Altitude, false, false, true);
 			var longitude = point.longitudeAsTextWithSignGlyph(false, false, true);
 			body = $"Azi: {azimuth}\nAlt: {altitude}\nLong: {longitude}";
 		}

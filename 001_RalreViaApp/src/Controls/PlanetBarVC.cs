@@ -75,7 +75,7 @@ public sealed class PlanetBarVC : UserControl
         for (var i = 1; i <= 12; i++)
         {
             var point = (ChartPoint)i;
-            if (point is not (ChartPoint.SUN or ChartPoint.MOON or ChartPoint.MERCURY or ChartPoint.VENUS or ChartPoint.MARS or ChartPoint.JUPITER or ChartPoint.SATURN or ChartPoint.URANUS or ChartPoint.NEPTUNE or ChartPoint.PLUTO))
+            if (point is not (ChartPoint.Sun or ChartPoint.Moon or ChartPoint.Mercury or ChartPoint.Venus or ChartPoint.Mars or ChartPoint.Jupiter or ChartPoint.Saturn or ChartPoint.Uranus or ChartPoint.Neptune or ChartPoint.Pluto))
             {
                 continue;
             }
@@ -113,7 +113,7 @@ public sealed class PlanetBarVC : UserControl
         for (var i = 1; i <= 12; i++)
         {
             var point = (ChartPoint)i;
-            if (point is not (ChartPoint.SUN or ChartPoint.MOON or ChartPoint.MERCURY or ChartPoint.VENUS or ChartPoint.MARS or ChartPoint.JUPITER or ChartPoint.SATURN or ChartPoint.URANUS or ChartPoint.NEPTUNE or ChartPoint.PLUTO))
+            if (point is not (ChartPoint.Sun or ChartPoint.Moon or ChartPoint.Mercury or ChartPoint.Venus or ChartPoint.Mars or ChartPoint.Jupiter or ChartPoint.Saturn or ChartPoint.Uranus or ChartPoint.Neptune or ChartPoint.Pluto))
             {
                 continue;
             }
@@ -151,7 +151,7 @@ public sealed class PlanetBarVC : UserControl
         var font = new AstroGlyphTextBlock
         {
             FontSize = 12,
-            GlyphFontStyle = RalreVia.Rendering.FontStyle.PlainText,
+            GlyphFontStyle = RalreVia.Rendering.FontStyle.FontStyle_Normal,
             TextAlignment = TextAlignment.Center,
             VerticalAlignment = VerticalAlignment.Stretch,
             HorizontalAlignment = HorizontalAlignment.Stretch
@@ -200,10 +200,10 @@ public sealed class PlanetBarVC : UserControl
         {
             var barItem = _planetBarItems[i];
             var point = points[i];
-            var lon = point.positionValue(TPositionCoordinate.Longitude);
-            var isRetro = point.speedValue(TPositionCoordinate.Longitude) < 0;
+            var lon = point.positionValue(TPositionCoordinate.PC_Long);
+            var isRetro = point.speedValue(TPositionCoordinate.PC_Long) < 0;
 
-            var text = $"{point.getGlyphFull()} {RalreVia.Common.Planets.TChartPoint.angleAsText(lon, RalreVia.Common.AngleType.Longitude, true, true, false)}";
+            var text = $"{point.getGlyphFull()} {RalreVia.Common.Planets.TChartPoint.angleAsText(lon, RalreVia.Common.AngleType.Angle_Longitude, true, true, false)}";
             if (isRetro)
             {
                 text += RalreVia.Common.GlyphHelper.StringFromGlyphAsChar(137);
@@ -370,16 +370,16 @@ public sealed class PlanetBarItem : RalreVia.Common.Dynamic.IDynamicRunProgressU
         }
 
         var directionText =
-            point.speedStatus == RalreVia.Common.Planets.TChartPointSpeedStatus.DirectFast ? "Direct (Fast)" :
-            point.speedStatus == RalreVia.Common.Planets.TChartPointSpeedStatus.DirectSlow ? "Direct (Slow)" :
-            point.speedStatus == RalreVia.Common.Planets.TChartPointSpeedStatus.StationD ? "Station (D)" :
-            point.speedStatus == RalreVia.Common.Planets.TChartPointSpeedStatus.StationR ? "Station (R)" :
-            point.speedStatus == RalreVia.Common.Planets.TChartPointSpeedStatus.Retrograde ? "Retrograde" :
+            point.speedStatus == RalreVia.Common.Planets.TChartPointSpeedStatus.SpeedStatus_Fast ? "Direct (Fast)" :
+            point.speedStatus == RalreVia.Common.Planets.TChartPointSpeedStatus.SpeedStatus_Slow ? "Direct (Slow)" :
+            point.speedStatus == RalreVia.Common.Planets.TChartPointSpeedStatus.SpeedStatus_StationaryDirect ? "Station (D)" :
+            point.speedStatus == RalreVia.Common.Planets.TChartPointSpeedStatus.SpeedStatus_StationaryRetro ? "Station (R)" :
+            point.speedStatus == RalreVia.Common.Planets.TChartPointSpeedStatus.SpeedStatus_Retrograde ? "Retrograde" :
             "Direct";
 
         var angleText = RalreVia.Common.Planets.TChartPoint.angleAsText(
-            point.positionValue(RalreVia.Common.Planets.TPositionCoordinate.Longitude),
-            RalreVia.Common.AngleType.Longitude,
+            point.positionValue(RalreVia.Common.Planets.TPositionCoordinate.PC_Long),
+            RalreVia.Common.AngleType.Angle_Longitude,
             false,
             true,
             false);
@@ -397,13 +397,13 @@ public sealed class PlanetBarItem : RalreVia.Common.Dynamic.IDynamicRunProgressU
             {
                 if (dynEvent.julDayUT < JDNow)
                 {
-                    if (dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.Ingress ||
-                        dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.RetrogradeStarts)
+                    if (dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.Hit_SignIngress ||
+                        dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.Hit_SignEgress)
                     {
                         nPrevious = dynEvent;
                     }
-                    else if (dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.EnterStation ||
-                             dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.LeaveStation)
+                    else if (dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.Hit_StationRetro ||
+                             dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.Hit_StationDirect)
                     {
                         sPrevious = dynEvent;
                     }
@@ -412,16 +412,16 @@ public sealed class PlanetBarItem : RalreVia.Common.Dynamic.IDynamicRunProgressU
                 }
 
                 if (nNext == null &&
-                    (dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.Ingress ||
-                     dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.RetrogradeStarts))
+                    (dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.Hit_SignIngress ||
+                     dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.Hit_SignEgress))
                 {
                     nNext = dynEvent;
                     continue;
                 }
 
                 if (sNext == null &&
-                    (dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.EnterStation ||
-                     dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.LeaveStation))
+                    (dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.Hit_StationRetro ||
+                     dynEvent.dynEventType == RalreVia.Common.Dynamic.TReportEvent.Hit_StationDirect))
                 {
                     sNext = dynEvent;
                 }
@@ -457,11 +457,11 @@ public sealed class PlanetBarItem : RalreVia.Common.Dynamic.IDynamicRunProgressU
         eventListColumns.eventListColumnDefinitions.Clear();
         eventListColumns.eventListLocations.Clear();
         eventListColumns.eventListLocations.Add(RalreVia.Common.Dynamic.TEventListLocation.eventListLocationForUT());
-        eventListColumns.eventListColumnDefinitions.Add(new RalreVia.Common.Dynamic.TEventListColumnDef { columnType = RalreVia.Common.Dynamic.TEventListColumnType.EventName, columnAlignment = RalreVia.Common.Dynamic.NSTextAlignment.Center, PID = 0, WidthRatio = 1 });
-        eventListColumns.eventListColumnDefinitions.Add(new RalreVia.Common.Dynamic.TEventListColumnDef { columnType = RalreVia.Common.Dynamic.TEventListColumnType.DateTime, columnAlignment = RalreVia.Common.Dynamic.NSTextAlignment.Center, PID = 0, WidthRatio = 1 });
-        eventListColumns.eventListColumnDefinitions.Add(new RalreVia.Common.Dynamic.TEventListColumnDef { columnType = RalreVia.Common.Dynamic.TEventListColumnType.JulDayUT, columnAlignment = RalreVia.Common.Dynamic.NSTextAlignment.Center, PID = 0, WidthRatio = 1 });
-        eventListColumns.eventListColumnDefinitions.Add(new RalreVia.Common.Dynamic.TEventListColumnDef { columnType = RalreVia.Common.Dynamic.TEventListColumnType.DateTime, columnAlignment = RalreVia.Common.Dynamic.NSTextAlignment.Center, PID = 1, WidthRatio = 1 });
-        eventListColumns.eventListColumnDefinitions.Add(new RalreVia.Common.Dynamic.TEventListColumnDef { columnType = RalreVia.Common.Dynamic.TEventListColumnType.Speed, columnAlignment = RalreVia.Common.Dynamic.NSTextAlignment.Center, PID = 1, WidthRatio = 1 });
+        eventListColumns.eventListColumnDefinitions.Add(new RalreVia.Common.Dynamic.TEventListColumnDef { columnType = RalreVia.Common.Dynamic.TEventListColumnType.elct_ReportEventName, columnAlignment = RalreVia.Common.Dynamic.NSTextAlignment.Center, PID = 0, WidthRatio = 1 });
+        eventListColumns.eventListColumnDefinitions.Add(new RalreVia.Common.Dynamic.TEventListColumnDef { columnType = RalreVia.Common.Dynamic.TEventListColumnType.elct_Date, columnAlignment = RalreVia.Common.Dynamic.NSTextAlignment.Center, PID = 0, WidthRatio = 1 });
+        eventListColumns.eventListColumnDefinitions.Add(new RalreVia.Common.Dynamic.TEventListColumnDef { columnType = RalreVia.Common.Dynamic.TEventListColumnType.elct_Time, columnAlignment = RalreVia.Common.Dynamic.NSTextAlignment.Center, PID = 0, WidthRatio = 1 });
+        eventListColumns.eventListColumnDefinitions.Add(new RalreVia.Common.Dynamic.TEventListColumnDef { columnType = RalreVia.Common.Dynamic.TEventListColumnType.elct_Date, columnAlignment = RalreVia.Common.Dynamic.NSTextAlignment.Center, PID = 1, WidthRatio = 1 });
+        eventListColumns.eventListColumnDefinitions.Add(new RalreVia.Common.Dynamic.TEventListColumnDef { columnType = RalreVia.Common.Dynamic.TEventListColumnType.elct_Speed, columnAlignment = RalreVia.Common.Dynamic.NSTextAlignment.Center, PID = 1, WidthRatio = 1 });
     }
 
     private RalreVia.Common.Dynamic.DynReportJob setupJob()
@@ -472,38 +472,38 @@ public sealed class PlanetBarItem : RalreVia.Common.Dynamic.IDynamicRunProgressU
         mysel.pointDefinitionsFrom.Add(RalreVia.Common.Planets.TChartPointDefinition.AsPoint((int)planet));
 
         var ts = new RalreVia.Common.Dynamic.TimeSpan();
-        if (planet == RalreVia.Common.Planets.ChartPoint.SUN)
+        if (planet == RalreVia.Common.Planets.ChartPoint.Sun)
         {
             ts.duration = 8;
-            ts.durationUnits = RalreVia.Common.Dynamic.TDurationUnits.Months;
+            ts.durationUnits = RalreVia.Common.Dynamic.TDurationUnits.DU_Months;
             ts.gotoStartOf = false;
-            ts.startOfUnit = RalreVia.Common.Dynamic.TTimeAdjustUnits.Hour;
+            ts.startOfUnit = RalreVia.Common.Dynamic.TTimeAdjustUnits.TA_Days;
             ts.thenAdjust = true;
             ts.adjustAmount = -4;
-            ts.adjustUnits = RalreVia.Common.Dynamic.TTimeAdjustUnits.Hour;
+            ts.adjustUnits = RalreVia.Common.Dynamic.TTimeAdjustUnits.TA_Months;
         }
-        else if (planet == RalreVia.Common.Planets.ChartPoint.MOON ||
-                 planet == RalreVia.Common.Planets.ChartPoint.MERCURY ||
-                 planet == RalreVia.Common.Planets.ChartPoint.VENUS ||
-                 planet == RalreVia.Common.Planets.ChartPoint.MARS)
+        else if (planet == RalreVia.Common.Planets.ChartPoint.Moon ||
+                 planet == RalreVia.Common.Planets.ChartPoint.Mercury ||
+                 planet == RalreVia.Common.Planets.ChartPoint.Venus ||
+                 planet == RalreVia.Common.Planets.ChartPoint.Mars)
         {
-            ts.duration = 4;
-            ts.durationUnits = RalreVia.Common.Dynamic.TDurationUnits.Weeks;
+            ts.duration = 28;
+            ts.durationUnits = RalreVia.Common.Dynamic.TDurationUnits.DU_Days;
             ts.gotoStartOf = false;
-            ts.startOfUnit = RalreVia.Common.Dynamic.TTimeAdjustUnits.Hour;
+            ts.startOfUnit = RalreVia.Common.Dynamic.TTimeAdjustUnits.TA_Days;
             ts.thenAdjust = true;
             ts.adjustAmount = -2;
-            ts.adjustUnits = RalreVia.Common.Dynamic.TTimeAdjustUnits.Day;
+            ts.adjustUnits = RalreVia.Common.Dynamic.TTimeAdjustUnits.TA_Days;
         }
         else
         {
-            ts.duration = 24;
-            ts.durationUnits = RalreVia.Common.Dynamic.TDurationUnits.Weeks;
+            ts.duration = 168;
+            ts.durationUnits = RalreVia.Common.Dynamic.TDurationUnits.DU_Days;
             ts.gotoStartOf = false;
-            ts.startOfUnit = RalreVia.Common.Dynamic.TTimeAdjustUnits.Hour;
+            ts.startOfUnit = RalreVia.Common.Dynamic.TTimeAdjustUnits.TA_Days;
             ts.thenAdjust = true;
             ts.adjustAmount = -12;
-            ts.adjustUnits = RalreVia.Common.Dynamic.TTimeAdjustUnits.Day;
+            ts.adjustUnits = RalreVia.Common.Dynamic.TTimeAdjustUnits.TA_Days;
         }
 
         return new RalreVia.Common.Dynamic.DynReportJob("PlanetBarItem", "", ts, new List<RalreVia.Common.Dynamic.DynMethodSelection> { mysel });
@@ -523,7 +523,7 @@ public sealed class PlanetBarItem : RalreVia.Common.Dynamic.IDynamicRunProgressU
         dynamicRun = new RalreVia.Common.Dynamic.DynamicRun(this);
         dynamicRun.setupWithJob(job, calculatedChart, place);
         dynamicRun.dynReportRun!.dynReportJob.timeSpan.specifiedDateTime = DateTime.Now;
-        dynamicRun.dynReportRun.dynReportJob.timeSpan.baseDateType = RalreVia.Common.Dynamic.TimeSpanBaseDateType.Specified;
+        dynamicRun.dynReportRun.dynReportJob.timeSpan.baseDateType = RalreVia.Common.Dynamic.TimeSpanBaseDateType.TimeSpanBaseDate_UseSpecifiedDate;
         if (eventListColumns != null)
         {
             eventListColumns.eventListLocations.Clear();
@@ -533,7 +533,7 @@ public sealed class PlanetBarItem : RalreVia.Common.Dynamic.IDynamicRunProgressU
         abortDynamicRun = false;
         reportIsRunning = true;
         dynamicRun.runListing();
-        dynamicRun.dynReportEvents?.setSortOrder(RalreVia.Common.Dynamic.TSortOrder.Date, eventListColumns);
+        dynamicRun.dynReportEvents?.setSortOrder(RalreVia.Common.Dynamic.TSortOrder.Sort_Date, eventListColumns);
         dynReportLastRunDate = DateTime.Now;
         reportIsRunning = false;
     }

@@ -84,33 +84,33 @@ public sealed class PlanetInfoVC : UserControl, IDynamicRunProgressUpdateProtoco
         {
             case 1:
                 period.duration = 8;
-                period.durationUnits = TDurationUnits.TimeSpanDurationUnits_Days;
+                period.durationUnits = TDurationUnits.DU_Days;
                 period.gotoStartOf = false;
-                period.startOfUnit = TTimeAdjustUnits.TimeAdjustUnits_Day;
+                period.startOfUnit = TTimeAdjustUnits.TA_Days;
                 period.thenAdjust = true;
                 period.adjustAmount = -4;
-                period.adjustUnits = TTimeAdjustUnits.TimeAdjustUnits_Day;
+                period.adjustUnits = TTimeAdjustUnits.TA_Days;
                 break;
             case 3:
             case 5:
             case 6:
             case 7:
                 period.duration = 4;
-                period.durationUnits = TDurationUnits.TimeSpanDurationUnits_Months;
+                period.durationUnits = TDurationUnits.DU_Months;
                 period.gotoStartOf = false;
-                period.startOfUnit = TTimeAdjustUnits.TimeAdjustUnits_Day;
+                period.startOfUnit = TTimeAdjustUnits.TA_Days;
                 period.thenAdjust = true;
                 period.adjustAmount = -2;
-                period.adjustUnits = TTimeAdjustUnits.TimeAdjustUnits_Month;
+                period.adjustUnits = TTimeAdjustUnits.TA_Months;
                 break;
             default:
                 period.duration = 24;
-                period.durationUnits = TDurationUnits.TimeSpanDurationUnits_Months;
+                period.durationUnits = TDurationUnits.DU_Months;
                 period.gotoStartOf = false;
-                period.startOfUnit = TTimeAdjustUnits.TimeAdjustUnits_Day;
+                period.startOfUnit = TTimeAdjustUnits.TA_Days;
                 period.thenAdjust = true;
                 period.adjustAmount = -12;
-                period.adjustUnits = TTimeAdjustUnits.TimeAdjustUnits_Month;
+                period.adjustUnits = TTimeAdjustUnits.TA_Months;
                 break;
         }
 
@@ -124,11 +124,11 @@ public sealed class PlanetInfoVC : UserControl, IDynamicRunProgressUpdateProtoco
         _eventListColumns.eventListLocations.Clear();
         _eventListColumns.eventListLocations.Add(TEventListLocation.eventListLocationForUT());
 
-        agg(TEventListColumnType.DLC_TABLE_PARALLEL_CIRCSHORT, NSTextAlignment.Center, 0, 0.50f);
-        agg(TEventListColumnType.DLC_TABLE_POINT_GLYPH, NSTextAlignment.Center, 0, 0.32f);
-        agg(TEventListColumnType.DLC_TABLE_METHOD_NAME, NSTextAlignment.Center, 0, 0.32f);
-        agg(TEventListColumnType.DLC_TABLE_POINT_GLYPH, NSTextAlignment.Center, 1, 0.32f);
-        agg(TEventListColumnType.DLC_TABLE_SPAN_FROMNOW, NSTextAlignment.Center, 1, 1.0f);
+        agg(TEventListColumnType.elct_MethodFromTypeAbbr, NSTextAlignment.Center, 0, 0.50f);
+        agg(TEventListColumnType.elct_PointGlyph, NSTextAlignment.Center, 0, 0.32f);
+        agg(TEventListColumnType.elct_AspectGlyph, NSTextAlignment.Center, 0, 0.32f);
+        agg(TEventListColumnType.elct_PointGlyph, NSTextAlignment.Center, 1, 0.32f);
+        agg(TEventListColumnType.elct_Date, NSTextAlignment.Center, 1, 1.0f);
     }
 
     private void runSelectedDynamicJob()
@@ -140,7 +140,7 @@ public sealed class PlanetInfoVC : UserControl, IDynamicRunProgressUpdateProtoco
         _dynamicRun = new DynamicRun(this);
         _dynamicRun.setupWithJob(setupJob(), baseDynChart, place);
         _dynamicRun.dynReportRun!.dynReportJob!.timeSpan!.specifiedDateTime = DateTime.Now;
-        _dynamicRun.dynReportRun.dynReportJob.timeSpan.baseDateType = TimeSpanBaseDateType.SpecifiedBase;
+        _dynamicRun.dynReportRun.dynReportJob.timeSpan.baseDateType = TimeSpanBaseDateType.TimeSpanBaseDate_UseSpecifiedDate;
         if (_eventListColumns is not null)
         {
             _eventListColumns.eventListLocations.Clear();
@@ -148,7 +148,7 @@ public sealed class PlanetInfoVC : UserControl, IDynamicRunProgressUpdateProtoco
         }
         _abortRun = false;
         _dynamicRun.runListing();
-        _dynamicRun.dynReportEvents?.setSortOrder(TSortOrder.TSortOrder_JDUT1, _eventListColumns);
+        _dynamicRun.dynReportEvents?.setSortOrder(TSortOrder.Sort_Date, _eventListColumns);
     }
 
     private void ReloadTable()
@@ -195,11 +195,11 @@ public sealed class PlanetInfoVC : UserControl, IDynamicRunProgressUpdateProtoco
         foreach (var ratio in new[] { 0.55, 0.36, 0.36, 0.36, 1.00, 0.55 })
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(ratio, GridUnitType.Star) });
 
-        AddCell(row, ColumnText(TEventListColumnType.DLC_TABLE_PARALLEL_CIRCSHORT, 0, dynEvent), 0, false);
-        AddCell(row, ColumnText(TEventListColumnType.DLC_TABLE_POINT_GLYPH, 0, dynEvent), 1, true);
-        AddCell(row, ColumnText(TEventListColumnType.DLC_TABLE_METHOD_NAME, 0, dynEvent), 2, true);
-        AddCell(row, ColumnText(TEventListColumnType.DLC_TABLE_POINT_GLYPH, 1, dynEvent), 3, true);
-        AddCell(row, ColumnText(TEventListColumnType.DLC_TABLE_SPAN_FROMNOW, 1, dynEvent), 4, false);
+        AddCell(row, ColumnText(TEventListColumnType.elct_MethodFromTypeAbbr, 0, dynEvent), 0, false);
+        AddCell(row, ColumnText(TEventListColumnType.elct_PointGlyph, 0, dynEvent), 1, true);
+        AddCell(row, ColumnText(TEventListColumnType.elct_AspectGlyph, 0, dynEvent), 2, true);
+        AddCell(row, ColumnText(TEventListColumnType.elct_PointGlyph, 1, dynEvent), 3, true);
+        AddCell(row, ColumnText(TEventListColumnType.elct_Date, 1, dynEvent), 4, false);
         AddCell(row, DurationString(dynEvent.julDayUT - ETEventDetails.jdFromDateTimeUtc(DateTime.UtcNow)), 5, false);
         row.MouseLeftButtonUp += (_, _) =>
         {

@@ -989,7 +989,7 @@ public sealed class AstroMapOverlayControl : FrameworkElement
             textColor = color
         };
         var glyphSize = text.Length <= 1 ? 13.3 : 6.65;
-        fontView.loadFont("RalreVia", glyphSize, RalreVia.Rendering.FontStyle.NORMAL, TextAlignment.Center, FVTextAlignmentVertical.Middle);
+        fontView.loadFont("RalreVia", glyphSize, RalreVia.Rendering.FontStyle.FontStyle_Normal, TextAlignment.Center, FVTextAlignmentVertical.Centre);
         fontView.Draw(dc, rect);
     }
 

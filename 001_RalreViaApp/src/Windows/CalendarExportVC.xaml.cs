@@ -84,7 +84,7 @@ namespace RalreVia.App.Windows
 
             switch (this.CurrentTitleType())
             {
-                case CalendarEventTitleType.Full:
+                case CalendarEventTitleType.FullNames:
                     this.TitleTextBox.IsEnabled = false;
                     this.TitleTextBox.Text = "e.g. Neptune Square Moon";
                     break;

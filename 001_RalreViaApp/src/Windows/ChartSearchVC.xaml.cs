@@ -49,14 +49,14 @@ namespace RalreVia.App.Windows
 
         private ChartSearchType chartSearchType
         {
-            get => (BtnAstro.IsChecked ?? false) ? ChartSearchType.Astro : ChartSearchType.Standard;
+            get => (BtnAstro.IsChecked ?? false) ? ChartSearchType.ChartSearchType_Astro : ChartSearchType.ChartSearchType_Details;
             set
             {
                 isSwitchingTabs = true;
-                BtnDetails.IsChecked = value == ChartSearchType.Standard;
-                BtnAstro.IsChecked = value == ChartSearchType.Astro;
-                TabViewDetails.Visibility = value == ChartSearchType.Standard ? Visibility.Visible : Visibility.Collapsed;
-                TabViewAstro.Visibility = value == ChartSearchType.Astro ? Visibility.Visible : Visibility.Collapsed;
+                BtnDetails.IsChecked = value == ChartSearchType.ChartSearchType_Details;
+                BtnAstro.IsChecked = value == ChartSearchType.ChartSearchType_Astro;
+                TabViewDetails.Visibility = value == ChartSearchType.ChartSearchType_Details ? Visibility.Visible : Visibility.Collapsed;
+                TabViewAstro.Visibility = value == ChartSearchType.ChartSearchType_Astro ? Visibility.Visible : Visibility.Collapsed;
                 AppDefaults.shared.chartSearchType = (int)value;
                 AppDefaults.shared.SaveDebounced();
                 isSwitchingTabs = false;
@@ -360,7 +360,7 @@ namespace RalreVia.App.Windows
                     if (field.Text.Length > 0)
                     {
                         var place = new ETPlace();
-                        place.setFromLatLongString(field.Text, LatLongType.Lat);
+                        place.setFromLatLongString(field.Text, LatLongType.LatLong_Latitude);
                         field.Text = place.latAsString();
                     }
                     break;
@@ -370,7 +370,7 @@ namespace RalreVia.App.Windows
                     if (field.Text.Length > 0)
                     {
                         var place = new ETPlace();
-                        place.setFromLatLongString(field.Text, LatLongType.Lon);
+                        place.setFromLatLongString(field.Text, LatLongType.LatLong_Longitude);
                         field.Text = place.longAsString();
                     }
                     break;
@@ -385,7 +385,7 @@ namespace RalreVia.App.Windows
             }
 
             var place = new ETPlace();
-            place.setFromLatLongString(value, LatLongType.Lat);
+            place.setFromLatLongString(value, LatLongType.LatLong_Latitude);
             return place.Lati;
         }
 
@@ -402,7 +402,7 @@ namespace RalreVia.App.Windows
             }
 
             var place = new ETPlace();
-            place.setFromLatLongString(value, LatLongType.Lon);
+            place.setFromLatLongString(value, LatLongType.LatLong_Longitude);
             return place.Longi;
         }
 
@@ -438,9 +438,9 @@ namespace RalreVia.App.Windows
             suppressUpdate = true;
             ChartGenericSearchCriterion criterion = searchCriteriaGroup.criterionAtIndex(index);
 
-            if (criterion.searchType == ChartSearchType.Standard)
+            if (criterion.searchType == ChartSearchType.ChartSearchType_Details)
             {
-                chartSearchType = ChartSearchType.Standard;
+                chartSearchType = ChartSearchType.ChartSearchType_Details;
                 detailsCriterion = (ChartDetailsSearchCriterion)criterion;
 
                 detailsSearchType = (ChartDetailsSearchCriterionType)criterion.criterionType;
@@ -448,30 +448,30 @@ namespace RalreVia.App.Windows
 
                 switch (detailsSearchType)
                 {
-                    case ChartDetailsSearchCriterionType.Name:
+                    case ChartDetailsSearchCriterionType.ChartDetailsCriterion_Name:
                         TextNameString.Text = criterion.searchParameters[0]?.ToString() ?? "";
                         break;
 
-                    case ChartDetailsSearchCriterionType.Date:
+                    case ChartDetailsSearchCriterionType.ChartDetailsCriterion_Date:
                         TextFromDate.Text = ((ETDateTime)criterion.searchParameters[0]).dateAsString();
                         TextToDate.Text = ((ETDateTime)criterion.searchParameters[1]).dateAsString();
                         break;
 
-                    case ChartDetailsSearchCriterionType.Places:
+                    case ChartDetailsSearchCriterionType.ChartDetailsCriterion_Place:
                         TextPlaceString.Text = criterion.searchParameters[0]?.ToString() ?? "";
                         break;
 
-                    case ChartDetailsSearchCriterionType.Latitude:
+                    case ChartDetailsSearchCriterionType.ChartDetailsCriterion_Lat:
                         TextFromLat.Text = geoLatToString(Convert.ToDouble(criterion.searchParameters[0]));
                         TextToLat.Text = geoLatToString(Convert.ToDouble(criterion.searchParameters[1]));
                         break;
 
-                    case ChartDetailsSearchCriterionType.Longitude:
+                    case ChartDetailsSearchCriterionType.ChartDetailsCriterion_Lon:
                         TextFromLon.Text = geoLonToString(Convert.ToDouble(criterion.searchParameters[0]));
                         TextToLon.Text = geoLonToString(Convert.ToDouble(criterion.searchParameters[1]));
                         break;
 
-                    case ChartDetailsSearchCriterionType.Type:
+                    case ChartDetailsSearchCriterionType.ChartDetailsCriterion_Type:
                         var selectedTypes =
                             ((IEnumerable<int>)criterion.searchParameters[0]).ToHashSet();
                         foreach (var box in StackChartTypes.Children.OfType<CheckBox>())
@@ -480,14 +480,14 @@ namespace RalreVia.App.Windows
                         }
                         break;
 
-                    case ChartDetailsSearchCriterionType.Comments:
+                    case ChartDetailsSearchCriterionType.ChartDetailsCriterion_Comments:
                         TextCommentsString.Text = criterion.searchParameters[0]?.ToString() ?? "";
                         break;
                 }
             }
             else
             {
-                chartSearchType = ChartSearchType.Astro;
+                chartSearchType = ChartSearchType.ChartSearchType_Astro;
                 astroCriterion = (ChartAstroSearchCriterion)criterion;
 
                 astroSearchType = (ChartAstroSearchCriterionType)criterion.criterionType;
@@ -495,23 +495,23 @@ namespace RalreVia.App.Windows
 
                 switch (astroSearchType)
                 {
-                    case ChartAstroSearchCriterionType.Sign:
+                    case ChartAstroSearchCriterionType.ChartAstroCriterion_Placement_Sign:
                         SelectComboByValue(PopupPointsForSigns, indexOfPointDef((TChartPointDefinition)criterion.searchParameters[0]));
                         SelectComboByValue(PopupSigns, Convert.ToInt32(criterion.searchParameters[1]));
                         break;
 
-                    case ChartAstroSearchCriterionType.House:
+                    case ChartAstroSearchCriterionType.ChartAstroCriterion_Placement_House:
                         SelectComboByValue(PopupPointsForHouses, indexOfPointDef((TChartPointDefinition)criterion.searchParameters[0]));
                         SelectComboByValue(PopupHouses, Convert.ToInt32(criterion.searchParameters[1]));
                         break;
 
-                    case ChartAstroSearchCriterionType.Aspect:
+                    case ChartAstroSearchCriterionType.ChartAstroCriterion_Aspect:
                         SelectComboByValue(PopupPoint1ForAspects, indexOfPointDef((TChartPointDefinition)criterion.searchParameters[0]));
                         PopupAspects.SelectedIndex = indexOfAspectDef((TAspectDefn)criterion.searchParameters[1]);
                         SelectComboByValue(PopupPoint2ForAspects, indexOfPointDef((TChartPointDefinition)criterion.searchParameters[2]));
                         break;
 
-                    case ChartAstroSearchCriterionType.Speed:
+                    case ChartAstroSearchCriterionType.ChartAstroCriterion_Speed_Category:
                         SelectComboByValue(PopupPointsForSpeed, indexOfPointDef((TChartPointDefinition)criterion.searchParameters[0]));
                         SelectComboByValue(PopupSpeed, Convert.ToInt32(criterion.searchParameters[1]));
                         break;
@@ -528,47 +528,47 @@ namespace RalreVia.App.Windows
         {
             switch (chartSearchType)
             {
-                case ChartSearchType.Standard:
+                case ChartSearchType.ChartSearchType_Details:
                     return detailsSearchType switch
                     {
-                        ChartDetailsSearchCriterionType.Name =>
+                        ChartDetailsSearchCriterionType.ChartDetailsCriterion_Name =>
                             BuildDetailsStringCriterion(TextNameString.Text, "chartSearchName"),
 
-                        ChartDetailsSearchCriterionType.Places =>
+                        ChartDetailsSearchCriterionType.ChartDetailsCriterion_Place =>
                             BuildDetailsStringCriterion(TextPlaceString.Text, "chartSearchPlace"),
 
-                        ChartDetailsSearchCriterionType.Comments =>
+                        ChartDetailsSearchCriterionType.ChartDetailsCriterion_Comments =>
                             BuildDetailsStringCriterion(TextCommentsString.Text, "chartSearchComments"),
 
-                        ChartDetailsSearchCriterionType.Date =>
+                        ChartDetailsSearchCriterionType.ChartDetailsCriterion_Date =>
                             BuildDateCriterion(),
 
-                        ChartDetailsSearchCriterionType.Latitude =>
+                        ChartDetailsSearchCriterionType.ChartDetailsCriterion_Lat =>
                             BuildLatCriterion(),
 
-                        ChartDetailsSearchCriterionType.Longitude =>
+                        ChartDetailsSearchCriterionType.ChartDetailsCriterion_Lon =>
                             BuildLonCriterion(),
 
-                        ChartDetailsSearchCriterionType.Type =>
+                        ChartDetailsSearchCriterionType.ChartDetailsCriterion_Type =>
                             BuildTypeCriterion(),
 
                         _ =>
                             detailsCriterion.Copy(),
                     };
 
-                case ChartSearchType.Astro:
+                case ChartSearchType.ChartSearchType_Astro:
                     return astroSearchType switch
                     {
-                        ChartAstroSearchCriterionType.Sign =>
+                        ChartAstroSearchCriterionType.ChartAstroCriterion_Placement_Sign =>
                             BuildSignCriterion(),
 
-                        ChartAstroSearchCriterionType.House =>
+                        ChartAstroSearchCriterionType.ChartAstroCriterion_Placement_House =>
                             BuildHouseCriterion(),
 
-                        ChartAstroSearchCriterionType.Aspect =>
+                        ChartAstroSearchCriterionType.ChartAstroCriterion_Aspect =>
                             BuildAspectCriterion(),
 
-                        ChartAstroSearchCriterionType.Speed =>
+                        ChartAstroSearchCriterionType.ChartAstroCriterion_Speed_Category =>
                             BuildSpeedCriterion(),
 
                         _ =>
@@ -779,7 +779,7 @@ namespace RalreVia.App.Windows
             BtnAndOr.IsEnabled = searchCriterionIndex != 0;
             BtnAndOr.Content = (searchCriterionIndex > 0 &&
                 searchCriteriaGroup.nestingAndBooleanTypes[searchCriterionIndex].booleanType ==
-                ChartSearchCriteriaBooleanType.Or) ? "OR" : "AND";
+                ChartSearchCriteriaBooleanType.ChartSearchCriteriaOperator_OR) ? "OR" : "AND";
             BtnNot.FontWeight = ((searchCriteriaGroup.nestingAndBooleanTypes.Count > searchCriterionIndex) &&
                 searchCriteriaGroup.nestingAndBooleanTypes[searchCriterionIndex].negate) ? FontWeights.SemiBold : FontWeights.Normal;
         }
@@ -818,7 +818,7 @@ namespace RalreVia.App.Windows
             }
             else
             {
-                textBlock.Inlines.Add(new Run(nestingAndBooleanType.booleanType == ChartSearchCriteriaBooleanType.Or ? " OR " : " AND "));
+                textBlock.Inlines.Add(new Run(nestingAndBooleanType.booleanType == ChartSearchCriteriaBooleanType.ChartSearchCriteriaOperator_OR ? " OR " : " AND "));
             }
 
             if (nestingAndBooleanType.negate)
@@ -956,7 +956,7 @@ namespace RalreVia.App.Windows
         private void ActionAdd(object sender, RoutedEventArgs e)
         {
             ChartGenericSearchCriterion criterion = searchCriteriaGroup.criteria[searchCriterionIndex].searchType ==
-                ChartSearchType.Standard
+                ChartSearchType.ChartSearchType_Details
                 ? (ChartGenericSearchCriterion)new ChartDetailsSearchCriterion()
                 : (ChartGenericSearchCriterion)new ChartAstroSearchCriterion();
             searchCriteriaGroup.addCriterion(criterion,
@@ -991,9 +991,9 @@ namespace RalreVia.App.Windows
             ChartSearchNestingAndBooleanType nestingAndBooleanType =
                 searchCriteriaGroup.nestingAndBooleanTypes[searchCriterionIndex];
             nestingAndBooleanType.booleanType =
-                nestingAndBooleanType.booleanType == ChartSearchCriteriaBooleanType.And
-                ? ChartSearchCriteriaBooleanType.Or
-                : ChartSearchCriteriaBooleanType.And;
+                nestingAndBooleanType.booleanType == ChartSearchCriteriaBooleanType.ChartSearchCriteriaOperator_AND
+                ? ChartSearchCriteriaBooleanType.ChartSearchCriteriaOperator_OR
+                : ChartSearchCriteriaBooleanType.ChartSearchCriteriaOperator_AND;
             updateCriteriaLabel();
         }
 
@@ -1014,7 +1014,7 @@ namespace RalreVia.App.Windows
         private void ActionSearchType(object sender, RoutedEventArgs e)
         {
             if (suppressUpdate) { return; }
-            chartSearchType = (sender == BtnAstro) ? ChartSearchType.Astro : ChartSearchType.Standard;
+            chartSearchType = (sender == BtnAstro) ? ChartSearchType.ChartSearchType_Astro : ChartSearchType.ChartSearchType_Details;
             actionReplace();
         }
 
@@ -1140,7 +1140,7 @@ namespace RalreVia.App.Windows
             };
             menu.Items.Add(new MenuItem { Header = "Folders", IsEnabled = false });
 
-            foreach (var location in mruSearchLocations.locationsOfType(SearchLocationType.Folders))
+            foreach (var location in mruSearchLocations.locationsOfType(SearchLocationType.SearchLocation_Folders))
             {
                 var captured = location;
                 var item = new MenuItem
@@ -1159,7 +1159,7 @@ namespace RalreVia.App.Windows
             menu.Items.Add(new Separator());
 
             menu.Items.Add(new MenuItem { Header = "Single Files", IsEnabled = false });
-            foreach (var location in mruSearchLocations.locationsOfType(SearchLocationType.Single))
+            foreach (var location in mruSearchLocations.locationsOfType(SearchLocationType.SearchLocation_Files))
             {
                 var captured = location;
                 var item = new MenuItem { Header = MenuText.Escape(location.combinedTitle), IsCheckable = true, IsChecked = location.isEqual(mruSearchLocations.locations.FirstOrDefault()) };

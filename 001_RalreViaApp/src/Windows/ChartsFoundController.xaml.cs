@@ -37,9 +37,9 @@ namespace RalreVia.App.Windows
                 FoundChart = foundChart;
                 var chart = foundChart.SF6Chart;
                 var reverseNames = AppDefaults.shared.chartOpenReverseNames;
-                NameText = chart.StoredChart.captionStringForItem(reverseNames ? ChartCaptionItemType.InformalName : ChartCaptionItemType.Name);
-                DateText = chart.StoredChart.captionStringForItem(ChartCaptionItemType.Date);
-                TypeText = chart.StoredChart.captionStringForItem(ChartCaptionItemType.ChartType);
+                NameText = chart.StoredChart.captionStringForItem(reverseNames ? ChartCaptionItemType.ccNameReversed : ChartCaptionItemType.ccName);
+                DateText = chart.StoredChart.captionStringForItem(ChartCaptionItemType.ccDate);
+                TypeText = chart.StoredChart.captionStringForItem(ChartCaptionItemType.ccChartType);
                 FileText = Path.GetFileNameWithoutExtension(foundChart.fileWithPath);
             }
 
@@ -168,7 +168,7 @@ namespace RalreVia.App.Windows
         private static string SearchDescriptionFor(ChartSearchCriteriaGroup searchCriteriaGroup, SearchLocations? searchLocations)
         {
             var combinedTitle = searchLocations?.combinedTitle ?? "";
-            var prefix = searchLocations?.type == SearchLocationType.File ? "In file" : "In folder";
+            var prefix = searchLocations?.type == SearchLocationType.SearchLocation_Files ? "In file" : "In folder";
             return string.IsNullOrWhiteSpace(combinedTitle)
                 ? searchCriteriaGroup.criteriaAsText
                 : $"{searchCriteriaGroup.criteriaAsText}{Environment.NewLine}{prefix} {combinedTitle}";
@@ -195,10 +195,10 @@ namespace RalreVia.App.Windows
 
             var sortPath = _foundCharts.sortOrder switch
             {
-                FoundChartsSortOrder.Name => "Name",
-                FoundChartsSortOrder.Date => "Date",
-                FoundChartsSortOrder.ChartKey => "Type",
-                FoundChartsSortOrder.File => "File",
+                FoundChartsSortOrder.SortOrder_Alphabetical => "Name",
+                FoundChartsSortOrder.SortOrder_Date => "Date",
+                FoundChartsSortOrder.SortOrder_Type => "Type",
+                FoundChartsSortOrder.SortOrder_Filename => "File",
                 _ => ""
             };
             if (sortPath.Length == 0) return;
@@ -213,10 +213,10 @@ namespace RalreVia.App.Windows
             e.Handled = true;
             var sortOrder = e.Column.SortMemberPath switch
             {
-                "Date" => FoundChartsSortOrder.Date,
-                "Type" => FoundChartsSortOrder.ChartKey,
-                "File" => FoundChartsSortOrder.File,
-                _ => FoundChartsSortOrder.Name
+                "Date" => FoundChartsSortOrder.SortOrder_Date,
+                "Type" => FoundChartsSortOrder.SortOrder_Type,
+                "File" => FoundChartsSortOrder.SortOrder_Filename,
+                _ => FoundChartsSortOrder.SortOrder_Alphabetical
             };
 
             if (_foundCharts.sortOrder == sortOrder)

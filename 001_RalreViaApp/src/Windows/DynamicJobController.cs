@@ -100,18 +100,18 @@ public partial class DynamicJobController : Window
     {
         if (_jobWorking == null) return;
         var dms = new DynMethodSelection();
-        TDynamicType dynamicType = TDynamicType.kRadix;
+        TDynamicType dynamicType = TDynamicType.Dyn_Transits;
         while (true)
         {
             bool exists = _jobWorking.dynMethodSelections.Any(existing => existing.dynTypeFrom.dynamicType == dynamicType);
             if (!exists) break;
             dynamicType = dynamicType switch
             {
-                TDynamicType.kRadix => TDynamicType.kSolar,
-                TDynamicType.kSolar => TDynamicType.kLunar,
-                _ => TDynamicType.kRadix
+                TDynamicType.Dyn_Transits => TDynamicType.Dyn_Progs,
+                TDynamicType.Dyn_Progs => TDynamicType.Dyn_Dirns,
+                _ => TDynamicType.Dyn_Transits
             };
-            if (dynamicType == TDynamicType.kRadix) break;
+            if (dynamicType == TDynamicType.Dyn_Transits) break;
         }
         dms.setDefaultMethodWithDynamicType(dynamicType);
         _jobWorking.dynMethodSelections.Add(dms);

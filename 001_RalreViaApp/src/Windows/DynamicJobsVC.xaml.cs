@@ -157,7 +157,7 @@ namespace RalreVia.App.Windows
                 Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom
             };
 
-            for (TPredefinedReportJobType type = TPredefinedReportJobType.event_hor; (int)type < (int)TPredefinedReportJobType.speed_jobs + 1; type++)
+            for (TPredefinedReportJobType type = TPredefinedReportJobType.PRJ_TransitsOuters1Yr; (int)type < (int)TPredefinedReportJobType.PRJ_PrLunarPhases + 1; type++)
             {
                 TPredefinedReportJobType localType = type;
                 DynReportJob job = DynReportJob.createJobWithPreDefinedType(localType);

@@ -162,7 +162,7 @@ internal static class DynamicListingExportFactory
                 text = text,
                 textColor = ColorFromBrush(PrintBrush(brush)),
             };
-            glyph.loadFont("RalreVia", GlyphFontSize, RalreVia.Rendering.FontStyle.Html, TextAlignment.Center, FVTextAlignmentVertical.Center);
+            glyph.loadFont("RalreVia", GlyphFontSize, RalreVia.Rendering.FontStyle.FontStyle_Normal, TextAlignment.Center, FVTextAlignmentVertical.Centre);
             glyph.Draw(dc, rect);
         }
 

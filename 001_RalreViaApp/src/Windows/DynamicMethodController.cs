@@ -122,14 +122,14 @@ namespace RalreVia.App.Windows
                 if (_dmsWorking.dynamicTypeHasProgs())
                 {
                     SetupPopupProgsType();
-                    var proDynType = dynFrom.dynamicType == TDynamicType.dtProgress ? dynFrom : dynTo;
+                    var proDynType = dynFrom.dynamicType == TDynamicType.Dyn_Progs ? dynFrom : dynTo;
                     popupProgsDirnsType.SelectedIndex = (int)DynMethodSelection.progsTypeSimple(proDynType);
                     popupProgsDirnsType.Visibility = Visibility.Visible;
                 }
                 else if (_dmsWorking.dynamicTypeHasDirns())
                 {
                     SetupPopupDirnsType();
-                    var dirnDynType = dynFrom.dynamicType == TDynamicType.dtDirn ? dynFrom : dynTo;
+                    var dirnDynType = dynFrom.dynamicType == TDynamicType.Dyn_Dirns ? dynFrom : dynTo;
                     popupProgsDirnsType.SelectedIndex = (int)DynMethodSelection.dirnsTypeSimple(dirnDynType);
                     popupProgsDirnsType.Visibility = Visibility.Visible;
                 }
@@ -138,34 +138,34 @@ namespace RalreVia.App.Windows
                     popupProgsDirnsType.Visibility = Visibility.Collapsed;
                 }
 
-                var radixTo = _dmsWorking.dynTypeTo.dynamicType == TDynamicType.dtRadix;
-                checkEnterLeave.IsChecked = _dmsWorking.dynEvents.Contains(TDynEvent.dyteEnters);
-                checkHouse.IsChecked = _dmsWorking.dynEvents.Contains(TDynEvent.dyteHouses);
+                var radixTo = _dmsWorking.dynTypeTo.dynamicType == TDynamicType.Dyn_Radix;
+                checkEnterLeave.IsChecked = _dmsWorking.dynEvents.Contains(TDynEvent.Evt_EnterLeave);
+                checkHouse.IsChecked = _dmsWorking.dynEvents.Contains(TDynEvent.Evt_HouseIngress);
                 checkHouse.IsEnabled = radixTo;
-                checkSign.IsChecked = _dmsWorking.dynEvents.Contains(TDynEvent.dyteSigns);
-                checkStation.IsChecked = _dmsWorking.dynEvents.Contains(TDynEvent.dyteStations);
-                checkEclipses.IsEnabled = _dmsWorking.dynTypeFrom.dynamicType == TDynamicType.dtTransit;
+                checkSign.IsChecked = _dmsWorking.dynEvents.Contains(TDynEvent.Evt_SignIngress);
+                checkStation.IsChecked = _dmsWorking.dynEvents.Contains(TDynEvent.Evt_Stationary);
+                checkEclipses.IsEnabled = _dmsWorking.dynTypeFrom.dynamicType == TDynamicType.Dyn_Transits;
                 if (!checkEclipses.IsEnabled)
                 {
-                    _dmsWorking.dynEvents.Remove(TDynEvent.dyteEclipses);
+                    _dmsWorking.dynEvents.Remove(TDynEvent.Evt_Eclipse);
                 }
-                checkEclipses.IsChecked = _dmsWorking.dynEvents.Contains(TDynEvent.dyteEclipses);
+                checkEclipses.IsChecked = _dmsWorking.dynEvents.Contains(TDynEvent.Evt_Eclipse);
 
-                checkPeriApo.IsEnabled = _dmsWorking.dynTypeFrom.dynamicType != TDynamicType.dtDirn;
+                checkPeriApo.IsEnabled = _dmsWorking.dynTypeFrom.dynamicType != TDynamicType.Dyn_Dirns;
                 if (!checkPeriApo.IsEnabled)
                 {
-                    _dmsWorking.dynEvents.Remove(TDynEvent.dyteApsis);
+                    _dmsWorking.dynEvents.Remove(TDynEvent.Evt_PeriApo);
                 }
-                checkPeriApo.IsChecked = _dmsWorking.dynEvents.Contains(TDynEvent.dyteApsis);
+                checkPeriApo.IsChecked = _dmsWorking.dynEvents.Contains(TDynEvent.Evt_PeriApo);
 
                 var canConverse = false;
-                if (_dmsWorking.dynTypeTo.dynamicType == TDynamicType.dtRadix)
+                if (_dmsWorking.dynTypeTo.dynamicType == TDynamicType.Dyn_Radix)
                 {
                     canConverse = true;
-                    if (dynFrom.dynamicType == TDynamicType.dtDirn)
+                    if (dynFrom.dynamicType == TDynamicType.Dyn_Dirns)
                     {
-                        canConverse = dynFrom.dirType is TDirType.dirTimset or TDirType.dirOutset
-                            or TDirType.dirInset or TDirType.dirPlimset;
+                        canConverse = dynFrom.dirType is TDirType.Dir_SolArc or TDirType.Dir_AscArc
+                            or TDirType.Dir_VtxArc or TDirType.Dir_UserRate;
                     }
                 }
                 checkConverse.IsEnabled = canConverse;
@@ -228,10 +228,10 @@ namespace RalreVia.App.Windows
 
             var title = dynType.dynamicType switch
             {
-                TDynamicType.dtRadix => "Radix Points",
-                TDynamicType.dtTransit => "Transiting Points",
-                TDynamicType.dtProgress => "Progressing Points",
-                TDynamicType.dtDirn => "Directed Points",
+                TDynamicType.Dyn_Radix => "Radix Points",
+                TDynamicType.Dyn_Transits => "Transiting Points",
+                TDynamicType.Dyn_Progs => "Progressing Points",
+                TDynamicType.Dyn_Dirns => "Directed Points",
                 _ => "Displayed Points"
             };
             PointSelectController.ShowDialogFor(this, defns, title);
@@ -283,12 +283,12 @@ namespace RalreVia.App.Windows
                 return;
             }
 
-            var eventType = check == checkEnterLeave ? TDynEvent.dyteEnters
-                : check == checkHouse ? TDynEvent.dyteHouses
-                : check == checkSign ? TDynEvent.dyteSigns
-                : check == checkStation ? TDynEvent.dyteStations
-                : check == checkEclipses ? TDynEvent.dyteEclipses
-                : check == checkPeriApo ? TDynEvent.dyteApsis
+            var eventType = check == checkEnterLeave ? TDynEvent.Evt_EnterLeave
+                : check == checkHouse ? TDynEvent.Evt_HouseIngress
+                : check == checkSign ? TDynEvent.Evt_SignIngress
+                : check == checkStation ? TDynEvent.Evt_Stationary
+                : check == checkEclipses ? TDynEvent.Evt_Eclipse
+                : check == checkPeriApo ? TDynEvent.Evt_PeriApo
                 : (TDynEvent?)null;
             if (eventType == null)
             {

@@ -71,7 +71,7 @@ namespace RalreVia.App.Windows
                 popupDurationUnit.SelectedIndex = Math.Min((int)_timeSpanWorking.durationUnits, 2);
                 popupBaseDate.SelectedIndex = (int)_timeSpanWorking.baseDateType;
                 textFieldFixedDate.Text = _timeSpanWorking.specifiedCalendarDate.dateAsString();
-                textFieldFixedDate.Visibility = _timeSpanWorking.baseDateType == TimeSpanBaseDateType.SpecifiedDate
+                textFieldFixedDate.Visibility = _timeSpanWorking.baseDateType == TimeSpanBaseDateType.TimeSpanBaseDate_UseSpecifiedDate
                     ? Visibility.Visible
                     : Visibility.Collapsed;
                 textFieldAdjustAmount.Text = _timeSpanWorking.adjustAmount.ToString(System.Globalization.CultureInfo.InvariantCulture);

@@ -130,7 +130,7 @@ public partial class EventSelectorVC : UserControl, IDynamicRunProgressUpdatePro
         SelectItemWithTag(PopupSignCusp, AppDefaults.shared.popupSignCusp);
 
         _positionToFind = AppDefaults.shared.positionToFind;
-        TextPosition.Text = TChartPoint.angleAsText(_positionToFind, AngleType.Signed, false, false, false);
+        TextPosition.Text = TChartPoint.angleAsText(_positionToFind, AngleType.Angle_Longitude, false, false, false);
 
         PopulatePopupWithHouseIngressTypes(PopupHouseCusp);
         SelectItemWithTag(PopupHouseCusp, AppDefaults.shared.popupHouseCusp);
@@ -244,12 +244,10 @@ public partial class EventSelectorVC : UserControl, IDynamicRunProgressUpdatePro
             TChartPointDefinition pointDef = _radixPointDefns[i];
             if (!pointDef.isChartAngle)
             {
-                switch (pointDef.pointType)
+                switch (pointDef.pointType == TChartPointType.CP_Point ? (ChartPoint)pointDef.pointID1 : ChartPoint.NullChartPoint)
                 {
-                    case TChartPointType.NorthNode: // nodes are not offered as options in a search
-                    case TChartPointType.MeanNorthNode:
-                    case TChartPointType.TrueNorthNode:
-                    case TChartPointType.SouthNode:
+                    case ChartPoint.NorthNode: // nodes are not offered as options in a search
+                    case ChartPoint.SouthNode:
                         break;
 
                     default:
@@ -328,7 +326,7 @@ public partial class EventSelectorVC : UserControl, IDynamicRunProgressUpdatePro
         };
         for (int i = 0; i <= 11; i++)
         {
-            items.Add(new PopupItem(Title: TChartPoint.angleAsText(i * 30, AngleType.Signed, false, false, false), Tag: i));
+            items.Add(new PopupItem(Title: TChartPoint.angleAsText(i * 30, AngleType.Angle_Longitude, false, false, false), Tag: i));
         }
         popup.ItemsSource = items;
         SelectItemWithTag(popup, kTagAnyCusp);
@@ -440,7 +438,7 @@ public partial class EventSelectorVC : UserControl, IDynamicRunProgressUpdatePro
     {
         DynReportJob? job = null;
         int point1Tag;
-        ReturnCycleType returnCycle = _lookingForwardInTime ? ReturnCycleType.NextCycle : ReturnCycleType.PreviousCycle;
+        ReturnCycleType returnCycle = _lookingForwardInTime ? ReturnCycleType.ReturnCycle_Next : ReturnCycleType.ReturnCycle_Previous;
         EventSelectorType eventType = (EventSelectorType)SelectorTabControl.SelectedIndex;
 
         switch (eventType)
@@ -524,9 +522,9 @@ public partial class EventSelectorVC : UserControl, IDynamicRunProgressUpdatePro
 
             case EventSelectorType.EventSelector_PointAtStation:
                 DynMethodSelection dynMethodSelection = new DynMethodSelection();
-                dynMethodSelection.setDefaultMethodWithDynamicType(TDynamicType.Progressions);
+                dynMethodSelection.setDefaultMethodWithDynamicType(TDynamicType.Dyn_Progs);
                 point1Tag = SelectedTag(PopupStationP1);
-                dynMethodSelection.dynEvents = new HashSet<TDynEvent> { TDynEvent.Station };
+                dynMethodSelection.dynEvents = new HashSet<TDynEvent> { TDynEvent.Evt_Stationary };
                 dynMethodSelection.pointDefinitionsFrom.Clear();
                 dynMethodSelection.pointDefinitionsFrom.Add(_radixPointDefns[point1Tag]);
                 dynMethodSelection.pointDefinitionsTo = dynMethodSelection.pointDefinitionsFrom;
@@ -620,7 +618,7 @@ public partial class EventSelectorVC : UserControl, IDynamicRunProgressUpdatePro
             return;
         }
 
-        dynEvents.setSortOrder(TSortOrder.TByJD, null);
+        dynEvents.setSortOrder(TSortOrder.Sort_Date, null);
         double julDayStart = _event.JDUT;
         int indexClosestEvent = 0;
 
@@ -653,7 +651,7 @@ public partial class EventSelectorVC : UserControl, IDynamicRunProgressUpdatePro
         }
         else
         {
-            NoEventFound(_dynamicRun.runStatus == DynamicRunStatus.DynamicRunStatus_NoMoreEphemeris
+            NoEventFound(_dynamicRun.runStatus == DynamicRunStatus.DynamicRun_TerminatedEphemerisOutOfBounds
                 ? "Beyond ephemeris range"
                 : "No event found");
         }
@@ -679,20 +677,20 @@ public partial class EventSelectorVC : UserControl, IDynamicRunProgressUpdatePro
                 {
                     return $"{point1.abbrFull} {aspectName} {point2.abbrFull}";
                 }
-                return $"{point1.getAbbrFull()} {aspectName} {TChartPoint.angleAsText(dynEvent.dynPos[1], AngleType.Signed, false, false, true)}";
+                return $"{point1.getAbbrFull()} {aspectName} {TChartPoint.angleAsText(dynEvent.dynPos[1], AngleType.Angle_Longitude, false, false, true)}";
 
             case EventSelectorType.EventSelector_PointAtStation:
-                return $"{point1.getAbbrFull()} turns {(dynEvent.dynEventType == TReportEvent.StationDirect ? "Direct" : "Retro")} at {TChartPoint.angleAsText(dynEvent.dynPos[0], AngleType.Signed, false, false, true)}";
+                return $"{point1.getAbbrFull()} turns {(dynEvent.dynEventType == TReportEvent.Hit_StationDirect ? "Direct" : "Retro")} at {TChartPoint.angleAsText(dynEvent.dynPos[0], AngleType.Angle_Longitude, false, false, true)}";
 
             case EventSelectorType.EventSelector_PointAtSign:
             case EventSelectorType.EventSelector_PointAtPosition:
-                return $"{point1.getAbbrFull()} at {TChartPoint.angleAsText(dynEvent.dynPos[0], AngleType.Signed, false, false, false)}";
+                return $"{point1.getAbbrFull()} at {TChartPoint.angleAsText(dynEvent.dynPos[0], AngleType.Angle_Longitude, false, false, false)}";
 
             case EventSelectorType.EventSelector_PointAtCusp:
-                return $"{point1.getAbbrFull()} at {TChartPoint.angleAsText(dynEvent.dynPos[0], AngleType.Signed, false, false, true)}";
+                return $"{point1.getAbbrFull()} at {TChartPoint.angleAsText(dynEvent.dynPos[0], AngleType.Angle_Longitude, false, false, true)}";
 
             case EventSelectorType.EventSelector_PointReturn:
-                return $"{point1.getAbbrFull()} returns to {TChartPoint.angleAsText(dynEvent.dynPos[0], AngleType.Signed, false, false, true)}";
+                return $"{point1.getAbbrFull()} returns to {TChartPoint.angleAsText(dynEvent.dynPos[0], AngleType.Angle_Longitude, false, false, true)}";
 
             default:
                 return "Invalid Dynamic Type";
@@ -798,6 +796,6 @@ public partial class EventSelectorVC : UserControl, IDynamicRunProgressUpdatePro
     private void FormatPositionText()
     {
         _positionToFind = TChartPoint.angleFromText(TextPosition.Text);
-        TextPosition.Text = TChartPoint.angleAsText(_positionToFind, AngleType.Signed, false, false, false);
+        TextPosition.Text = TChartPoint.angleAsText(_positionToFind, AngleType.Angle_Longitude, false, false, false);
     }
 }

@@ -35,7 +35,7 @@ namespace RalreVia.App.Windows
             var userInterpsFolderPath = Path.Combine(SettingsPaths.Root, "Interpretations");
             _interpsWithEdits = new InterpsWithUserEdits(AppContext.BaseDirectory, userInterpsFolderPath);
             _midpointInterpsWithEdits = new InterpsWithUserEdits(AppContext.BaseDirectory, userInterpsFolderPath);
-            _midpointInterpsWithEdits.interpsType = InterpsType.SynastryMidpoints;
+            _midpointInterpsWithEdits.interpsType = InterpsType.InterpsType_MidpointDefinitions;
             ApplyPersistedWindowSize();
             Loaded += InterpsController_Loaded;
             SizeChanged += InterpsController_SizeChanged;

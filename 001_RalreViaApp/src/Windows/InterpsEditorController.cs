@@ -144,7 +144,7 @@ namespace RalreVia.App.Windows
 
         private void setTitle()
         {
-            if (_interpsWithEdits.interpsType == InterpsType.UserSelected)
+            if (_interpsWithEdits.interpsType == InterpsType.InterpsType_External)
             {
                 Title = _interpsWithEdits.fileName;
             }
@@ -160,7 +160,7 @@ namespace RalreVia.App.Windows
             try
             {
                 PopupInterpsKey.Items.Clear();
-                for (int i = (int)TInterpKey300.ikRetro; i <= (int)TInterpKey300.ikPlanetElement; i++)
+                for (int i = (int)TInterpKey300.TInterpKey_First; i <= (int)TInterpKey300.TInterpKey_Last; i++)
                 {
                     var key = (TInterpKey300)i;
                     if (_interpsWithEdits.hasInterpsTextOfType(key))
@@ -185,13 +185,13 @@ namespace RalreVia.App.Windows
                 return combo.Value;
             }
 
-            return TInterpKey300.ikRetro;
+            return TInterpKey300.TInterpKey_First;
         }
 
         private void setupOutlineData()
         {
             _outlineData = new InterpsEditorOutlineItem("root", Array.Empty<int>());
-            for (int i = (int)TInterpKey300.ikRetro; i <= (int)TInterpKey300.ikPlanetElement; i++)
+            for (int i = (int)TInterpKey300.TInterpKey_First; i <= (int)TInterpKey300.TInterpKey_Last; i++)
             {
                 var key = (TInterpKey300)i;
                 if (!_interpsWithEdits.hasInterpsTextOfType(key))
@@ -630,7 +630,7 @@ namespace RalreVia.App.Windows
             }
 
             _interpsWithEdits.saveUserEditsToFileIfNecessary();
-            _interpsWithEdits.interpsType = InterpsType.UserSelected;
+            _interpsWithEdits.interpsType = InterpsType.InterpsType_External;
             _interpsWithEdits.setFileName(filenameWithPath);
             setupInterpsKeyItems();
             setupOutlineData();

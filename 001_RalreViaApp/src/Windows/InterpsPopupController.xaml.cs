@@ -178,35 +178,35 @@ public partial class InterpsPopupController : Window
             PID = 0
         };
 
-        def.columnType = TEventListColumnType.Date;
+        def.columnType = TEventListColumnType.elct_Date;
         eventListColumns.getEventListColumnDataForColumnDef(def, dynEvent, dynamicRun.dynReportRun, data);
         sb.Append(data.text);
 
-        def.columnType = TEventListColumnType.When;
+        def.columnType = TEventListColumnType.elct_Time;
         eventListColumns.getEventListColumnDataForColumnDef(def, dynEvent, dynamicRun.dynReportRun, data);
         sb.AppendFormat("\n{0}", data.text);
 
-        def.columnType = TEventListColumnType.Where;
+        def.columnType = TEventListColumnType.elct_ZoneAbbr;
         eventListColumns.getEventListColumnDataForColumnDef(def, dynEvent, dynamicRun.dynReportRun, data);
         sb.AppendFormat("  {0}", data.text);
 
-        def.columnType = TEventListColumnType.Place;
+        def.columnType = TEventListColumnType.elct_ZoneHrs;
         eventListColumns.getEventListColumnDataForColumnDef(def, dynEvent, dynamicRun.dynReportRun, data);
         sb.AppendFormat("  [{0}]", data.text);
 
-        def.columnType = TEventListColumnType.RelativePoint;
+        def.columnType = TEventListColumnType.elct_PointName;
         eventListColumns.getEventListColumnDataForColumnDef(def, dynEvent, dynamicRun.dynReportRun, data);
         sb.AppendFormat("\n{0}", data.text);
 
-        def.columnType = TEventListColumnType.HouseNumber;
+        def.columnType = TEventListColumnType.elct_PositionMins;
         eventListColumns.getEventListColumnDataForColumnDef(def, dynEvent, dynamicRun.dynReportRun, data);
         sb.AppendFormat(" {0}", data.text);
 
-        def.columnType = TEventListColumnType.HouseSystem;
+        def.columnType = TEventListColumnType.elct_Direction;
         eventListColumns.getEventListColumnDataForColumnDef(def, dynEvent, dynamicRun.dynReportRun, data);
         sb.Append(data.text);
 
-        def.columnType = TEventListColumnType.RelativeNum;
+        def.columnType = TEventListColumnType.elct_House;
         eventListColumns.getEventListColumnDataForColumnDef(def, dynEvent, dynamicRun.dynReportRun, data);
         if (int.TryParse(data.text, out int relativeNum))
         {
@@ -215,37 +215,37 @@ public partial class InterpsPopupController : Window
 
         switch (dynEvent.dynEventType)
         {
-            case TReportEvent.SignIngress:
-            case TReportEvent.HouseCusp:
-            case TReportEvent.SignEgress:
-            case TReportEvent.HouseCusp2:
-            case TReportEvent.SignIngress2:
-            case TReportEvent.HouseCuspSpecial:
-            case TReportEvent.SignEgress2:
-            case TReportEvent.HouseCuspSpecial2:
-            case TReportEvent.StationRetrograde:
-            case TReportEvent.StationDirect:
-            case TReportEvent.Eclipse:
-            case TReportEvent.Lunation:
+            case TReportEvent.Hit_SignIngress:
+            case TReportEvent.Hit_HouseIngress:
+            case TReportEvent.Hit_SignEgress:
+            case TReportEvent.Hit_HouseEgress:
+            case TReportEvent.Hit_SignAtStart:
+            case TReportEvent.Hit_HouseAtStart:
+            case TReportEvent.Hit_SignAtEnd:
+            case TReportEvent.Hit_HouseAtEnd:
+            case TReportEvent.Hit_StationRetro:
+            case TReportEvent.Hit_StationDirect:
+            case TReportEvent.Hit_EclipseSolar:
+            case TReportEvent.Hit_EclipseLunar:
                 break;
 
             default:
                 def.PID = 1;
                 data.pointDefinition = null;
 
-                def.columnType = TEventListColumnType.RelativePoint;
+                def.columnType = TEventListColumnType.elct_PointName;
                 eventListColumns.getEventListColumnDataForColumnDef(def, dynEvent, dynamicRun.dynReportRun, data);
                 sb.AppendFormat("\n{0}", data.text);
 
-                def.columnType = TEventListColumnType.HouseNumber;
+                def.columnType = TEventListColumnType.elct_PositionMins;
                 eventListColumns.getEventListColumnDataForColumnDef(def, dynEvent, dynamicRun.dynReportRun, data);
                 sb.AppendFormat(" {0}", data.text);
 
-                def.columnType = TEventListColumnType.HouseSystem;
+                def.columnType = TEventListColumnType.elct_Direction;
                 eventListColumns.getEventListColumnDataForColumnDef(def, dynEvent, dynamicRun.dynReportRun, data);
                 sb.Append(data.text);
 
-                def.columnType = TEventListColumnType.RelativeNum;
+                def.columnType = TEventListColumnType.elct_House;
                 eventListColumns.getEventListColumnDataForColumnDef(def, dynEvent, dynamicRun.dynReportRun, data);
                 if (int.TryParse(data.text, out int ppRelativeNum))
                 {
@@ -274,37 +274,37 @@ public partial class InterpsPopupController : Window
         string userInterpsPath = Path.Combine(SettingsPaths.Root, "Interpretations");
         InterpsWithUserEdits interps = new InterpsWithUserEdits(AppContext.BaseDirectory, userInterpsPath);
 
-        if (dynMethodSelection.dynTypeFrom.dynamicType == TDynamicType.Secondary)
+        if (dynMethodSelection.dynTypeFrom.dynamicType == TDynamicType.Dyn_Progs)
         {
-            interps.interpsType = InterpsType.secondaryProgresses;
+            interps.interpsType = InterpsType.InterpsType_ProgsToNatal;
         }
-        else if (dynMethodSelection.dynTypeFrom.dynamicType == TDynamicType.SolarArc)
+        else if (dynMethodSelection.dynTypeFrom.dynamicType == TDynamicType.Dyn_Dirns)
         {
-            interps.interpsType = InterpsType.solarArcs;
+            interps.interpsType = InterpsType.InterpsType_DirectionsToNatal;
         }
         else
         {
-            interps.interpsType = InterpsType.transits;
+            interps.interpsType = InterpsType.InterpsType_TransitsToNatal;
         }
 
         bool hasInterps;
         switch (dynEvent.dynEventType)
         {
-            case TReportEvent.PPhAspect:
-            case TReportEvent.TPhAspect:
-            case TReportEvent.TPhAspect2:
-            case TReportEvent.PrPhAspect:
-            case TReportEvent.SPhAspect:
+            case TReportEvent.Hit_ExactAsp:
+            case TReportEvent.Hit_EnterAsp:
+            case TReportEvent.Hit_LeaveAsp:
+            case TReportEvent.Hit_InOrbAtStart:
+            case TReportEvent.Hit_InOrbAtEnd:
                 TChartPointDefinition? ppDef1 = PointDefinitionAt(dynMethodSelection.pointDefinitionsFrom, dynEvent.dynPointID[0]);
                 TAspectDefn? ppAspectDefn = dynMethodSelection.aspectSet?.aspectDefnForID(dynEvent.dynAspectID);
                 TChartPointDefinition? ppDef2 = PointDefinitionAt(dynMethodSelection.pointDefinitionsTo, dynEvent.dynPointID[1]);
 
-                if (ppDef1 != null && ppDef1.pointType == TChartPointType.planetary
-                    && ppDef2 != null && ppDef2.pointType == TChartPointType.planetary
+                if (ppDef1 != null && ppDef1.pointType == TChartPointType.CP_Point
+                    && ppDef2 != null && ppDef2.pointType == TChartPointType.CP_Point
                     && ppAspectDefn != null)
                 {
                     hasInterps = interps.getInterpText(
-                        TInterpKey300.transitPPAspect,
+                        TInterpKey300.PointAspectPointDef,
                         ppDef1.pointID1,
                         (int)ppAspectDefn.AspectID,
                         ppDef2.pointID1,
@@ -316,16 +316,16 @@ public partial class InterpsPopupController : Window
                 }
                 break;
 
-            case TReportEvent.SignIngress:
-            case TReportEvent.SignEgress:
-            case TReportEvent.SignIngress2:
-            case TReportEvent.SignEgress2:
+            case TReportEvent.Hit_SignIngress:
+            case TReportEvent.Hit_SignEgress:
+            case TReportEvent.Hit_SignAtStart:
+            case TReportEvent.Hit_SignAtEnd:
                 TChartPointDefinition? signDef = PointDefinitionAt(dynMethodSelection.pointDefinitionsFrom, dynEvent.dynPointID[0]);
                 int signNum = dynEvent.houseP[0];
-                if (signDef != null && signDef.pointType == TChartPointType.planetary)
+                if (signDef != null && signDef.pointType == TChartPointType.CP_Point)
                 {
                     hasInterps = interps.getInterpText(
-                        TInterpKey300.transitPSign,
+                        TInterpKey300.PointInSignDef,
                         signDef.pointID1,
                         signNum,
                         0,
@@ -337,17 +337,17 @@ public partial class InterpsPopupController : Window
                 }
                 break;
 
-            case TReportEvent.HouseCusp:
-            case TReportEvent.HouseCusp2:
-            case TReportEvent.HouseCuspSpecial:
-            case TReportEvent.HouseCuspSpecial2:
+            case TReportEvent.Hit_HouseIngress:
+            case TReportEvent.Hit_HouseEgress:
+            case TReportEvent.Hit_HouseAtStart:
+            case TReportEvent.Hit_HouseAtEnd:
                 TChartPointDefinition? housePointDef = PointDefinitionAt(dynMethodSelection.pointDefinitionsFrom, dynEvent.dynPointID[0]);
                 int houseNum = dynEvent.dynPointID[1];
 
-                if (housePointDef != null && housePointDef.pointType == TChartPointType.planetary)
+                if (housePointDef != null && housePointDef.pointType == TChartPointType.CP_Point)
                 {
                     hasInterps = interps.getInterpText(
-                        TInterpKey300.transitPlanetHouse,
+                        TInterpKey300.PointInHouseDef,
                         housePointDef.pointID1,
                         houseNum,
                         0,

@@ -103,7 +103,7 @@ namespace RalreVia.App.Windows
                     popupExtrasTypeSub.Visibility = Visibility.Visible;
                     popupExtrasTypeSub.ItemsSource = new[] { "Ascending Node", "Descending Node", "Perihelion", "Aphelion" };
                     popupExtrasTypeSub.SelectedIndex = 0;
-                    LoadNodesApsides(TNodeApsideType.NODE_ASCENDING);
+                    LoadNodesApsides(TNodeApsideType.NodeAsc);
                     break;
             }
 

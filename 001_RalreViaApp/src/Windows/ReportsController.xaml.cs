@@ -71,7 +71,7 @@ namespace RalreVia.App.Windows
 		{
 			_calculatedChartsRaw = charts.Where(c => c.chart != null).ToList();
 			_calculatedChartsGeocentric = _calculatedChartsRaw
-				.Select(c => ChartCalcs.forceChart(c, ChartCoords.GEOCENTRIC))
+				.Select(c => ChartCalcs.forceChart(c, ChartCoords.coordsGeocentric))
 				.ToList();
 
 			BuildReport();
@@ -110,22 +110,22 @@ namespace RalreVia.App.Windows
 		{
 			_reportType = Enum.IsDefined(typeof(ReportType), _preferences.ReportType)
 				? (ReportType)_preferences.ReportType
-				: ReportType.BASIC;
+				: ReportType.RT_BasicDetails;
 
 			if (!ReportTypeInfo.CurrentReportTypes.Contains(_reportType))
-				_reportType = ReportType.BASIC;
+				_reportType = ReportType.RT_BasicDetails;
 
 			_rsob = Enum.IsDefined(typeof(ReportSortOrderBasic), _preferences.SortOrderBasic)
 				? (ReportSortOrderBasic)_preferences.SortOrderBasic
-				: ReportSortOrderBasic.NONE;
+				: ReportSortOrderBasic.RSOB_ByPoint;
 
 			_rsoa = Enum.IsDefined(typeof(ReportSortOrderAspects), _preferences.SortOrderAspects)
 				? (ReportSortOrderAspects)_preferences.SortOrderAspects
-				: ReportSortOrderAspects.NONE;
+				: ReportSortOrderAspects.RSOA_ByPoint1;
 
 			_rsoe = Enum.IsDefined(typeof(ReportSortOrderEssDig), _preferences.SortOrderEssDig)
 				? (ReportSortOrderEssDig)_preferences.SortOrderEssDig
-				: ReportSortOrderEssDig.NONE;
+				: ReportSortOrderEssDig.RSOE_ByPoint;
 		}
 
 		private void InitialisePopups()
@@ -148,7 +148,7 @@ namespace RalreVia.App.Windows
 		{
 			switch (_reportType)
 			{
-				case ReportType.BASIC:
+				case ReportType.RT_BasicDetails:
 					SortOrderComboBox.ItemsSource = ReportSortOrderInfo.BasicNames
 						.Select((name, i) => new ComboItem<ReportSortOrderBasic>((ReportSortOrderBasic)i, name))
 						.ToList();
@@ -158,7 +158,7 @@ namespace RalreVia.App.Windows
 					SortOrderComboBox.IsEnabled = true;
 					break;
 
-				case ReportType.ASPECTS:
+				case ReportType.RT_AspectsList:
 					SortOrderComboBox.ItemsSource = ReportSortOrderInfo.AspectNames
 						.Select((name, i) => new ComboItem<ReportSortOrderAspects>((ReportSortOrderAspects)i, name))
 						.ToList();
@@ -168,7 +168,7 @@ namespace RalreVia.App.Windows
 					SortOrderComboBox.IsEnabled = true;
 					break;
 
-				case ReportType.ESSENTIAL_DIGNITIES:
+				case ReportType.RT_EssDigList:
 					SortOrderComboBox.ItemsSource = ReportSortOrderInfo.EssDigNames
 						.Select((name, i) => new ComboItem<ReportSortOrderEssDig>((ReportSortOrderEssDig)i, name))
 						.ToList();
@@ -203,7 +203,7 @@ namespace RalreVia.App.Windows
 
 			switch (_reportType)
 			{
-				case ReportType.BASIC:
+				case ReportType.RT_BasicDetails:
 					if (SortOrderComboBox.SelectedValue is ReportSortOrderBasic basic)
 					{
 						_rsob = basic;
@@ -211,7 +211,7 @@ namespace RalreVia.App.Windows
 					}
 					break;
 
-				case ReportType.ASPECTS:
+				case ReportType.RT_AspectsList:
 					if (SortOrderComboBox.SelectedValue is ReportSortOrderAspects aspects)
 					{
 						_rsoa = aspects;
@@ -219,7 +219,7 @@ namespace RalreVia.App.Windows
 					}
 					break;
 
-				case ReportType.ESSENTIAL_DIGNITIES:
+				case ReportType.RT_EssDigList:
 					if (SortOrderComboBox.SelectedValue is ReportSortOrderEssDig essDig)
 					{
 						_rsoe = essDig;
@@ -234,7 +234,7 @@ namespace RalreVia.App.Windows
 
 		private void BuildReport()
 		{
-			var charts = _reportType == ReportType.ESSENTIAL_DIGNITIES
+			var charts = _reportType == ReportType.RT_EssDigList
 				? _calculatedChartsGeocentric
 				: _calculatedChartsRaw;
 
@@ -283,7 +283,7 @@ namespace RalreVia.App.Windows
 		{
 			switch (row.reportRowType)
 			{
-				case ReportRowType.SPACER:
+				case ReportRowType.RR_Spacer:
 					return new Border
 					{
 						Height = SpacerRowHeight,
@@ -291,27 +291,27 @@ namespace RalreVia.App.Windows
 						HorizontalAlignment = HorizontalAlignment.Stretch
 					};
 
-				case ReportRowType.CHART_HEADER:
+				case ReportRowType.RR_ChartHeader:
 					return CreateChartHeader(row.chartId);
 
-				case ReportRowType.PLANET_DETAILS_HEADER:
-					return CreatePlanetDetailsRow(null, 0, ChartAt(row.chartId)?.options.Coords ?? ChartCoords.GEOCENTRIC);
+				case ReportRowType.RR_PlanetDetailsHeader:
+					return CreatePlanetDetailsRow(null, 0, ChartAt(row.chartId)?.options.Coords ?? ChartCoords.coordsGeocentric);
 
-				case ReportRowType.PLANET_DETAILS_ROW:
+				case ReportRowType.RR_PlanetDetails:
 					{
 						var chart = ChartAt(row.chartId);
 						var point = chart?.chartPoints?.pointsSorted.ElementAtOrDefault(row.itemId);
-						var house = point is null || chart?.chartPoints is null ? 0 : chart.chartPoints.isInHouse(point.positionValue(TPositionCoordinate.LONGITUDE));
-						return CreatePlanetDetailsRow(point, house, chart?.options.Coords ?? ChartCoords.GEOCENTRIC);
+						var house = point is null || chart?.chartPoints is null ? 0 : chart.chartPoints.isInHouse(point.positionValue(TPositionCoordinate.PC_Long));
+						return CreatePlanetDetailsRow(point, house, chart?.options.Coords ?? ChartCoords.coordsGeocentric);
 					}
 
-				case ReportRowType.ASPECT_DETAILS_HEADER:
+				case ReportRowType.RR_AspectDetailsHeader:
 					return CreateAspectDetailsRow(null, ChartAt(0), ChartAt(row.chartId));
 
-				case ReportRowType.ASPECT_DETAILS_CHART_PAIR_HEADER:
+				case ReportRowType.RR_AspectChartsHeader:
 					return CreateAspectChartsHeader(ChartAt(0), ChartAt(row.chartId));
 
-				case ReportRowType.ASPECT_DETAILS_FROM_PLANET_TO_PLANET_NORMAL:
+				case ReportRowType.RR_AspectDetails:
 					{
 						TAspectInfoGrid infoGrid = _report?.aspectInfoGrid.ElementAtOrDefault(row.infoGridId);
 						TFoundAspectWithPoints foundAspect = row.itemId < 0 || row.itemId >= (infoGrid?.numAspectsOfLongitude ?? 0)
@@ -320,16 +320,16 @@ namespace RalreVia.App.Windows
 						return CreateAspectDetailsRow(foundAspect, ChartAt(0), ChartAt(row.chartId));
 					}
 
-				case ReportRowType.ESSDIG_POINT_DETAILS_HEADER:
+				case ReportRowType.RR_EssDigHeader:
 					return CreateEssDigPointDetailsRow(null, null);
 
-				case ReportRowType.ESSDIG_PLANETARY_HOUR:
+				case ReportRowType.RR_EssDigPlanetaryHour:
 					{
 						CalculatedChart chart = ChartAt(row.chartId);
 						return chart is null ? null : CreateEssDigPlanetaryHourRow(ChartDignities.calcPlanetaryHourForChart(chart));
 					}
 
-				case ReportRowType.ESSDIG_POINT_DETAILS:
+				case ReportRowType.RR_EssDigPointDetails:
 					{
 						var point = ChartAt(row.chartId)?.chartPoints?.points.ElementAtOrDefault(row.itemId);
 						var dignityResults = _report?.dignityResultsForSelChartId(row.chartId);
@@ -350,16 +350,16 @@ namespace RalreVia.App.Windows
 			var storedChart = calculatedChart?.chart?.StoredChart;
 			var chartForeground = BrushFromLongInt(AppDefaults.foregroundColorForChartType(calculatedChart));
 			var chartCaptionLabel = $"Chart {chartId + 1}";
-			var chartTitle = storedChart?.captionStringForItem(ChartCaptionItemType.CHART_TYPE_STRING) ?? "Chart";
-			var chartName = storedChart?.captionStringForItem(ChartCaptionItemType.CHART_NAME_STRING) ?? "";
-			var chartLocation = storedChart?.captionStringForItem(ChartCaptionItemType.LOCATION_NAME_STRING) ?? "";
-			var chartTimeZone = storedChart?.captionStringForItem(ChartCaptionItemType.TIMEZONE_STRING) ?? "";
-			var chartHouseSystem = storedChart?.captionStringForItem(ChartCaptionItemType.HOUSESYSTEM_NAME_STRING) ?? "";
-			var chartZodiac = storedChart?.captionStringForItem(ChartCaptionItemType.ZODIAC_NAME_STRING) ?? "";
+			var chartTitle = storedChart?.captionStringForItem(ChartCaptionItemType.ccChartType) ?? "Chart";
+			var chartName = storedChart?.captionStringForItem(ChartCaptionItemType.ccName) ?? "";
+			var chartLocation = storedChart?.captionStringForItem(ChartCaptionItemType.ccPlace) ?? "";
+			var chartTimeZone = storedChart?.captionStringForItem(ChartCaptionItemType.ccTime) ?? "";
+			var chartHouseSystem = storedChart?.captionStringForItem(ChartCaptionItemType.ccHouses) ?? "";
+			var chartZodiac = storedChart?.captionStringForItem(ChartCaptionItemType.ccZodiac) ?? "";
 			var chartDateTimeLabel = storedChart == null
 				? ""
-				: storedChart.captionStringForItem(ChartCaptionItemType.DAY_MONTH_YEAR_STRING) + "   " +
-				  storedChart.captionStringForItem(ChartCaptionItemType.TIME_STRING);
+				: storedChart.captionStringForItem(ChartCaptionItemType.ccDate) + "   " +
+				  storedChart.captionStringForItem(ChartCaptionItemType.ccTime);
 
 			var panel = new StackPanel { Margin = new Thickness(12, 6, 12, 6), VerticalAlignment = VerticalAlignment.Center };
 			panel.Children.Add(new TextBlock { Text = chartCaptionLabel, FontSize = 13, Foreground = _blackBrush });
@@ -380,18 +380,18 @@ namespace RalreVia.App.Windows
 			if (point is null)
 			{
 				AddTextCell(grid, 0, "Pnt", 14, FontWeights.Bold);
-				string coordLabel = coords == ChartCoords.HELIOCENTRIC ? PointTables.ChartCoordsAbbr[(int)coords] + " Longitude" : "Longitude";
-				string declLabel = coords == ChartCoords.HELIOCENTRIC ? PointTables.ChartCoordsAbbr[(int)coords] + " Latitude" : "Declination";
+				string coordLabel = coords == ChartCoords.coordsHeliocentric ? PointTables.ChartCoordsAbbr[(int)coords] + " Longitude" : "Longitude";
+				string declLabel = coords == ChartCoords.coordsHeliocentric ? PointTables.ChartCoordsAbbr[(int)coords] + " Latitude" : "Declination";
 				AddTextCell(grid, 1, coordLabel, 14, FontWeights.Bold);
 				AddTextCell(grid, 2, declLabel, 14, FontWeights.Bold);
 				AddTextCell(grid, 3, "House", 14, FontWeights.Bold);
 			}
 			else
 			{
-				AddGlyphCell(grid, 0, point.getGlyphFull(), BrushForPoint(point), 18, RalreVia.Rendering.FontStyle.ASTRO_GLYPH);
+				AddGlyphCell(grid, 0, point.getGlyphFull(), BrushForPoint(point), 18, RalreVia.Rendering.FontStyle.FontStyle_Normal);
 				AddTextCell(grid, 1, point.longitudeAsTextWithSignGlyph(), 16, FontWeights.Normal);
-				string secondValue = coords == ChartCoords.HELIOCENTRIC
-					? TChartPoint.angleAsText(point.positionCelestial.latitude, AngleType.ANGLE, false, true, false)
+				string secondValue = coords == ChartCoords.coordsHeliocentric
+					? TChartPoint.angleAsText(point.positionCelestial.latitude, AngleType.Angle_Latitude, false, true, false)
 					: point.declinationAsTextWithMinutesOnly();
 				AddTextCell(grid, 2, secondValue, 16, FontWeights.Normal);
 				AddTextCell(grid, 3, house > 0 ? GlyphHelper.OrdinalString(house) : "", 16, FontWeights.Normal);
@@ -414,19 +414,19 @@ namespace RalreVia.App.Windows
 
 			var point1 = fromChart?.chartPoints?.points.ElementAtOrDefault(foundAspect.pointIndex2);
 			var point2 = toChart?.chartPoints?.points.ElementAtOrDefault(foundAspect.pointIndex1);
-			AddGlyphCell(grid, 0, point1?.getGlyphFull() ?? "", BrushForPoint(point1), 18, RalreVia.Rendering.FontStyle.ASTRO_GLYPH);
-			AddGlyphCell(grid, 1, GlyphHelper.StringFromGlyphAsChar((int)foundAspect.aspectDefn.Glyph), BrushForAspect(foundAspect.aspectDefn), 18, RalreVia.Rendering.FontStyle.ASTRO_GLYPH);
-			AddGlyphCell(grid, 2, point2?.getGlyphFull() ?? "", BrushForPoint(point2), 18, RalreVia.Rendering.FontStyle.ASTRO_GLYPH);
+			AddGlyphCell(grid, 0, point1?.getGlyphFull() ?? "", BrushForPoint(point1), 18, RalreVia.Rendering.FontStyle.FontStyle_Normal);
+			AddGlyphCell(grid, 1, GlyphHelper.StringFromGlyphAsChar((int)foundAspect.aspectDefn.Glyph), BrushForAspect(foundAspect.aspectDefn), 18, RalreVia.Rendering.FontStyle.FontStyle_Normal);
+			AddGlyphCell(grid, 2, point2?.getGlyphFull() ?? "", BrushForPoint(point2), 18, RalreVia.Rendering.FontStyle.FontStyle_Normal);
 			AddTextCell(grid, 3, Aspects.orbAsText(foundAspect), 16, FontWeights.Normal);
 			return grid;
 		}
 
 		private Grid CreateAspectChartsHeader(CalculatedChart toChart, CalculatedChart fromChart)
 		{
-			string fromLabel = CoordSuffix(toChart?.options.Coords ?? ChartCoords.GEOCENTRIC);
-			string toLabel = CoordSuffix(fromChart?.options.Coords ?? ChartCoords.GEOCENTRIC);
-			string title1 = fromChart?.chart?.StoredChart.captionStringForItem(ChartCaptionItemType.CHART_SHORT_NAME_STRING) ?? "";
-			string title2 = toChart?.chart?.StoredChart.captionStringForItem(ChartCaptionItemType.CHART_SHORT_NAME_STRING) ?? "";
+			string fromLabel = CoordSuffix(toChart?.options.Coords ?? ChartCoords.coordsGeocentric);
+			string toLabel = CoordSuffix(fromChart?.options.Coords ?? ChartCoords.coordsGeocentric);
+			string title1 = fromChart?.chart?.StoredChart.captionStringForItem(ChartCaptionItemType.ccFirstNameAndOptionalType) ?? "";
+			string title2 = toChart?.chart?.StoredChart.captionStringForItem(ChartCaptionItemType.ccFirstNameAndOptionalType) ?? "";
 			string label = $"{title1} (P1{toLabel}) to {title2} (P2{fromLabel})";
 			var grid = CreateRowGrid(new[] { 1.0 }, AspectDetailsRowHeight);
 			AddTextCell(grid, 0, label, 14, FontWeights.Bold);
@@ -439,9 +439,9 @@ namespace RalreVia.App.Windows
 			if (!phr.isValid)
 				return grid;
 			AddTextCell(grid, 0, "Day of", 14, FontWeights.Normal, TextAlignment.Right);
-			AddGlyphCell(grid, 1, PointGlyph(phr.planetOfDayID), BrushForPointId(phr.planetOfDayID), 18, RalreVia.Rendering.FontStyle.ASTRO_GLYPH);
+			AddGlyphCell(grid, 1, PointGlyph(phr.planetOfDayID), BrushForPointId(phr.planetOfDayID), 18, RalreVia.Rendering.FontStyle.FontStyle_Normal);
 			AddTextCell(grid, 2, "Hour of", 14, FontWeights.Normal, TextAlignment.Right);
-			AddGlyphCell(grid, 3, PointGlyph(phr.planetOfHourID), BrushForPointId(phr.planetOfHourID), 18, RalreVia.Rendering.FontStyle.ASTRO_GLYPH);
+			AddGlyphCell(grid, 3, PointGlyph(phr.planetOfHourID), BrushForPointId(phr.planetOfHourID), 18, RalreVia.Rendering.FontStyle.FontStyle_Normal);
 			string hourText = phr.hourNoOfDay >= 12 ? GlyphHelper.OrdinalString(phr.hourNoOfDay - 12 + 1) + " Hour of Night" : GlyphHelper.OrdinalString(phr.hourNoOfDay + 1) + " Hour of Day";
 			AddTextCell(grid, 4, hourText, 14, FontWeights.Normal);
 			return grid;
@@ -459,17 +459,17 @@ namespace RalreVia.App.Windows
 				return grid;
 			}
 
-			AddGlyphCell(grid, 0, point.getGlyphFull(), BrushForPoint(point), 18, RalreVia.Rendering.FontStyle.ASTRO_GLYPH);
+			AddGlyphCell(grid, 0, point.getGlyphFull(), BrushForPoint(point), 18, RalreVia.Rendering.FontStyle.FontStyle_Normal);
 
 			TDigTableType[] digTypes =
 			{
-				TDigTableType.DTT_ruler,
-				TDigTableType.DTT_exaltation,
-				TDigTableType.DTT_triplicity,
-				TDigTableType.DTT_term,
-				TDigTableType.DTT_face,
-				TDigTableType.DTT_detriment,
-				TDigTableType.DTT_fall
+				TDigTableType.dtRuler,
+				TDigTableType.dtExalted,
+				TDigTableType.dtTripIn,
+				TDigTableType.dtTerm,
+				TDigTableType.dtFace,
+				TDigTableType.dtDetriment,
+				TDigTableType.dtFall
 			};
 
 			for (int i = 0; i < digTypes.Length; i++)
@@ -550,14 +550,14 @@ namespace RalreVia.App.Windows
 		{
 			if (string.IsNullOrWhiteSpace(special))
 			{
-				AddGlyphCell(grid, column, glyphText, glyphBrush, 18, RalreVia.Rendering.FontStyle.PLAIN);
+				AddGlyphCell(grid, column, glyphText, glyphBrush, 18, RalreVia.Rendering.FontStyle.FontStyle_Normal);
 				return;
 			}
 
 			var inner = new Grid();
 			inner.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 			inner.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-			AddGlyphCell(inner, 0, glyphText, glyphBrush, 18, RalreVia.Rendering.FontStyle.PLAIN);
+			AddGlyphCell(inner, 0, glyphText, glyphBrush, 18, RalreVia.Rendering.FontStyle.FontStyle_Normal);
 			AddTextCell(inner, 1, special, 13, FontWeights.Normal, TextAlignment.Left);
 			Grid.SetColumn(inner, column);
 			grid.Children.Add(inner);
@@ -572,20 +572,20 @@ namespace RalreVia.App.Windows
 
 		private CalculatedChart ChartAt(int index)
 		{
-			var charts = _reportType == ReportType.ESSENTIAL_DIGNITIES
+			var charts = _reportType == ReportType.RT_EssDigList
 				? _calculatedChartsGeocentric
 				: _calculatedChartsRaw;
 			return index >= 0 && index < charts.Count ? charts[index] : null;
 		}
 
 		private static string CoordSuffix(ChartCoords coords)
-			=> coords == ChartCoords.GEOCENTRIC ? "" : " " + PointTables.ChartCoordsAbbr[(int)coords];
+			=> coords == ChartCoords.coordsGeocentric ? "" : " " + PointTables.ChartCoordsAbbr[(int)coords];
 
 		private static string PointGlyph(int pointId)
 			=> pointId < 1 || pointId > 50 ? "" : GlyphHelper.StringFromGlyphAsChar(PointTables.BasicPointGlyph[pointId]);
 
 		private Brush BrushForPoint(TChartPointDefinition point)
-			=> point is not null && point.pointType == TChartPointType.POINTS ? BrushForPointId(point.pointID1) : _blackBrush;
+			=> point is not null && point.pointType == TChartPointType.CP_Point ? BrushForPointId(point.pointID1) : _blackBrush;
 
 		private Brush BrushForPointId(int pointId)
 		{

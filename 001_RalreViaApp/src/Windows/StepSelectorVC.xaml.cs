@@ -49,13 +49,13 @@ public partial class StepSelectorVC : UserControl
     {
         return unit switch
         {
-            StepUnit.seconds => SecondsRadio,
-            StepUnit.minutes => MinutesRadio,
-            StepUnit.hours => HoursRadio,
-            StepUnit.days => DaysRadio,
-            StepUnit.weeks => WeeksRadio,
-            StepUnit.months => MonthsRadio,
-            StepUnit.years => YearsRadio,
+            StepUnit.StepUnit_Second => SecondsRadio,
+            StepUnit.StepUnit_Minute => MinutesRadio,
+            StepUnit.StepUnit_Hour => HoursRadio,
+            StepUnit.StepUnit_Day => DaysRadio,
+            StepUnit.StepUnit_Week => WeeksRadio,
+            StepUnit.StepUnit_Month => MonthsRadio,
+            StepUnit.StepUnit_Year => YearsRadio,
             _ => DaysRadio,
         };
     }
@@ -118,14 +118,14 @@ public partial class StepSelectorVC : UserControl
     private void IntervalRadio_Checked(object sender, RoutedEventArgs e)
     {
         if (_suppressEvents) return;
-        var unit = sender == SecondsRadio ? StepUnit.seconds
-                 : sender == MinutesRadio ? StepUnit.minutes
-                 : sender == HoursRadio   ? StepUnit.hours
-                 : sender == DaysRadio    ? StepUnit.days
-                 : sender == WeeksRadio   ? StepUnit.weeks
-                 : sender == MonthsRadio  ? StepUnit.months
-                 : sender == YearsRadio   ? StepUnit.years
-                 : StepUnit.days;
+        var unit = sender == SecondsRadio ? StepUnit.StepUnit_Second
+                 : sender == MinutesRadio ? StepUnit.StepUnit_Minute
+                 : sender == HoursRadio   ? StepUnit.StepUnit_Hour
+                 : sender == DaysRadio    ? StepUnit.StepUnit_Day
+                 : sender == WeeksRadio   ? StepUnit.StepUnit_Week
+                 : sender == MonthsRadio  ? StepUnit.StepUnit_Month
+                 : sender == YearsRadio   ? StepUnit.StepUnit_Year
+                 : StepUnit.StepUnit_Day;
         AppController.shared.setStepUnit(unit);
         stepWasChanged?.Invoke();
     }

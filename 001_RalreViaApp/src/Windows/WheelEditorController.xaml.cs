@@ -474,7 +474,7 @@ namespace RalreVia.App.Windows
                         {
                             if (r.ringType == RingType.ZodiacPrimaryCast && rt == RingType.ZodiacPrimaryCast)
                             {
-                                if (((ChartWheelRingZodiac)r).zodiacRingOptions.DefaultTropicalSidereal == TZodiacRingType.TropicalAndSidereal)
+                                if (((ChartWheelRingZodiac)r).zodiacRingOptions.DefaultTropicalSidereal == TZodiacRingType.zrTropicalAndSidereal)
                                 {
                                     canAdd = false;
                                     break;
@@ -647,7 +647,7 @@ namespace RalreVia.App.Windows
         private void OpenMenu_SubmenuOpened(object sender, RoutedEventArgs e)
         {
             OpenMenu.Items.Clear();
-            var filenames = ChartWheels.shared.wheelFilenamesOfType(WheelType.User, _wheelChartCount);
+            var filenames = ChartWheels.shared.wheelFilenamesOfType(WheelType.WheelType_Wheel, _wheelChartCount);
             if (filenames.Count == 0)
             {
                 OpenMenu.Items.Add(new MenuItem { Header = "(none)", IsEnabled = false });

@@ -10,6 +10,7 @@ namespace RalreVia.Rendering.Wheels
         zrChart = 0,
         zrTropical,
         zrSidereal,
+        zrTropicalAndSidereal,
         zrHermetic = 4
     }
 }

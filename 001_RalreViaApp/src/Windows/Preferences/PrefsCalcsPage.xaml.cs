@@ -81,22 +81,22 @@ public partial class PrefsCalcsPage : UserControl
 
             BindCombo(ProgAnglesCombo, new[]
             {
-                new OptionItem<ProgAngType>(PointTables.ProgAngTypeName[0], ProgAngType.progAngRAMC),
-                new OptionItem<ProgAngType>(PointTables.ProgAngTypeName[1], ProgAngType.progAngASC),
-                new OptionItem<ProgAngType>(PointTables.ProgAngTypeName[2], ProgAngType.progAngVertex),
-                new OptionItem<ProgAngType>(PointTables.ProgAngTypeName[3], ProgAngType.progAngMC),
-                new OptionItem<ProgAngType>(PointTables.ProgAngTypeName[4], ProgAngType.progAngEqASC),
+                new OptionItem<ProgAngType>(PointTables.ProgAngTypeName[0], ProgAngType.ProgAng_SALong),
+                new OptionItem<ProgAngType>(PointTables.ProgAngTypeName[1], ProgAngType.ProgAng_SARA),
+                new OptionItem<ProgAngType>(PointTables.ProgAngTypeName[2], ProgAngType.ProgAng_NaibodLong),
+                new OptionItem<ProgAngType>(PointTables.ProgAngTypeName[3], ProgAngType.ProgAng_NaibodRA),
+                new OptionItem<ProgAngType>(PointTables.ProgAngTypeName[4], ProgAngType.ProgAng_MeanQuotidian),
             }, o.progAnglesType);
             BindCombo(ProgDayCombo, new[]
             {
-                new OptionItem<ProgDayType>("Q2 (Tropical)", ProgDayType.q2_Tropical),
-                new OptionItem<ProgDayType>("Q1 (Bija)", ProgDayType.q1_Bija),
+                new OptionItem<ProgDayType>("Q2 (Tropical)", ProgDayType.ProgDay_Q2),
+                new OptionItem<ProgDayType>("Q1 (Bija)", ProgDayType.ProgDay_Q1),
             }, o.progDayType);
             BindCombo(CompositeHousesCombo, new[]
             {
-                new OptionItem<CompositeHousesAnchorType>("Auto anchor", CompositeHousesAnchorType.Auto),
-                new OptionItem<CompositeHousesAnchorType>("Anchor 1st house", CompositeHousesAnchorType.OneHouse),
-                new OptionItem<CompositeHousesAnchorType>("Anchor 10th house", CompositeHousesAnchorType.TenHouse),
+                new OptionItem<CompositeHousesAnchorType>("Auto anchor", CompositeHousesAnchorType.CompositeHousesAnchor_Auto),
+                new OptionItem<CompositeHousesAnchorType>("Anchor 1st house", CompositeHousesAnchorType.CompositeHousesAnchor_1stHouse),
+                new OptionItem<CompositeHousesAnchorType>("Anchor 10th house", CompositeHousesAnchorType.CompositeHousesAnchor_10thHouse),
             }, o.compositeAnchorType);
 
             ApplyZodiacCheck.IsChecked = o.applyDefaultZodiacOnOpen;
@@ -211,7 +211,7 @@ public partial class PrefsCalcsPage : UserControl
     /// </summary>
     private void PromptForUserSVPIfNeeded(TZodiacType zodiac)
     {
-        if (zodiac != TZodiacType.userDefined) return;
+        if (zodiac != TZodiacType.zodUserDefined) return;
         string initial = AngleFormatter.angleAsString(_defaults.defPlanetOptions.UserSVP1900);
         string? result = InputDialog.Prompt(Window.GetWindow(this),
             "User Defined Zodiac",
@@ -295,7 +295,7 @@ public partial class PrefsCalcsPage : UserControl
             else
             {
                 if (buf.Length > 1) buf.Append('\n');
-                buf.Append(sel.chart.StoredChart.captionStringForItem(ChartCaptionItemType.zodiacType));
+                buf.Append(sel.chart.StoredChart.captionStringForItem(ChartCaptionItemType.ccZodiac));
                 count += 1;
             }
 

@@ -20,13 +20,13 @@ namespace RalreVia.App.Windows.Preferences {
             _suppressEvents = true;
             try {
                 switch(_defaults.defAppearanceMode) {
-                    case AppearanceMode.Light: AppearanceLightRadio.IsChecked = true; break;
-                    case AppearanceMode.Dark: AppearanceDarkRadio.IsChecked = true; break;
-                    case AppearanceMode.Auto: AppearanceAutoRadio.IsChecked = true; break;
+                    case AppearanceMode.AppearanceMode_Light: AppearanceLightRadio.IsChecked = true; break;
+                    case AppearanceMode.AppearanceMode_Dark: AppearanceDarkRadio.IsChecked = true; break;
+                    case AppearanceMode.AppearanceMode_Automatic: AppearanceAutoRadio.IsChecked = true; break;
                 }
                 FontStyleCombo.ItemsSource = new[] {
-                    new OptionItem<AstroSymbolsType>("Sans Serif", AstroSymbolsType.sansSerif, ""),
-                    new OptionItem<AstroSymbolsType>("Styled", AstroSymbolsType.atgStyled, "")
+                    new OptionItem<AstroSymbolsType>("Sans Serif", AstroSymbolsType.AstroSymbols_Classic, ""),
+                    new OptionItem<AstroSymbolsType>("Styled", AstroSymbolsType.AstroSymbols_Alternate, "")
                 };
                 FontStyleCombo.DisplayMemberPath = "Label";
                 FontStyleCombo.SelectedValuePath = "Value";
@@ -43,9 +43,9 @@ namespace RalreVia.App.Windows.Preferences {
             PreferencesChanged?.Invoke(this, EventArgs.Empty);
         }
 
-        void AppearanceLightRadio_Checked(object sender, RoutedEventArgs e) => ApplyAppearance(AppearanceMode.Light);
-        void AppearanceDarkRadio_Checked(object sender, RoutedEventArgs e) => ApplyAppearance(AppearanceMode.Dark);
-        void AppearanceAutoRadio_Checked(object sender, RoutedEventArgs e) => ApplyAppearance(AppearanceMode.Auto);
+        void AppearanceLightRadio_Checked(object sender, RoutedEventArgs e) => ApplyAppearance(AppearanceMode.AppearanceMode_Light);
+        void AppearanceDarkRadio_Checked(object sender, RoutedEventArgs e) => ApplyAppearance(AppearanceMode.AppearanceMode_Dark);
+        void AppearanceAutoRadio_Checked(object sender, RoutedEventArgs e) => ApplyAppearance(AppearanceMode.AppearanceMode_Automatic);
 
         void ApplyAppearance(AppearanceMode mode) {
             if (_suppressEvents) return;

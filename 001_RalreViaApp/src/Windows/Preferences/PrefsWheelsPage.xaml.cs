@@ -77,11 +77,11 @@ public partial class PrefsWheelsPage : UserControl
             // Each highlighting flag is its own checkbox.
             AspectHighlightingOptionFlags flags = _defaults.defAspectHighlightingFlags;
             HighlightThicknessCheck.IsChecked =
-                (flags & AspectHighlightingOptionFlags.Thickness) ==
-                AspectHighlightingOptionFlags.Thickness;
+                (flags & AspectHighlightingOptionFlags.AspectHighlighting_Thickness) ==
+                AspectHighlightingOptionFlags.AspectHighlighting_Thickness;
             HighlightTransparencyCheck.IsChecked =
-                (flags & AspectHighlightingOptionFlags.Transparency) ==
-                AspectHighlightingOptionFlags.Transparency;
+                (flags & AspectHighlightingOptionFlags.AspectHighlighting_Transparency) ==
+                AspectHighlightingOptionFlags.AspectHighlighting_Transparency;
             DialModulusCombo.ItemsSource = new[]
             {
                 new OptionItem<double>("22.5°", 22.5),
@@ -107,7 +107,7 @@ public partial class PrefsWheelsPage : UserControl
         // Each chart-count combo is populated with the filenames returned
         // by `ChartWheels.wheelFilenamesOfType(...)`. A stored style that is
         // not in the listing is kept as the first entry so it stays selected.
-        WheelType type = isDial ? WheelType.Dial : WheelType.Wheel;
+        WheelType type = isDial ? WheelType.WheelType_Dial : WheelType.WheelType_Wheel;
         IEnumerable<string> filenames = ChartWheels.shared.wheelFilenamesOfType(type, chartCount);
         var items = filenames.Select(name => new OptionItem<string>(name, name)).ToList();
 
@@ -195,11 +195,11 @@ public partial class PrefsWheelsPage : UserControl
     {
         Apply(() =>
         {
-            AspectHighlightingOptionFlags flags = AspectHighlightingOptionFlags.None;
+            AspectHighlightingOptionFlags flags = AspectHighlightingOptionFlags.AspectHighlighting_None;
             if (HighlightThicknessCheck.IsChecked == true)
-                flags |= AspectHighlightingOptionFlags.Thickness;
+                flags |= AspectHighlightingOptionFlags.AspectHighlighting_Thickness;
             if (HighlightTransparencyCheck.IsChecked == true)
-                flags |= AspectHighlightingOptionFlags.Transparency;
+                flags |= AspectHighlightingOptionFlags.AspectHighlighting_Transparency;
             _defaults.defAspectHighlightingFlags = flags;
             // Push the change into the shared highlighting state as well so
             // chart wheels pick it up on the next render.
