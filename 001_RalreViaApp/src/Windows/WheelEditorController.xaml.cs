@@ -199,7 +199,7 @@ namespace RalreVia.App.Windows
             AddRingButton.IsEnabled = editable;
 
             bool canRemove = editable && ringIdx >= 0 && ringIdx < _metaDefinition.chartWheelRings.Count
-                             && _metaDefinition.chartWheelRings[ringIdx].ringType != RingType.Uncreated;
+                             && _metaDefinition.chartWheelRings[ringIdx].ringType != RingType.RingType_Uncreated;
             RemoveRingButton.IsEnabled = canRemove;
 
             SaveMenuItem.IsEnabled = haveUnsavedChanges();
@@ -225,7 +225,7 @@ namespace RalreVia.App.Windows
             string s = ChartWheelRing.ringTypeNames[(int)ring.ringType];
             var rt = ring.ringType;
             // Single-chart ring types get no chart index suffix.
-            bool singleChart = rt == RingType.ZodiacPrimaryCast || (rt >= RingType.HousePrimaryCast && rt <= RingType.AspectMatrix);
+            bool singleChart = rt == RingType.RingType_ZodiacDial || (rt >= RingType.RingType_Aspects && rt <= RingType.RingType_LunarMansions);
             if (!singleChart && _wheelChartCount > 1)
                 s += $" [Cht {ring.chartIndex + 1}]";
             return s;
@@ -456,14 +456,14 @@ namespace RalreVia.App.Windows
 
             int rCount = 0;
             foreach (var r in _metaDefinition.chartWheelRings)
-                if (r.ringType == RingType.ZodiacPrimaryCast || (r.ringType >= RingType.HousePrimaryCast && r.ringType <= RingType.AspectMatrix)) rCount++;
+                if (r.ringType == RingType.RingType_ZodiacDial || (r.ringType >= RingType.RingType_Aspects && r.ringType <= RingType.RingType_LunarMansions)) rCount++;
             bool atChartLimit = rCount >= 4;
 
             for (int t = 0; t < 12; t++)
             {
                 var rt = (RingType)t;
                 int numChartCount = _wheelChartCount;
-                if (rt == RingType.ZodiacPrimaryCast || (rt >= RingType.HousePrimaryCast && rt <= RingType.AspectMatrix)) numChartCount = 1;
+                if (rt == RingType.RingType_ZodiacDial || (rt >= RingType.RingType_Aspects && rt <= RingType.RingType_LunarMansions)) numChartCount = 1;
                 for (int numChart = 0; numChart < numChartCount; numChart++)
                 {
                     bool canAdd = !atChartLimit;
@@ -472,7 +472,7 @@ namespace RalreVia.App.Windows
                         int zr = 0;
                         foreach (var r in _metaDefinition.chartWheelRings)
                         {
-                            if (r.ringType == RingType.ZodiacPrimaryCast && rt == RingType.ZodiacPrimaryCast)
+                            if (r.ringType == RingType.RingType_ZodiacDial && rt == RingType.RingType_ZodiacDial)
                             {
                                 if (((ChartWheelRingZodiac)r).zodiacRingOptions.DefaultTropicalSidereal == TZodiacRingType.TropicalAndSidereal)
                                 {
@@ -505,31 +505,31 @@ namespace RalreVia.App.Windows
         {
             switch (ringType)
             {
-                case RingType.HouseCuspLines:
+                case RingType.RingType_HouseCuspLines:
                 {
                     var ring = new ChartWheelRing { ringType = ringType, chartIndex = chartIndex };
                     _metaDefinition.addRingWithMinMaxHouseLinesCircles(ring);
                     break;
                 }
-                case RingType.SignOutlineDegreeNums:
+                case RingType.RingType_HouseCuspAnnotation:
                 {
                     var ring = new ChartWheelRing { ringType = ringType, chartIndex = chartIndex };
                     if (!_metaDefinition.addRingAsOutermost(ring)) ShowNoSpaceMessage();
                     break;
                 }
-                case RingType.HouseNums:
+                case RingType.RingType_HouseNumbers:
                 {
                     var ring = new ChartWheelRingHouseNums { chartIndex = chartIndex };
                     if (!_metaDefinition.addRingAsInnermost(ring)) ShowNoSpaceMessage();
                     break;
                 }
-                case RingType.AspectArc:
+                case RingType.RingType_Aspects:
                 {
                     var ring = new ChartWheelRing { ringType = ringType, chartIndex = chartIndex };
                     _metaDefinition.addRingAspectarian(ring);
                     break;
                 }
-                case RingType.Uncreated:
+                case RingType.RingType_Uncreated:
                     break;
                 default:
                 {
@@ -555,7 +555,7 @@ namespace RalreVia.App.Windows
         {
             int idx = RingsList.SelectedIndex;
             if (idx < 0 || idx >= _metaDefinition.chartWheelRings.Count) return;
-            if (_metaDefinition.chartWheelRings[idx].ringType == RingType.Uncreated) return;
+            if (_metaDefinition.chartWheelRings[idx].ringType == RingType.RingType_Uncreated) return;
             _metaDefinition.removeRingAtIndex(idx);
             ClearSelections();
             RebuildLists();

@@ -50,7 +50,7 @@ public class WheelProperty {
         var ringType = ring.ringType;
         var properties = new List<WheelProperty>();
         switch (ringType) {
-            case RingType.Planets: {
+            case RingType.RingType_Points: {
                 var ringPoints = (ChartWheelRingPoints)ring;
                 {
                     var p = new WheelProperty {
@@ -119,12 +119,12 @@ public class WheelProperty {
                 }
                 break;
             }
-            case RingType.Zodiac:
-            case RingType.SignInfo:
-            case RingType.DescendantLine:
-            case RingType.DescendantLong:
-            case RingType.MCLine:
-            case RingType.MCLong: {
+            case RingType.RingType_ZodiacDial:
+            case RingType.RingType_RulersSigns:
+            case RingType.RingType_RulersDecanates:
+            case RingType.RingType_RulersTermsPtolemaic:
+            case RingType.RingType_RulersTermsEgyptian:
+            case RingType.RingType_RulersTriplicities: {
                 var ringZodiac = (ChartWheelRingZodiac)ring;
                 {
                     var p = new WheelProperty {
@@ -162,7 +162,7 @@ public class WheelProperty {
                 }
                 break;
             }
-            case RingType.Cusps: {
+            case RingType.RingType_HouseCuspLines: {
                 {
                     var p = new WheelProperty {
                         type = WheelPropertyType.Integer,
@@ -207,7 +207,7 @@ public class WheelProperty {
                 }
 				break;
             }
-            case RingType.CuspAnnot: {
+            case RingType.RingType_HouseCuspAnnotation: {
                 {
                     var p = new WheelProperty {
                         type = WheelPropertyType.Boolean,
@@ -230,7 +230,7 @@ public class WheelProperty {
                 }
                 break;
 			}
-			case RingType.HouseNum: {
+			case RingType.RingType_HouseNumbers: {
                 var p = new WheelProperty {
                     type = WheelPropertyType.Float,
                     name = "Position",
@@ -242,7 +242,7 @@ public class WheelProperty {
                 properties.Add(p);
                 break;
             }
-            case RingType.Aspects: {
+            case RingType.RingType_Aspects: {
                 {
                     var p = new WheelProperty {
                         type = WheelPropertyType.Integer,

@@ -18,6 +18,7 @@ namespace RalreVia.Rendering.Wheels.Editing
         RingType_RulersTermsEgyptian,
         RingType_RulersTriplicities,
         RingType_LunarMansions,
+        RingType_Uncreated,
         RingType_Count
     }
 
