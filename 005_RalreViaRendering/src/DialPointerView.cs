@@ -480,7 +480,7 @@ public class DialPointerView : FrameworkElement
         return Colors.Black;
     }
 
-    private static Color ColorFromArgb(int argb)
+    internal static Color ColorFromArgb(int argb)
     {
         var a = (byte)((argb >> 24) & 0xFF);
         var r = (byte)((argb >> 16) & 0xFF);
@@ -489,7 +489,7 @@ public class DialPointerView : FrameworkElement
         return Color.FromArgb(a == 0 ? (byte)0xFF : a, r, g, b);
     }
 
-    private static DashStyle DashStyleFromCode(int code) => code switch
+    internal static DashStyle DashStyleFromCode(int code) => code switch
     {
         2 => DashStyles.Dash,
         3 => DashStyles.Dot,
@@ -498,7 +498,7 @@ public class DialPointerView : FrameworkElement
         _ => DashStyles.Solid
     };
 
-    private static void DrawGlyphAt(DrawingContext dc, string text, Point center, double size, Color color)
+    internal static void DrawGlyphAt(DrawingContext dc, string text, Point center, double size, Color color)
     {
         var glyph = new FontView { text = text, textColor = color };
         glyph.loadFont("RalreVia", size, FontStyle.FontStyle_Normal, TextAlignment.Center, FVTextAlignmentVertical.Centre);
@@ -506,7 +506,7 @@ public class DialPointerView : FrameworkElement
         glyph.Draw(dc, r);
     }
 
-    private static void DrawTextAt(DrawingContext dc, string text, Point center, double size, Color color, bool bold = false)
+    internal static void DrawTextAt(DrawingContext dc, string text, Point center, double size, Color color, bool bold = false)
     {
         var font = new FontView { text = text, textColor = color };
         font.loadFont("Segoe UI", size, bold ? FontStyle.FontStyle_Bold : FontStyle.FontStyle_Normal, TextAlignment.Center, FVTextAlignmentVertical.Centre);
