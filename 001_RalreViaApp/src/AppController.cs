@@ -1016,7 +1016,7 @@ namespace RalreVia.App
                 stepChartsToClock();
                 _animationTimer = new DispatcherTimer
                 {
-                    Interval = TimeSpan.FromSeconds(kClockIntervalSecs)
+                    Interval = System.TimeSpan.FromSeconds(kClockIntervalSecs)
                 };
                 _animationTimer.Tick += (_, _) => stepChartsToClock();
                 _animationTimer.Start();
@@ -1065,7 +1065,7 @@ namespace RalreVia.App
             _animateInReverse = reverse;
             _animationTimer = new DispatcherTimer
             {
-                Interval = TimeSpan.FromSeconds(kAnimationIntervalSecs)
+                Interval = System.TimeSpan.FromSeconds(kAnimationIntervalSecs)
             };
             _animationTimer.Tick += (_, _) => stepChartsByDefaultAmount();
             _animationTimer.Start();
@@ -1118,7 +1118,7 @@ namespace RalreVia.App
                 float oldZone = record.EventDetails.TimeZone.Zone;
                 DateTime localDate = dateUtc.AddHours(-oldZone);
                 setEventDateTimeFromDateTime(record.EventDetails.DateTime, localDate);
-                try { _ = ACSAtlas.shared.lookupTimeZoneForEvent(record.EventDetails, false); }
+                try { _ = ACSAtlas.shared.lookupTimeZoneForEvent(record.EventDetails, false, false); }
                 catch (InvalidOperationException) { }
 
                 double zoneCorrectionSecs = (oldZone - record.EventDetails.TimeZone.Zone) * 3600.0;
@@ -1200,7 +1200,7 @@ namespace RalreVia.App
                 if (_animationTimer == null)
                 {
                     float oldTz = record.EventDetails.TimeZone.Zone;
-                    try { _ = ACSAtlas.shared.lookupTimeZoneForEvent(record.EventDetails, false); }
+                    try { _ = ACSAtlas.shared.lookupTimeZoneForEvent(record.EventDetails, false, false); }
                     catch (InvalidOperationException) { }
                     float zoneChange = record.EventDetails.TimeZone.Zone - oldTz;
                     if (zoneChange != 0f)

@@ -1189,7 +1189,7 @@ namespace RalreVia.App.Controls {
                 : sourceChart;
             TAspectSet aspectSet = sourceChart.aspectSet ?? Aspects.shared.defaultAspectSet;
 
-            InterpsWindow window = InterpsWindowService.ShowForCharts(
+            InterpsController window = InterpsWindowService.ShowForCharts(
                 Window.GetWindow(this), new[] { sourceChart }, interpretationChart, aspectSet);
             window.HighlightEntryForChartPoint(point);
             return true;
@@ -1214,7 +1214,7 @@ namespace RalreVia.App.Controls {
             CalculatedChart sourceChart = viewCharts[Math.Clamp(spot.ChartIndexPoint1, 0, viewCharts.Count - 1)];
             CalculatedChart interpretationChart = viewCharts.FirstOrDefault() ?? sourceChart;
             TAspectSet aspectSet = view.CustomAspectSet ?? sourceChart.aspectSet ?? Aspects.shared.defaultAspectSet;
-            InterpsWindow window = InterpsWindowService.ShowForCharts(
+            InterpsController window = InterpsWindowService.ShowForCharts(
                 Window.GetWindow(this), viewCharts, interpretationChart, aspectSet);
             window.HighlightEntryForAspectPoint1(point1, point2);
             return true;
@@ -1287,7 +1287,7 @@ namespace RalreVia.App.Controls {
 
             var viewCharts = view.CalculatedCharts?.ToList() ?? new List<CalculatedChart>();
             TAspectSet aspectSet = view.CustomAspectSet ?? Aspects.shared.defaultAspectSet;
-            InterpsWindow window = InterpsWindowService.ShowForCharts(
+            InterpsController window = InterpsWindowService.ShowForCharts(
                 Window.GetWindow(this), viewCharts, viewCharts.FirstOrDefault(), aspectSet);
             window.HighlightEntryForAspectPoint1(point1, point2);
             return true;

@@ -1196,7 +1196,7 @@ public class PagesViewControl : FrameworkElement
 		var lines = new List<HintPopup.Line>();
 		foreach (var line in body.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None))
 		{
-			lines.Add(new HintPopup.Line(line));
+			lines.Add(new HintPopup.Line(line, false));
 		}
 		HintPopup? handle = null;
 		handle = HintPopup.Show(this, title, lines, maxWidth, belowTargetRect, () =>

@@ -236,8 +236,8 @@ public sealed class PlanetBarVC : UserControl
             title,
             TipLinesFromToolTipText(item.toolTipText),
             maxWidth: 560,
-            placementRect: new Rect(0, 0, Math.Max(1, source.ActualWidth), Math.Max(1, source.ActualHeight)),
-            onDismissed: () =>
+            belowTargetRect: new Rect(0, 0, Math.Max(1, source.ActualWidth), Math.Max(1, source.ActualHeight)),
+            onClosed: () =>
             {
                 if (ReferenceEquals(_tipPopup, popup))
                 {

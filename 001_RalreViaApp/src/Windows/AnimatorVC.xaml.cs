@@ -134,13 +134,13 @@ public partial class AnimatorVC : UserControl, IDateSelectorDelegate, IEventSele
 
     private void PlayBackwardButton_Click(object sender, RoutedEventArgs e) {
         if (PlayBackwardButton.IsChecked == true)
-            AppController.shared.runChart(backwards: true);
+            AppController.shared.runChart(reverse: true);
         else
             AppController.shared.stopAnimation();
     }
 
     private void StepBackwardButton_Click(object sender, RoutedEventArgs e) {
-        AppController.shared.stepChart(backwards: true);
+        AppController.shared.stepChart(reverse: true);
     }
 
     private void StopButton_Click(object sender, RoutedEventArgs e) {
@@ -148,12 +148,12 @@ public partial class AnimatorVC : UserControl, IDateSelectorDelegate, IEventSele
     }
 
     private void StepForwardButton_Click(object sender, RoutedEventArgs e) {
-        AppController.shared.stepChart(backwards: false);
+        AppController.shared.stepChart(reverse: false);
     }
 
     private void PlayForwardButton_Click(object sender, RoutedEventArgs e) {
         if (PlayForwardButton.IsChecked == true)
-            AppController.shared.runChart(backwards: false);
+            AppController.shared.runChart(reverse: false);
         else
             AppController.shared.stopAnimation();
     }

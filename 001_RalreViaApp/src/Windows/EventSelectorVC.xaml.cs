@@ -535,7 +535,7 @@ public partial class EventSelectorVC : UserControl, IDynamicRunProgressUpdatePro
                     aspectRec.IsOn = false;
                 }
                 dynMethodSelection.aspectSet = aspectSet;
-                TimeSpan timeSpan = TimeSpan.createTimeSpanForPointStation(
+                RalreVia.Common.Dynamic.TimeSpan timeSpan = RalreVia.Common.Dynamic.TimeSpan.createTimeSpanForPointStation(
                     _radixPointDefns[point1Tag],
                     _event,
                     returnCycle);
@@ -612,7 +612,7 @@ public partial class EventSelectorVC : UserControl, IDynamicRunProgressUpdatePro
         _reportIsRunning = false;
         ProgressIndicator.Visibility = Visibility.Hidden;
 
-        if (_dynamicRun?.dynReportEvents is not DynReportEvents dynEvents)
+        if (_dynamicRun?.dynReportEvents is not DynamicReportEvents dynEvents)
         {
             NoEventFound("No event found");
             return;

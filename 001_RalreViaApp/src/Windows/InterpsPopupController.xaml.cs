@@ -107,7 +107,7 @@ public partial class InterpsPopupController : Window
         }
 
         StringBuilder allEventDetails = new StringBuilder();
-        TDynamicEvent? firstDynEvent = events[0];
+        TDynamicEvent firstDynEvent = events[0];
         bool omitTitleForSubsequentLines = false;
 
         foreach (TDynamicEvent dynEvent in events)

@@ -97,7 +97,7 @@ namespace RalreVia.App.Windows
                 case ExtrasType.Extras_FixedPos:
                     availableItemsTV.Visibility = Visibility.Collapsed;
                     comboExtrasTypeSub.Visibility = Visibility.Visible;
-                    comboExtrasTypeSub.Text = AngleFormatter.angleAsText(0.0);
+                    comboExtrasTypeSub.Text = AngleFormatter.angleAsText(0.0, AngleType.Angle_Longitude, false, false, false);
                     break;
                 case ExtrasType.Extras_NodesApsides:
                     popupExtrasTypeSub.Visibility = Visibility.Visible;
@@ -253,7 +253,7 @@ namespace RalreVia.App.Windows
         private void comboExtrasTypeSub_LostFocus(object sender, RoutedEventArgs e)
         {
             double angle = AngleFormatter.angleFromText(comboExtrasTypeSub.Text);
-            comboExtrasTypeSub.Text = AngleFormatter.angleAsText(angle);
+            comboExtrasTypeSub.Text = AngleFormatter.angleAsText(angle, AngleType.Angle_Longitude, false, false, false);
         }
 
         private void actionAdd(object sender, RoutedEventArgs e)

@@ -389,10 +389,10 @@ namespace RalreVia.App.Windows
 			else
 			{
 				AddGlyphCell(grid, 0, point.getGlyphFull(), BrushForPoint(point), 18, RalreVia.Rendering.FontStyle.FontStyle_Normal);
-				AddTextCell(grid, 1, point.longitudeAsTextWithSignGlyph(), 16, FontWeights.Normal);
+				AddTextCell(grid, 1, point.longitudeAsTextWithSignGlyph(false, true, false), 16, FontWeights.Normal);
 				string secondValue = coords == ChartCoords.coordsHeliocentric
 					? TChartPoint.angleAsText(point.positionCelestial.latitude, AngleType.Angle_Latitude, false, true, false)
-					: point.declinationAsTextWithMinutesOnly();
+					: point.declinationAsTextWithMinutesOnly(true, false);
 				AddTextCell(grid, 2, secondValue, 16, FontWeights.Normal);
 				AddTextCell(grid, 3, house > 0 ? GlyphHelper.OrdinalString(house) : "", 16, FontWeights.Normal);
 			}
@@ -417,7 +417,7 @@ namespace RalreVia.App.Windows
 			AddGlyphCell(grid, 0, point1?.getGlyphFull() ?? "", BrushForPoint(point1), 18, RalreVia.Rendering.FontStyle.FontStyle_Normal);
 			AddGlyphCell(grid, 1, GlyphHelper.StringFromGlyphAsChar((int)foundAspect.aspectDefn.Glyph), BrushForAspect(foundAspect.aspectDefn), 18, RalreVia.Rendering.FontStyle.FontStyle_Normal);
 			AddGlyphCell(grid, 2, point2?.getGlyphFull() ?? "", BrushForPoint(point2), 18, RalreVia.Rendering.FontStyle.FontStyle_Normal);
-			AddTextCell(grid, 3, Aspects.orbAsText(foundAspect), 16, FontWeights.Normal);
+			AddTextCell(grid, 3, Aspects.orbAsText(foundAspect, false, true), 16, FontWeights.Normal);
 			return grid;
 		}
 
