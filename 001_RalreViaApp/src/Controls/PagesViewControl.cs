@@ -270,7 +270,7 @@ public class PagesViewControl : FrameworkElement
 			if (pageObject is AGPageObjectGrid gridPageObject)
 			{
 				var hotSpotType = gridPageObject.cgv.HitTestHotSpot(localPoint).HotSpotType;
-				if (hotSpotType == HotSpotType.ChartCaption)
+				if (hotSpotType == HotSpotType.AspectGrid)
 				{
 					ClearListScrollHover();
 					if (_hoverWheelView is not null)
@@ -530,7 +530,7 @@ public class PagesViewControl : FrameworkElement
 	{
 		var gridView = pageObject.cgv;
 		var found = gridView.HitTestHotSpot(localPoint);
-		if (found.HotSpotType != HotSpotType.ChartCaption)
+		if (found.HotSpotType != HotSpotType.AspectGrid)
 		{
 			return false;
 		}

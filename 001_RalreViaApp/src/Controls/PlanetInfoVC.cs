@@ -13,6 +13,7 @@ using RalreVia.Common.Planets;
 using RalreVia.Common.Settings;
 using RalreVia.App.Theme;
 using RalreVia.App.Windows;
+using RalreVia.Rendering;
 
 namespace RalreVia.App.Controls;
 

@@ -1,3 +1,4 @@
+using System.IO;
 using RalreVia.Common.Planets;
 using RalreVia.Common.Settings;
 

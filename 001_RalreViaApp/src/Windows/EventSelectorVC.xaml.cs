@@ -1,4 +1,5 @@
 using RalreVia.AcsAtlas;
+using RalreVia.Common;
 using RalreVia.Common.Aspects;
 using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.ChartFiles;

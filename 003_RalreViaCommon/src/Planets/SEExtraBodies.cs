@@ -331,8 +331,10 @@ public static class SEExtraBodies
     /// <summary>Tells the Swiss Ephemeris, once and before Common first calculates, where its files are.</summary>
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void setEphemerisPath() =>
-        RalreVia.SwissEph.Swe.swe_set_ephe_path(string.Join(System.IO.Path.PathSeparator,
-            ephemerisSearchFolders().Append("/usr/share/libswe/ephe")));
+        RalreVia.SwissEph.Swe.swe_set_ephe_path(string.Join(System.IO.Path.PathSeparator, ephemerisPath));
+
+    /// <summary>Where the Swiss Ephemeris looks for its files, in order (Debian's data folder last).</summary>
+    internal static IEnumerable<string> ephemerisPath => ephemerisSearchFolders().Append("/usr/share/libswe/ephe");
 
     private static IEnumerable<string> ephemerisSearchFolders()
     {

@@ -25,8 +25,8 @@ namespace RalreVia.App.Windows.Preferences {
                     case AppearanceMode.AppearanceMode_Automatic: AppearanceAutoRadio.IsChecked = true; break;
                 }
                 FontStyleCombo.ItemsSource = new[] {
-                    new OptionItem<AstroSymbolsType>("Sans Serif", AstroSymbolsType.AstroSymbols_Classic, ""),
-                    new OptionItem<AstroSymbolsType>("Styled", AstroSymbolsType.AstroSymbols_Alternate, "")
+                    new OptionItem<AstroSymbolsType>("Sans Serif", AstroSymbolsType.AstroSymbols_Classic),
+                    new OptionItem<AstroSymbolsType>("Styled", AstroSymbolsType.AstroSymbols_Alternate)
                 };
                 FontStyleCombo.DisplayMemberPath = "Label";
                 FontStyleCombo.SelectedValuePath = "Value";
