@@ -138,7 +138,6 @@ namespace RalreVia.Common.ChartFiles
 		cmEqualHouse2 = 89,  // ... to profected by equal house
 		cmWorldClock = 90,
 		cmWindowsClock = 91,
-		cmAgeYrsHarm = 92,
 
 		// new methods need to be updated here
 		cmLast = cmVanDam // last standard method

@@ -2513,7 +2513,7 @@ public class TChartPoints
                     case SFChartMethod.cmNoMethod:
                         harmonic = chart.MultiPurpose;
                         break;
-                    case SFChartMethod.cmAgeYrsHarm:
+                    case SFChartMethod.cmAge:
                     case SFChartMethod.cmAgePlus1:
                         harmonic = chart.ageYearsAtEvent;
                         if (chart.ChartMethod == SFChartMethod.cmAgePlus1)
