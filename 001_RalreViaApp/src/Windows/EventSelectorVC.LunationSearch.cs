@@ -55,18 +55,20 @@ public partial class EventSelectorVC
             return (lunation.JDUT, $"{name} at {TChartPoint.angleAsText(lunation.xxCelestial[0], AngleType.Angle_Longitude, false, false, true)}");
         }
 
-        EclipseType[] allowed = lunEclType switch
-        {
-            LunEclType.LunEcl_EclipseSolarAny => [EclipseType.EclipseSolar_Total, EclipseType.EclipseSolar_Annular, EclipseType.EclipseSolar_Hybrid, EclipseType.EclipseSolar_Partial],
-            LunEclType.LunEcl_EclipseLunarAny => [EclipseType.EclipseLunar_Total, EclipseType.EclipseLunar_Partial, EclipseType.EclipseLunar_Penumbral],
-            LunEclType.LunEcl_EclipseSolarTotal => [EclipseType.EclipseSolar_Total],
-            LunEclType.LunEcl_EclipseLunarTotal => [EclipseType.EclipseLunar_Total],
-            _ => [] // any eclipse
-        };
-        TEclipse? eclipse = TEclipses.sharedInstance.getNextEclipseFromJD(jdStart, allowed, backward);
+        TEclipse? eclipse = TEclipses.sharedInstance.getNextEclipseFromJD(jdStart, eclipseTypesFor(lunEclType), backward);
         if (eclipse is null)
             return null;
         return (eclipse.jdUT_exactPhase,
             $"{TEclipse.eclipseTypeName[(int)eclipse.type]} Eclipse at {TChartPoint.angleAsText(eclipse.longitudeTropicalExactPhase, AngleType.Angle_Longitude, false, false, true)}");
     }
+
+    /// <summary>The eclipse types an eclipse kind allows; none listed means any eclipse.</summary>
+    internal static EclipseType[] eclipseTypesFor(LunEclType lunEclType) => lunEclType switch
+    {
+        LunEclType.LunEcl_EclipseSolarAny => [EclipseType.EclipseSolar_Total, EclipseType.EclipseSolar_Annular, EclipseType.EclipseSolar_Hybrid, EclipseType.EclipseSolar_Partial],
+        LunEclType.LunEcl_EclipseLunarAny => [EclipseType.EclipseLunar_Total, EclipseType.EclipseLunar_Partial, EclipseType.EclipseLunar_Penumbral],
+        LunEclType.LunEcl_EclipseSolarTotal => [EclipseType.EclipseSolar_Total],
+        LunEclType.LunEcl_EclipseLunarTotal => [EclipseType.EclipseLunar_Total],
+        _ => [] // any eclipse
+    };
 }

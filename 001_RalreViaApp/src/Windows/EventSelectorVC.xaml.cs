@@ -41,7 +41,7 @@ public partial class EventSelectorVC : UserControl, IDynamicRunProgressUpdatePro
     private bool _isLoading = false;
     private double _positionToFind = 0;
 
-    private static readonly string[] lunEclTypeName = 
+    internal static readonly string[] lunEclTypeName = 
     {
         "New or Full Moon",
         "New Moon",
