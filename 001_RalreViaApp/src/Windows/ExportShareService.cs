@@ -345,7 +345,7 @@ namespace RalreVia.App.Windows
          return printSurface;
       }
 
-      private static BitmapSource RenderVisualBitmap(FrameworkElement visual, Size size, double dpi = DefaultDpi)
+      internal static BitmapSource RenderVisualBitmap(FrameworkElement visual, Size size, double dpi = DefaultDpi)
       {
          LayoutForRender(visual, size);
 
@@ -432,7 +432,7 @@ namespace RalreVia.App.Windows
          WriteAscii(stream, $"trailer\n<< /Size {offsets.Count + 1} /Root 1 0 R >>\nstartxref\n{xrefPosition}\n%%EOF\n");
       }
 
-      private static byte[] EncodeJpeg(BitmapSource bitmap)
+      internal static byte[] EncodeJpeg(BitmapSource bitmap)
       {
          var bgr24 = bitmap.Format == PixelFormats.Bgr24
             ? bitmap
