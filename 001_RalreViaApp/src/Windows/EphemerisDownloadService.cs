@@ -71,7 +71,7 @@ public static class EphemerisDownloadService
     public static BatchDownloadOptions DefaultOptions()
     {
         return new BatchDownloadOptions(
-            destinationDirectory: CacheDirectory,
+            destinationDirectory: SettingsPaths.EphemerisFolder,
             maxConcurrentDownloads: 5,
             overwriteExisting: true,
             deleteFilesLargerThanDestination: true);

@@ -1,6 +1,9 @@
 #nullable disable
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
 
 using RalreVia.Common;
 using RalreVia.Common.Planets;
@@ -32,6 +35,38 @@ namespace RalreVia.App.Windows.Preferences
                 items.Add(new OptionItem<THouseSystem>(PointTables.HouseSystemName[i], (THouseSystem)i));
             return items;
         }
+
+        /// <summary>Gives a combo box its choices, shown by <see cref="OptionItem{T}.Label"/> and selected by <see cref="OptionItem{T}.Value"/>.</summary>
+        public static void SetOptions<T>(ComboBox combo, IEnumerable<OptionItem<T>> items)
+        {
+            combo.ItemsSource = items;
+            combo.DisplayMemberPath = "Label";
+            combo.SelectedValuePath = "Value";
+        }
+
+        /// <summary>
+        /// Fills a panel with one check box per basic chart point, ticked when the point is in <paramref name="selected"/>;
+        /// <paramref name="changed"/> runs when a box is ticked or cleared.
+        /// </summary>
+        public static void FillPointChecks(Panel panel, IEnumerable<TChartPointDefinition> selected, bool enabled, Action changed)
+        {
+            panel.Children.Clear();
+            foreach (var point in TChartPointSets.shared.pointsDisplayableBasic)
+            {
+                var check = new CheckBox
+                {
+                    Content = PointTables.NoThePointName[point.pointID1], Tag = point, IsEnabled = enabled, Margin = new Thickness(0, 2, 16, 2),
+                    IsChecked = selected.Any(p => p.isSamePoint(point)),
+                };
+                check.Checked += (_, _) => changed();
+                check.Unchecked += (_, _) => changed();
+                panel.Children.Add(check);
+            }
+        }
+
+        /// <summary>The points ticked in a panel filled by <see cref="FillPointChecks"/>.</summary>
+        public static List<TChartPointDefinition> CheckedPoints(Panel panel) =>
+            panel.Children.OfType<CheckBox>().Where(c => c.IsChecked == true).Select(c => (TChartPointDefinition)c.Tag).ToList();
 
         /// <summary>
         /// Mutates a copy of the Default planet options and assigns it back.

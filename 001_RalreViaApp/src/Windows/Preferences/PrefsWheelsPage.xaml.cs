@@ -237,8 +237,8 @@ public partial class PrefsWheelsPage : UserControl
             _stationOptionsVC,
             _stationOptionsVC.Chrome,
             _stationOptionsVC.BodyTarget,
-            contentMargin: new Thickness(22, 18, 22, 18),
-            preferredPlacement: PopoverPreferredPlacement.Above);
+            bodyInsetExtras: new Thickness(22, 18, 22, 18),
+            preferred: PopoverPreferredPlacement.Above);
         RootCanvas.Children.Add(_stationsPopup);
     }
 
@@ -251,8 +251,8 @@ public partial class PrefsWheelsPage : UserControl
             _steppingOptionsVC,
             _steppingOptionsVC.Chrome,
             _steppingOptionsVC.BodyTarget,
-            contentMargin: new Thickness(22, 18, 22, 18),
-            preferredPlacement: PopoverPreferredPlacement.Above);
+            bodyInsetExtras: new Thickness(22, 18, 22, 18),
+            preferred: PopoverPreferredPlacement.Above);
         RootCanvas.Children.Add(_steppingPopup);
     }
 
