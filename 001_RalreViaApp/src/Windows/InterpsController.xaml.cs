@@ -10,6 +10,7 @@ using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.ChartInterps;
 using RalreVia.Common.Planets;
 using RalreVia.Common.Settings;
+using RalreVia.Rendering.Reports;
 using Microsoft.Web.WebView2.Core;
 
 namespace RalreVia.App.Windows
@@ -73,6 +74,42 @@ namespace RalreVia.App.Windows
         private void InterpsController_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
         {
             SaveCurrentWindowSize();
+        }
+
+        private void PrintReport(object sender, RoutedEventArgs e)
+        {
+            if (_report?.report == null) return;
+            ExportPrintPreviewWindow.ShowForPaginated(this, paperKind => CWRenderExportAdapter.Create(
+                RenderDocument(paperKind), Title, Title, SettingsPaths.DefaultUserFilesFolder(), "Save Interpretations as PDF", preferVectorPdf: true));
+        }
+
+        /// <summary>The report as a document for the report renderer: a title and text block for each entry, nested entries as sub-sections.</summary>
+        private CWRenderDocument RenderDocument(PrintPaperSizeKind paperKind)
+        {
+            var styles = new CWRenderStyleSet();
+            styles.SetTextStyle(new CWTextStyle { FontSize = 18, FontWeight = FontWeights.Bold, SpacingAfter = 8 }, TTextType.txMainHeader);
+            styles.SetTextStyle(new CWTextStyle { FontSize = 14, FontWeight = FontWeights.Bold, SpacingBefore = 10, SpacingAfter = 4 }, TTextType.txSectionTitle);
+            styles.SetTextStyle(new CWTextStyle { FontSize = 12, FontWeight = FontWeights.Bold, SpacingBefore = 6, SpacingAfter = 2 }, TTextType.txSubSectionTitle);
+            styles.SetTextStyle(new CWTextStyle { FontSize = 11, SpacingAfter = 4 }, TTextType.txBodyText);
+            var blocks = new List<CWRenderBlock> { new() { Kind = CWRenderBlockKind.Paragraph, Text = ChartsTextBlock.Text, TextType = TTextType.txMainHeader } };
+            void Add(ReportEntry entry, int depth)
+            {
+                if (entry.title.Length > 0)
+                    blocks.Add(new CWRenderBlock { Kind = CWRenderBlockKind.Paragraph, Text = entry.title, TextType = depth == 0 ? TTextType.txSectionTitle : TTextType.txSubSectionTitle });
+                if (entry.text.Length > 0)
+                    blocks.Add(new CWRenderBlock { Kind = CWRenderBlockKind.Paragraph, Text = entry.text, TextType = TTextType.txBodyText });
+                foreach (var section in entry.sections) Add(section, depth + 1);
+            }
+            foreach (var entry in _report!.report!.sections) Add(entry, 0);
+            return new CWRenderDocument
+            {
+                RenderBlocks = blocks,
+                StyleSet = styles,
+                ReportHeaderText = Title,
+                PageSize = paperKind == PrintPaperSizeKind.Letter
+                    ? new Size(CWRenderDefaults.PointsToDips(612), CWRenderDefaults.PointsToDips(792))
+                    : CWRenderDefaults.A4PortraitSize
+            };
         }
 
         private void OpenEditor(object sender, RoutedEventArgs e)
