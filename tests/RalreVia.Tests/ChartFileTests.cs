@@ -31,6 +31,9 @@ public class ChartFileTests
         Assert.True(read.SF6Charts[1].isEqual(january));
         Assert.Equal("Born on a Sunday", read.SF6Charts[0].Comments);
         Assert.Equal(2, TSF6ChartCollection.FromFileHeaderOnly(path)!.Header.NumCharts);
+        var slot = new SelectedChart(0);   // a chart opened into a slot, as AppController.setChartInSlotFromFile does
+        slot.setFromFilename(path, 1);
+        Assert.True(slot.chart!.isEqual(january) && slot.isFromFile(path, 1));
 
         var mru = new MRUChartFiles();
         string other = WriteChartFile(folder, "clients", july);
