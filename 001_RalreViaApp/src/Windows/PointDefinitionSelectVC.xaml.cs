@@ -138,7 +138,7 @@ namespace RalreVia.App.Windows
             }
         }
 
-        private static bool IsSelectableBasePoint(ChartPoint point, ChartPoint[] excluded)
+        internal static bool IsSelectableBasePoint(ChartPoint point, ChartPoint[] excluded)
         {
             int index = (int)point;
             return index >= 1 && index <= 50 &&
