@@ -600,6 +600,12 @@ namespace RalreVia.App.Controls {
                     IsEnabled = false,
                 });
                 menu.Items.Add(BuildDisplayedPointsMenuItem(wheelSlotIndex));
+                var openChart = new MenuItem { Header = "Open Chart Here..." };
+                openChart.Click += (_, _) => AppController.shared.showChartOpenWindow(Window.GetWindow(this), wheelSlotIndex, genericOpen: false);
+                var subsidChart = new MenuItem { Header = "Subsidiary Chart Here..." };
+                subsidChart.Click += (_, _) => AppController.shared.showChartSubsidWindow(Window.GetWindow(this), wheelSlotIndex);
+                menu.Items.Add(openChart);
+                menu.Items.Add(subsidChart);
                 menu.Items.Add(new Separator());
             }
             menu.Items.Add(BuildWheelStyleMenuItem(view, isDial));

@@ -51,7 +51,8 @@ public partial class PrefsWheelsPage : UserControl
 
     private void WheelEditorButton_Click(object sender, RoutedEventArgs e)
     {
-        AppController.shared.showWheelEditorController(Window.GetWindow(this));
+        var owner = Window.GetWindow(this);
+        AppController.shared.showWheelEditorController(owner).Closed += (_, _) => (owner as PreferencesWindow)?.RefreshWheelDesigns();
     }
 
     private void Load()
