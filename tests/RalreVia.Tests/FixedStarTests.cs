@@ -25,4 +25,30 @@ public class FixedStarTests
         Assert.Equal(TAspectID.Conjunction, found.aspectID);
         Assert.True(Math.Abs(found.orbDegs) < 1);
     }
+
+    [Fact]
+    public void APointLeftOutOfTheAspectedSetGetsNoAspects()
+    {
+        var ecliptic = TFixedStarSet.createWithFilename(AppDefaults.DefaultStarListFileForAspects);
+        var chartFile = TestCharts.Chart("Greenwich", 2000, 8, 22, 12, 0, 51.48, 0);
+        int regulus = ecliptic.starDefinitions.FindIndex(s => s.name == "Regulus");
+        bool SunConjoinsRegulus()
+        {
+            var chart = TestCharts.Calculate(chartFile);
+            int sun = chart.chartPoints.points.FindIndex(p => p.pointType == TChartPointType.CP_Point && p.pointID1 == (int)ChartPoint.Sun);
+            return ChartCalcs.aspectsWithStars(ecliptic, chart).foundAspectForPointIndex1(regulus, sun).anAspectWasFound;
+        }
+
+        var aspected = TChartPointSets.shared.pointsDefaultAspected;
+        try
+        {
+            TChartPointSets.shared.pointsDefaultAspected = aspected.Where(p => !(p.pointType == TChartPointType.CP_Point && p.pointID1 == (int)ChartPoint.Sun)).ToList();
+            Assert.False(SunConjoinsRegulus());
+        }
+        finally
+        {
+            TChartPointSets.shared.pointsDefaultAspected = aspected;
+        }
+        Assert.True(SunConjoinsRegulus());
+    }
 }

@@ -6,7 +6,7 @@ namespace RalreVia.App.Windows;
 
 public static class EphemerisDownloadService
 {
-    private const string DownloadBaseUrl = "https://downloads.example/ephe/";
+    private static readonly string DownloadBaseUrl = Environment.GetEnvironmentVariable("RALREVIA_EPHEMERIS_URL") ?? "https://downloads.example/ephe/";
 
     public static string CacheDirectory => Path.Combine(SettingsPaths.Root, "cache");
 

@@ -1295,6 +1295,7 @@ public class TChartPoints
     {
         TChartPoint chartPoint = new TChartPoint(pointDefinition);
         chartPoint.owner = this;
+        chartPoint.isAspected = TChartPointSets.shared.pointDefinitionIsAspected(pointDefinition);
         points.Add(chartPoint);
         setPointPositionData(chartPoint);
     }

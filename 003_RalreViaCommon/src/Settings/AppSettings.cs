@@ -12,6 +12,7 @@ public static class AppSettings
     private static readonly JsonSerializerOptions Options = new()
     {
         WriteIndented = true,
+        IncludeFields = true,
         NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals
     };
 
