@@ -166,6 +166,11 @@ public partial class ChartSubsidController : Window, IAtlasSelectLocationProtoco
                 MessageBox.Show(this, "The date or time can't be read.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
+            if (ac.isDemo && typed.dateUtc > DateTime.UtcNow)
+            {
+                ac.showDemoLimitationMessage("Chart may not be stepped or run beyond the current date.", this);
+                return;
+            }
         }
         TSF6Chart? made = type switch
         {

@@ -98,9 +98,9 @@ public partial class EclipseSearchController : Window
     private static List<EclipseRow> FindEclipses(LunEclType kind, int yearStart, int yearEnd, TChartPoints? points, double sd)
     {
         EclipseType[] allowed = EventSelectorVC.eclipseTypesFor(kind);
-        double jdEnd = new ETDateTime { Year = yearEnd + 1, Month = 1, Day = 1 }.JD;
+        double jdEnd = new ETDateTime(yearEnd + 1, 1, 1, 0, 0, 0).JD;
         var rows = new List<EclipseRow>();
-        for (TEclipse? eclipse = TEclipses.sharedInstance.getNextEclipseFromJD(new ETDateTime { Year = yearStart, Month = 1, Day = 1 }.JD, allowed, false);
+        for (TEclipse? eclipse = TEclipses.sharedInstance.getNextEclipseFromJD(new ETDateTime(yearStart, 1, 1, 0, 0, 0).JD, allowed, false);
              eclipse != null && eclipse.jdUT_exactPhase < jdEnd;
              eclipse = TEclipses.sharedInstance.getNextEclipseFromJD(eclipse.jdUT_exactPhase + 1.0, allowed, false))
         {

@@ -353,7 +353,7 @@ namespace RalreVia.App.Windows
 			var chartTitle = storedChart?.captionStringForItem(ChartCaptionItemType.ccChartType) ?? "Chart";
 			var chartName = storedChart?.captionStringForItem(ChartCaptionItemType.ccName) ?? "";
 			var chartLocation = storedChart?.captionStringForItem(ChartCaptionItemType.ccPlace) ?? "";
-			var chartTimeZone = storedChart?.captionStringForItem(ChartCaptionItemType.ccTime) ?? "";
+			var chartTimeZone = storedChart?.EventDetails.TimeZone.zoneAsString() ?? "";
 			var chartHouseSystem = storedChart?.captionStringForItem(ChartCaptionItemType.ccHouses) ?? "";
 			var chartZodiac = storedChart?.captionStringForItem(ChartCaptionItemType.ccZodiac) ?? "";
 			var chartDateTimeLabel = storedChart == null

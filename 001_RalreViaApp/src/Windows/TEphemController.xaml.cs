@@ -47,22 +47,24 @@ public partial class TEphemController : Window
         List<TChartPointDefinition> points = TChartPointSets.shared.pointsDefaultTransiting;
         TableGrid.Columns.Clear();
         TableGrid.Columns.Add(new DataGridTextColumn { Header = "Date (0h UT)", Binding = new Binding("[0]") });
-        for (int i = 0; i < points.Count; i++)
-        {
-            TableGrid.Columns.Add(new DataGridTextColumn { Header = points[i].getAbbrFull(), Binding = new Binding($"[{i + 1}]") });
-        }
 
         TSF6Chart chart = TSF6Chart.CreateCurrentTransits();
         ETEventDetails day = chart.StoredChart.EventDetails;
         day.TimeZone = new ETTimeZone("UT", 0);
         var rows = new List<string[]>();
+        List<TChartPoint> returned = [];
         for (double jd = from.JD; jd < to.JD + 0.5; jd += 1.0)
         {
             day.DateTime.setFromJD(jd + 1.0 / 86400.0);
             day.DateTime.Second = 0;
             var calculated = new CalculatedChart();
             calculated.calculateChart(chart, AppDefaults.shared.defPlanetOptions, points, new TAspectSet());
-            rows.Add(calculated.chartPoints.points.Select(PositionText).Prepend(day.DateTime.dateAsString()).ToArray());
+            returned = calculated.chartPoints.points;
+            rows.Add(returned.Select(PositionText).Prepend(day.DateTime.dateAsString()).ToArray());
+        }
+        for (int i = 0; i < returned.Count; i++)
+        {
+            TableGrid.Columns.Add(new DataGridTextColumn { Header = returned[i].getAbbrFull(), Binding = new Binding($"[{i + 1}]") });
         }
         TableGrid.ItemsSource = rows;
     }
