@@ -3,6 +3,7 @@ using System.Windows;
 using RalreVia.AcsAtlas;
 using RalreVia.App.CrashReporting;
 using RalreVia.Common.Settings;
+using RalreVia.Licensing;
 
 namespace RalreVia.App;
 
@@ -16,6 +17,8 @@ public partial class App : Application
         // acsatlas64.dll and its data files are in the program's folder.
         ACSAtlas.Initialize(AppContext.BaseDirectory);
         _ = AppController.shared;   // its constructor runs Initialize()
+        if (e.Args.FirstOrDefault(arg => arg.StartsWith(LicenseManager.UrlScheme + "://", StringComparison.OrdinalIgnoreCase)) is { } licenseUrl)
+            AppController.shared.applyRegistrationFromUrl(licenseUrl);
         MainWindow = new MainWindow();
         MainWindow.Show();
         // After Show, so the main window's title bar follows the theme too.

@@ -1633,6 +1633,7 @@ namespace RalreVia.App
             else
             {
                 sc.setFromChart(cht);
+                sc.saveToTempFile();
                 calculatedCharts[slotIndex] = computeCalculatedChart(sc);
                 mruSelCharts.setAsLatestUsedChart(sc);
             }
@@ -1698,6 +1699,7 @@ namespace RalreVia.App
             var sc = selectedCharts[slotIndex];
             sc.setFromFilename(fileName, (ulong)chartIndex);
             ApplyOpenDefaults(sc);
+            sc.saveToTempFile();
             calculatedCharts[slotIndex] = computeCalculatedChart(sc);
             mruSelCharts.setAsLatestUsedChart(sc);
             refreshFavoriteFlags();

@@ -606,6 +606,16 @@ namespace RalreVia.App.Controls {
                 subsidChart.Click += (_, _) => AppController.shared.showChartSubsidWindow(Window.GetWindow(this), wheelSlotIndex);
                 menu.Items.Add(openChart);
                 menu.Items.Add(subsidChart);
+                var slotChart = AppController.shared.selectedCharts.ElementAtOrDefault(wheelSlotIndex);
+                var favoriteChart = new MenuItem { Header = "Favorite Chart", IsChecked = slotChart?.IsFavorite == true };
+                favoriteChart.Click += (_, _) => AppController.shared.toggleFavorite(wheelSlotIndex);
+                var workingChart = new MenuItem {
+                    Header = "Working Chart",
+                    IsChecked = slotChart != null && AppController.shared.wrkSelCharts.selChartIsInList(slotChart),
+                };
+                workingChart.Click += (_, _) => AppController.shared.toggleWorking(wheelSlotIndex);
+                menu.Items.Add(favoriteChart);
+                menu.Items.Add(workingChart);
                 menu.Items.Add(new Separator());
             }
             menu.Items.Add(BuildWheelStyleMenuItem(view, isDial));

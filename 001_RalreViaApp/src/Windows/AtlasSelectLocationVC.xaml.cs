@@ -39,6 +39,18 @@ public partial class AtlasSelectLocationVC : UserControl, IAtlasSelectLocationPr
         PlaceText.Text = $"{place.longName()}   {place.latAsString()} {place.longAsString()}";
     }
 
+    /// <summary>The favourite and recent places and the home place as a menu at <paramref name="target"/>; a place chosen there is shown and goes to the delegate.</summary>
+    public void ShowPlacesMenu(FrameworkElement target, ETPlace current)
+    {
+        var menu = AppController.shared.getPlacesMenuWithCurrentPlace(current, true, false, place =>
+        {
+            ShowPlace(place);
+            @delegate.DidSelectPlace(place);
+        });
+        menu.PlacementTarget = target;
+        menu.IsOpen = true;
+    }
+
     /// <summary>
     /// The event of <paramref name="template"/> at a local date and time typed as text, its zone looked up in the
     /// atlas for that date; where the atlas has no such place the template's zone stays and

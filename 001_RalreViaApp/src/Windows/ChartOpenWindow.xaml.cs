@@ -159,8 +159,11 @@ public partial class ChartOpenWindow : Window, IAtlasSelectLocationProtocol
     public void DidSelectPlace(ETPlace place)
     {
         _newPlace = place;
+        AppController.shared.mruPlaces.setAsLatestUsedPlace(place.Clone());
         ShowZone();
     }
+
+    private void PlacesButton_Click(object sender, RoutedEventArgs e) => PlaceVC.ShowPlacesMenu(PlacesButton, _newPlace);
 
     private void DateTimeBox_LostFocus(object sender, RoutedEventArgs e) => ShowZone();
 

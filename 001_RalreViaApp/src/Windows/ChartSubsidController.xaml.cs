@@ -96,7 +96,13 @@ public partial class ChartSubsidController : Window, IAtlasSelectLocationProtoco
         TargetCombo.SelectedIndex = Math.Clamp(slotIndex + 1, 0, AppController.kMaxCharts - 1);
     }
 
-    public void DidSelectPlace(ETPlace place) => _otherPlace = place;
+    public void DidSelectPlace(ETPlace place)
+    {
+        _otherPlace = place;
+        AppController.shared.mruPlaces.setAsLatestUsedPlace(place.Clone());
+    }
+
+    private void PlacesButton_Click(object sender, RoutedEventArgs e) => PlaceVC.ShowPlacesMenu(PlacesButton, _otherPlace);
 
     private void SelectedChartsInvalidated(object? sender, EventArgs e) => Dispatcher.BeginInvoke(ShowSelectedCharts);
 
@@ -139,7 +145,7 @@ public partial class ChartSubsidController : Window, IAtlasSelectLocationProtoco
         Show(ActionRow, type == SubsidChartType.SubsidChartType_Relocated);
         Show(DateRow, timed || ageTransform);
         Show(LocationRow, timed || type == SubsidChartType.SubsidChartType_Relocated);
-        Show(PlaceVC, LocationRow.Visibility == Visibility.Visible && (LocationOption)LocationCombo.SelectedIndex == LocationOption.LocationOption_Other);
+        Show(PlaceRow, LocationRow.Visibility == Visibility.Visible && (LocationOption)LocationCombo.SelectedIndex == LocationOption.LocationOption_Other);
     }
 
     private static void Show(UIElement element, bool visible) => element.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;

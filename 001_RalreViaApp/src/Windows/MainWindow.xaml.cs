@@ -8,7 +8,9 @@ using RalreVia.App.Controls;
 using RalreVia.Common.Aspects;
 using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.ChartFiles;
+using RalreVia.Common.Planets;
 using RalreVia.Common.Settings;
+using RalreVia.Rendering.Wheels;
 
 namespace RalreVia.App.Windows;
 
@@ -30,6 +32,8 @@ public partial class MainWindow : Window
             PageView.invalidateChartAppearance();
             PageView.setupChartAndPage();
         };
+        ChartWheels.WheelFilesWereReloaded += (_, _) => ac.invalidateChartAppearance();
+        PlanetBar.planetBarItemSelectedBlock = ShowPlanetInfo;
     }
 
     /// <summary>The part of the main window that has focus, for crash reports.</summary>
@@ -53,6 +57,26 @@ public partial class MainWindow : Window
         var item = new MenuItem { Header = header };
         item.Click += (_, _) => action();
         return item;
+    }
+
+    /// <summary>The coming transits of the clicked planet bar item's planet, as a popover above it.</summary>
+    private static void ShowPlanetInfo(PlanetBarItem item, FrameworkElement source)
+    {
+        var planetInfo = new PlanetInfoVC
+        {
+            selectedPointDefinition = TChartPointDefinition.AsPoint((int)item.planet),
+            baseDynChart = item.calculatedChart,
+            reverseVideo = AppDefaults.shared.defReverseVideo,
+        };
+        var chrome = PopupHosting.CreateStandardChrome();
+        var popoverHost = new Grid { Width = 448, Height = 340 };
+        popoverHost.Children.Add(chrome);
+        planetInfo.Margin = new Thickness(14, 10, 14, 20);
+        popoverHost.Children.Add(planetInfo);
+        PopupHosting.OpenDeferred(PopupHosting.CreatePopover(
+            source, popoverHost, chrome, planetInfo,
+            new Thickness(14, 10, 14, 20),
+            PopoverPreferredPlacement.Above));
     }
 
     // File
