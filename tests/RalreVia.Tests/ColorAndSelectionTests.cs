@@ -47,5 +47,6 @@ public class ColorAndSelectionTests
         var replacement = TestCharts.Chart("Paris", 1991, 1, 1, 0, 0, 48.87, 2.33);
         Assert.True(SelectedChart.replaceChartsIn([restored], "/charts/family.SFcht", 3, replacement));
         Assert.True(new SelectedChart(2).chart!.StoredChart.isEqual(replacement.StoredChart));
+        Assert.True(new SelectedChart(5).HasChart);   // a slot never saved starts with the current transits
     }
 }
