@@ -65,7 +65,7 @@ public class AGPageObjectListMidpointTrees : AGPageObjectList
                 from j in Enumerable.Range(i + 1, others.Count - i - 1)
                 let midpoint = TChartPoint.positionCelestialAsMidpointOfPoint1_point2(others[i].positionCelestial, others[j].positionCelestial).longitude
                 let arc = AngleMath.modulus(midpoint - focus.positionCelestial.longitude, modulus)
-                let distance = Math.Min(arc, modulus - arc)
+                let distance = new[] { arc, AngleMath.modulus(arc + 180, modulus) }.Min(a => Math.Min(a, modulus - a))
                 where distance <= orb
                 orderby distance
                 select (point1: others[i], point2: others[j], distance);

@@ -64,17 +64,17 @@ namespace RalreVia.Rendering.Wheels.Editing
             else a.SetValue(s, slot / 5, slot % 5);
         }
 
-        private static short[] circleNums(object s) => (short[])s.GetType().GetField("CircleNum")!.GetValue(s)!;
-
-        private static bool inUse(object s) => circleNums(s)[0] > 0 && circleNums(s)[1] > 0;
-
-        private static object copyOf(object s)
+        private static short[] circleNums(object s) => s switch
         {
-            var copy = Activator.CreateInstance(s.GetType())!;
-            foreach (var f in s.GetType().GetFields())
-                f.SetValue(copy, f.GetValue(s) is Array a ? a.Clone() : f.GetValue(s));
-            return copy;
-        }
+            TPlanets p => p.CircleNum,
+            TZodiacDial2 z => z.CircleNum,
+            TCuspLines l => l.CircleNum,
+            TCuspAnnot c => c.CircleNum,
+            THouseNums h => h.CircleNum,
+            _ => ((TAspectarian)s).CircleNum,
+        };
+
+        private static bool inUse(object s) => circleNums(s) is [> 0, > 0];
 
         private static List<ChartWheelRing> sorted(IEnumerable<ChartWheelRing> rings) =>
             rings.OrderByDescending(r => r.circleRadiusOuter).ThenByDescending(r => r.circleRadiusInner).ToList();
@@ -199,9 +199,10 @@ namespace RalreVia.Rendering.Wheels.Editing
             int slot = charts.SelectMany(c => a.Rank == 1 ? new[] { c } : new[] { c, 5 + c })
                 .FirstOrDefault(s => s < a.Length && sameFamily.All(r => r.slot != s), -1);
             if (slot < 0) return false;
-            var template = sameFamily.Count > 0 ? structureAt(a, sameFamily[0].slot)
-                : Enumerable.Range(0, a.Length).Select(s => structureAt(structures(WheelDefinition.Default.wheel, fam), s)).FirstOrDefault(inUse);
-            var structure = template == null ? structureAt(a, slot) : copyOf(template);
+            var source = sameFamily.Count > 0 ? _definition : WheelDefinition.Default;
+            int from = sameFamily.Count > 0 ? sameFamily[0].slot
+                : Enumerable.Range(0, a.Length).FirstOrDefault(s => inUse(structureAt(structures(source.wheel, fam), s)), -1);
+            var structure = from < 0 ? structureAt(a, slot) : structureAt(structures(source.Clone().wheel, fam), from);
             setStructure(w, a, slot, structure);
             if (ring is ChartWheelRingZodiac z && structure is TZodiacDial2 zd)
                 z.zodiacRingOptions = zodiacOptionsOf(zd);
