@@ -7,9 +7,11 @@ using RalreVia.Common;
 using RalreVia.Common.Aspects;
 using RalreVia.Common.ChartCalcs;
 using RalreVia.Common.Colors;
+using RalreVia.Common.Dignities;
 using RalreVia.Common.Planets;
 using RalreVia.Common.Settings;
 using RalreVia.Rendering.Wheels;
+using RalreVia.Rendering.Wheels.Editing;
 
 namespace RalreVia.Rendering;
 
@@ -18,7 +20,8 @@ namespace RalreVia.Rendering;
 /// and their annotations, house numbers, a points ring per chart, aspect lines and the chart captions.
 /// Circle numbers in the design are 1-based (0: unused) and a ring lies between the two circles it names; radii are
 /// fractions of the outer radius, text sizes are points at the design's RadiusPixels, ring positions run 0 (inner) to 1 (outer).
-/// Angles follow <see cref="DialPointerView"/>: 0 at the left, counter-clockwise; a dial has 0 at the top.
+/// Angles follow <see cref="DialPointerView"/>: 0 at the left, counter-clockwise; a dial has 0 at the top; a clockwise design
+/// (<see cref="WheelDefinition.IsClockwise"/>) runs the other way.
 /// </summary>
 public class ChartWheelView : InteractiveImageView
 {
@@ -42,6 +45,7 @@ public class ChartWheelView : InteractiveImageView
     private double _harmonic = 1;
     private double _anchor;
     private bool _isDial;
+    private bool _clockwise;
     private TChartPoints? _houseChart;
     private double[]? _cusps;
     private bool _proportional = true;
@@ -101,6 +105,7 @@ public class ChartWheelView : InteractiveImageView
         HotSpots.Centre = _centre;
         _scale = _maxRadius / (w.RadiusPixels > 0 ? w.RadiusPixels : 250);
         _isDial = _wheel.IsDial;
+        _clockwise = _wheel.IsClockwise;
         _harmonic = _isDial ? Math.Max(1, Math.Round(360 / (w.Degrees > 0 ? w.Degrees : AppDefaults.shared.defDialModulus))) : 1;
         bool longitude = PositionCoordinate == TPositionCoordinate.PC_Long;
         var first = charts[0].chartPoints;
@@ -123,7 +128,7 @@ public class ChartWheelView : InteractiveImageView
         for (int wc = 0; wc < numCharts; wc++)
             for (int c = 0; c < 2; c++)
                 if (Ring(w.ZodiacDial[c, wc].CircleNum, out double zIn, out double zOut))
-                    DrawZodiac(dc, w.ZodiacDial[c, wc], zIn, zOut);
+                    DrawZodiac(dc, w.ZodiacDial[c, wc], zIn, zOut, charts[wc].chartPoints, (TZodiacRingType)w.ZodiacDial[c, wc].ZodiacType);
 
         for (int i = 0; i < numCircles; i++)
             if (w.CircVisible[i] == VBTrue)
@@ -152,8 +157,13 @@ public class ChartWheelView : InteractiveImageView
         for (int wc = 0; wc < numCharts; wc++)
         {
             ends[wc] = new Dictionary<int, double>();
-            if (charts[wc].chartPoints != null && Ring(w.PlanetsRing[wc].CircleNum, out double pIn, out double pOut))
-                DrawPointsRing(dc, wc, pIn, pOut, ends[wc]);
+            if (charts[wc].chartPoints == null)
+                continue;
+            bool extras = Ring(w.ExtrasRing[wc].CircleNum, out double xIn, out double xOut);
+            if (Ring(w.PlanetsRing[wc].CircleNum, out double pIn, out double pOut))
+                DrawPointsRing(dc, wc, w.PlanetsRing[wc], pIn, pOut, ends[wc], extras ? false : null);
+            if (extras)
+                DrawPointsRing(dc, wc, w.ExtrasRing[wc], xIn, xOut, ends[wc], true);
         }
 
         DrawAspects(dc, ends);
@@ -192,7 +202,7 @@ public class ChartWheelView : InteractiveImageView
         return _cusps[1] + (30.0 * (h - 1)) + (span > 1e-6 ? AngleMath.mod360(pos - _cusps[h]) / span * 30.0 : 0);
     }
 
-    private double Angle(double plotPos) => AngleMath.mod360(_isDial ? 270 + plotPos : plotPos - _anchor);
+    private double Angle(double plotPos) => AngleMath.mod360((_isDial ? 270 : 0) + ((_clockwise ? -1 : 1) * (_isDial ? plotPos : plotPos - _anchor)));
 
     private double AngleOf(double pos) => Angle(Plot(pos));
 
@@ -258,18 +268,95 @@ public class ChartWheelView : InteractiveImageView
     private static Color SignColor(int sign1Based) =>
         WheelColor.FromLongInt(ColorCatalog.shared.currentSignColors?.colorForSign(sign1Based) ?? TColorsGenericSet.kColorBlackLongInt);
 
-    private void DrawZodiac(DrawingContext dc, TZodiacDial2 z, double rIn, double rOut)
+    private static Color PointColor(int point) =>
+        WheelColor.FromLongInt(ColorCatalog.shared.currentPointColors?.colorForPoint((ChartPoint)point) ?? TColorsGenericSet.kColorBlackLongInt);
+
+    /// <summary>Degrees from a position in the ring's zodiac (the chart's own for zrChart) to the same place in the chart's zodiac.</summary>
+    private static double ZodiacShift(TZodiacRingType zodiac, TChartPoints? points)
     {
-        double width = rOut - rIn, span = 360 / _harmonic;
+        if (points == null || zodiac is not (TZodiacRingType.zrTropical or TZodiacRingType.zrSidereal))
+            return 0;
+        static bool Sidereal(TZodiacType t) => t is not (TZodiacType.zodTropical or TZodiacType.zodDraconic);
+        var chartZodiac = points.calcOptions.Zodiac;
+        var defaultZodiac = AppDefaults.shared.defPlanetOptions.Zodiac;
+        var ringZodiac = zodiac == TZodiacRingType.zrTropical ? TZodiacType.zodTropical
+            : Sidereal(chartZodiac) ? chartZodiac : Sidereal(defaultZodiac) ? defaultZodiac : TZodiacType.zodFaganBradley;
+        return points.getSDForZodiac(chartZodiac) - points.getSDForZodiac(ringZodiac);
+    }
+
+    /// <summary>
+    /// The divisions of a zodiac ring as its DivInterval (<see cref="TDivIntervalSpecial"/>) defines them, each with its ruler:
+    /// the terms and the triplicity rulers (in the chart's sect) from Common's tables, 28 lunar mansions (no ruler), or every
+    /// <paramref name="div"/> degrees with the sign's ruler, or its face's (Chaldean decanate) ruler when the interval is 10.
+    /// </summary>
+    private static List<DignitySpan> Divisions(short divInterval, int div, double span, bool daytime)
+    {
+        var rulerships = new Rulerships { rulershipType = Rulerships.defaultRulershipType() };
+        var divisions = new List<DignitySpan>();
+        void Add(double start, double length, int ruler) => divisions.Add(new DignitySpan { startDegree = (float)start, spanDegs = (float)length, ruler = ruler });
+        switch ((TDivIntervalSpecial)divInterval)
+        {
+            case TDivIntervalSpecial.divTermsPtolemaic:
+            case TDivIntervalSpecial.divTermsEgyptian:
+                for (int d = 0; d < 360; d++)
+                {
+                    rulerships.degreeIndex = d;
+                    var degree = rulerships.degreeDignities.degree;
+                    int ruler = divInterval == (short)TDivIntervalSpecial.divTermsPtolemaic ? degree.PtolTerm : degree.EgypTerm;
+                    if (d % 30 == 0 || ruler != divisions[^1].ruler)
+                        Add(d, 0, ruler);
+                    divisions[^1].spanDegs++;
+                }
+                break;
+            case TDivIntervalSpecial.divTriplicities:
+                for (int s = 0; s < 12; s++)
+                {
+                    rulerships.triplicityIndex = s % 4;
+                    Add(30 * s, 30, rulerships.triplicityDignities.triplicity.GetRuler(daytime ? TTripSect.tripDay : TTripSect.tripNight, TTripOrigin.trDorothean));
+                }
+                break;
+            case TDivIntervalSpecial.divLunarMansions:
+                for (int m = 0; m < 28; m++)
+                    Add(m * 360.0 / 28, 360.0 / 28, 0);
+                break;
+            default:
+                for (int d = 0; d < span; d += div)
+                {
+                    rulerships.signRulerShips.signIndex = d / 30;
+                    var digs = rulerships.signRulerShips.signDigs;
+                    Add(d, div, div != 10 ? digs.Ruler : ((d % 30) / 10) switch { 0 => digs.Face0, 1 => digs.Face1, _ => digs.Face2 });
+                }
+                break;
+        }
+        return divisions;
+    }
+
+    /// <summary>
+    /// Draws a zodiac or dial ring in the zodiac its ZodiacType names (the tropical in the outer half and the sidereal in the
+    /// inner half for both): sign fills, its divisions and ticks, and per its <see cref="TGlyphType"/> the sign glyphs, the
+    /// division rulers' glyphs, numbers or abbreviations; a lunar mansions ring numbers (or names) its mansions.
+    /// </summary>
+    private void DrawZodiac(DrawingContext dc, TZodiacDial2 z, double rIn, double rOut, TChartPoints? points, TZodiacRingType zodiac)
+    {
+        if (zodiac == TZodiacRingType.zrTropicalAndSidereal)
+        {
+            DrawZodiac(dc, z, (rIn + rOut) / 2, rOut, points, TZodiacRingType.zrTropical);
+            DrawZodiac(dc, z, rIn, (rIn + rOut) / 2, points, TZodiacRingType.zrSidereal);
+            return;
+        }
+        double width = rOut - rIn, span = 360 / _harmonic, shift = _isDial ? 0 : ZodiacShift(zodiac, points);
+        double A(double pos) => AngleOf(AngleMath.mod360(pos + shift));
         if (!_isDial && z.SignFill == VBTrue && ColorCatalog.shared.currentSignFillColors is { } fills)
             for (int s = 0; s < 12; s++)
-                dc.DrawGeometry(new SolidColorBrush(WheelColor.FromLongInt(fills.colorForSign(s + 1))), null, Sector(AngleOf(30 * s), AngleOf((30 * s) + 30), rIn, rOut));
+                dc.DrawGeometry(new SolidColorBrush(WheelColor.FromLongInt(fills.colorForSign(s + 1))), null,
+                    _clockwise ? Sector(A((30 * s) + 30), A(30 * s), rIn, rOut) : Sector(A(30 * s), A((30 * s) + 30), rIn, rOut));
 
         var pen = new Pen(new SolidColorBrush(WheelColor.FromLongInt(z.TickColor)), 1);
         bool numbers = z.GlyphType is 4 or 7;
         int div = z.DivInterval is > 0 and <= 180 ? z.DivInterval : 30;
+        var divisions = Divisions(z.DivInterval, div, span, points?.isDaytimeChart ?? true);
         if (!numbers)
-            Radials(dc, pen, Enumerable.Range(0, (int)Math.Ceiling(span / div)).Select(k => (AngleOf(k * div), rIn, rOut)));
+            Radials(dc, pen, divisions.Select(d => (A(d.startDegree), rIn, rOut)));
 
         bool inner = z.TickCircleInner == VBTrue;
         double r0 = inner ? rIn : rOut, direction = inner ? width : -width;
@@ -282,29 +369,42 @@ public class ChartWheelView : InteractiveImageView
                 : z.TickIntLarge > 0 && deg % z.TickIntLarge == 0 ? z.TickRatioLarge
                 : z.TickIntSmall > 0 && deg % z.TickIntSmall == 0 ? z.TickRatioSmall : 0;
             if (ratio > 0)
-                ticks.Add((AngleOf((double)k / tiny), r0, r0 + (ratio * direction)));
+                ticks.Add((A((double)k / tiny), r0, r0 + (ratio * direction)));
         }
         Radials(dc, pen, ticks);
 
         double size = z.GlyphsSize * _scale, rGlyph = rIn + ((z.GlyphPos > 0 ? z.GlyphPos : 0.5) * width);
-        bool rotate = z.GlyphType is 3 or 6 or 7;
+        bool rotate = z.GlyphType is 3 or 6 or 7 or 9 or 11;
         if (size <= 0 || z.GlyphType <= 1)
             return;
         if (numbers)
         {
             for (int value = 0; value < span; value += div)
             {
-                double a = AngleOf(value);
+                double a = A(value);
                 Rotated(dc, rotate, a, At(a, rGlyph), () => DialPointerView.DrawTextAt(dc, value.ToString(), At(a, rGlyph), size, Ink));
             }
             return;
         }
-        for (int s = 0; s < 12; s++)
+        bool abbr = z.GlyphType is 5 or 6 or 10 or 11, rulers = z.GlyphType >= 8, mansions = z.DivInterval == (short)TDivIntervalSpecial.divLunarMansions;
+        var labelled = rulers || mansions ? divisions : Enumerable.Range(0, 12).Select(s => new DignitySpan { startDegree = 30 * s, spanDegs = 30 }).ToList();
+        var mansion = new LunarMansions();
+        for (int i = 0; i < labelled.Count; i++)
         {
-            double a = AngleOf((30 * s) + 15);
-            var color = SignColor(s + 1);
-            string glyph = SignGlyph((30 * s) + 15);
-            Rotated(dc, rotate, a, At(a, rGlyph), () => DialPointerView.DrawGlyphAt(dc, glyph, At(a, rGlyph), size, color));
+            double mid = labelled[i].startDegree + (labelled[i].spanDegs / 2), a = A(mid);
+            int ruler = labelled[i].ruler, sign = AngleMath.InSign(mid);
+            mansion.mansionIndex = i;
+            var (text, color, glyph) = rulers && ruler > 0
+                ? (abbr ? PointTables.PointAbbr[ruler] : GlyphHelper.StringFromGlyphAsChar(PointTables.BasicPointGlyph[ruler]), PointColor(ruler), !abbr)
+                : mansions ? (abbr ? mansion.mansionStarPicatrix : (i + 1).ToString(), Ink, false)
+                : (abbr ? PointTables.SignAbbr[sign] : SignGlyph(mid), SignColor(sign), !abbr);
+            Rotated(dc, rotate, a, At(a, rGlyph), () =>
+            {
+                if (glyph)
+                    DialPointerView.DrawGlyphAt(dc, text, At(a, rGlyph), size, color);
+                else
+                    DialPointerView.DrawTextAt(dc, text, At(a, rGlyph), size * 0.7, color);
+            });
         }
     }
 
@@ -346,6 +446,11 @@ public class ChartWheelView : InteractiveImageView
             if (annot.MinsOn == VBTrue && minsSize > 0)
                 DialPointerView.DrawTextAt(dc, $"{AngleMath.MinuteOfDegree(cusp):00}'", At(a - ArcDegs((glyphSize + minsSize) * 0.6, r), r), minsSize, Ink, annot.MinsBold == VBTrue);
         }
+        if (annot.ShowIntercepted != VBTrue || glyphSize <= 0)
+            return;
+        // Intercepted signs (on no cusp) at their middles.
+        foreach (int sign in Enumerable.Range(1, 12).Except(Enumerable.Range(1, 12).Select(i => AngleMath.InSign(points.getHouseCusp(i)))))
+            DialPointerView.DrawGlyphAt(dc, SignGlyph((30 * sign) - 15), At(AngleOf((30 * sign) - 15), r), glyphSize, SignColor(sign));
     }
 
     private void DrawHouseNumbers(DrawingContext dc, THouseNums nums, TChartPoints points, double rIn, double rOut)
@@ -353,15 +458,18 @@ public class ChartWheelView : InteractiveImageView
         double r = rIn + ((nums.PosRatio > 0 ? nums.PosRatio : 0.5) * (rOut - rIn)), size = nums.NumsSize * _scale;
         for (int i = 1; size > 0 && i <= 12; i++)
         {
-            double a1 = AngleOf(points.getHouseCusp(i)), a2 = AngleOf(points.getHouseCusp((i % 12) + 1));
-            DialPointerView.DrawTextAt(dc, i.ToString(), At(a1 + (AngleMath.mod360(a2 - a1) / 2), r), size, Ink, nums.NumsBold == VBTrue);
+            double cusp = points.getHouseCusp(i), mid = AngleMath.mod360(cusp + (AngleMath.mod360(points.getHouseCusp((i % 12) + 1) - cusp) / 2));
+            DialPointerView.DrawTextAt(dc, i.ToString(), At(AngleOf(mid), r), size, Ink, nums.NumsBold == VBTrue);
         }
     }
 
-    /// <summary>Draws chart <paramref name="wc"/>'s points spread with <see cref="TPlottedPoints"/>; <paramref name="ends"/> gets each point's true angle.</summary>
-    private void DrawPointsRing(DrawingContext dc, int wc, double rIn, double rOut, Dictionary<int, double> ends)
+    /// <summary>
+    /// Draws chart <paramref name="wc"/>'s points spread with <see cref="TPlottedPoints"/> in <paramref name="ring"/>; <paramref name="ends"/>
+    /// gets each point's true angle. <paramref name="extras"/>: only the extra points (stars, parts, bodies, midpoints and others
+    /// that are no basic point) when true, only the others when false, all when null.
+    /// </summary>
+    private void DrawPointsRing(DrawingContext dc, int wc, TPlanets ring, double rIn, double rOut, Dictionary<int, double> ends, bool? extras)
     {
-        var ring = _w.PlanetsRing[wc];
         var chart = CalculatedCharts![wc];
         var points = chart.chartPoints.points;
         double width = rOut - rIn, glyphSize = Math.Max(4, ring.GlyphsSize * _scale);
@@ -369,6 +477,8 @@ public class ChartWheelView : InteractiveImageView
         var plotted = new TPlottedPoints();
         foreach (int k in ShownPointIndexes(chart))
         {
+            if (extras != null && extras != (points[k].pointType != TChartPointType.CP_Point))
+                continue;
             double pos = points[k].positionValue(PositionCoordinate);
             if (pos == -1)
                 continue;
@@ -402,7 +512,7 @@ public class ChartWheelView : InteractiveImageView
             {
                 if (ring.TickRatio[t] <= 0.005)
                     continue;
-                double r0 = t == 0 ? rIn : rOut, r1 = r0 + ((t == 0 ? 1 : -1) * ring.TickRatio[t] * _maxRadius);
+                double r0 = t == 0 ? rIn : rOut, r1 = r0 + ((t == 0 ? 1 : -1) * ring.TickRatio[t] * width);
                 dc.DrawLine(tickPen, At(actual, r0), At(actual, r1));
                 if (ring.SegmentedTicks[t] == VBTrue)
                     dc.DrawLine(new Pen(tickPen.Brush, 0.5), At(actual, r1), At(plot, r1 + (r1 - r0)));

@@ -254,7 +254,7 @@ public class DialPointerView : FrameworkElement
     private double PlotAngleFromPlanetPos360(double pos)
     {
         var modPos = AngleMath.mod360(pos / _harmonic * _harmonic);
-        return AngleMath.mod360(270 + modPos);
+        return AngleMath.mod360(270 + (_wheel?.IsClockwise == true ? -modPos : modPos));
     }
 
     private Point PointFromAngle(double angleDeg, double radius)
@@ -559,7 +559,7 @@ public class DialPointerView : FrameworkElement
         var dx = point.X - _center.X;
         var dy = point.Y - _center.Y;
         var angle = Math.Atan2(dy, dx) * 180 / Math.PI;
-        PointerPos360 = AngleMath.mod360(270 - angle);
+        PointerPos360 = AngleMath.mod360(_wheel?.IsClockwise == true ? angle - 270 : 270 - angle);
         if (notify)
         {
             PointerPos360Changed?.Invoke(this, _pointerPos360);

@@ -48,6 +48,9 @@ namespace RalreVia.Rendering.Wheels
             }
         }
 
+        /// <summary>The design runs clockwise when its first zodiac or dial ring is in use and not AntiClock.</summary>
+        public bool IsClockwise => wheel.ZodiacDial[0, 0] is { CircleNum: [> 0, > 0], AntiClock: not VBTrue };
+
         public static WheelDefinition FromFile(string filenameWithPath)
         {
             var def = new WheelDefinition

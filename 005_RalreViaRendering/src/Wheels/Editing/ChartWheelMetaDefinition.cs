@@ -442,7 +442,7 @@ namespace RalreVia.Rendering.Wheels.Editing
 
         private static ZodiacRingOptions zodiacOptionsOf(TZodiacDial2 z) => new ZodiacRingOptions
         {
-            UseColorFill = z.SignFill != 0,
+            UseColorFill = z.SignFill == VBTrue,
             RotateGlyphs = isRotated(z.GlyphType),
             DefaultTropicalSidereal = (TZodiacRingType)z.ZodiacType,
         };
