@@ -268,9 +268,6 @@ public class ChartWheelView : InteractiveImageView
     private static Color SignColor(int sign1Based) =>
         WheelColor.FromLongInt(ColorCatalog.shared.currentSignColors?.colorForSign(sign1Based) ?? TColorsGenericSet.kColorBlackLongInt);
 
-    private static Color PointColor(int point) =>
-        WheelColor.FromLongInt(ColorCatalog.shared.currentPointColors?.colorForPoint((ChartPoint)point) ?? TColorsGenericSet.kColorBlackLongInt);
-
     /// <summary>Degrees from a position in the ring's zodiac (the chart's own for zrChart) to the same place in the chart's zodiac.</summary>
     private static double ZodiacShift(TZodiacRingType zodiac, TChartPoints? points)
     {
@@ -395,7 +392,7 @@ public class ChartWheelView : InteractiveImageView
             int ruler = labelled[i].ruler, sign = AngleMath.InSign(mid);
             mansion.mansionIndex = i;
             var (text, color, glyph) = rulers && ruler > 0
-                ? (abbr ? PointTables.PointAbbr[ruler] : GlyphHelper.StringFromGlyphAsChar(PointTables.BasicPointGlyph[ruler]), PointColor(ruler), !abbr)
+                ? (abbr ? PointTables.PointAbbr[ruler] : GlyphHelper.StringFromGlyphAsChar(PointTables.BasicPointGlyph[ruler]), TChartPointDefinitionImages.getColorFull(TChartPointDefinition.AsPoint(ruler)), !abbr)
                 : mansions ? (abbr ? mansion.mansionStarPicatrix : (i + 1).ToString(), Ink, false)
                 : (abbr ? PointTables.SignAbbr[sign] : SignGlyph(mid), SignColor(sign), !abbr);
             Rotated(dc, rotate, a, At(a, rGlyph), () =>
