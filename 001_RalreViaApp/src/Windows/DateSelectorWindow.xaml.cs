@@ -21,6 +21,7 @@ public partial class DateSelectorWindow : Window
     private readonly ETEventDetails _event;
     private readonly ETEventDetails? _natal;
     private readonly IDateSelectorDelegate _delegate;
+    private readonly ETDateTime _clockTime = new();
     private bool _closed;
 
     private DateSelectorWindow(ETEventDetails ev, ETEventDetails? natal, IDateSelectorDelegate dateDelegate)
@@ -69,6 +70,24 @@ public partial class DateSelectorWindow : Window
         }
         Close();
         _delegate.DateTimeDidChangeTo(ev.dateUtc);
+    }
+
+    /// <summary>A typed time moves the clock's hands.</summary>
+    private void TimeBox_TextChanged(object sender, TextChangedEventArgs e)
+    {
+        if (_clockTime.setFromTimeString(TimeBox.Text))
+            Clock.Time = new TimeSpan(_clockTime.Hour, _clockTime.Minute, _clockTime.Second);
+    }
+
+    /// <summary>Dragging the clock's minute hand writes its time into the time box.</summary>
+    private void Clock_TimeChanged(object sender, EventArgs e)
+    {
+        if (!Clock.IsMouseCaptured)
+            return;
+        _clockTime.Hour = (byte)Clock.Time.Hours;
+        _clockTime.Minute = (byte)Clock.Time.Minutes;
+        _clockTime.Second = (byte)Clock.Time.Seconds;
+        TimeBox.Text = _clockTime.timeAsString(true, false);
     }
 
     private void BirthButton_Click(object sender, RoutedEventArgs e)

@@ -26,7 +26,12 @@ public partial class MainWindow : Window
         WindowSizePersistence.Attach(this, d => d.mainWindowWidth, d => d.mainWindowHeight,
             (d, width, height) => { d.mainWindowWidth = width; d.mainWindowHeight = height; });
         PageView.pageType = (PageTypeMainView)AppDefaults.shared.pageType;
-        AppController.shared.SelectedChartsInvalidated += (_, _) => PageView.setupChartAndPage();
+        SelectedChartsList.ItemsSource = AppController.shared.selectedCharts;
+        AppController.shared.SelectedChartsInvalidated += (_, _) =>
+        {
+            PageView.setupChartAndPage();
+            SelectedChartsList.Items.Refresh();
+        };
         AppController.shared.ChartAppearanceInvalidated += (_, _) =>
         {
             PageView.invalidateChartAppearance();
@@ -95,6 +100,14 @@ public partial class MainWindow : Window
     }
 
     private void SubsidCharts_Click(object sender, RoutedEventArgs e) => ac.showChartSubsidWindowGeneric(this);
+
+    /// <summary>The main view as a page, to copy, save, email or print.</summary>
+    private void Export_Click(object sender, RoutedEventArgs e)
+    {
+        if (PageView.createPageFromMainView() is { } page)
+            ExportShareService.ShowExportMenu(this, PageView, ExportShareService.CreatePageContent(page, PageView.RenderSize));
+    }
+
     private void ClearChartsSheetsMRU_Click(object sender, RoutedEventArgs e) => ac.clearClearChartsSheetsMRU();
 
     private void Preferences_Click(object sender, RoutedEventArgs e)
@@ -136,7 +149,15 @@ public partial class MainWindow : Window
         PageView.pageType = (PageTypeMainView)TagOf(sender);
         AppDefaults.shared.pageType = TagOf(sender);
         AppDefaults.shared.SaveDebounced();
+        SelectedChartsList.Items.Refresh();
     }
+
+    // Selected charts list: its menu acts on the right-clicked (so selected) chart.
+    private void SelectedChartsList_ContextMenuOpening(object sender, ContextMenuEventArgs e) => e.Handled = SelectedChartsList.SelectedIndex < 0;
+    private void MoveChartUp_Click(object sender, RoutedEventArgs e) => ac.moveChartFromTo(SelectedChartsList.SelectedIndex, SelectedChartsList.SelectedIndex - 1);
+    private void MoveChartDown_Click(object sender, RoutedEventArgs e) => ac.moveChartFromTo(SelectedChartsList.SelectedIndex, SelectedChartsList.SelectedIndex + 1);
+    private void RemoveChart_Click(object sender, RoutedEventArgs e) => ac.deselectChartAtIndex(SelectedChartsList.SelectedIndex);
+    private void ShowOnlyChart_Click(object sender, RoutedEventArgs e) => ac.setToSingleSelectedChart(SelectedChartsList.SelectedIndex);
 
     // Tools
     private void Listings_Click(object sender, RoutedEventArgs e) => ac.showReportsWindow(this);
