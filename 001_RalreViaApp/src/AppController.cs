@@ -931,6 +931,8 @@ namespace RalreVia.App
             var reportEntry = new ReportEntry { title = mainHeader };
             if (header.Length > 0)
                 reportEntry.text = "<div class=centered>" + header + "</div>" + body;
+            else
+                reportEntry.text = body;
 
             var controller = showInterpsPopupWindow(this, owner);
             controller.SetReportEntry(reportEntry);
