@@ -904,6 +904,11 @@ public sealed class AstroMapOverlayControl : FrameworkElement
         bool horizontalEdge,
         double boundary)
     {
+        if (!IsFinite(p0.X) || !IsFinite(p0.Y) || !IsFinite(p1.X) || !IsFinite(p1.Y))
+        {
+            return;
+        }
+
         var start = horizontalEdge ? p0.Y : p0.X;
         var delta = (horizontalEdge ? p1.Y : p1.X) - start;
         if (Math.Abs(delta) < 0.000001)
