@@ -133,6 +133,8 @@ namespace RalreVia.App.Windows
         {
             if (_isLoading || _timeSpanWorking == null || popupBaseDate.SelectedIndex < 0) return;
             _timeSpanWorking.baseDateType = (TimeSpanBaseDateType)popupBaseDate.SelectedIndex;
+            _timeSpanWorking.duration = ParseInt(textFieldDurationAmount.Text, _timeSpanWorking.duration);
+            _timeSpanWorking.adjustAmount = ParseInt(textFieldAdjustAmount.Text, _timeSpanWorking.adjustAmount);
             SetFields();
         }
 
