@@ -308,7 +308,7 @@ namespace RalreVia.App.Windows
         {
             return string.Equals(Path.GetExtension(filePath), extension, StringComparison.OrdinalIgnoreCase)
                 ? filePath
-                : Path.ChangeExtension(filePath, extension);
+                : filePath + extension;
         }
     }
 }

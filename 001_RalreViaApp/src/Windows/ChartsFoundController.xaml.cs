@@ -379,7 +379,7 @@ namespace RalreVia.App.Windows
         private static string EnsureChartExtension(string filename)
         {
             return !string.Equals(Path.GetExtension(filename), ".SFcht", StringComparison.OrdinalIgnoreCase)
-                ? Path.ChangeExtension(filename, ".SFcht")
+                ? filename + ".SFcht"
                 : filename;
         }
     }
