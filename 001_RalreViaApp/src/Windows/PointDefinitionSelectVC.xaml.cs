@@ -128,7 +128,7 @@ namespace RalreVia.App.Windows
                 var firstPoint = (ChartPoint)p;
                 if (!IsSelectableBasePoint(firstPoint, excluded))
                     continue;
-                for (var q = 1; q <= 50; q++)
+                for (var q = p + 1; q <= 50; q++)
                 {
                     var secondPoint = (ChartPoint)q;
                     if (!IsSelectableBasePoint(secondPoint, excluded))
