@@ -16,6 +16,7 @@ internal sealed class Reachability
     private NetworkStatus _currentReachabilityStatus;
     private bool _notifierStarted;
     private bool _refreshQueued;
+    private bool _refreshPending;
     private readonly object _syncRoot = new();
 
     private Reachability(string hostname, int port)
@@ -90,6 +91,7 @@ internal sealed class Reachability
         {
             if (_refreshQueued)
             {
+                _refreshPending = true;
                 return;
             }
 
@@ -105,20 +107,25 @@ internal sealed class Reachability
             ? NetworkStatus.ReachableViaWiFi
             : NetworkStatus.NotReachable;
 
-        Action<Reachability>? callback;
+        Action<Reachability>? callback = null;
+        bool rerun;
         lock (_syncRoot)
         {
-            _refreshQueued = false;
-            if (_currentReachabilityStatus == nextStatus)
+            rerun = _refreshPending;
+            _refreshPending = false;
+            _refreshQueued = rerun;
+            if (_currentReachabilityStatus != nextStatus)
             {
-                return;
+                _currentReachabilityStatus = nextStatus;
+                callback = nextStatus == NetworkStatus.NotReachable ? unreachableBlock : reachableBlock;
             }
-
-            _currentReachabilityStatus = nextStatus;
-            callback = nextStatus == NetworkStatus.NotReachable ? unreachableBlock : reachableBlock;
         }
 
         callback?.Invoke(this);
+        if (rerun)
+        {
+            _ = RefreshReachabilityAsync();
+        }
     }
 
     private static async Task<bool> CanReachHostAsync(string hostname, int port)
