@@ -665,6 +665,7 @@ namespace RalreVia.App.Windows
 
         private void LoadWheel(string filename)
         {
+            if (!PromptToSaveProceed()) return;
             wheelDefinition = ChartWheels.shared.wheelDefinitionFromFilename(filename);
             _filenameNoExt = Path.GetFileNameWithoutExtension(filename);
             undoRedoInit();
@@ -852,7 +853,7 @@ namespace RalreVia.App.Windows
             var result = MessageBox.Show(this,
                 "There are unsaved changes to this wheel design.\n\nDo you want to save them?",
                 "Save Changes?", MessageBoxButton.YesNoCancel, MessageBoxImage.Warning);
-            if (result == MessageBoxResult.Yes) { SaveAsButton_Click(this, new RoutedEventArgs()); return true; }
+            if (result == MessageBoxResult.Yes) { SaveAsButton_Click(this, new RoutedEventArgs()); return !haveUnsavedChanges(); }
             if (result == MessageBoxResult.No) return true;
             return false;
         }
