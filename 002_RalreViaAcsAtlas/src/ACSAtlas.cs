@@ -430,7 +430,8 @@ public class ACSAtlas : Atlas
     {
         int mostLikelyCityIndex = indexOfNearestCityInCountryName(entry.country, entry.latitude, entry.longitude);
         if (mostLikelyCityIndex < 0) return false;
-        var cityEntry = createEntryForCityIndex(mostLikelyCityIndex, entry.country);
+        var cityEntry = createEntryForCityIndex(mostLikelyCityIndex, entry.country)
+            ?? createEntryForCityIndex(mostLikelyCityIndex, acsCountryFromGeoNamesCountry(entry.country!));
         if (cityEntry == null) return false;
         if (RalreVia.Common.AngleMath.AngularSep(
                 entry.longitude, entry.latitude, cityEntry.longitude, cityEntry.latitude) >= 1.0)
