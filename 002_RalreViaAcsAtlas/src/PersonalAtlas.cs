@@ -9,6 +9,7 @@ public class PersonalAtlas
 {
     public List<Dictionary<string, object>> entriesAsDicts { get; set; } = new();
     public string storageFilePath { get; set; } = DefaultStoragePath();
+    private bool loadFailed;
 
     public PersonalAtlas()
     {
@@ -35,6 +36,7 @@ public class PersonalAtlas
     public void load()
     {
         entriesAsDicts = new List<Dictionary<string, object>>();
+        loadFailed = false;
         if (string.IsNullOrEmpty(storageFilePath))
             return;
         if (!File.Exists(storageFilePath))
@@ -59,7 +61,9 @@ public class PersonalAtlas
         }
         catch
         {
-            // Ignore invalid or corrupt file; start with empty list.
+            // Unreadable or corrupt file; start with empty list but keep the file untouched on save.
+            entriesAsDicts = new List<Dictionary<string, object>>();
+            loadFailed = true;
         }
     }
 
@@ -68,7 +72,7 @@ public class PersonalAtlas
     /// </summary>
     public bool save()
     {
-        if (string.IsNullOrEmpty(storageFilePath))
+        if (string.IsNullOrEmpty(storageFilePath) || loadFailed)
             return false;
         try
         {
