@@ -328,6 +328,7 @@ namespace RalreVia.Common
                     return dCoord;
                 }
                 deg = ParseIntOrZero(strVal);
+                if (strVal.StartsWith("-", StringComparison.Ordinal)) { deg = -deg; sign = 1; }
                 deg += sectionCount * 30;
             }
             if (i2 > 1)
