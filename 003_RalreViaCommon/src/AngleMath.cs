@@ -110,8 +110,8 @@ namespace RalreVia.Common
         public static double AngularSep(double long1, double lat1, double long2, double lat2)
         {
             double degs =
-                AcosDeg(SinDeg(lat1) * SinDeg(lat2) +
-                        CosDeg(lat1) * CosDeg(lat2) * CosDeg(long1 - long2));
+                AcosDeg(Math.Clamp(SinDeg(lat1) * SinDeg(lat2) +
+                        CosDeg(lat1) * CosDeg(lat2) * CosDeg(long1 - long2), -1.0, 1.0));
 
             if (degs < 0.1)
             {
