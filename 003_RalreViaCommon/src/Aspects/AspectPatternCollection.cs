@@ -148,7 +148,7 @@ namespace RalreVia.Common.Aspects
             pattern.elements.Add(new AspectPatternElement(TAspectID.Sextile, 1, 2));
             pattern.elements.Add(new AspectPatternElement(TAspectID.Square, 2, 3));
             pattern.elements.Add(new AspectPatternElement(TAspectID.Sextile, 3, 0));
-            pattern.extraElements.Add(new AspectPatternElement(TAspectID.Quincunx, 0, 2));
+            pattern.extraElements.Add(new AspectPatternElement(TAspectID.Quincunx, 2, 0));
             pattern.extraElements.Add(new AspectPatternElement(TAspectID.Quincunx, 1, 3));
             patternDefinitions.Add(pattern);
 
@@ -158,9 +158,9 @@ namespace RalreVia.Common.Aspects
             pattern.patternID = 19;
             pattern.elements.Add(new AspectPatternElement(TAspectID.Quincunx, 0, 1));
             pattern.elements.Add(new AspectPatternElement(TAspectID.Square, 1, 2));
-            pattern.elements.Add(new AspectPatternElement(TAspectID.Sextile, 2, 3));
+            pattern.elements.Add(new AspectPatternElement(TAspectID.Semisextile, 2, 3));
             pattern.elements.Add(new AspectPatternElement(TAspectID.Square, 3, 0));
-            pattern.extraElements.Add(new AspectPatternElement(TAspectID.Trine, 0, 2));
+            pattern.extraElements.Add(new AspectPatternElement(TAspectID.Trine, 2, 0));
             pattern.extraElements.Add(new AspectPatternElement(TAspectID.Trine, 1, 3));
             patternDefinitions.Add(pattern);
 
