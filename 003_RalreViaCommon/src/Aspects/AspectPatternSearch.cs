@@ -198,7 +198,7 @@ namespace RalreVia.Common.Aspects
                 instance.patternOrbData.orbMaxDeg = maxOrb;
 
                 instance.patternOrbData.orbNormalisedRatioMean = totNormalisedOrb / instance.patternOrbData.numAspects;
-                instance.patternOrbData.orbNormalisedRatioRMS = Math.Sqrt(totSquaredNormalisedOrb) / instance.patternOrbData.numAspects;
+                instance.patternOrbData.orbNormalisedRatioRMS = Math.Sqrt(totSquaredNormalisedOrb / instance.patternOrbData.numAspects);
                 instance.patternOrbData.orbNormalisedRatioMax = maxNormalisedOrb;
             }
             return patternInstances.Count > 0;
