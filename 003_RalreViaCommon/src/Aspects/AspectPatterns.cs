@@ -37,7 +37,7 @@ namespace RalreVia.Common.Aspects
             {
                 switch (aspInfo.aspectID)
                 {
-                    case TAspectID.Square:
+                    case TAspectID.Conjunction:
                     case TAspectID.Opposition:
                         break;
 
