@@ -469,7 +469,7 @@ namespace RalreVia.Common.Aspects
 			if (retVal.found)
 			{
 				var saEx = angles[exactAngleID];
-				orb = thisAngle - saEx.longitude;
+				orb = AngleMath.range180(thisAngle - saEx.longitude);
 				retVal.orb = orb;
 				// calc motion dependent upon angle orb and motion of point
 				retVal.aspMotion = (orb >= 0) ^ angleIsIncreasing ? TAspMotion.AS_Applying : TAspMotion.AS_Separating;
