@@ -329,9 +329,9 @@ public static class ChartDignities
         places[sf] = chart.chartPoints.basicPointPositions.position[pointNo].celestial.longitude;
         if (pointNo == 26 && !chart.chartPoints.isDaytimeChart &&
             chart.chartPoints.calcOptions.OldPartFortune)
-          places[sf] = chart.chartPoints.basicPointPositions.position[22].celestial.longitude +
+          places[sf] = AngleMath.mod360(chart.chartPoints.basicPointPositions.position[22].celestial.longitude +
                        chart.chartPoints.basicPointPositions.position[3].celestial.longitude -
-                       chart.chartPoints.basicPointPositions.position[1].celestial.longitude;
+                       chart.chartPoints.basicPointPositions.position[1].celestial.longitude);
       }
       else if (pointNo >= 201 && pointNo <= 212)
       {
