@@ -151,7 +151,14 @@ public static class AGTextEncoding
         {
             if (padBlankToLength < data.Count)
             {
-                data.RemoveRange(padBlankToLength, data.Count - padBlankToLength);
+                int cut = padBlankToLength;
+                if (actualEncoding == TEncoding.TEncoding_UTF8)
+                {
+                    // Do not split a multi-byte UTF-8 sequence.
+                    while (cut > 1 && (data[cut] & 0xC0) == 0x80) cut--;
+                }
+                data.RemoveRange(cut, data.Count - cut);
+                while (data.Count < padBlankToLength) data.Add((byte)' ');
             }
             else
             {
