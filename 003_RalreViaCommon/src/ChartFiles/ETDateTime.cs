@@ -288,7 +288,7 @@ public class ETDateTime
 
     public string dateAsStringWithCustomDateFormat(string dateFormat)
     {
-        return FormatWithCalendar(dateFormat, Year > 0 ? Year : 1 - Year, true);
+        return FormatWithCalendar(dateFormat, Year, true);
     }
 
     public string timeAsString(bool allowSeconds, bool forceSeconds)
@@ -540,8 +540,8 @@ public class ETDateTime
         // Remove ordinal suffixes
         foreach (string s in strSup)
         {
-            int i = date.IndexOf(s, StringComparison.Ordinal);
-            if (i >= 0) date = date.Remove(i, s.Length);
+            int i = date.IndexOf(" " + s, StringComparison.Ordinal);
+            if (i >= 0) date = date.Remove(i + 1, s.Length);
         }
 
         // Split
