@@ -322,8 +322,8 @@ public class ETPlace
         if (segments > 1) m = NSStringUtils.NSStringIntValue(llString.Substring(strAtIndex[2], strAtLengthEndIndex[2] - strAtIndex[2] + 1));
         if (segments > 2) s = NSStringUtils.NSStringIntValue(llString.Substring(strAtIndex[3], strAtLengthEndIndex[3] - strAtIndex[3] + 1));
 
-        float val = d + m / 60f + s / 3600f;
-        if (ns == 1) val = -val;
+        float val = Math.Abs(d) + m / 60f + s / 3600f;
+        if (ns == 1 || llString.TrimStart().StartsWith('-')) val = -val;
         ApplyValue(val, type);
     }
 
