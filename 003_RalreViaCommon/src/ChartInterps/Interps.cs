@@ -321,6 +321,12 @@ public class Interps
     {
         if (!hasInterpsTextOfType(defType))
             return false;
+        if (defType == TInterpKey300.PointAspectPointDef)
+        {
+            item2 = mappedAspectItem(item2);
+            if (item2 == 0)
+                return false;
+        }
         int iRow = GetOrdinalPosition(defType, item1, item2, item3);
         if (iRow < 0)
             return false;
@@ -424,7 +430,7 @@ public class Interps
 
     private string getStringAtIndex(int indexPoint)
     {
-        if (fileData == null) return "";
+        if (fileData == null || indexPoint + IndexRecLen > fileData.Length) return "";
         int offset = BinaryIO.ReadInt32(fileData, indexPoint);
         short length = BinaryIO.ReadInt16(fileData, indexPoint + 4);
         if (offset <= 0 || length <= 0) return "";
@@ -534,7 +540,7 @@ public class Interps
             case TInterpKey300.MidPointKey: return maxPointsCount * maxPointsCount;
             case TInterpKey300.PointOnMidpointKey:
             case TInterpKey300.MidPointOnPointKey:
-                return maxPointsCount * maxPointsCount * (maxPointsCount + 1) / 2;
+                return maxPointsCount * maxPointsCount * maxPointsCount;
             default: return 0;
         }
     }
@@ -690,6 +696,7 @@ public class Interps
         for (int i = 0; i <= kLastStoredKey; i++)
         {
             var key = (TInterpKey300)i;
+            interpsByKey[i].Clear();
             if (fHeader.IndexPointer[i] > 0)
             {
                 var arr = interpsByKey[i];
@@ -881,8 +888,10 @@ public class Interps
     {
         var list = new List<byte>();
         BinaryIO.WriteInt16(list, fHeader.VersionInt);
-        for (int i = 0; i < kHeader300KeyCount; i++)
-            BinaryIO.WriteInt32(list, fHeader.IndexPointer[i]);
+        int keyCount = fHeader.VersionInt == 200 ? kHeader200KeyCount : kHeader300KeyCount;
+        for (int i = 0; i < keyCount; i++)
+            BinaryIO.WriteInt32(list, keyCount == kHeader200KeyCount && i == keyCount - 1
+                ? fHeader.IndexPointer[kHeader300KeyCount - 1] : fHeader.IndexPointer[i]);
         BinaryIO.WriteInt16(list, fHeader.NumMappedAspects);
         for (int i = 0; i < 7; i++)
             BinaryIO.WriteInt16(list, fHeader.UseWeighting[i]);

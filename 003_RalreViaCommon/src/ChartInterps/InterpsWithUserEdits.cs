@@ -178,6 +178,11 @@ public class InterpsWithUserEdits : Interps
             for (int i = 0; i < ordinal; i++)
                 dict.Add("");
         }
+        if (defType == TInterpKey300.PointAspectPointDef)
+        {
+            item2 = target.MappedAspect(item2);
+            if (item2 == 0) return false;
+        }
         var position = target.GetOrdinalPosition(defType, item1, item2, item3);
         if (position < 0 || position >= dict.Count) return false;
 
