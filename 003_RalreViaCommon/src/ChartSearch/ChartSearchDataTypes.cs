@@ -605,9 +605,9 @@ namespace RalreVia.Common.ChartSearch
                     switch (speedPoint.speedStatus)
                     {
                         case TChartPointSpeedStatus.SpeedStatus_Fast:
-                            return category == 2;
+                            return category is 0 or 2;
                         case TChartPointSpeedStatus.SpeedStatus_Slow:
-                            return category == 3;
+                            return category is 0 or 3;
                         case TChartPointSpeedStatus.SpeedStatus_StationaryDirect:
                             return category is 0 or 4;
                         case TChartPointSpeedStatus.SpeedStatus_StationaryRetro:
