@@ -36,7 +36,7 @@ public class AlmutenDefnSet {
 
     public void initWithTextFile(string filename) {
         setFromTextFile(filename);
-        if (almutenDefns.Count > 0) {
+        if (almutenDefns.Count > 0 && !File.Exists(Path.Combine(UserDignitiesPath, filename))) {
             try {
                 exportToTextFile(filename, includeDefaults: false);
             } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) {
