@@ -368,6 +368,7 @@ namespace RalreVia.Common.Dynamic
                     _enterLeaveEventsOn = value;
                     // Clear _dynamicEventsEx and ExlGrpsEx so next get will recalc
                     _dynamicEventsEx = null;
+                    _exlGroups = null;
                     _exlGroupsEx = null;
                 }
             }
