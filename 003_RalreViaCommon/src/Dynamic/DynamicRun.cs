@@ -1187,7 +1187,7 @@ namespace RalreVia.Common.Dynamic
                     }
                     else if (num5 >= sensitiveRadixPoints.sensitivePoints.Count)
                     {
-                        return;
+                        continue;
                     }
                 }
                 else
@@ -2134,7 +2134,7 @@ namespace RalreVia.Common.Dynamic
                             }
 
                             double num14 = AngleMath.mod360(num12 - num9);
-                            double num15 = AngleMath.mod360(num13 - num10);
+                            double num15 = num13 - num10;
                             findAspectInOrb(positionCoordinateFromDynType, array[num4], array2[num4], dynamicAspects,
                                 extraEvents, num3, k, l, num14, num15, num15 >= 0.0, true, false,
                                 dynamicReport);
