@@ -164,7 +164,7 @@ namespace RalreVia.Common.Dynamic
 
                                     case -1:
                                         orbDiff = Math.CopySign(1.0, loop2Item) * orbAdjustment * asp.orbForMotionType(TAspMotion.AS_Applying, aspectingBody, TAspChartType.AS_Tran);
-                                        enterLeave = doStationStyle ? TEnterLeaveOrb.EL_EnterDirect : TEnterLeaveOrb.EL_LeaveDirect;
+                                        enterLeave = TEnterLeaveOrb.EL_EnterDirect;
                                         break;
 
                                     case 0:
@@ -174,7 +174,7 @@ namespace RalreVia.Common.Dynamic
 
                                     case 1:
                                         orbDiff = Math.CopySign(1.0, loop2Item) * orbAdjustment * asp.orbForMotionType(TAspMotion.AS_Separating, aspectingBody, TAspChartType.AS_Tran);
-                                        enterLeave = doStationStyle ? TEnterLeaveOrb.EL_LeaveDirect : TEnterLeaveOrb.EL_LeaveRetro;
+                                        enterLeave = TEnterLeaveOrb.EL_LeaveDirect;
                                         break;
 
                                     case 2:
