@@ -84,12 +84,13 @@ public class TEventListLocation {
                     break;
                 }
                 walkDate = DateTimeSafe.AddSecondsClamped(nextWall.Value, 86400.0);
-                dt.setFromDateTime(ETDateTimeFromWallClock(walkDate));
+                dt.setFromDateTime(ETDateTimeFromWallClock(nextWall.Value));
                 double transitJDUT = dt.JD;
                 if (transitJDUT > jdutEnd) {
                     break;
                 }
                 eventListTZ = new TEventListTimeZone { tzStartJDUT = transitJDUT };
+                dt.setFromDateTime(ETDateTimeFromWallClock(walkDate));
                 eventDetails.DateTime.setFromDateTime(dt);
                 atlasLookupTimeZoneForEvent?.Invoke(eventDetails);
                 eventListTZ.zoneHrs = -eventDetails.TimeZone.Zone;
