@@ -183,7 +183,7 @@ namespace RalreVia.Common.Planets
     public const double LunarTropical = 27.32158648147; // days
     public const double LunarSidereal = 27.39639050855; // days
     public const double LunarPhaseDuration = 29.53059027778; // days
-    public const double NaibodRate = 0.985417; // degrees per year (rounded)
+    public const double NaibodRate = 0.985647; // degrees per year (rounded)
     public const double J1900 = 2415020.0;
     public const double NullCircularCoord = -1.0;
     public const double NullLatitudinalCoord = -99.0;
