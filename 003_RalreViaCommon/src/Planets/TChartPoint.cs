@@ -721,7 +721,7 @@ public class TChartPoint : TChartPointDefinition
 				return 3.8056125941136205e-05;
 
 			case TChartPointType.CP_Part:
-				return PointTables.BasicPointTypicalPeriodDays[22];
+				return 360 / PointTables.BasicPointTypicalPeriodDays[22];
 
             case TChartPointType.CP_SwissEphBody:
 				double[] orbE = new double[50];
