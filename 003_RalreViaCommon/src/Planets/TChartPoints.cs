@@ -317,6 +317,8 @@ public class TChartPoints
         }
 
         eventDetails.Place.setFromPlace(place);
+        calcParameters.JDUTCalc = double.NaN;
+        _vanDamData = null;
         setJDUTCalc(jdut);
     }
 
@@ -325,6 +327,8 @@ public class TChartPoints
         calcOptions = options;
         eventDetails = ev;
         double jdut = jdutFromEvent(ev);
+        calcParameters.JDUTCalc = double.NaN;
+        _vanDamData = null;
         setJDUTCalc(jdut);
     }
 
@@ -1755,7 +1759,7 @@ public class TChartPoints
                 double mcRadix = radixPoints.getBasicPosition(ChartPoint.Midheaven).longitude - calcParameters.SD;
                 double raSunRadix = radixPoints.getBasicPositionGeo(ChartPoint.Sun).RA;
                 double sunRadix = radixPoints.getBasicPosition(ChartPoint.Sun).longitude - calcParameters.SD;
-                double ramcProg = calcParameters.RAMCRadix;
+                double ramcProg = calcParameters.RAMCEvent;
                 double raSunProg = getBasicPositionGeo(ChartPoint.Sun).RA;
                 double sunProg = getBasicPosition(ChartPoint.Sun).longitude - calcParameters.SD;
                 double diffDays = jdut - jdUTCalc;
@@ -2146,7 +2150,7 @@ public class TChartPoints
             case ProgAngType.ProgAng_SALong:
             case ProgAngType.ProgAng_NaibodLong:
                 {
-                    double arc = ((anglesMethod == ProgAngType.ProgAng_SALong) ? AngleMath.mod360(sunProg - sunRadix) : (diffDays * 0.985417));
+                    double arc = ((anglesMethod == ProgAngType.ProgAng_SALong) ? AngleMath.mod360(sunProg - sunRadix) : (diffDays * PlanetConstants.NaibodRate));
                     if (longDif != 0.0)
                     {
                         ramcRadix = AngleMath.mod360(ramcRadix - longDif);
@@ -2167,8 +2171,8 @@ public class TChartPoints
             case ProgAngType.ProgAng_SARA:
             case ProgAngType.ProgAng_NaibodRA:
                 {
-                    double arc = ((anglesMethod == ProgAngType.ProgAng_SARA) ? AngleMath.mod360(raSunProg - raSunRadix) : (diffDays * 0.985417));
-                    return AngleMath.mod360(ramcRadix + longDif + arc);
+                    double arc = ((anglesMethod == ProgAngType.ProgAng_SARA) ? AngleMath.mod360(raSunProg - raSunRadix) : (diffDays * PlanetConstants.NaibodRate));
+                    return AngleMath.mod360(ramcRadix - longDif + arc);
                 }
             case ProgAngType.ProgAng_MeanQuotidian:
                 return ramcProg;
@@ -2386,74 +2390,80 @@ public class TChartPoints
 
     public static TPointCalcResult calcLunarReturnForChart(TSF6Chart chart, TPlanetOptions options, ETEventDetails eventCalc, ReturnCycleType whichReturn)
     {
-        TPointCalcResult result = TPointCalcResult.Create(eventCalc.JDUT, 1);
-        double period = 27.32158648147;
-        ETEventDetails natal = chart.StoredChart.NatalDetails;
-        int iflag = 256;
-        int sidMode = PointTables.ZodiacSEEquivFor((int)options.Zodiac);
-        if (sidMode != -99)
+        lock (typeof(TChartPoints))
         {
-            RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, 0.0, 0.0);
-            iflag |= 0x10000;
-            period = 27.39639050855;
-        }
+            TPointCalcResult result = TPointCalcResult.Create(eventCalc.JDUT, 1);
+            double period = 27.32158648147;
+            ETEventDetails natal = chart.StoredChart.NatalDetails;
+            int iflag = 256;
+            int sidMode = PointTables.ZodiacSEEquivFor((int)options.Zodiac);
+            if (sidMode != -99)
+            {
+                RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, 2415020.0, 0 - options.UserSVP1900);
+                iflag |= 0x10000;
+                period = 27.39639050855;
+            }
 
-        StringBuilder serr = new StringBuilder(256);
-        double[] xx = new double[6];
-        RalreVia.SwissEph.Swe.swe_calc_ut(natal.JDUT, 1, iflag, xx, serr);
-        double target = xx[0];
-        double jd = eventCalc.JDUT;
-        RalreVia.SwissEph.Swe.swe_calc_ut(jd, 1, iflag, xx, serr);
-        double currentPosition = xx[0];
-        double diff = ReturnDifference(target, currentPosition, whichReturn);
-        int iterations = 0;
-        while (Math.Abs(diff) > 2.7777777777777776E-05 && iterations++ < 50)
-        {
-            jd += period * (diff / 360.0);
+            StringBuilder serr = new StringBuilder(256);
+            double[] xx = new double[6];
+            RalreVia.SwissEph.Swe.swe_calc_ut(natal.JDUT, 1, iflag, xx, serr);
+            double target = xx[0];
+            double jd = eventCalc.JDUT;
             RalreVia.SwissEph.Swe.swe_calc_ut(jd, 1, iflag, xx, serr);
-            currentPosition = xx[0];
-            diff = AngleMath.range180(target - currentPosition);
-        }
+            double currentPosition = xx[0];
+            double diff = ReturnDifference(target, currentPosition, whichReturn);
+            int iterations = 0;
+            while (Math.Abs(diff) > 2.7777777777777776E-05 && iterations++ < 50)
+            {
+                jd += period * (diff / 360.0);
+                RalreVia.SwissEph.Swe.swe_calc_ut(jd, 1, iflag, xx, serr);
+                currentPosition = xx[0];
+                diff = AngleMath.range180(target - currentPosition);
+            }
 
-        result.JDUT = jd;
-        Array.Copy(xx, result.xxCelestial, 6);
-        return result;
+            result.JDUT = jd;
+            Array.Copy(xx, result.xxCelestial, 6);
+            return result;
+        }
     }
 
     public static TPointCalcResult calcSolarReturnForChart(TSF6Chart chart, TPlanetOptions options, int cycles)
     {
-        TPointCalcResult result = TPointCalcResult.Create(chart.StoredChart.NatalDetails.JDUT, 0);
-        double period = 365.24219907;
-        int iflag = 256;
-        int sidMode = PointTables.ZodiacSEEquivFor((int)options.Zodiac);
-        if (sidMode != -99)
+        lock (typeof(TChartPoints))
         {
-            RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, 0.0, 0.0);
-            iflag |= 0x10000;
-            period = 365.25636042;
-        }
+            TPointCalcResult result = TPointCalcResult.Create(chart.StoredChart.NatalDetails.JDUT, 0);
+            double period = 365.24219907;
+            int iflag = 256;
+            int sidMode = PointTables.ZodiacSEEquivFor((int)options.Zodiac);
+            if (sidMode != -99)
+            {
+                RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, 2415020.0, 0 - options.UserSVP1900);
+                iflag |= 0x10000;
+                period = 365.25636042;
+            }
 
-        StringBuilder serr = new StringBuilder(256);
-        double[] xx = new double[6];
-        double jdNatal = chart.StoredChart.NatalDetails.JDUT;
-        RalreVia.SwissEph.Swe.swe_calc_ut(jdNatal, 0, iflag, xx, serr);
-        double target = xx[0];
-        double jd = jdNatal + (double)cycles * period;
-        RalreVia.SwissEph.Swe.swe_calc_ut(jd, 0, iflag, xx, serr);
-        double current = xx[0];
-        double diff = AngleMath.range180(target - current);
-        int iterations = 0;
-        while (Math.Abs(diff) > 2.7777777777777776E-05 && iterations++ < 50)
-        {
-            jd += period * (diff / 360.0);
+            StringBuilder serr = new StringBuilder(256);
+            double[] xx = new double[6];
+            double jdNatal = chart.StoredChart.NatalDetails.JDUT;
+            RalreVia.SwissEph.Swe.swe_calc_ut(jdNatal, 0, iflag, xx, serr);
+            double target = xx[0];
+            double jd = jdNatal + (double)cycles * period;
             RalreVia.SwissEph.Swe.swe_calc_ut(jd, 0, iflag, xx, serr);
-            current = xx[0];
-            diff = AngleMath.range180(target - current);
-        }
+            double current = xx[0];
+            double diff = AngleMath.range180(target - current);
+            int iterations = 0;
+            while (Math.Abs(diff) > 2.7777777777777776E-05 && iterations++ < 50)
+            {
+                jd += period * (diff / 360.0);
+                RalreVia.SwissEph.Swe.swe_calc_ut(jd, 0, iflag, xx, serr);
+                current = xx[0];
+                diff = AngleMath.range180(target - current);
+            }
 
-        result.JDUT = jd;
-        Array.Copy(xx, result.xxCelestial, 6);
-        return result;
+            result.JDUT = jd;
+            Array.Copy(xx, result.xxCelestial, 6);
+            return result;
+        }
     }
 
     private static double ReturnDifference(double requiredPosition, double currentPosition, ReturnCycleType whichReturn)
