@@ -61,7 +61,7 @@ namespace RalreVia.Common.Reports
                 _reportSortOrderBasic = value;
                 setCalculatedChartsPointSortOrder(value);
                 _needsRowSetup = true;
-                setupRowInfoForReportType(ReportType.RT_BasicDetails);
+                setupRowInfoForReportType(_reportType);
             }
         }
 
@@ -74,7 +74,7 @@ namespace RalreVia.Common.Reports
                     return;
                 _reportSortOrderAspects = value;
                 _needsRowSetup = true;
-                setupRowInfoForReportType(ReportType.RT_AspectsList);
+                setupRowInfoForReportType(_reportType);
             }
         }
 
@@ -87,7 +87,7 @@ namespace RalreVia.Common.Reports
                     return;
                 _reportSortOrderEssDig = value;
                 _needsRowSetup = true;
-                setupRowInfoForReportType(ReportType.RT_EssDigList);
+                setupRowInfoForReportType(_reportType);
             }
         }
 
