@@ -90,7 +90,7 @@ namespace RalreVia.Rendering.Pages
             }
 
             double ascLong = chartPoints.basicPointPositions.cusps[1];
-            double mcLong = chartPoints.basicPointPositions.cusps[9];
+            double mcLong = chartPoints.basicPointPositions.cusps[10];
             // The arc starts behind the ASC by the reversed distance
             // from the MC to the ASC.
             double arcReversedDegrees =
@@ -105,13 +105,13 @@ namespace RalreVia.Rendering.Pages
             RalreVia.Common.Dynamic.SensitiveRadixPoint startPoint =
                 live.sensitivePoints[eventStartIndex];
             if (startPoint.RadixPointType != RalreVia.Common.Dynamic.TSensitiveRadixPointType.SRP_HouseCusp ||
-                startPoint.RadixPointID != 9)
+                startPoint.RadixPointID != 10)
             {
                 // The MC sensitive point is expected to coincide with the
                 // MC radix cusp; if not, fall back to that cusp when present.
                 int preferredStart = live.sensitivePoints.FindIndex(sp =>
                     sp.RadixPointType == RalreVia.Common.Dynamic.TSensitiveRadixPointType.SRP_HouseCusp &&
-                    sp.RadixPointID == 9);
+                    sp.RadixPointID == 10);
                 if (preferredStart >= 0)
                 {
                     eventStartIndex = preferredStart;
@@ -129,7 +129,7 @@ namespace RalreVia.Rendering.Pages
             {
                 RalreVia.Common.Dynamic.SensitiveRadixPoint sensitivePoint =
                     live.sensitivePoints[eventIndex];
-                if (eventIndex != eventStartIndex)
+                if (eventIndex != eventStartIndex || safetyIndex > 1)
                 {
                     elapsedDegrees += RalreVia.Common.AngleMath.mod360(
                         sensitivePoint.longitude - lastLongitude);
