@@ -277,7 +277,7 @@ namespace RalreVia.Rendering.Pages
                 case 1: // point 2
                 case 99: // "plus or times"
                     {
-                        TChartPoint? pt = calcChartWithCustomPoints?.chartPoints?.pointsSorted.ElementAtOrDefault(itemIndex);
+                        TChartPoint? pt = calcChartWithCustomPoints?.chartPoints?.pointsSorted.Where(p => p.positionCelestial.longitude >= 0.0).ElementAtOrDefault(itemIndex);
                         if (pt == null)
                         {
                             return;
