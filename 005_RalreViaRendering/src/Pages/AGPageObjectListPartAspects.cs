@@ -68,6 +68,7 @@ namespace RalreVia.Rendering.Pages
             if (mainChart?.chart == null || mainChart.chartPoints == null || mainChart.aspectSet == null || partsSet == null)
             {
                 dataItemsCache = [];
+                extraBodiesChart = null;
                 return dataItemsCache;
             }
 

@@ -92,6 +92,7 @@ public class AGPageObjectListStarAspects : AGPageObjectList
 		if (c?.chart == null || c.chartPoints == null || fixedStarSet == null)
 		{
 			dataItemsCache = new List<IList<AGPageObjectDataItem>>();
+			lastChart = null;
 			return dataItemsCache;
 		}
 
