@@ -44,7 +44,7 @@ namespace RalreVia.Rendering.Pages
         protected override void dataWasClickedForColumnIndex(int columnIndex, int itemIndex, Rect itemRect, bool rightButton)
         {
             if (rightButton) return;
-            if (itemIndex >= 0 && itemIndex < planetaryPeriods.Count && indexOfSelectedPeriod >= 0)
+            if (itemIndex >= 0 && itemIndex < planetaryPeriods.Count)
             {
                 var p = planetaryPeriods[itemIndex];
                 selectedJDUT = p.jdStart + 0.1; // avoid boundary pick the previous row
