@@ -34,7 +34,7 @@ namespace RalreVia.Rendering.Pages
             plottedPoints.SortByPlotLongitude();
             double pos = -kStripPointSpacing / 2;
 
-            for (int index = 1; index < plottedPoints.Points.Count; index++)
+            for (int index = 0; index < plottedPoints.Points.Count; index++)
             {
                 var plotted = plottedPoints.Points[index];
                 if (plotted.PlotLongitude / modulus - pos < kStripPointSpacing)
