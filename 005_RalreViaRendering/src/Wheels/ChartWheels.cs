@@ -232,7 +232,8 @@ namespace RalreVia.Rendering.Wheels
             if (chartCount < 1 || chartCount > 4)
                 chartCount = 1;
 
-            string defaultFilename = _defaultWheelDialFilename[0, chartCount - 1];
+            int typeIndex = extension.StartsWith("di", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+            string defaultFilename = _defaultWheelDialFilename[typeIndex, chartCount - 1];
             return !string.Equals(fileNoPath, defaultFilename, StringComparison.OrdinalIgnoreCase);
         }
 
