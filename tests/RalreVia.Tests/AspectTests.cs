@@ -64,6 +64,28 @@ public class AspectTests
     }
 
     [Fact]
+    public void KeyPatternsAreFoundWhereTheirPointsStand()
+    {
+        // The minor aspects' set, with its quincunx and semisextile on, plus the standard set's trine, square and sextile.
+        var set = Aspects.shared.aspectSetForFilename("MinorsOnly.asp").Clone();
+        set.AspectRecs.AddRange(Aspects.shared.standardAspectSet.Clone().AspectRecs
+            .Where(a => a.AspectID is TAspectID.Trine or TAspectID.Square or TAspectID.Sextile));
+        foreach (var a in set.AspectRecs.Where(a => a.AspectID is TAspectID.Quincunx or TAspectID.Semisextile))
+            a.setIsOn(true);
+        int PatternsFor(string abbr, params double[] positions)
+        {
+            var points = new TChartPoints();
+            points.addPointDefinitions(positions.Select(TChartPointDefinition.AsFixedPos));
+            var chart = new CalculatedChart();
+            chart.calculateChart(TestCharts.Chart("Greenwich", 2000, 1, 1, 12, 0, 51.48, 0), AppDefaults.shared.defPlanetOptions, points, set);
+            return new AspectPatternSearch(AspectPatternCollection.aspectPatternDefinitionByAbbr(abbr)!, chart.aspectInfoGrid,
+                chart.chartPoints).patternInstances.Count;
+        }
+        Assert.Equal(1, PatternsFor("SqK", 10, 160, 250, 280));
+        Assert.Equal(1, PatternsFor("DYd", 10, 160, 220, 310));
+    }
+
+    [Fact]
     public void AspectSetFilesRoundTripAndTruncatedFilesAreRefused()
     {
         var set = Aspects.shared.aspectSetForFilename("MinorsOnly.asp");

@@ -1,5 +1,6 @@
 using RalreVia.AcsAtlas;
 using RalreVia.Common.ChartFiles;
+using RalreVia.Common.Dynamic;
 
 namespace RalreVia.Tests;
 
@@ -73,5 +74,30 @@ public class AtlasTests
 
         var next = Atlas.nextDaylightSavingTimeTransitionAfterDate(new DateTime(1990, 5, 1), new ETPlace("New York", "NY", 74, 40.7f));
         Assert.Equal(new DateTime(1990, 10, 28, 6, 0, 0), next);
+    }
+
+    [Fact]
+    public void EventListsChangeZoneAtTheDaylightSavingChange()
+    {
+        TEventListLocation.atlasLookupTimeZoneForEvent = ev => Atlas.lookupTimeZoneForEvent(ev, false, false) == TimezoneLookupResult.TZR_OK;
+        TEventListLocation.atlasNextDaylightSavingTimeTransitionAfterDate = Atlas.nextDaylightSavingTimeTransitionAfterDate;
+        var loc = TEventListLocation.eventListLocationFor(new ETPlace("New York", "NY", 74, 40.7f),
+            new ETDateTime(1990, 3, 1, 0, 0, 0).JD, new ETDateTime(1990, 5, 1, 0, 0, 0).JD, false);
+        Assert.Equal("EST", TEventListLocation.getLocationTZEntry(loc, new ETDateTime(1990, 4, 1, 6, 0, 0).JD).zoneAbbr);
+        Assert.Equal("EDT", TEventListLocation.getLocationTZEntry(loc, new ETDateTime(1990, 4, 1, 12, 0, 0).JD).zoneAbbr);
+    }
+
+    [Fact]
+    public void PersonalAtlasLeavesAFileItCannotReadAsItIs()
+    {
+        var lyon = new AtlasEntry("Lyon", "", "France", "Lyon", "Lyon", 45.75, -4.85, "", 0, 0);
+        string path = Path.Combine(Directory.CreateTempSubdirectory("atlas").FullName, "personalAtlas.json");
+        File.WriteAllText(path, "[{\"place\":\"Paris\"");
+        new PersonalAtlas(path).addPlace(lyon);
+        Assert.Equal("[{\"place\":\"Paris\"", File.ReadAllText(path));
+
+        string fresh = Path.Combine(Directory.CreateTempSubdirectory("atlas").FullName, "personalAtlas.json");
+        new PersonalAtlas(fresh).addPlace(lyon);
+        Assert.Single(new PersonalAtlas(fresh).entriesAsDicts);
     }
 }

@@ -1,6 +1,7 @@
 using RalreVia.Common;
 using RalreVia.Common.ChartFiles;
 using RalreVia.Common.Planets;
+using RalreVia.SwissEph;
 
 namespace RalreVia.Tests;
 
@@ -47,5 +48,40 @@ public class ChartCalculationTests
 
         (chart.StoredChart.ChartType, chart.StoredChart.ChartMethod) = (SFChartType.ctArcDirected, SFChartMethod.cmProfectedMonthly);
         Assert.Equal("Profected", chart.StoredChart.chartTypeAbbr);
+    }
+
+    [Fact]
+    public void ProgressedAnglesMoveByTheirMethod()
+    {
+        // The Naibod rate is the Sun's mean motion, 0.985647° a year; a place 10° west of the radix place puts the RAMC 10° back,
+        // by right ascension as by longitude.
+        Assert.Equal(10 + 100 * 0.985647, TChartPoints.ProgressedRAMC(ProgAngType.ProgAng_NaibodRA, 23.44, 51.5, 100, 0, 10, 0, 0, 0, 0, 0, 0), 3);
+        foreach (var method in new[] { ProgAngType.ProgAng_NaibodRA, ProgAngType.ProgAng_NaibodLong })
+            Assert.Equal(90, TChartPoints.ProgressedRAMC(method, 23.44, 51.5, 0, 10, 100, 0, 0, 0, 0, 0, 0), 3);
+
+        // Mean quotidian: thirty years on, the RAMC is the sidereal time of the day thirty days after birth, at the birth place.
+        var natal = TestCharts.Calculate(TestCharts.Chart("London", 1990, 7, 15, 14, 30, 51.5, -0.1166667));
+        var progressed = new TChartPoints();
+        progressed.setPlace(natal.chart.StoredChart.EventDetails.Place);
+        progressed.calcOptions = natal.options;
+        progressed.addPointDefinitions(natal.chartPoints.points);
+        double jdNatal = natal.chartPoints.calcParameters.JDUTCalc;
+        progressed.setJDUTDynamic(jdNatal + 30 * 365.24219907,
+            new TDynType { dynamicType = TDynamicType.Dyn_Progs, progAngType = ProgAngType.ProgAng_MeanQuotidian }, natal.chartPoints);
+        Assert.Equal(AngleMath.mod360(Swe.swe_sidtime(jdNatal + 30) * 15 - 0.1166667), progressed.calcParameters.RAMCEvent, 3);
+    }
+
+    [Fact]
+    public void UserDefinedZodiacLunarReturnUsesTheUserSVP()
+    {
+        var natal = TestCharts.Calculate(TestCharts.Chart("London", 1990, 7, 15, 14, 30, 51.5, -0.1166667));
+        var from = TestCharts.Chart("From", 2020, 1, 1, 0, 0, 51.5, -0.1166667).StoredChart.EventDetails;
+        var options = natal.options;
+        options.Zodiac = TZodiacType.zodFaganBradley;
+        var fagan = TChartPoints.calcLunarReturnForChart(natal.chart, options, from, ReturnCycleType.ReturnCycle_Next);
+        options.Zodiac = TZodiacType.zodUserDefined;
+        options.UserSVP1900 = PointTables.ZodiacSVPFor(TZodiacType.zodFaganBradley);
+        var user = TChartPoints.calcLunarReturnForChart(natal.chart, options, from, ReturnCycleType.ReturnCycle_Next);
+        Assert.Equal(fagan.xxCelestial[0], user.xxCelestial[0], 1);
     }
 }

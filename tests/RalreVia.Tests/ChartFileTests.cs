@@ -1,3 +1,4 @@
+using RalreVia.Common;
 using RalreVia.Common.ChartFiles;
 using RalreVia.Common.ChartSearch;
 using RalreVia.Common.Planets;
@@ -46,6 +47,23 @@ public class ChartFileTests
     }
 
     [Fact]
+    public void TypedPlacesAnglesAndDatesAndLongPlaceNamesReadBackAsMeant()
+    {
+        Assert.Equal(-33.8667f, ETPlace.latFromString("-33 52"), 3);
+        Assert.Equal(-0.2167f, ETPlace.latFromString("-0 13"), 3);
+        Assert.Equal(-10.5, AngleFormatter.angleFromText("-10 30"), 6);
+        var date = new ETDateTime();
+        date.setFromDateString("AUGUST 1ST 1990");
+        Assert.Equal((1990, 8, 1), (date.Year, (int)date.Month, (int)date.Day));
+
+        // A UTF-8 place name longer than its 20-byte field is cut between characters, not inside one.
+        var place = new ETPlace("Αθήνα, Ελληνικό", "", -23.7f, 37.9f) { placeEncoding = TEncoding.TEncoding_UTF8 };
+        var data = place.toData();
+        Assert.Equal(ETPlace.dataLength, data.Length);
+        Assert.Equal("Αθήνα, Ελλ", ETPlace.fromData(data).Placename);
+    }
+
+    [Fact]
     public void ChartSearchFindsTheChartsThatMeetTheCriterion()
     {
         string folder = Directory.CreateTempSubdirectory("search").FullName;
@@ -66,5 +84,10 @@ public class ChartFileTests
         Assert.Equal(3, found.numChartsSearched);
         Assert.Equal(["Another Cancer Sun", "Cancer Sun"],
             found.foundCharts.Select(c => c.SF6Chart.StoredChart.EventDetails.ChartName).Order());
+
+        // Speed category 0 is "Direct": a planet moving forward at any speed (Mars on 15 July 1990).
+        var marsDirect = new ChartAstroSearchCriterion { criterionType = (int)ChartAstroSearchCriterionType.ChartAstroCriterion_Speed_Category };
+        marsDirect.searchParameters = [TChartPointDefinition.AsPoint((int)ChartPoint.Mars), 0];
+        Assert.True(group.evaluateAstroCriterion(marsDirect, TestCharts.Calculate(TestCharts.Chart("Cancer Sun", 1990, 7, 15, 14, 30, 51.5, -0.12))));
     }
 }

@@ -74,6 +74,25 @@ public class DynamicReportTests
     }
 
     [Fact]
+    public void EnterLeavePointsAndOrbsLieOnTheirSideOfTheExactAspect()
+    {
+        // Separating transit orbs half the applying ones: the natal Sun's conjunction has its own enter and leave points each way.
+        var set = Aspects.shared.standardAspectSet.Clone();
+        foreach (var a in set.AspectRecs.Where(a => a.IsOn))
+            a.AspectDefn.Orb[TSFAspectDefn.OrbIndex(TAspMotion.AS_Separating, TAspPlanetType.AS_Other, TAspChartType.AS_Tran)] /= 2;
+        var points = new SensitiveRadixPoints();
+        points.setPointsFromChartPoints(Natal.chartPoints, set, TPositionCoordinate.PC_Long, new HashSet<TDynEvent> { TDynEvent.Evt_EnterLeave });
+        Assert.Equal([TEnterLeaveOrb.EL_LeaveRetro, TEnterLeaveOrb.EL_EnterDirect, TEnterLeaveOrb.EL_Exact, TEnterLeaveOrb.EL_LeaveDirect, TEnterLeaveOrb.EL_EnterRetro],
+            points.sensitivePointsUnsorted.Where(p => p.RadixPointID == 0 && p.DynamicAspectID == TAspectID.Conjunction).Select(p => p.EnterLeave));
+
+        // Half a degree before an exact conjunction at 0°, across the start of the zodiac.
+        var angles = new TSensitiveAngles();
+        angles.setOptions(Aspects.shared.defaultAspectSet, TAspChartType.AS_Tran, TAspPlanetType.AS_Other, true);
+        var found = angles.angleIsInOrb(359.5, true, angles.angles.FindIndex(a => a.aspectID == TAspectID.Conjunction && a.enterLeave == TEnterLeaveOrb.EL_Exact));
+        Assert.Equal((-0.5, TAspMotion.AS_Applying), (Math.Round(found.orb, 6), found.aspMotion));
+    }
+
+    [Fact]
     public void GraphicEphemerisGivesThePointsDayByDay()
     {
         var run = SolarReturnRun();

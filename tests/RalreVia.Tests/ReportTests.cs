@@ -27,5 +27,9 @@ public class ReportTests
         var orbs = aspectRows.Select(r => Math.Abs(chart.aspectInfoGrid.foundSortedAspectOfLongitudeForIndex(r.itemId).orbDegs)).ToList();
         Assert.Equal(orbs.Order(), orbs);
         Assert.Equal(default, report.reportRowItemForRow(report.numItems));
+
+        report.reportSortOrderBasic = ReportSortOrderBasic.RSOB_ByDeclination;
+        Assert.Contains(Rows(), r => r.reportRowType == ReportRowType.RR_AspectDetails);
+        Assert.DoesNotContain(Rows(), r => r.reportRowType == ReportRowType.RR_PlanetDetails);
     }
 }
