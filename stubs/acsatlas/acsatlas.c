@@ -1,6 +1,6 @@
 /*
  * STAND-IN for the proprietary ACS atlas library (acsatlas64), which can't be had here.
- * It implements only the functions that RalreVia.AcsAtlas (002_RalreViaAcsAtlas/src/AcsNative.cs)
+ * It implements only the functions that RalreVia.AcsAtlas (RalreVia.AcsAtlas/src/AcsNative.cs)
  * calls, over a small text atlas, acsatlas.txt, read from the folder given to acsa_set_atlas_path:
  *   C|name|abbr                                        a country or US state (line order = index;
  *                                                       the first 52 are the US states and DC)
