@@ -325,7 +325,7 @@ public static class ChartCalcs
         while (!finished)
         {
             var point = sequence[sequenceIndex];
-            var periodLength = yearsAll[point] * 365.2421990700d;
+            var periodLength = yearsAll[point] * PlanetConstants.YearTropical;
             
             // Find starting index for sub-period sequence
             int subIndex = 0;

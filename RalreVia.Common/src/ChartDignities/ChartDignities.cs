@@ -823,7 +823,7 @@ public static class ChartDignities
         {
           ProfectionYearType.ProfectionYear_Calendar =>
             (CalendarAdvanceYears(startDate, existingCount + 1) - currentDate).TotalDays,
-          ProfectionYearType.ProfectionYear_Tropical => 365.24219907,
+          ProfectionYearType.ProfectionYear_Tropical => PlanetConstants.YearTropical,
           _ => 360d
         };
       case ProfectionLevel.ProfectionLevel_Month:
@@ -905,7 +905,7 @@ public static class ChartDignities
     if (houseType == ProfectionHouseType.ProfectionHouse_NonWholeSign)
     {
       double howFarBeyondHouse = AngleMath.modulus(pos, 30d);
-      double daysAdd = -365.24219907 * (howFarBeyondHouse / 360d) * 12d;
+      double daysAdd = -PlanetConstants.YearTropical * (howFarBeyondHouse / 360d) * 12d;
 
       parentItem.startDateTime = DateTimeSafe.AddSecondsClamped(parentItem.startDateTime,
         daysAdd * 86400d);

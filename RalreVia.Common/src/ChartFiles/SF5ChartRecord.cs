@@ -346,7 +346,7 @@ namespace RalreVia.Common.ChartFiles
                 {
                     return 0;
                 }
-                var lengthOfYear = Zodiac == 0 || Zodiac == 8 ? 365.24219907 : 365.25636042;
+                var lengthOfYear = Zodiac == 0 || Zodiac == 8 ? PlanetConstants.YearTropical : PlanetConstants.YearSidereal;
                 return (EventDetails.JDUT - NatalDetails.JDUT) / lengthOfYear;
             }
         }

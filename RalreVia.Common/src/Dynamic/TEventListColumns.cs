@@ -824,7 +824,7 @@ public class TEventListColumns
 
 			case TEventListColumnType.elct_Age:
 
-				double ageYears = ( dynEvent.julDayUT - ( dynReportRun.radixPosChart?.chart?.StoredChart.NatalDetails.JDUT ?? 0 )) / 365.24219907;
+				double ageYears = ( dynEvent.julDayUT - ( dynReportRun.radixPosChart?.chart?.StoredChart.NatalDetails.JDUT ?? 0 )) / PlanetConstants.YearTropical;
 				if( ageYears >= -10 && ageYears < 100 )
 					data.text = ageYears.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
 				else if( ageYears >= -100 && ageYears < 1000 )

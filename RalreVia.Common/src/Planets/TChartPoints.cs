@@ -224,7 +224,7 @@ public class TChartPoints
         int sidMode = PointTables.ZodiacSEEquivFor((int)options.Zodiac);
         if (sidMode != -99)
         {
-            RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, 2415020.0, 0 - options.UserSVP1900);
+            RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, PlanetConstants.J1900, 0 - options.UserSVP1900);
             iflag |= 0x10000;
         }
 
@@ -266,7 +266,7 @@ public class TChartPoints
 
     public double getSDForZodiac(TZodiacType zodiacType)
     {
-        double p1900 = p1900FromT1900((calcParameters.JDUTCalc - 2415020.0) / 36525.0);
+        double p1900 = p1900FromT1900((calcParameters.JDUTCalc - PlanetConstants.J1900) / 36525.0);
         double nodePos = 0.0;
         if (calcOptions.Zodiac == TZodiacType.zodDraconic)
         {
@@ -645,7 +645,7 @@ public class TChartPoints
                     result.inclination = elements[2];
                     result.travel_daily_avg = elements[11];
                     result.period_orbit_tropicalyears = elements[12];
-                    result.period_synodic_tropicalyears = Math.Abs(elements[13]) / 365.24219907;
+                    result.period_synodic_tropicalyears = Math.Abs(elements[13]) / PlanetConstants.YearTropical;
                     result.perihelionJDET = elements[14];
                     result.found = true;
                 }
@@ -1631,9 +1631,9 @@ public class TChartPoints
         double yearLength;
         TZodiacType zodiac = calcOptions.Zodiac;
         bool sidereal = zodiac != TZodiacType.zodTropical && zodiac != TZodiacType.zodDraconic;
-        yearLength = (sidereal ? 365.25636042 : 365.24219907);
-        double lunarPeriod = (sidereal ? 27.39639050855 : 27.32158648147);
-        double dayFactor = ((dynType.progDayType == ProgDayType.ProgDay_Q1) ? 0.997269566 : 1.0);
+        yearLength = (sidereal ? PlanetConstants.YearSidereal : PlanetConstants.YearTropical);
+        double lunarPeriod = (sidereal ? PlanetConstants.LunarSidereal : PlanetConstants.LunarTropical);
+        double dayFactor = ((dynType.progDayType == ProgDayType.ProgDay_Q1) ? PlanetConstants.BijaRate : 1.0);
         TDynamicType dynamicType = dynType.dynamicType;
         switch (dynamicType)
         {
@@ -1797,7 +1797,7 @@ public class TChartPoints
                 double radixSun = radixPoints.getBasicPosition(ChartPoint.Sun).longitude;
                 double solarArc = AngleMath.mod360(getBasicPosition(ChartPoint.Sun).longitude - radixSun);
                 double arc = 0.0;
-                double years = (jdUTDyn - jdUTCalc) / 365.24219907;
+                double years = (jdUTDyn - jdUTCalc) / PlanetConstants.YearTropical;
                 ETEventDetails arcEvent = radixPoints.eventDetails;
                 switch (dynType.dirType)
                 {
@@ -2186,7 +2186,7 @@ public class TChartPoints
         lock (typeof(TChartPoints))
         {
             TPointCalcResult result = TPointCalcResult.Create(jdut, 1);
-            double period = 27.32158648147;
+            double period = PlanetConstants.LunarTropical;
             int iflag = 256;
             if (options.parallaxMoon)
             {
@@ -2197,9 +2197,9 @@ public class TChartPoints
             int sidMode = PointTables.ZodiacSEEquivFor((int)options.Zodiac);
             if (sidMode != -99)
             {
-                RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, 2415020.0, 0 - options.UserSVP1900);
+                RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, PlanetConstants.J1900, 0 - options.UserSVP1900);
                 iflag |= 0x10000;
-                period = 27.39639050855;
+                period = PlanetConstants.LunarSidereal;
             }
 
             StringBuilder serr = new StringBuilder(256);
@@ -2268,7 +2268,7 @@ public class TChartPoints
                 result.dataFlag = ((!(requiredPhaseAngle == 0.0)) ? 1 : 0);
             }
 
-            jdUT = (backward ? (jdStart - AngleMath.mod360(phase - requiredPhaseAngle) / 360.0 * 29.53059027778) : (jdStart + AngleMath.mod360(requiredPhaseAngle - phase) / 360.0 * 29.53059027778));
+            jdUT = (backward ? (jdStart - AngleMath.mod360(phase - requiredPhaseAngle) / 360.0 * PlanetConstants.LunarPhaseDuration) : (jdStart + AngleMath.mod360(requiredPhaseAngle - phase) / 360.0 * PlanetConstants.LunarPhaseDuration));
             for (int i = 0; i < 50; i++)
             {
                 RalreVia.SwissEph.Swe.swe_calc_ut(jdUT, 0, 256, xxSun, serr);
@@ -2280,7 +2280,7 @@ public class TChartPoints
                     break;
                 }
 
-                jdUT += 29.53059027778 * (diff / 360.0);
+                jdUT += PlanetConstants.LunarPhaseDuration * (diff / 360.0);
             }
 
             result.JDUT = jdUT;
@@ -2294,7 +2294,7 @@ public class TChartPoints
         lock (typeof(TChartPoints))
         {
             TPointCalcResult result = TPointCalcResult.Create(eventCalc.JDUT, 1);
-            double period = 29.53059027778;
+            double period = PlanetConstants.LunarPhaseDuration;
             ETEventDetails natal = chart.StoredChart.NatalDetails;
             int iflag = 256;
             if (options.parallaxMoon)
@@ -2306,9 +2306,9 @@ public class TChartPoints
             int sidMode = PointTables.ZodiacSEEquivFor(chart.StoredChart.Zodiac);
             if (sidMode != -99)
             {
-                RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, 2415020.0, 0 - chart.StoredChart.UserSVP);
+                RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, PlanetConstants.J1900, 0 - chart.StoredChart.UserSVP);
                 iflag |= 0x10000;
-                period = 27.39639050855;
+                period = PlanetConstants.LunarSidereal;
             }
 
             StringBuilder serr = new StringBuilder(256);
@@ -2350,14 +2350,14 @@ public class TChartPoints
         lock (typeof(TChartPoints))
         {
             TPointCalcResult result = TPointCalcResult.Create(eventCalc.JDUT, 0);
-            double period = 365.24219907;
+            double period = PlanetConstants.YearTropical;
             int iflag = 256;
             int sidMode = PointTables.ZodiacSEEquivFor(chart.StoredChart.Zodiac);
             if (sidMode != -99)
             {
-                RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, 2415020.0, 0 - chart.StoredChart.UserSVP);
+                RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, PlanetConstants.J1900, 0 - chart.StoredChart.UserSVP);
                 iflag |= 0x10000;
-                period = 365.25636042;
+                period = PlanetConstants.YearSidereal;
             }
 
             StringBuilder serr = new StringBuilder(256);
@@ -2393,15 +2393,15 @@ public class TChartPoints
         lock (typeof(TChartPoints))
         {
             TPointCalcResult result = TPointCalcResult.Create(eventCalc.JDUT, 1);
-            double period = 27.32158648147;
+            double period = PlanetConstants.LunarTropical;
             ETEventDetails natal = chart.StoredChart.NatalDetails;
             int iflag = 256;
             int sidMode = PointTables.ZodiacSEEquivFor((int)options.Zodiac);
             if (sidMode != -99)
             {
-                RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, 2415020.0, 0 - options.UserSVP1900);
+                RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, PlanetConstants.J1900, 0 - options.UserSVP1900);
                 iflag |= 0x10000;
-                period = 27.39639050855;
+                period = PlanetConstants.LunarSidereal;
             }
 
             StringBuilder serr = new StringBuilder(256);
@@ -2432,14 +2432,14 @@ public class TChartPoints
         lock (typeof(TChartPoints))
         {
             TPointCalcResult result = TPointCalcResult.Create(chart.StoredChart.NatalDetails.JDUT, 0);
-            double period = 365.24219907;
+            double period = PlanetConstants.YearTropical;
             int iflag = 256;
             int sidMode = PointTables.ZodiacSEEquivFor((int)options.Zodiac);
             if (sidMode != -99)
             {
-                RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, 2415020.0, 0 - options.UserSVP1900);
+                RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, PlanetConstants.J1900, 0 - options.UserSVP1900);
                 iflag |= 0x10000;
-                period = 365.25636042;
+                period = PlanetConstants.YearSidereal;
             }
 
             StringBuilder serr = new StringBuilder(256);
@@ -2673,18 +2673,18 @@ public class TChartPoints
                 double jdUTEvent = chart.EventDetails.JDUT;
                 double jdUTBase = chart.BaseDetails.JDUT;
                 double elapsed = jdUTEvent - jdUTBase;
-                double years = elapsed / 365.24219907;
+                double years = elapsed / PlanetConstants.YearTropical;
                 double yearLength;
                 if (options.Zodiac != TZodiacType.zodTropical && options.Zodiac != TZodiacType.zodDraconic)
                 {
-                    yearLength = 365.25636042;
+                    yearLength = PlanetConstants.YearSidereal;
                 }
                 else
                 {
-                    yearLength = 365.24219907;
+                    yearLength = PlanetConstants.YearTropical;
                 }
 
-                double dayFactor = ((options.progDayType == ProgDayType.ProgDay_Q1) ? 0.997269566 : 1.0);
+                double dayFactor = ((options.progDayType == ProgDayType.ProgDay_Q1) ? PlanetConstants.BijaRate : 1.0);
                 double rate = dayFactor / yearLength;
                 double jdProg = jdUTBase + elapsed * rate;
                 if (chart.ChartMethod != SFChartMethod.cmUserArc && chart.ChartMethod != SFChartMethod.cmUserRate)
@@ -2752,7 +2752,7 @@ public class TChartPoints
                         break;
                     case SFChartMethod.cmUserRate:
                         arc = chart.MultiPurpose * years;
-                        dLong = chart.MultiPurpose / 365.24219907;
+                        dLong = chart.MultiPurpose / PlanetConstants.YearTropical;
                         break;
                     case SFChartMethod.cmProfectedAnnual:
                         arc = 30.0 * years;
@@ -3109,7 +3109,7 @@ public class TChartPoints
         int sidMode = PointTables.ZodiacSEEquivFor((int)options.Zodiac);
         if (sidMode != -99)
         {
-            RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, 2415020.0, 0 - options.UserSVP1900);
+            RalreVia.SwissEph.Swe.swe_set_sid_mode(sidMode, PlanetConstants.J1900, 0 - options.UserSVP1900);
             iflag |= 0x10000;
         }
 

@@ -143,7 +143,7 @@ namespace RalreVia.Rendering.Pages
                 double ageDays =
                     RalreVia.Common.ChartDignities.ChartDignities.lifetimeArcAgeDaysAtArcDegs(
                         arcFromLongitude + elapsedDegrees - ascLong);
-                double ageYears = ageDays / 365.24219907;
+                double ageYears = ageDays / PlanetConstants.YearTropical;
                 TAspectDefn? aspectDefn = sourceChart.aspectSet.aspectDefnForID(sensitivePoint.DynamicAspectID);
                 TAspectID aspectID = aspectDefn?.AspectID ?? default(TAspectID);
                 if (ageYears < 0 && showLessDetailPrenatal &&

@@ -126,7 +126,7 @@ namespace RalreVia.Rendering.Pages
                     {
                         0 => PeriodGlyphItem(period),
                         1 => new AGPageObjectDataItem { text = AGPageObject.DateTextFromJdUt(period.jdStart, calcd.chart.StoredChart.NatalDetails), rawValue = period.jdStart },
-                        2 => new AGPageObjectDataItem { text = ((period.jdStart - t0) / 365.24219907).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture), rawValue = period.jdEnd },
+                        2 => new AGPageObjectDataItem { text = ((period.jdStart - t0) / PlanetConstants.YearTropical).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture), rawValue = period.jdEnd },
                         _ => new AGPageObjectDataItem(),
                     };
                     if (i == indexOfSelectedPeriod)

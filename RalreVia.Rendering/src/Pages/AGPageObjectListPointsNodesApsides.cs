@@ -123,14 +123,14 @@ public class AGPageObjectListPointsNodesApsides : AGPageObjectListPoints
             double chartJD = extraBodiesChart.chart?.StoredChart.NatalDetails.JDUT ?? 0.0;
             double nearestPerihelionJD = info.perihelionJDET;
             double timeDiff = nearestPerihelionJD - chartJD;
-            double halfPeriod = info.period_orbit_tropicalyears * 365.24219907 * 0.5;
+            double halfPeriod = info.period_orbit_tropicalyears * PlanetConstants.YearTropical * 0.5;
             
             // Adjust a past perihelion forward to the one nearest the chart date
             if (timeDiff < 0 && halfPeriod > 0)
             {
                 while (Math.Abs(timeDiff) > halfPeriod)
                 {
-                    timeDiff += info.period_orbit_tropicalyears * 365.24219907;
+                    timeDiff += info.period_orbit_tropicalyears * PlanetConstants.YearTropical;
                 }
                 nearestPerihelionJD = chartJD + timeDiff;
             }

@@ -275,7 +275,7 @@ namespace RalreVia.Rendering.Pages
                                 break;
                             case ProfectionColumnType.ProfectionColumn_Age:
                                 {
-                                    var ageYears = (profectionItem.startDateTime - calcDateUtc).TotalDays / 365.24219907;
+                                    var ageYears = (profectionItem.startDateTime - calcDateUtc).TotalDays / PlanetConstants.YearTropical;
                                     dataItem.text = ageYears.ToString("0.0", CultureInfo.InvariantCulture);
                                 }
                                 break;

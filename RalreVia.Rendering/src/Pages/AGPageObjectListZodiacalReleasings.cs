@@ -165,7 +165,7 @@ namespace RalreVia.Rendering.Pages
                                 {
                                     if (zrForLevel.level_0Based <= 1)
                                     {
-                                        var ageYears = (zrItem.startDateTime - calcDateUtc).TotalDays / 365.24219907;
+                                        var ageYears = (zrItem.startDateTime - calcDateUtc).TotalDays / PlanetConstants.YearTropical;
                                         dataItem.text = ageYears.ToString("0.0", CultureInfo.InvariantCulture);
                                     }
                                     else
