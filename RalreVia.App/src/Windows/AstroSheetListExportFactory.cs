@@ -30,17 +30,17 @@ internal static class AstroSheetListExportFactory
 		AGPage? parentPage = source.parentPage;
 		Size pageSize = PrintPaperSizes.PortraitSize(paperKind);
 		int itemsPerPage = CalculateItemsPerPage(source, pageSize);
-		int pageCount = Math.Max(1, (int)Math.Ceiling((double)source.dataItems.Count / (double)itemsPerPage));
-		string text = ExportShareService.SanitizeFileName(parentPage?.title ?? "Astro Sheet");
-		string text2 = Path.Combine(ExportShareService.DefaultAstroSheetsFolder(), text);
-		Directory.CreateDirectory(text2);
-		string defaultFileName = ExportShareService.SanitizeFileName(string.IsNullOrWhiteSpace(parentPage?.chartNamesList) ? text : parentPage.chartNamesList);
+		int pageCount = Math.Max(1, (int)Math.Ceiling((double)source.dataItems.Count / itemsPerPage));
+		string sheetName = ExportShareService.SanitizeFileName(parentPage?.title ?? "Astro Sheet");
+		string folder = Path.Combine(ExportShareService.DefaultAstroSheetsFolder(), sheetName);
+		Directory.CreateDirectory(folder);
+		string defaultFileName = ExportShareService.SanitizeFileName(string.IsNullOrWhiteSpace(parentPage?.chartNamesList) ? sheetName : parentPage.chartNamesList);
 		IReadOnlyList<CalculatedChart> charts = source.calculatedCharts.ToList();
 		return new PaginatedExportContent
 		{
 			Title = (string.IsNullOrWhiteSpace(parentPage?.title) ? "RalreVia List" : parentPage.title),
 			DefaultFileName = defaultFileName,
-			DefaultDirectory = text2,
+			DefaultDirectory = folder,
 			PageSize = pageSize,
 			PageCount = pageCount,
 			SavePdfDialogTitle = "Save Full List PDF",
@@ -50,38 +50,38 @@ internal static class AstroSheetListExportFactory
 
 	private static Rect ContentRect(Size pageSize)
 	{
-		return new Rect(44.0, 44.0, Math.Max(1.0, pageSize.Width - 88.0), Math.Max(1.0, pageSize.Height - 88.0));
+		return new Rect(Margin, Margin, Math.Max(1.0, pageSize.Width - Margin * 2.0), Math.Max(1.0, pageSize.Height - Margin * 2.0));
 	}
 
 	private static int CalculateItemsPerPage(AGPageObjectList source, Size pageSize)
 	{
 		Rect rect = ContentRect(pageSize);
-		double num = Math.Max(1.0, rect.Height - 28.0);
-		double num2 = Math.Max(1.0, rect.Width - source.borderWidth * 2.0);
-		int num3 = Math.Max(1, source.blockCount);
-		double num4 = Math.Max(0.05, rect.Width / 800.0);
-		double num5 = Math.Max(1.0, source.fontSizeNominal);
-		double num6 = source.columns.Sum((AGPageObjectColumn c) => c.relativeWidth * num5 * 1.5) * (double)num3 / num2;
-		double val = ((num6 > 1.0) ? (num5 / num6) : num5);
-		val = Math.Min(source.fontSizeMaximum * num4, val);
-		val = Math.Max(source.fontSizeMinimum * num4, val);
-		double num7 = Math.Max(1.0, num5 * ListLineHeightRatio * val / num5);
-		int num8 = Math.Max(1, (int)Math.Floor(num / num7));
-		int num9 = (source.includeColumnHeaders ? 1 : 0);
+		double listHeight = Math.Max(1.0, rect.Height - HeaderHeight);
+		double listWidth = Math.Max(1.0, rect.Width - source.borderWidth * 2.0);
+		int blockCount = Math.Max(1, source.blockCount);
+		double scale = Math.Max(0.05, rect.Width / 800.0);
+		double nominalFontSize = Math.Max(1.0, source.fontSizeNominal);
+		double widthRatio = source.columns.Sum((AGPageObjectColumn c) => c.relativeWidth * nominalFontSize * 1.5) * blockCount / listWidth;
+		double fontSize = ((widthRatio > 1.0) ? (nominalFontSize / widthRatio) : nominalFontSize);
+		fontSize = Math.Min(source.fontSizeMaximum * scale, fontSize);
+		fontSize = Math.Max(source.fontSizeMinimum * scale, fontSize);
+		double lineHeight = Math.Max(1.0, nominalFontSize * ListLineHeightRatio * fontSize / nominalFontSize);
+		int lineCount = Math.Max(1, (int)Math.Floor(listHeight / lineHeight));
+		int headerLines = (source.includeColumnHeaders ? 1 : 0);
 		if (!string.IsNullOrWhiteSpace(source.header.text))
 		{
-			num9++;
+			headerLines++;
 		}
 		if (!string.IsNullOrWhiteSpace(source.subHeader.text))
 		{
-			num9++;
+			headerLines++;
 		}
 		if (!string.IsNullOrWhiteSpace(source.footer.text))
 		{
-			num9++;
+			headerLines++;
 		}
-		int num10 = Math.Max(1, num8 - num9);
-		return Math.Max(1, num10 * num3);
+		int itemLines = Math.Max(1, lineCount - headerLines);
+		return Math.Max(1, itemLines * blockCount);
 	}
 
 	private sealed class AstroSheetListPageVisual : FrameworkElement
@@ -121,7 +121,7 @@ internal static class AstroSheetListExportFactory
 			dc.DrawRectangle(Brushes.White, null, new Rect(pageSize));
 			DrawDocumentHeader(dc);
 			Rect rect = ContentRect(pageSize);
-			Rect visibleRect = new Rect(rect.Left, rect.Top + 28.0, rect.Width, Math.Max(1.0, rect.Height - 28.0));
+			Rect visibleRect = new Rect(rect.Left, rect.Top + HeaderHeight, rect.Width, Math.Max(1.0, rect.Height - HeaderHeight));
 			AGPageObjectList aGPageObjectList = (AGPageObjectList)source.ClonePageObject();
 			aGPageObjectList.parentView = this;
 			aGPageObjectList.parentPage = source.parentPage;
@@ -141,33 +141,33 @@ internal static class AstroSheetListExportFactory
 		private void DrawDocumentHeader(DrawingContext dc)
 		{
 			Rect rect = ContentRect(pageSize);
-			Rect rect2 = new Rect(rect.Left, rect.Top, rect.Width, 22.0);
+			Rect headerRect = new Rect(rect.Left, rect.Top, rect.Width, 22.0);
 			string chartNamesList = source.parentPage?.chartNamesList ?? "";
 			if (!string.IsNullOrWhiteSpace(chartNamesList))
 			{
-				DrawHeaderText(dc, "For " + chartNamesList, rect2, TextAlignment.Left);
+				DrawHeaderText(dc, "For " + chartNamesList, headerRect, TextAlignment.Left);
 			}
-			DrawHeaderText(dc, string.Format(CultureInfo.CurrentCulture, "Page {0}", pageIndex + 1), rect2, TextAlignment.Right);
-			dc.DrawLine(new Pen(LineBrush, 0.7), new Point(rect2.Left, rect2.Bottom), new Point(rect2.Right, rect2.Bottom));
+			DrawHeaderText(dc, string.Format(CultureInfo.CurrentCulture, "Page {0}", pageIndex + 1), headerRect, TextAlignment.Right);
+			dc.DrawLine(new Pen(LineBrush, 0.7), new Point(headerRect.Left, headerRect.Bottom), new Point(headerRect.Right, headerRect.Bottom));
 		}
 
 		private void DrawHeaderText(DrawingContext dc, string text, Rect rect, TextAlignment alignment)
 		{
-			FormattedText formattedText = new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, HeaderTypeface, 13.0, HeaderBrush, VisualTreeHelper.GetDpi(this).PixelsPerDip)
+			FormattedText formattedText = new FormattedText(text, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, HeaderTypeface, HeaderFontSize, HeaderBrush, VisualTreeHelper.GetDpi(this).PixelsPerDip)
 			{
 				MaxTextWidth = Math.Max(1.0, rect.Width),
 				MaxTextHeight = Math.Max(1.0, rect.Height),
 				Trimming = TextTrimming.CharacterEllipsis
 			};
-			double num = Math.Min(formattedText.WidthIncludingTrailingWhitespace, rect.Width);
-			double num2 = alignment switch
+			double textWidth = Math.Min(formattedText.WidthIncludingTrailingWhitespace, rect.Width);
+			double x = alignment switch
 			{
-				TextAlignment.Right => rect.Right - num, 
-				TextAlignment.Center => rect.Left + (rect.Width - num) * 0.5, 
+				TextAlignment.Right => rect.Right - textWidth, 
+				TextAlignment.Center => rect.Left + (rect.Width - textWidth) * 0.5, 
 				_ => rect.Left, 
 			};
 			double y = rect.Top + (rect.Height - formattedText.Height) * 0.5;
-			dc.DrawText(formattedText, new Point(num2, y));
+			dc.DrawText(formattedText, new Point(x, y));
 		}
 	}
 }

@@ -240,9 +240,9 @@ namespace RalreVia.Common.ChartInterps {
                     sectionAspectsOfPlanet.sections.Add(pointPointRep);
             }
             TFoundAspect asp2 = new TFoundAspect() { orbDegs = 2.0f, isApplying = true };
-            string text2 = Aspects.Aspects.orbAsText(asp2, false, true);
-            sectionAspectsOfPlanet.text = (sectionAspectsOfPlanet.sections.Count == 0) ? point1.getNameFull() + " has no aspects within orb of " + text2 + "." :
-                $"{point1.getNameFull()} has {sectionAspectsOfPlanet.sections.Count} aspects within orb of {text2}.";
+            string orbText = Aspects.Aspects.orbAsText(asp2, false, true);
+            sectionAspectsOfPlanet.text = (sectionAspectsOfPlanet.sections.Count == 0) ? point1.getNameFull() + " has no aspects within orb of " + orbText + "." :
+                $"{point1.getNameFull()} has {sectionAspectsOfPlanet.sections.Count} aspects within orb of {orbText}.";
         }
 
         void BuildAspectsInSameChart(ReportEntry sectionAspectsOfPlanet, TChartPoint point1, int p1Index, TAspectSet aspectSet) {
