@@ -34,53 +34,53 @@ namespace RalreVia.Common.Dynamic
         private double getTimeStepDays(List<TChartPointDefinition> dynamicPointDefinitions, TDynType dynPrimary, bool isGEphem)
         {
             double h = 0.0;
-            bool flag = false;
-            bool flag2 = false;
-            bool flag3 = false;
-            bool flag4 = false;
-            bool flag5 = false;
-            int num = 100;
-            HashSet<int> hashSet = new();
+            bool hasAngles = false;
+            bool hasNodes = false;
+            bool hasMoonOrLilith = false;
+            bool hasInnerPlanets = false;
+            bool hasMidPoints = false;
+            int minRetroDurationDays = 100;
+            HashSet<int> basicPointIDs = new();
             foreach (TChartPointDefinition dynamicPointDefinition in dynamicPointDefinitions)
             {
                 switch (dynamicPointDefinition.pointType)
                 {
                     case TChartPointType.CP_Point:
-                        hashSet.Add(dynamicPointDefinition.pointID1);
-                        num = Math.Min(num, PointTables.BasicPointTypicalRetroDurationDays[dynamicPointDefinition.pointID1]);
+                        basicPointIDs.Add(dynamicPointDefinition.pointID1);
+                        minRetroDurationDays = Math.Min(minRetroDurationDays, PointTables.BasicPointTypicalRetroDurationDays[dynamicPointDefinition.pointID1]);
                         break;
                     case TChartPointType.CP_MidPoint:
-                        hashSet.Add(dynamicPointDefinition.pointID1);
-                        hashSet.Add(dynamicPointDefinition.pointID2);
-                        flag5 = true;
+                        basicPointIDs.Add(dynamicPointDefinition.pointID1);
+                        basicPointIDs.Add(dynamicPointDefinition.pointID2);
+                        hasMidPoints = true;
                         break;
                     case TChartPointType.CP_Part:
                     case TChartPointType.CP_HouseCusp:
-                        flag = true;
+                        hasAngles = true;
                         break;
                 }
             }
 
-            foreach (int item in hashSet)
+            foreach (int pointID in basicPointIDs)
             {
-                if (item >= 22 && item <= 26)
+                if (pointID >= 22 && pointID <= 26)
                 {
-                    flag = true;
+                    hasAngles = true;
                 }
 
-                if (item == 1 || item == 36)
+                if (pointID == 1 || pointID == 36)
                 {
-                    flag3 = true;
+                    hasMoonOrLilith = true;
                 }
 
-                if (item is 20 or 21)
+                if (pointID is 20 or 21)
                 {
-                    flag2 = true;
+                    hasNodes = true;
                 }
 
-                if (item >= 2 && item <= 7)
+                if (pointID >= 2 && pointID <= 7)
                 {
-                    flag4 = true;
+                    hasInnerPlanets = true;
                 }
             }
 
@@ -88,27 +88,27 @@ namespace RalreVia.Common.Dynamic
             {
                 case TDynamicType.Dyn_Transits:
                     h = 7.0;
-                    if (num > 0)
+                    if (minRetroDurationDays > 0)
                     {
-                        h = Math.Round(num * 0.8);
+                        h = Math.Round(minRetroDurationDays * 0.8);
                     }
 
-                    if (flag5)
+                    if (hasMidPoints)
                     {
                         h = 7.0;
                     }
 
-                    if (flag4)
+                    if (hasInnerPlanets)
                     {
                         h = 2.5;
                     }
 
-                    if (flag2 && AppDefaults.shared.defPlanetOptions.UseTrueNode)
+                    if (hasNodes && AppDefaults.shared.defPlanetOptions.UseTrueNode)
                     {
                         h = 1.0;
                     }
 
-                    if (flag3)
+                    if (hasMoonOrLilith)
                     {
                         h = 1.0;
                         if (isGEphem)
@@ -117,7 +117,7 @@ namespace RalreVia.Common.Dynamic
                         }
                     }
 
-                    if (flag)
+                    if (hasAngles)
                     {
                         h = 0.010416666666666666;
                     }
@@ -221,13 +221,13 @@ namespace RalreVia.Common.Dynamic
 
         private bool abortRun()
         {
-            bool flag = @delegate?.abortRun() ?? false;
-            if (flag)
+            bool aborted = @delegate?.abortRun() ?? false;
+            if (aborted)
             {
                 runStatus = DynamicRunStatus.DynamicRun_Aborted;
             }
 
-            return flag;
+            return aborted;
         }
 
         public void request()
@@ -276,9 +276,9 @@ namespace RalreVia.Common.Dynamic
                     while (dynMethodIndex < dynReportRun.dynReportJob.dynMethodSelections.Count)
                     {
                         DynMethodSelection dynMethodSel = dynReportRun.dynReportJob.dynMethodSelections[dynMethodIndex];
-                        bool flag3 = dynMethodSel.dynEvents.Contains(TDynEvent.Evt_EnterLeave);
-                        bool flag4 = dynMethodSel.dynEvents.Contains(TDynEvent.Evt_SignsAtStartEnd);
-                        bool flag5 = dynMethodSel.dynEvents.Contains(TDynEvent.Evt_HousesAtStartEnd);
+                        bool hasEnterLeave = dynMethodSel.dynEvents.Contains(TDynEvent.Evt_EnterLeave);
+                        bool hasSignsAtStartEnd = dynMethodSel.dynEvents.Contains(TDynEvent.Evt_SignsAtStartEnd);
+                        bool hasHousesAtStartEnd = dynMethodSel.dynEvents.Contains(TDynEvent.Evt_HousesAtStartEnd);
                         dynMethodIndex++;
                     }
                 }
@@ -324,8 +324,8 @@ namespace RalreVia.Common.Dynamic
                     dynamicRunProgressUpdate(methodName, "", 1f, 0f);
                     if (dynReportRun.baseDynChart?.options.Coords == ChartCoords.coordsHeliocentric)
                     {
-                        TChartPointSet tChartPointSet = new(dynMethodSel.pointDefinitionsFrom, "");
-                        dynMethodSel.pointDefinitionsFrom = tChartPointSet.pointDefinitionsHelio;
+                        TChartPointSet fromPointSet = new(dynMethodSel.pointDefinitionsFrom, "");
+                        dynMethodSel.pointDefinitionsFrom = fromPointSet.pointDefinitionsHelio;
                     }
 
                     dynMethodSel.pointsFrom.addPointDefinitions(dynMethodSel.pointDefinitionsFrom);
@@ -336,15 +336,15 @@ namespace RalreVia.Common.Dynamic
 
                     if (dynReportRun.radixPosChart?.options.Coords == ChartCoords.coordsHeliocentric)
                     {
-                        TChartPointSet tChartPointSet2 = new(dynMethodSel.pointDefinitionsTo, "");
-                        dynMethodSel.pointDefinitionsTo = tChartPointSet2.pointDefinitionsHelio;
+                        TChartPointSet toPointSet = new(dynMethodSel.pointDefinitionsTo, "");
+                        dynMethodSel.pointDefinitionsTo = toPointSet.pointDefinitionsHelio;
                     }
 
                     dynMethodSel.pointsTo.addPointDefinitions(dynMethodSel.pointDefinitionsTo);
-                    int count = dynReportEvents.dynamicEvents.Count;
-                    TChartPoints tChartPoints2 = new();
-                    tChartPoints2.addPointDefinitions(dynMethodSel.pointDefinitionsTo);
-                    tChartPoints2.calculateChartPointsForStoredChart(dynReportRun.radixPosChart.chart.StoredChart,
+                    int firstEventIndex = dynReportEvents.dynamicEvents.Count;
+                    TChartPoints radixPoints = new();
+                    radixPoints.addPointDefinitions(dynMethodSel.pointDefinitionsTo);
+                    radixPoints.calculateChartPointsForStoredChart(dynReportRun.radixPosChart.chart.StoredChart,
                         dynReportRun.radixPosChart.chartPoints.calcOptions);
 
                     if (dynMethodSel.dynTypeTo.dynamicType == TDynamicType.Dyn_Transits)
@@ -352,13 +352,13 @@ namespace RalreVia.Common.Dynamic
                         SensitiveRadixPoints sensitiveRadixPoints = new();
                         TPositionCoordinate positionCoordinateFromDynType =
                             DynMethodSelection.getPositionCoordinateFromDynType(dynMethodSel.dynTypeFrom);
-                        sensitiveRadixPoints.setPointsFromChartPoints(tChartPoints2, dynMethodSel.aspectSet,
+                        sensitiveRadixPoints.setPointsFromChartPoints(radixPoints, dynMethodSel.aspectSet,
                             positionCoordinateFromDynType, dynMethodSel.dynEvents);
                         SensitiveRadixPoints sensitiveRadixPllDecs = null;
                         if (dynMethodSel.dynEvents.Contains(TDynEvent.Evt_ParallelsDec))
                         {
                             sensitiveRadixPllDecs = new SensitiveRadixPoints();
-                            sensitiveRadixPllDecs.setPointsFromChartPoints(tChartPoints2, dynMethodSel.aspectSet,
+                            sensitiveRadixPllDecs.setPointsFromChartPoints(radixPoints, dynMethodSel.aspectSet,
                                 TPositionCoordinate.PC_Decl, dynMethodSel.dynEvents);
                         }
 
@@ -366,11 +366,11 @@ namespace RalreVia.Common.Dynamic
                         if (dynMethodSel.dynEvents.Contains(TDynEvent.Evt_ParallelsLat))
                         {
                             sensitiveRadixPllLats = new SensitiveRadixPoints();
-                            sensitiveRadixPllLats.setPointsFromChartPoints(tChartPoints2, dynMethodSel.aspectSet,
+                            sensitiveRadixPllLats.setPointsFromChartPoints(radixPoints, dynMethodSel.aspectSet,
                                 TPositionCoordinate.PC_Lat, dynMethodSel.dynEvents);
                         }
 
-                        calcDynToRadix(reportStartJdutLocalTZ, durationInDaysForStartJdut, tChartPoints2,
+                        calcDynToRadix(reportStartJdutLocalTZ, durationInDaysForStartJdut, radixPoints,
                             dynMethodSel.aspectSet, dynMethodSel.pointDefinitionsFrom, dynMethodSel.dynTypeFrom,
                             dynMethodSel.dynEvents, dynReportRun.dynReportJob.timeSpan, sensitiveRadixPoints,
                             sensitiveRadixPllLats, sensitiveRadixPllDecs, dynReportEvents, dynGEphemEvents);
@@ -419,87 +419,87 @@ namespace RalreVia.Common.Dynamic
                         }
 
                         calcDynToDyn(reportStartJdutLocalTZ, durationInDaysForStartJdut,
-                            tChartPoints2, dynMethodSel.pointDefinitionsFrom, dynMethodSel.aspectSet, dynMethodSel.pointDefinitionsTo,
+                            radixPoints, dynMethodSel.pointDefinitionsFrom, dynMethodSel.aspectSet, dynMethodSel.pointDefinitionsTo,
                             dynMethodSel.dynTypeFrom, dynMethodSel.dynTypeTo, fromToIdentical, dynMethodSel.dynEvents,
                             dynReportRun.dynReportJob.timeSpan, dynReportEvents, dynGEphemEvents);
                     }
 
                     if (dynReportRun.useRadixChartForHouses)
                     {
-                        for (int j = count; j < dynReportEvents.dynamicEvents.Count; j++)
+                        for (int j = firstEventIndex; j < dynReportEvents.dynamicEvents.Count; j++)
                         {
-                            TDynamicEvent value = dynReportEvents.dynamicEvents[j];
-                            if (value.positionCoordinate == TPositionCoordinate.PC_Long)
+                            TDynamicEvent dynEvent = dynReportEvents.dynamicEvents[j];
+                            if (dynEvent.positionCoordinate == TPositionCoordinate.PC_Long)
                             {
                                 for (int k = 0; k <= 1; k++)
                                 {
-                                    switch (value.dynEventType)
+                                    switch (dynEvent.dynEventType)
                                     {
                                         case TReportEvent.Hit_HouseIngress:
                                         case TReportEvent.Hit_HouseEgress:
                                             continue;
                                     }
 
-                                    value.houseP[k] = value.dynPos[k] >= 0.0
-                                        ? dynReportRun.radixPosChart.chartPoints.isInHouse(value.dynPos[k])
+                                    dynEvent.houseP[k] = dynEvent.dynPos[k] >= 0.0
+                                        ? dynReportRun.radixPosChart.chartPoints.isInHouse(dynEvent.dynPos[k])
                                         : 0;
                                 }
 
-                                dynReportEvents.dynamicEvents[j] = value;
+                                dynReportEvents.dynamicEvents[j] = dynEvent;
                             }
                         }
                     }
 
-                    for (int l = count; l < dynReportEvents.dynamicEvents.Count; l++)
+                    for (int l = firstEventIndex; l < dynReportEvents.dynamicEvents.Count; l++)
                     {
-                        TDynamicEvent value2 = dynReportEvents.dynamicEvents[l];
-                        TChartPointDefinition tChartPointDefinition2 = null;
-                        if (value2.dynPointID[0] >= 0 && value2.dynPointID[0] < dynMethodSel.pointDefinitionsFrom.Count)
+                        TDynamicEvent dynEvent = dynReportEvents.dynamicEvents[l];
+                        TChartPointDefinition eventPointDefinition = null;
+                        if (dynEvent.dynPointID[0] >= 0 && dynEvent.dynPointID[0] < dynMethodSel.pointDefinitionsFrom.Count)
                         {
-                            tChartPointDefinition2 = dynMethodSel.pointDefinitionsFrom[value2.dynPointID[0]];
+                            eventPointDefinition = dynMethodSel.pointDefinitionsFrom[dynEvent.dynPointID[0]];
                         }
                         else
                         {
-                            value2.dynPointSortIndex[0] = value2.dynPointID[0];
+                            dynEvent.dynPointSortIndex[0] = dynEvent.dynPointID[0];
                         }
 
-                        value2.dynPointSortIndex[0] = tChartPointDefinition2?.sortIndex ?? 0;
-                        switch (value2.dynEventType)
+                        dynEvent.dynPointSortIndex[0] = eventPointDefinition?.sortIndex ?? 0;
+                        switch (dynEvent.dynEventType)
                         {
                             case TReportEvent.Hit_SignIngress:
                             case TReportEvent.Hit_SignEgress:
                             case TReportEvent.Hit_SignAtStart:
                             case TReportEvent.Hit_SignAtEnd:
-                                value2.dynPointSortIndex[1] = value2.dynPointID[1];
+                                dynEvent.dynPointSortIndex[1] = dynEvent.dynPointID[1];
                                 break;
                             case TReportEvent.Hit_HouseIngress:
                             case TReportEvent.Hit_HouseEgress:
                             case TReportEvent.Hit_HouseAtStart:
                             case TReportEvent.Hit_HouseAtEnd:
-                                value2.dynPointSortIndex[1] = value2.houseP[0];
+                                dynEvent.dynPointSortIndex[1] = dynEvent.houseP[0];
                                 break;
                             case TReportEvent.Hit_ExactAsp:
                             case TReportEvent.Hit_EnterAsp:
                             case TReportEvent.Hit_LeaveAsp:
                             case TReportEvent.Hit_InOrbAtStart:
                             case TReportEvent.Hit_InOrbAtEnd:
-                                if (value2.dynPointID[1] >= 0 && value2.dynPointID[1] < dynMethodSel.pointDefinitionsTo.Count)
+                                if (dynEvent.dynPointID[1] >= 0 && dynEvent.dynPointID[1] < dynMethodSel.pointDefinitionsTo.Count)
                                 {
-                                    tChartPointDefinition2 = dynMethodSel.pointDefinitionsTo[value2.dynPointID[1]];
-                                    value2.dynPointSortIndex[1] = tChartPointDefinition2.sortIndex;
+                                    eventPointDefinition = dynMethodSel.pointDefinitionsTo[dynEvent.dynPointID[1]];
+                                    dynEvent.dynPointSortIndex[1] = eventPointDefinition.sortIndex;
                                 }
                                 else
                                 {
-                                    value2.dynPointSortIndex[1] = value2.dynPointID[1];
+                                    dynEvent.dynPointSortIndex[1] = dynEvent.dynPointID[1];
                                 }
 
                                 break;
                             default:
-                                value2.dynPointSortIndex[1] = value2.dynPointID[1];
+                                dynEvent.dynPointSortIndex[1] = dynEvent.dynPointID[1];
                                 break;
                         }
 
-                        dynReportEvents.dynamicEvents[l] = value2;
+                        dynReportEvents.dynamicEvents[l] = dynEvent;
                     }
 
                     dynMethodIndex++;
@@ -528,82 +528,82 @@ namespace RalreVia.Common.Dynamic
             TChartPoints pointsFrom, TChartPoints pointsTo, TChartPoints dynamicChartPointsFromTemp,
             TChartPoints dynamicChartPointsToTemp)
         {
-            const double num = 1.1574074074074074E-06;
-            double num2;
-            double num3 = jdut1 - 1.0;
+            const double jdTolerance = 1.1574074074074074E-06;
+            double stationJD;
+            double previousJD = jdut1 - 1.0;
             while (true)
             {
-                num2 = AngleMath.LinearInterpY(speed1, jdut1, speed2, jdut2, 0.0);
-                if (double.IsNaN(num2))
+                stationJD = AngleMath.LinearInterpY(speed1, jdut1, speed2, jdut2, 0.0);
+                if (double.IsNaN(stationJD))
                 {
-                    num2 = 0.0;
+                    stationJD = 0.0;
                     break;
                 }
 
-                calcDynPoints(dynTypeFrom, num2, pointsFrom, dynamicChartPointsFromTemp);
-                calcDynPoints(dynTypeTo, num2, pointsTo, dynamicChartPointsToTemp);
-                if (Math.Abs(num2 - num3) < num)
+                calcDynPoints(dynTypeFrom, stationJD, pointsFrom, dynamicChartPointsFromTemp);
+                calcDynPoints(dynTypeTo, stationJD, pointsTo, dynamicChartPointsToTemp);
+                if (Math.Abs(stationJD - previousJD) < jdTolerance)
                 {
                     break;
                 }
 
-                double num4 = dynamicChartPointsToTemp.points[pointTo].speedValue(positionCoordinate) -
+                double relativeSpeed = dynamicChartPointsToTemp.points[pointTo].speedValue(positionCoordinate) -
                               dynamicChartPointsFromTemp.points[pointFrom].speedValue(positionCoordinate);
-                if (Math.CopySign(1.0, num4) == Math.CopySign(1.0, speed1))
+                if (Math.CopySign(1.0, relativeSpeed) == Math.CopySign(1.0, speed1))
                 {
-                    speed1 = num4;
-                    jdut1 = num2;
+                    speed1 = relativeSpeed;
+                    jdut1 = stationJD;
                 }
                 else
                 {
-                    speed2 = num4;
-                    jdut2 = num2;
+                    speed2 = relativeSpeed;
+                    jdut2 = stationJD;
                 }
 
-                num3 = num2;
+                previousJD = stationJD;
             }
 
-            return num2;
+            return stationJD;
         }
 
         private double exactDynStationaryJD(TDynType dynPrimary, double jdut1, double jdut2, double speed1,
             double speed2, int point, TPositionCoordinate speedCoordinate, TChartPoints radixChartPoints,
             TChartPoints dynamicChartPointsTemp)
         {
-            const double num = 1.1574074074074074E-06;
-            double num2;
-            double num3 = jdut1 - 1.0;
+            const double jdTolerance = 1.1574074074074074E-06;
+            double stationJD;
+            double previousJD = jdut1 - 1.0;
             while (true)
             {
-                num2 = AngleMath.LinearInterpY(speed1, jdut1, speed2, jdut2, 0.0);
-                if (double.IsNaN(num2))
+                stationJD = AngleMath.LinearInterpY(speed1, jdut1, speed2, jdut2, 0.0);
+                if (double.IsNaN(stationJD))
                 {
-                    num2 = 0.0;
+                    stationJD = 0.0;
                     break;
                 }
 
-                calcDynPoints(dynPrimary, num2, radixChartPoints, dynamicChartPointsTemp);
-                if (Math.Abs(num2 - num3) < num)
+                calcDynPoints(dynPrimary, stationJD, radixChartPoints, dynamicChartPointsTemp);
+                if (Math.Abs(stationJD - previousJD) < jdTolerance)
                 {
                     break;
                 }
 
-                double num4 = dynamicChartPointsTemp.points[point].speedValue(speedCoordinate);
-                if (Math.CopySign(1.0, num4) == Math.CopySign(1.0, speed1))
+                double speed = dynamicChartPointsTemp.points[point].speedValue(speedCoordinate);
+                if (Math.CopySign(1.0, speed) == Math.CopySign(1.0, speed1))
                 {
-                    speed1 = num4;
-                    jdut1 = num2;
+                    speed1 = speed;
+                    jdut1 = stationJD;
                 }
                 else
                 {
-                    speed2 = num4;
-                    jdut2 = num2;
+                    speed2 = speed;
+                    jdut2 = stationJD;
                 }
 
-                num3 = num2;
+                previousJD = stationJD;
             }
 
-            return num2;
+            return stationJD;
         }
 
         private TStationFoundInfo findStation(TPositionCoordinate positionCoordinate, TChartPoints radixPoints,
@@ -613,13 +613,13 @@ namespace RalreVia.Common.Dynamic
             TStationFoundInfo result = default;
             result.found = false;
             result.xxCelestial = new double[6];
-            const double num = 1e-10;
-            double num2 = points1.points[point].positionValue(positionCoordinate);
+            const double nominalStationSpeed = 1e-10;
+            double pos1 = points1.points[point].positionValue(positionCoordinate);
             double speed1 = points1.points[point].speedValue(positionCoordinate);
-            double num3 = points2.points[point].positionValue(positionCoordinate);
+            double pos2 = points2.points[point].positionValue(positionCoordinate);
             double speed2 = points2.points[point].speedValue(positionCoordinate);
             if (PointTables.PositionCoordinateIsCircular[(int)positionCoordinate] &&
-                Math.Abs(AngleMath.range180(num3 - num2)) > 90.0)
+                Math.Abs(AngleMath.range180(pos2 - pos1)) > 90.0)
             {
                 return result;
             }
@@ -630,23 +630,23 @@ namespace RalreVia.Common.Dynamic
                     positionCoordinate, radixPoints, pointsTemp);
                 if (result.finalJD != 0.0)
                 {
-                    double[] array = new double[6];
-                    pointsTemp.points[point].positionCelestial.asCArray(array);
-                    result.xxCelestial = array;
+                    double[] xxCelestial = new double[6];
+                    pointsTemp.points[point].positionCelestial.asCArray(xxCelestial);
+                    result.xxCelestial = xxCelestial;
                     result.thisPos = pointsTemp.points[point].positionValue(positionCoordinate);
                     if (points2.points[point].speedValue(positionCoordinate) >= 0.0)
                     {
                         result.eventType = positionCoordinate == TPositionCoordinate.PC_Radius
                             ? TReportEvent.Hit_Peri
                             : TReportEvent.Hit_StationDirect;
-                        result.stationSpeed = num;
+                        result.stationSpeed = nominalStationSpeed;
                     }
                     else
                     {
                         result.eventType = positionCoordinate == TPositionCoordinate.PC_Radius
                             ? TReportEvent.Hit_Apo
                             : TReportEvent.Hit_StationRetro;
-                        result.stationSpeed = 0.0 - num;
+                        result.stationSpeed = 0.0 - nominalStationSpeed;
                     }
                 }
 
@@ -661,109 +661,109 @@ namespace RalreVia.Common.Dynamic
             double pos2, double requiredHitPos, int pointFrom, int pointTo, TChartPoints dynamicChartPointsFromTemp,
             TChartPoints dynamicChartPointsToTemp)
         {
-            const double num = 1.1574074074074074E-06;
-            const double num2 = 0.0;
-            double num3 = AngleMath.range180(pos2 - pos1);
-            double[] array = new double[2];
-            double[] array2 = new double[2];
-            array2[0] = jdut1;
-            array2[1] = jdut2;
-            array[0] = AngleMath.range180(pos1 - requiredHitPos);
-            array[1] = AngleMath.range180(pos2 - requiredHitPos);
-            double num4 = num2;
-            double num5;
-            double num8 = num5 = 999.0;
-            while (num8 > num)
+            const double jdTolerance = 1.1574074074074074E-06;
+            const double notFoundJD = 0.0;
+            double posChange = AngleMath.range180(pos2 - pos1);
+            double[] bracketOffsets = new double[2];
+            double[] bracketJDs = new double[2];
+            bracketJDs[0] = jdut1;
+            bracketJDs[1] = jdut2;
+            bracketOffsets[0] = AngleMath.range180(pos1 - requiredHitPos);
+            bracketOffsets[1] = AngleMath.range180(pos2 - requiredHitPos);
+            double hitJD = notFoundJD;
+            double hitOffset;
+            double jdStep = hitOffset = 999.0;
+            while (jdStep > jdTolerance)
             {
-                num4 = array2[0] + ((array2[1] - array2[0]) * (-array[0] / (array[1] - array[0])));
-                if (double.IsNaN(num4))
+                hitJD = bracketJDs[0] + ((bracketJDs[1] - bracketJDs[0]) * (-bracketOffsets[0] / (bracketOffsets[1] - bracketOffsets[0])));
+                if (double.IsNaN(hitJD))
                 {
-                    num4 = 0.0;
+                    hitJD = 0.0;
                     break;
                 }
 
-                calcDynPoints(dynTypeFrom, num4, fromPoints, dynamicChartPointsFromTemp);
-                calcDynPoints(dynTypeTo, num4, toPoints, dynamicChartPointsToTemp);
-                TChartPoint tChartPoint = dynamicChartPointsFromTemp.points[pointFrom];
-                TChartPoint tChartPoint2 = dynamicChartPointsToTemp.points[pointTo];
-                num5 = AngleMath.range180(tChartPoint2.positionValue(positionCoordinate) -
-                                           tChartPoint.positionValue(positionCoordinate) - requiredHitPos);
-                if (num3 > 0.0 ^ num5 > 0.0)
+                calcDynPoints(dynTypeFrom, hitJD, fromPoints, dynamicChartPointsFromTemp);
+                calcDynPoints(dynTypeTo, hitJD, toPoints, dynamicChartPointsToTemp);
+                TChartPoint fromPoint = dynamicChartPointsFromTemp.points[pointFrom];
+                TChartPoint toPoint = dynamicChartPointsToTemp.points[pointTo];
+                hitOffset = AngleMath.range180(toPoint.positionValue(positionCoordinate) -
+                                           fromPoint.positionValue(positionCoordinate) - requiredHitPos);
+                if (posChange > 0.0 ^ hitOffset > 0.0)
                 {
-                    num8 = Math.Abs(num4 - array2[0]);
-                    array2[0] = num4;
-                    array[0] = num5;
+                    jdStep = Math.Abs(hitJD - bracketJDs[0]);
+                    bracketJDs[0] = hitJD;
+                    bracketOffsets[0] = hitOffset;
                 }
                 else
                 {
-                    num8 = Math.Abs(num4 - array2[1]);
-                    array2[1] = num4;
-                    array[1] = num5;
+                    jdStep = Math.Abs(hitJD - bracketJDs[1]);
+                    bracketJDs[1] = hitJD;
+                    bracketOffsets[1] = hitOffset;
                 }
 
-                if (num4 >= jdut1 && num4 <= jdut2)
+                if (hitJD >= jdut1 && hitJD <= jdut2)
                 {
                     continue;
                 }
 
-                num4 = 0.0;
+                hitJD = 0.0;
                 break;
             }
 
-            return num4;
+            return hitJD;
         }
 
         private double exactDynToRadixHitJD(TPositionCoordinate positionCoordinate, TChartPoints radixPoints,
             TDynType dynPrimary, double jdut1, double jdut2, double pos1, double pos2, double requiredHitPos,
             int point, TChartPoints dynamicChartPointsTemp)
         {
-            const double num = 1.1574074074074074E-06;
-            const double num2 = 0.0;
-            double num3 = AngleMath.range180(pos2 - pos1);
-            double[] array = new double[2];
-            double[] array2 = new double[2];
-            array2[0] = jdut1;
-            array2[1] = jdut2;
-            array[0] = AngleMath.range180(pos1 - requiredHitPos);
-            array[1] = AngleMath.range180(pos2 - requiredHitPos);
-            double num4 = num2;
-            double num5;
-            double num8 = num5 = 999.0;
-            while (num8 > num)
+            const double jdTolerance = 1.1574074074074074E-06;
+            const double notFoundJD = 0.0;
+            double posChange = AngleMath.range180(pos2 - pos1);
+            double[] bracketOffsets = new double[2];
+            double[] bracketJDs = new double[2];
+            bracketJDs[0] = jdut1;
+            bracketJDs[1] = jdut2;
+            bracketOffsets[0] = AngleMath.range180(pos1 - requiredHitPos);
+            bracketOffsets[1] = AngleMath.range180(pos2 - requiredHitPos);
+            double hitJD = notFoundJD;
+            double hitOffset;
+            double jdStep = hitOffset = 999.0;
+            while (jdStep > jdTolerance)
             {
-                num4 = array2[0] + ((array2[1] - array2[0]) * (-array[0] / (array[1] - array[0])));
-                if (double.IsNaN(num4))
+                hitJD = bracketJDs[0] + ((bracketJDs[1] - bracketJDs[0]) * (-bracketOffsets[0] / (bracketOffsets[1] - bracketOffsets[0])));
+                if (double.IsNaN(hitJD))
                 {
-                    num4 = num2;
+                    hitJD = notFoundJD;
                     break;
                 }
 
-                calcDynPoints(dynPrimary, num4, radixPoints, dynamicChartPointsTemp);
-                num5 = AngleMath.range180(
+                calcDynPoints(dynPrimary, hitJD, radixPoints, dynamicChartPointsTemp);
+                hitOffset = AngleMath.range180(
                     dynamicChartPointsTemp.points[point].positionValue(positionCoordinate) - requiredHitPos);
-                if (num3 > 0.0 ^ num5 > 0.0)
+                if (posChange > 0.0 ^ hitOffset > 0.0)
                 {
-                    num8 = Math.Abs(num4 - array2[0]);
-                    array2[0] = num4;
-                    array[0] = num5;
+                    jdStep = Math.Abs(hitJD - bracketJDs[0]);
+                    bracketJDs[0] = hitJD;
+                    bracketOffsets[0] = hitOffset;
                 }
                 else
                 {
-                    num8 = Math.Abs(num4 - array2[1]);
-                    array2[1] = num4;
-                    array[1] = num5;
+                    jdStep = Math.Abs(hitJD - bracketJDs[1]);
+                    bracketJDs[1] = hitJD;
+                    bracketOffsets[1] = hitOffset;
                 }
 
-                if (num4 >= jdut1 && num4 <= jdut2)
+                if (hitJD >= jdut1 && hitJD <= jdut2)
                 {
                     continue;
                 }
 
-                num4 = num2;
+                hitJD = notFoundJD;
                 break;
             }
 
-            return num4;
+            return hitJD;
         }
 
         private void addDynamicEventWithOrb(TReportEvent dynEventType, int dynPointID1, int dynAspectID, int dynPointID2,
@@ -771,27 +771,27 @@ namespace RalreVia.Common.Dynamic
             int houseP2, float weightP1, float weightP2, TPositionCoordinate positionCoordinate, double orb,
             TAspMotion aspMotion)
         {
-            TDynamicEvent item = TDynamicEvent.CreateDefault();
-            item.dynEventType = dynEventType;
-            item.dynPointID[0] = dynPointID1;
-            item.dynPointWeight[0] = weightP1;
-            item.dynAspectID = (TAspectID)dynAspectID;
-            item.dynPointID[1] = dynPointID2;
-            item.dynPointWeight[1] = weightP2;
-            item.julDayUT = juldayUT;
-            item.dynPos[0] = dynPos1;
-            item.dynSpeed[0] = dynSpeed1;
-            item.houseP[0] = houseP1;
-            item.dynPos[1] = dynPos2;
-            item.dynSpeed[1] = dynSpeed2;
-            item.houseP[1] = houseP2;
-            item.positionCoordinate = positionCoordinate;
-            item.orb = orb;
-            item.aspMotion = aspMotion;
-            item.methodID = dynMethodIndex;
-            item.exlGroupID = dynMethodIndex * 1000000 + dynPointID1 * 10000 + dynPointID2 * 100 + dynAspectID;
-            item.juldayUTExlGroupFirstItem = juldayUT;
-            dynReportEvents?.dynamicEvents.Add(item);
+            TDynamicEvent dynEvent = TDynamicEvent.CreateDefault();
+            dynEvent.dynEventType = dynEventType;
+            dynEvent.dynPointID[0] = dynPointID1;
+            dynEvent.dynPointWeight[0] = weightP1;
+            dynEvent.dynAspectID = (TAspectID)dynAspectID;
+            dynEvent.dynPointID[1] = dynPointID2;
+            dynEvent.dynPointWeight[1] = weightP2;
+            dynEvent.julDayUT = juldayUT;
+            dynEvent.dynPos[0] = dynPos1;
+            dynEvent.dynSpeed[0] = dynSpeed1;
+            dynEvent.houseP[0] = houseP1;
+            dynEvent.dynPos[1] = dynPos2;
+            dynEvent.dynSpeed[1] = dynSpeed2;
+            dynEvent.houseP[1] = houseP2;
+            dynEvent.positionCoordinate = positionCoordinate;
+            dynEvent.orb = orb;
+            dynEvent.aspMotion = aspMotion;
+            dynEvent.methodID = dynMethodIndex;
+            dynEvent.exlGroupID = dynMethodIndex * 1000000 + dynPointID1 * 10000 + dynPointID2 * 100 + dynAspectID;
+            dynEvent.juldayUTExlGroupFirstItem = juldayUT;
+            dynReportEvents?.dynamicEvents.Add(dynEvent);
         }
 
         private void addDynamicEvent(TReportEvent dynEventType, int dynPointID1, int dynAspectID, int dynPointID2,
@@ -810,28 +810,28 @@ namespace RalreVia.Common.Dynamic
         {
             if (thisDiv != lastDiv)
             {
-                int num = Math.Max(thisDiv, lastDiv);
+                int sign = Math.Max(thisDiv, lastDiv);
                 if (Math.Abs(lastDiv - thisDiv) > 6)
                 {
-                    num = Math.Min(thisDiv, lastDiv);
+                    sign = Math.Min(thisDiv, lastDiv);
                 }
 
-                double num2 = (num - 1) * 30.0;
-                double num3 = exactDynToRadixHitJD(TPositionCoordinate.PC_Long, radixPoints, dynTypeFrom, jdut1, jdut2,
-                    Pos1, Pos2, num2, pointFrom, dynamicPointsFromTemp);
-                if (num3 != 0.0)
+                double cuspLongitude = (sign - 1) * 30.0;
+                double hitJD = exactDynToRadixHitJD(TPositionCoordinate.PC_Long, radixPoints, dynTypeFrom, jdut1, jdut2,
+                    Pos1, Pos2, cuspLongitude, pointFrom, dynamicPointsFromTemp);
+                if (hitJD != 0.0)
                 {
-                    double num4 = dynamicPointsFromTemp.points[pointFrom].speedValue(positionCoordinate);
-                    if (num4 < 0.0)
+                    double speed = dynamicPointsFromTemp.points[pointFrom].speedValue(positionCoordinate);
+                    if (speed < 0.0)
                     {
-                        num += 10;
-                        num %= 12;
-                        num++;
+                        sign += 10;
+                        sign %= 12;
+                        sign++;
                     }
 
-                    addDynamicEvent(TReportEvent.Hit_SignIngress, pointFrom, 1, num, num3, num2, -1.0,
-                        dynamicPointsFromTemp.points[pointFrom].speedValue(positionCoordinate), 0.0, 0, 0, (float)num4,
-                        num, positionCoordinate);
+                    addDynamicEvent(TReportEvent.Hit_SignIngress, pointFrom, 1, sign, hitJD, cuspLongitude, -1.0,
+                        dynamicPointsFromTemp.points[pointFrom].speedValue(positionCoordinate), 0.0, 0, 0, (float)speed,
+                        sign, positionCoordinate);
                 }
             }
         }
@@ -843,47 +843,47 @@ namespace RalreVia.Common.Dynamic
             TChartPoints dynamicPointsFrom2, TChartPoints dynamicPointsTo1, TChartPoints dynamicPointsTo2,
             TChartPoints dynamicPointsFromTemp, TChartPoints dynamicPointsToTemp, DynamicReportEvents dynamicReport)
         {
-            int num;
-            int num2;
+            int firstFrom;
+            int lastFrom;
             if (onePointOnlyFrom >= 0)
             {
-                num = onePointOnlyFrom;
-                num2 = onePointOnlyFrom;
+                firstFrom = onePointOnlyFrom;
+                lastFrom = onePointOnlyFrom;
             }
             else
             {
-                num = 0;
-                num2 = dynamicPointsFrom1.points.Count - 1;
+                firstFrom = 0;
+                lastFrom = dynamicPointsFrom1.points.Count - 1;
             }
 
-            int num3;
-            int num4;
+            int firstTo;
+            int lastTo;
             if (onePointOnlyTo >= 0)
             {
-                num3 = onePointOnlyTo;
-                num4 = onePointOnlyTo;
+                firstTo = onePointOnlyTo;
+                lastTo = onePointOnlyTo;
             }
             else
             {
-                num3 = 0;
-                num4 = dynamicPointsTo1.points.Count - 1;
+                firstTo = 0;
+                lastTo = dynamicPointsTo1.points.Count - 1;
             }
 
-            for (int i = num; i <= num2; i++)
+            for (int i = firstFrom; i <= lastFrom; i++)
             {
-                TChartPoint tChartPoint = dynamicPointsFrom1.points[i];
-                TChartPoint tChartPoint2 = dynamicPointsFrom2.points[i];
-                double speed = tChartPoint.positionValue(positionCoordinate);
-                double speed2 = tChartPoint2.positionValue(positionCoordinate);
-                if (tChartPoint.positionValue(TPositionCoordinate.PC_Long) == -1.0 ||
-                    tChartPoint2.positionValue(TPositionCoordinate.PC_Long) == -1.0)
+                TChartPoint fromPoint1 = dynamicPointsFrom1.points[i];
+                TChartPoint fromPoint2 = dynamicPointsFrom2.points[i];
+                double fromPos1 = fromPoint1.positionValue(positionCoordinate);
+                double fromPos2 = fromPoint2.positionValue(positionCoordinate);
+                if (fromPoint1.positionValue(TPositionCoordinate.PC_Long) == -1.0 ||
+                    fromPoint2.positionValue(TPositionCoordinate.PC_Long) == -1.0)
                 {
                     continue;
                 }
 
                 if (fromToIdentical && onePointOnlyTo < 0)
                 {
-                    num3 = i + 1;
+                    firstTo = i + 1;
                 }
 
                 TStationFoundInfo tStationFoundInfo = default;
@@ -897,19 +897,19 @@ namespace RalreVia.Common.Dynamic
                         dynamicPointsFrom2, i, dynTypeFrom, jdut1, jdut2, dynamicPointsFromTemp);
                     if (findStations && tStationFoundInfo.found && extraEvents.Contains(TDynEvent.Evt_Stationary))
                     {
-                        double item;
+                        double dynPos2;
                         if (PointTables.PositionCoordinateIsCircular[(int)positionCoordinate])
                         {
-                            item = -1.0;
+                            dynPos2 = -1.0;
                         }
                         else
                         {
-                            item = -99.0;
+                            dynPos2 = -99.0;
                         }
 
                         addDynamicEvent(tStationFoundInfo.eventType, i, -1, -1, tStationFoundInfo.finalJD,
-                            tStationFoundInfo.thisPos, item, tStationFoundInfo.stationSpeed, 0.0, 0, 0,
-                            tChartPoint.pointWeight, -1f, positionCoordinate);
+                            tStationFoundInfo.thisPos, dynPos2, tStationFoundInfo.stationSpeed, 0.0, 0, 0,
+                            fromPoint1.pointWeight, -1f, positionCoordinate);
                     }
                 }
 
@@ -917,94 +917,94 @@ namespace RalreVia.Common.Dynamic
                 {
                     if (tStationFoundInfo.found)
                     {
-                        double lastPos = tChartPoint.positionValue(TPositionCoordinate.PC_Long);
+                        double lastPos = fromPoint1.positionValue(TPositionCoordinate.PC_Long);
                         double thisPos = tStationFoundInfo.thisPos;
-                        int num5 = AngleMath.InSign(thisPos);
+                        int thisDiv = AngleMath.InSign(thisPos);
                         int lastDiv = AngleMath.InSign(lastPos);
                         findDynToDynIngress(lastPos, thisPos, radixPoints, dynTypeFrom, dynamicPointsFrom1,
-                            dynamicPointsFromTemp, jdut1, tStationFoundInfo.finalJD, lastDiv, i, tChartPoint, tChartPoint2,
-                            positionCoordinate, num5);
+                            dynamicPointsFromTemp, jdut1, tStationFoundInfo.finalJD, lastDiv, i, fromPoint1, fromPoint2,
+                            positionCoordinate, thisDiv);
                         lastPos = tStationFoundInfo.thisPos;
-                        thisPos = tChartPoint2.positionValue(TPositionCoordinate.PC_Long);
-                        num5 = AngleMath.InSign(thisPos);
+                        thisPos = fromPoint2.positionValue(TPositionCoordinate.PC_Long);
+                        thisDiv = AngleMath.InSign(thisPos);
                         lastDiv = AngleMath.InSign(lastPos);
                         findDynToDynIngress(lastPos, thisPos, radixPoints, dynTypeFrom, dynamicPointsFrom1,
-                            dynamicPointsFromTemp, tStationFoundInfo.finalJD, jdut2, lastDiv, i, tChartPoint, tChartPoint2, positionCoordinate,
-                            num5);
+                            dynamicPointsFromTemp, tStationFoundInfo.finalJD, jdut2, lastDiv, i, fromPoint1, fromPoint2, positionCoordinate,
+                            thisDiv);
                     }
                     else
                     {
-                        double lastPos2 = tChartPoint.positionValue(TPositionCoordinate.PC_Long);
-                        double num6 = tChartPoint2.positionValue(TPositionCoordinate.PC_Long);
-                        int num7 = AngleMath.InSign(num6);
-                        int num8 = AngleMath.InSign(lastPos2);
-                        findDynToDynIngress(lastPos2, num6, radixPoints, dynTypeFrom, dynamicPointsFrom1,
-                            dynamicPointsFromTemp, jdut1, jdut2, num8, i, tChartPoint, tChartPoint2, positionCoordinate,
-                            num7);
+                        double lastPos2 = fromPoint1.positionValue(TPositionCoordinate.PC_Long);
+                        double thisPos2 = fromPoint2.positionValue(TPositionCoordinate.PC_Long);
+                        int thisDiv2 = AngleMath.InSign(thisPos2);
+                        int lastDiv2 = AngleMath.InSign(lastPos2);
+                        findDynToDynIngress(lastPos2, thisPos2, radixPoints, dynTypeFrom, dynamicPointsFrom1,
+                            dynamicPointsFromTemp, jdut1, jdut2, lastDiv2, i, fromPoint1, fromPoint2, positionCoordinate,
+                            thisDiv2);
                     }
                 }
 
-                for (int j = num3; j <= num4; j++)
+                for (int j = firstTo; j <= lastTo; j++)
                 {
-                    TChartPoint tChartPoint3 = dynamicPointsTo1.points[j];
-                    TChartPoint tChartPoint4 = dynamicPointsTo2.points[j];
-                    double speed3 = tChartPoint3.positionValue(positionCoordinate);
-                    double speed4 = tChartPoint4.positionValue(positionCoordinate);
-                    if (tChartPoint3.positionValue(TPositionCoordinate.PC_Long) == -1.0 ||
-                        tChartPoint4.positionValue(TPositionCoordinate.PC_Long) == -1.0)
+                    TChartPoint toPoint1 = dynamicPointsTo1.points[j];
+                    TChartPoint toPoint2 = dynamicPointsTo2.points[j];
+                    double toPos1 = toPoint1.positionValue(positionCoordinate);
+                    double toPos2 = toPoint2.positionValue(positionCoordinate);
+                    if (toPoint1.positionValue(TPositionCoordinate.PC_Long) == -1.0 ||
+                        toPoint2.positionValue(TPositionCoordinate.PC_Long) == -1.0)
                     {
                         continue;
                     }
 
-                    double angle = AngleMath.mod360(tChartPoint3.positionValue(positionCoordinate) -
-                                                    tChartPoint.positionValue(positionCoordinate));
-                    double angle2 = AngleMath.mod360(tChartPoint4.positionValue(positionCoordinate) -
-                                                     tChartPoint2.positionValue(positionCoordinate));
-                    double speed5 = AngleMath.range180(tChartPoint3.speedValue(positionCoordinate) -
-                                                       tChartPoint.speedValue(positionCoordinate));
-                    double speed6 = AngleMath.range180(tChartPoint4.speedValue(positionCoordinate) -
-                                                       tChartPoint2.speedValue(positionCoordinate));
-                    double speed7 = AngleMath.range180(angle2 - angle);
-                    if (findStations && Math.CopySign(1.0, speed5) != Math.CopySign(1.0, speed6))
+                    double angle = AngleMath.mod360(toPoint1.positionValue(positionCoordinate) -
+                                                    fromPoint1.positionValue(positionCoordinate));
+                    double angle2 = AngleMath.mod360(toPoint2.positionValue(positionCoordinate) -
+                                                     fromPoint2.positionValue(positionCoordinate));
+                    double relativeSpeed1 = AngleMath.range180(toPoint1.speedValue(positionCoordinate) -
+                                                       fromPoint1.speedValue(positionCoordinate));
+                    double relativeSpeed2 = AngleMath.range180(toPoint2.speedValue(positionCoordinate) -
+                                                       fromPoint2.speedValue(positionCoordinate));
+                    double angleChange = AngleMath.range180(angle2 - angle);
+                    if (findStations && Math.CopySign(1.0, relativeSpeed1) != Math.CopySign(1.0, relativeSpeed2))
                     {
-                        double num10 = exactDynStationaryAngleJD(dynTypeFrom, dynTypeTo, jdut1, jdut2, speed5, speed6,
+                        double stationJD = exactDynStationaryAngleJD(dynTypeFrom, dynTypeTo, jdut1, jdut2, relativeSpeed1, relativeSpeed2,
                             i, j, positionCoordinate, fromPoints, toPoints, dynamicPointsFromTemp,
                             dynamicPointsToTemp);
-                        if (num10 != 0.0)
+                        if (stationJD != 0.0)
                         {
-                            TChartPoints tChartPoints = new();
-                            tChartPoints.setPlace(dynReportRun.baseDynChart.chart.StoredChart.EventDetails.Place);
-                            tChartPoints.calcOptions = dynReportRun.baseDynChart.options;
-                            TChartPoints tChartPoints2 = new();
-                            tChartPoints2.setPlace(dynReportRun.baseDynChart.chart.StoredChart.EventDetails.Place);
-                            tChartPoints2.calcOptions = dynReportRun.baseDynChart.options;
-                            tChartPoints.addPointDefinitions(dynamicPointsFrom1.points);
-                            tChartPoints2.addPointDefinitions(dynamicPointsTo1.points);
-                            calcDynPoints(dynTypeFrom, num10, fromPoints, tChartPoints);
-                            calcDynPoints(dynTypeTo, num10, toPoints, tChartPoints2);
+                            TChartPoints stationPointsFrom = new();
+                            stationPointsFrom.setPlace(dynReportRun.baseDynChart.chart.StoredChart.EventDetails.Place);
+                            stationPointsFrom.calcOptions = dynReportRun.baseDynChart.options;
+                            TChartPoints stationPointsTo = new();
+                            stationPointsTo.setPlace(dynReportRun.baseDynChart.chart.StoredChart.EventDetails.Place);
+                            stationPointsTo.calcOptions = dynReportRun.baseDynChart.options;
+                            stationPointsFrom.addPointDefinitions(dynamicPointsFrom1.points);
+                            stationPointsTo.addPointDefinitions(dynamicPointsTo1.points);
+                            calcDynPoints(dynTypeFrom, stationJD, fromPoints, stationPointsFrom);
+                            calcDynPoints(dynTypeTo, stationJD, toPoints, stationPointsTo);
                             if (extraEvents.Contains(TDynEvent.Evt_EnterLeave))
                             {
                                 if (dynamicAspects is not { } || !dynamicAspects.hasApplySepOrbsSameForChartType(TAspChartType.AS_Tran))
                                 {
-                                    TChartPoint tChartPoint5 = tChartPoints.points[i];
-                                    TChartPoint tChartPoint6 = tChartPoints2.points[j];
-                                    double angle3 =
-                                        AngleMath.mod360(tChartPoint6.positionValue(positionCoordinate) -
-                                                         tChartPoint5.positionValue(positionCoordinate));
-                                    double speed8 = AngleMath.range180(tChartPoint6.speedValue(positionCoordinate) -
-                                                                       tChartPoint5.speedValue(positionCoordinate));
+                                    TChartPoint stationFromPoint = stationPointsFrom.points[i];
+                                    TChartPoint stationToPoint = stationPointsTo.points[j];
+                                    double stationAngle =
+                                        AngleMath.mod360(stationToPoint.positionValue(positionCoordinate) -
+                                                         stationFromPoint.positionValue(positionCoordinate));
+                                    double stationSpeed = AngleMath.range180(stationToPoint.speedValue(positionCoordinate) -
+                                                                       stationFromPoint.speedValue(positionCoordinate));
                                     findAspectInOrb(positionCoordinate, fromPoints, toPoints, dynamicAspects, extraEvents,
-                                        num10, i, j, angle3, speed8, speed8 >= 0.0, false, false, dynamicReport);
+                                        stationJD, i, j, stationAngle, stationSpeed, stationSpeed >= 0.0, false, false, dynamicReport);
                                 }
                             }
 
                             findDynToDynHits(positionCoordinate, radixPoints, fromPoints, dynamicAspects, toPoints,
-                                dynTypeFrom, dynTypeTo, fromToIdentical, extraEvents, false, i, j, jdut1, num10,
-                                dynamicPointsFrom1, tChartPoints, dynamicPointsTo1, tChartPoints2,
+                                dynTypeFrom, dynTypeTo, fromToIdentical, extraEvents, false, i, j, jdut1, stationJD,
+                                dynamicPointsFrom1, stationPointsFrom, dynamicPointsTo1, stationPointsTo,
                                 dynamicPointsFromTemp, dynamicPointsToTemp, dynamicReport);
                             findDynToDynHits(positionCoordinate, radixPoints, fromPoints, dynamicAspects, toPoints,
-                                dynTypeFrom, dynTypeTo, fromToIdentical, extraEvents, false, i, j, num10, jdut2,
-                                tChartPoints, dynamicPointsFrom2, tChartPoints2, dynamicPointsTo2,
+                                dynTypeFrom, dynTypeTo, fromToIdentical, extraEvents, false, i, j, stationJD, jdut2,
+                                stationPointsFrom, dynamicPointsFrom2, stationPointsTo, dynamicPointsTo2,
                                 dynamicPointsFromTemp, dynamicPointsToTemp, dynamicReport);
                             continue;
                         }
@@ -1012,23 +1012,23 @@ namespace RalreVia.Common.Dynamic
 
                     if ((dynamicAspects?.sensitiveAngles?.angles.Count ?? 0) > 0)
                     {
-                        foreach (TSensitiveAngle current in
-                                 dynamicAspects.sensitiveAngles.sensitiveAnglesBetweenAngle1(angle, angle2, speed7 < 0.0))
+                        foreach (TSensitiveAngle sensitiveAngle in
+                                 dynamicAspects.sensitiveAngles.sensitiveAnglesBetweenAngle1(angle, angle2, angleChange < 0.0))
                         {
-                            double longitude = current.longitude;
-                            double num12 = exactDynToDynHitJD(positionCoordinate, fromPoints, toPoints, dynTypeFrom,
+                            double longitude = sensitiveAngle.longitude;
+                            double hitJD = exactDynToDynHitJD(positionCoordinate, fromPoints, toPoints, dynTypeFrom,
                                 dynTypeTo, jdut1, jdut2, angle, angle2, longitude, i, j, dynamicPointsFromTemp,
                                 dynamicPointsToTemp);
-                            if (num12 == 0.0)
+                            if (hitJD == 0.0)
                             {
                                 continue;
                             }
 
-                            bool flag = false;
+                            bool skipEvent = false;
                             TReportEvent tReportEvent = TReportEvent.Hit_ExactAsp;
-                            if (speed7 >= 0.0)
+                            if (angleChange >= 0.0)
                             {
-                                switch (current.enterLeave)
+                                switch (sensitiveAngle.enterLeave)
                                 {
                                     case TEnterLeaveOrb.EL_EnterDLeaveR:
                                     case TEnterLeaveOrb.EL_EnterDirect:
@@ -1042,13 +1042,13 @@ namespace RalreVia.Common.Dynamic
                                         tReportEvent = TReportEvent.Hit_ExactAsp;
                                         break;
                                     default:
-                                        flag = true;
+                                        skipEvent = true;
                                         break;
                                 }
                             }
                             else
                             {
-                                switch (current.enterLeave)
+                                switch (sensitiveAngle.enterLeave)
                                 {
                                     case TEnterLeaveOrb.EL_EnterDLeaveR:
                                     case TEnterLeaveOrb.EL_EnterDirect:
@@ -1062,15 +1062,15 @@ namespace RalreVia.Common.Dynamic
                                         tReportEvent = TReportEvent.Hit_ExactAsp;
                                         break;
                                     default:
-                                        flag = true;
+                                        skipEvent = true;
                                         break;
                                 }
                             }
 
-                            if (!flag)
+                            if (!skipEvent)
                             {
                                 TAspMotion aspMotion = TAspMotion.AS_Applying;
-                                double orb = current.orb;
+                                double orb = sensitiveAngle.orb;
                                 switch (tReportEvent)
                                 {
                                     case TReportEvent.Hit_ExactAsp:
@@ -1081,7 +1081,7 @@ namespace RalreVia.Common.Dynamic
                                         break;
                                 }
 
-                                addDynamicEventWithOrb(tReportEvent, i, (int)current.aspectID, j, num12,
+                                addDynamicEventWithOrb(tReportEvent, i, (int)sensitiveAngle.aspectID, j, hitJD,
                                     dynamicPointsFromTemp.points[i].positionValue(positionCoordinate),
                                     dynamicPointsToTemp.points[j].positionValue(positionCoordinate),
                                     dynamicPointsFromTemp.points[i].speedValue(positionCoordinate),
@@ -1101,32 +1101,32 @@ namespace RalreVia.Common.Dynamic
             TChartPoints dynamicChartPoints1, TChartPoints dynamicChartPoints2, TChartPoints dynamicChartPointsTemp,
             DynamicReportEvents dynamicReport)
         {
-            int num;
-            int num2;
+            int firstPoint;
+            int lastPoint;
             if (onePointOnly >= 0)
             {
-                num = onePointOnly;
-                num2 = onePointOnly;
+                firstPoint = onePointOnly;
+                lastPoint = onePointOnly;
             }
             else
             {
-                num = 0;
-                num2 = dynamicChartPoints1.points.Count - 1;
+                firstPoint = 0;
+                lastPoint = dynamicChartPoints1.points.Count - 1;
             }
 
-            for (int i = num; i <= num2; i++)
+            for (int i = firstPoint; i <= lastPoint; i++)
             {
-                TChartPoint tChartPoint = dynamicChartPoints1.points[i];
-                TChartPoint tChartPoint2 = dynamicChartPoints2.points[i];
-                double num3 = tChartPoint.positionValue(positionCoordinate);
-                double num4 = tChartPoint2.positionValue(positionCoordinate);
-                if (tChartPoint.positionValue(TPositionCoordinate.PC_Long) == -1.0 ||
-                    tChartPoint2.positionValue(TPositionCoordinate.PC_Long) == -1.0)
+                TChartPoint dynPoint1 = dynamicChartPoints1.points[i];
+                TChartPoint dynPoint2 = dynamicChartPoints2.points[i];
+                double pos1 = dynPoint1.positionValue(positionCoordinate);
+                double pos2 = dynPoint2.positionValue(positionCoordinate);
+                if (dynPoint1.positionValue(TPositionCoordinate.PC_Long) == -1.0 ||
+                    dynPoint2.positionValue(TPositionCoordinate.PC_Long) == -1.0)
                 {
                     continue;
                 }
 
-                double speed = AngleMath.range180(num4 - num3);
+                double speed = AngleMath.range180(pos2 - pos1);
                 if (Math.Abs(speed) > 90.0)
                 {
                     continue;
@@ -1140,31 +1140,31 @@ namespace RalreVia.Common.Dynamic
                     {
                         if (extraEvents.Contains(TDynEvent.Evt_Stationary))
                         {
-                            double item;
+                            double dynPos2;
                             if (PointTables.PositionCoordinateIsCircular[(int)positionCoordinate])
                             {
-                                item = -1.0;
+                                dynPos2 = -1.0;
                             }
                             else
                             {
-                                item = -99.0;
+                                dynPos2 = -99.0;
                             }
 
                             addDynamicEvent(tStationFoundInfo.eventType, i, -1, -1, tStationFoundInfo.finalJD,
-                                tStationFoundInfo.thisPos, item, tStationFoundInfo.stationSpeed, 0.0, 0, 0,
-                                tChartPoint.pointWeight, -1f, positionCoordinate);
+                                tStationFoundInfo.thisPos, dynPos2, tStationFoundInfo.stationSpeed, 0.0, 0, 0,
+                                dynPoint1.pointWeight, -1f, positionCoordinate);
                         }
 
-                        TChartPoints tChartPoints = new();
-                        tChartPoints.setPlace(dynReportRun.baseDynChart.chart.StoredChart.EventDetails.Place);
-                        tChartPoints.calcOptions = dynReportRun.baseDynChart.options;
-                        tChartPoints.addPointDefinitions(dynamicChartPoints1.points);
-                        calcDynPoints(dynPrimary, tStationFoundInfo.finalJD, radixPoints, tChartPoints);
+                        TChartPoints stationPoints = new();
+                        stationPoints.setPlace(dynReportRun.baseDynChart.chart.StoredChart.EventDetails.Place);
+                        stationPoints.calcOptions = dynReportRun.baseDynChart.options;
+                        stationPoints.addPointDefinitions(dynamicChartPoints1.points);
+                        calcDynPoints(dynPrimary, tStationFoundInfo.finalJD, radixPoints, stationPoints);
                         findDynToRadixHits(positionCoordinate, radixPoints, dynamicAspects, dynPrimary, extraEvents,
                             sensitiveRadixPoints, false, i, jdut1, tStationFoundInfo.finalJD, dynamicChartPoints1,
-                            tChartPoints, dynamicChartPointsTemp, dynamicReport);
+                            stationPoints, dynamicChartPointsTemp, dynamicReport);
                         findDynToRadixHits(positionCoordinate, radixPoints, dynamicAspects, dynPrimary, extraEvents,
-                            sensitiveRadixPoints, false, i, tStationFoundInfo.finalJD, jdut2, tChartPoints,
+                            sensitiveRadixPoints, false, i, tStationFoundInfo.finalJD, jdut2, stationPoints,
                             dynamicChartPoints2, dynamicChartPointsTemp, dynamicReport);
                         continue;
                     }
@@ -1175,51 +1175,51 @@ namespace RalreVia.Common.Dynamic
                     continue;
                 }
 
-                int num5 = sensitiveRadixPoints.nearestSensitivePoint(num3);
-                int num6;
+                int sensitiveIndex = sensitiveRadixPoints.nearestSensitivePoint(pos1);
+                int step;
                 if (speed >= 0.0)
                 {
-                    num6 = 1;
-                    num5 += num6;
+                    step = 1;
+                    sensitiveIndex += step;
                     if (PointTables.PositionCoordinateIsCircular[(int)positionCoordinate])
                     {
-                        num5 %= sensitiveRadixPoints.sensitivePoints.Count;
+                        sensitiveIndex %= sensitiveRadixPoints.sensitivePoints.Count;
                     }
-                    else if (num5 >= sensitiveRadixPoints.sensitivePoints.Count)
+                    else if (sensitiveIndex >= sensitiveRadixPoints.sensitivePoints.Count)
                     {
                         continue;
                     }
                 }
                 else
                 {
-                    num6 = -1;
+                    step = -1;
                 }
 
-                int num7 = num5;
+                int startIndex = sensitiveIndex;
                 do
                 {
-                    SensitiveRadixPoint sensitiveRadixPoint = sensitiveRadixPoints.sensitivePoints[num5];
+                    SensitiveRadixPoint sensitiveRadixPoint = sensitiveRadixPoints.sensitivePoints[sensitiveIndex];
                     double longitude = sensitiveRadixPoint.longitude;
-                    if (!AngleMath.InsideShortArc(longitude, num3, num4))
+                    if (!AngleMath.InsideShortArc(longitude, pos1, pos2))
                     {
                         break;
                     }
 
-                    double num8 = exactDynToRadixHitJD(positionCoordinate, radixPoints, dynPrimary, jdut1, jdut2,
-                        num3, num4, longitude, i, dynamicChartPointsTemp);
-                    if (num8 != 0.0)
+                    double hitJD = exactDynToRadixHitJD(positionCoordinate, radixPoints, dynPrimary, jdut1, jdut2,
+                        pos1, pos2, longitude, i, dynamicChartPointsTemp);
+                    if (hitJD != 0.0)
                     {
                         TSensitiveRadixPointType radixPointType = sensitiveRadixPoint.RadixPointType;
-                        bool flag;
+                        bool skipEvent;
                         TReportEvent tReportEvent;
                         TAspMotion aspMotion;
                         double orb;
-                        int num9;
-                        int num10;
+                        int divAtCusp;
+                        int divBeforeCusp;
                         switch (radixPointType)
                         {
                             case TSensitiveRadixPointType.SRP_ChartPoint:
-                                flag = false;
+                                skipEvent = false;
                                 tReportEvent = TReportEvent.Hit_ExactAsp;
                                 if (speed >= 0.0)
                                 {
@@ -1237,7 +1237,7 @@ namespace RalreVia.Common.Dynamic
                                             tReportEvent = TReportEvent.Hit_ExactAsp;
                                             break;
                                         default:
-                                            flag = true;
+                                            skipEvent = true;
                                             break;
                                     }
                                 }
@@ -1257,12 +1257,12 @@ namespace RalreVia.Common.Dynamic
                                             tReportEvent = TReportEvent.Hit_ExactAsp;
                                             break;
                                         default:
-                                            flag = true;
+                                            skipEvent = true;
                                             break;
                                     }
                                 }
 
-                                if (flag)
+                                if (skipEvent)
                                 {
                                     break;
                                 }
@@ -1280,7 +1280,7 @@ namespace RalreVia.Common.Dynamic
                                 }
 
                                 addDynamicEventWithOrb(tReportEvent, i, (int)sensitiveRadixPoint.DynamicAspectID,
-                                    sensitiveRadixPoint.RadixPointID, num8, sensitiveRadixPoint.longitude,
+                                    sensitiveRadixPoint.RadixPointID, hitJD, sensitiveRadixPoint.longitude,
                                     radixPoints.points[sensitiveRadixPoint.RadixPointID].positionValue(
                                         positionCoordinate),
                                     dynamicChartPointsTemp.points[i].speedValue(positionCoordinate),
@@ -1290,69 +1290,69 @@ namespace RalreVia.Common.Dynamic
                                     positionCoordinate, orb, aspMotion);
                                 break;
                             case TSensitiveRadixPointType.SRP_HouseCusp:
-                                num9 = sensitiveRadixPoint.RadixPointID;
-                                num10 = sensitiveRadixPoint.RadixPointID + 10;
-                                num10 %= 12;
-                                num10++;
+                                divAtCusp = sensitiveRadixPoint.RadixPointID;
+                                divBeforeCusp = sensitiveRadixPoint.RadixPointID + 10;
+                                divBeforeCusp %= 12;
+                                divBeforeCusp++;
                                 if (extraEvents.Contains(TDynEvent.Evt_HousesAtStartEnd))
                                 {
-                                    int num12 = (speed >= 0.0) ? num10 : num9;
-                                    addDynamicEvent(TReportEvent.Hit_HouseEgress, i, 1, -1, num8,
+                                    int houseLeft = (speed >= 0.0) ? divBeforeCusp : divAtCusp;
+                                    addDynamicEvent(TReportEvent.Hit_HouseEgress, i, 1, -1, hitJD,
                                         sensitiveRadixPoint.longitude, sensitiveRadixPoint.longitude,
-                                        dynamicChartPointsTemp.points[i].speedValue(positionCoordinate), 0.0, num12,
-                                        num12, dynamicChartPointsTemp.points[i].pointWeight, num12, positionCoordinate);
+                                        dynamicChartPointsTemp.points[i].speedValue(positionCoordinate), 0.0, houseLeft,
+                                        houseLeft, dynamicChartPointsTemp.points[i].pointWeight, houseLeft, positionCoordinate);
                                 }
 
-                                int num13 = (speed >= 0.0) ? num9 : num10;
-                                addDynamicEvent(TReportEvent.Hit_HouseIngress, i, 1, -1, num8,
+                                int houseEntered = (speed >= 0.0) ? divAtCusp : divBeforeCusp;
+                                addDynamicEvent(TReportEvent.Hit_HouseIngress, i, 1, -1, hitJD,
                                     sensitiveRadixPoint.longitude, sensitiveRadixPoint.longitude,
-                                    dynamicChartPointsTemp.points[i].speedValue(positionCoordinate), 0.0, num13,
-                                    num13, dynamicChartPointsTemp.points[i].pointWeight, num13, positionCoordinate);
+                                    dynamicChartPointsTemp.points[i].speedValue(positionCoordinate), 0.0, houseEntered,
+                                    houseEntered, dynamicChartPointsTemp.points[i].pointWeight, houseEntered, positionCoordinate);
                                 break;
                             case TSensitiveRadixPointType.SRP_SignCusp:
                             {
-                                num9 = sensitiveRadixPoint.RadixPointID;
-                                num10 = sensitiveRadixPoint.RadixPointID + 10;
-                                num10 %= 12;
-                                num10++;
+                                divAtCusp = sensitiveRadixPoint.RadixPointID;
+                                divBeforeCusp = sensitiveRadixPoint.RadixPointID + 10;
+                                divBeforeCusp %= 12;
+                                divBeforeCusp++;
                                 if (extraEvents.Contains(TDynEvent.Evt_SignsAtStartEnd))
                                 {
-                                    int num14 = (speed >= 0.0) ? num10 : num9;
-                                    addDynamicEvent(TReportEvent.Hit_SignEgress, i, 1, num14, num8,
+                                    int signLeft = (speed >= 0.0) ? divBeforeCusp : divAtCusp;
+                                    addDynamicEvent(TReportEvent.Hit_SignEgress, i, 1, signLeft, hitJD,
                                         sensitiveRadixPoint.longitude, -1.0,
                                         dynamicChartPointsTemp.points[i].speedValue(positionCoordinate), 0.0, 0, 0,
-                                        dynamicChartPointsTemp.points[i].pointWeight, num14, positionCoordinate);
+                                        dynamicChartPointsTemp.points[i].pointWeight, signLeft, positionCoordinate);
                                 }
 
-                                int num15 = (speed >= 0.0) ? num9 : num10;
-                                addDynamicEvent(TReportEvent.Hit_SignIngress, i, 1, num15, num8,
+                                int signEntered = (speed >= 0.0) ? divAtCusp : divBeforeCusp;
+                                addDynamicEvent(TReportEvent.Hit_SignIngress, i, 1, signEntered, hitJD,
                                     sensitiveRadixPoint.longitude, -1.0,
                                     dynamicChartPointsTemp.points[i].speedValue(positionCoordinate), 0.0, 0, 0,
-                                    dynamicChartPointsTemp.points[i].pointWeight, num15, positionCoordinate);
+                                    dynamicChartPointsTemp.points[i].pointWeight, signEntered, positionCoordinate);
                                 break;
                             }
                         }
                     }
 
-                    int num16 = sensitiveRadixPoints.sensitivePoints.Count;
-                    num5 += num6;
+                    int sensitivePointCount = sensitiveRadixPoints.sensitivePoints.Count;
+                    sensitiveIndex += step;
                     if (PointTables.PositionCoordinateIsCircular[(int)positionCoordinate])
                     {
-                        if (num5 < 0)
+                        if (sensitiveIndex < 0)
                         {
-                            num5 = num16 - 1;
+                            sensitiveIndex = sensitivePointCount - 1;
                         }
 
-                        if (num5 > num16 - 1)
+                        if (sensitiveIndex > sensitivePointCount - 1)
                         {
-                            num5 = 0;
+                            sensitiveIndex = 0;
                         }
                     }
-                    else if (num5 < 0 || num5 > num16 - 1)
+                    else if (sensitiveIndex < 0 || sensitiveIndex > sensitivePointCount - 1)
                     {
                         break;
                     }
-                } while (num5 != num7);
+                } while (sensitiveIndex != startIndex);
             }
         }
 
@@ -1361,15 +1361,15 @@ namespace RalreVia.Common.Dynamic
             TChartPoints dynamicChartPointsTemp, DynamicReportEvents dynamicReport)
         {
             TPositionCoordinate positionCoordinate = TPositionCoordinate.PC_Radius;
-            int num = 0;
-            int num2 = dynamicChartPoints1.points.Count - 1;
-            for (int i = num; i <= num2; i++)
+            int firstPoint = 0;
+            int lastPoint = dynamicChartPoints1.points.Count - 1;
+            for (int i = firstPoint; i <= lastPoint; i++)
             {
-                TChartPoint tChartPoint = dynamicChartPoints1.points[i];
-                TChartPoint tChartPoint2 = dynamicChartPoints2.points[i];
-                if (tChartPoint.positionValue(TPositionCoordinate.PC_Long) != -1.0 &&
-                    tChartPoint2.positionValue(TPositionCoordinate.PC_Long) != -1.0 && !tChartPoint.isPrimaryAxisPoint &&
-                    !tChartPoint.isNonPrimaryAxisPoint)
+                TChartPoint dynPoint1 = dynamicChartPoints1.points[i];
+                TChartPoint dynPoint2 = dynamicChartPoints2.points[i];
+                if (dynPoint1.positionValue(TPositionCoordinate.PC_Long) != -1.0 &&
+                    dynPoint2.positionValue(TPositionCoordinate.PC_Long) != -1.0 && !dynPoint1.isPrimaryAxisPoint &&
+                    !dynPoint1.isNonPrimaryAxisPoint)
                 {
                     TStationFoundInfo tStationFoundInfo = findStation(positionCoordinate, radixPoints,
                         dynamicChartPoints1, dynamicChartPoints2, i, dynPrimary, jdut1, jdut2, dynamicChartPointsTemp);
@@ -1380,14 +1380,14 @@ namespace RalreVia.Common.Dynamic
                             addDynamicEvent(tStationFoundInfo.eventType, i, -1, -1, tStationFoundInfo.finalJD,
                                 tStationFoundInfo.xxCelestial[0], tStationFoundInfo.thisPos, 0.0, 0.0,
                                 radixPoints.isInHouse(tStationFoundInfo.xxCelestial[0]), 0,
-                                tChartPoint.pointWeight, -1f, positionCoordinate);
+                                dynPoint1.pointWeight, -1f, positionCoordinate);
                         }
                         else
                         {
                             addDynamicEvent(tStationFoundInfo.eventType, -1, -1, i, tStationFoundInfo.finalJD,
                                 tStationFoundInfo.xxCelestial[0], tStationFoundInfo.thisPos, 0.0, 0.0,
                                 radixPoints.isInHouse(tStationFoundInfo.xxCelestial[0]), 0, 0f,
-                                tChartPoint2.pointWeight, positionCoordinate);
+                                dynPoint2.pointWeight, positionCoordinate);
                         }
                     }
                 }
@@ -1405,15 +1405,15 @@ namespace RalreVia.Common.Dynamic
             }
 
             TSensitiveAngles sensitiveAngles = dynamicAspects.sensitiveAngles;
-            int num = sensitiveAngles.prevSensitiveAngle(thisAngle);
+            int startIndex = sensitiveAngles.prevSensitiveAngle(thisAngle);
             for (int i = 0; i <= 1; i++)
             {
                 int sign;
-                int num2;
+                int angleIndex;
                 if (i == 0)
                 {
                     sign = 1;
-                    num2 = (num + 1) % sensitiveAngles.angles.Count;
+                    angleIndex = (startIndex + 1) % sensitiveAngles.angles.Count;
                 }
                 else
                 {
@@ -1423,19 +1423,19 @@ namespace RalreVia.Common.Dynamic
                     }
 
                     sign = -1;
-                    num2 = num;
+                    angleIndex = startIndex;
                 }
 
-                num2 = sensitiveAngles.nextExactAngle(num2, sign, thisAngle);
-                if (num2 < 0)
+                angleIndex = sensitiveAngles.nextExactAngle(angleIndex, sign, thisAngle);
+                if (angleIndex < 0)
                 {
                     break;
                 }
 
-                num = num2;
+                startIndex = angleIndex;
                 while (true)
                 {
-                    int indexInUnsortedArray = sensitiveAngles.angles[num2].indexInUnsortedArray;
+                    int indexInUnsortedArray = sensitiveAngles.angles[angleIndex].indexInUnsortedArray;
                     if (isReportStart || isReportEnd)
                     {
                         if (!extraEvents.Contains(TDynEvent.Evt_EnterLeave))
@@ -1445,39 +1445,39 @@ namespace RalreVia.Common.Dynamic
 
                         TSensitiveAngleFound tSensitiveAngleFound = sensitiveAngles.angleIsInOrb(thisAngle,
                             thisSpeed > 0.0,
-                            num2);
+                            angleIndex);
                         if (tSensitiveAngleFound.found)
                         {
-                            TSensitiveAngle tSensitiveAngle = sensitiveAngles.angles[num2];
+                            TSensitiveAngle inOrbAngle = sensitiveAngles.angles[angleIndex];
                             TReportEvent dynEventType = isReportStart ? TReportEvent.Hit_InOrbAtStart : TReportEvent.Hit_InOrbAtEnd;
-                            TChartPoint tChartPoint = pointsFrom.points[pointFrom];
-                            TChartPoint tChartPoint2 = pointsTo.points[pointTo];
-                            addDynamicEventWithOrb(dynEventType, pointFrom, (int)tSensitiveAngle.aspectID, pointTo,
-                                thisJDUT, tChartPoint.positionValue(positionCoordinate),
-                                tChartPoint2.positionValue(positionCoordinate),
-                                tChartPoint.positionValue(positionCoordinate),
-                                tChartPoint2.positionValue(positionCoordinate), 0, 0,
-                                tChartPoint.pointWeight, tChartPoint2.pointWeight, positionCoordinate,
+                            TChartPoint fromPoint = pointsFrom.points[pointFrom];
+                            TChartPoint toPoint = pointsTo.points[pointTo];
+                            addDynamicEventWithOrb(dynEventType, pointFrom, (int)inOrbAngle.aspectID, pointTo,
+                                thisJDUT, fromPoint.positionValue(positionCoordinate),
+                                toPoint.positionValue(positionCoordinate),
+                                fromPoint.positionValue(positionCoordinate),
+                                toPoint.positionValue(positionCoordinate), 0, 0,
+                                fromPoint.pointWeight, toPoint.pointWeight, positionCoordinate,
                                 tSensitiveAngleFound.orb, tSensitiveAngleFound.aspMotion);
                         }
                     }
                     else
                     {
-                        int index = indexInUnsortedArray - sign;
-                        int index2 = indexInUnsortedArray - sign * 2;
-                        if (index >= 0 && index < sensitiveAngles.anglesUnsorted.Count && index2 >= 0 &&
-                            index2 < sensitiveAngles.anglesUnsorted.Count)
+                        int nearIndex = indexInUnsortedArray - sign;
+                        int farIndex = indexInUnsortedArray - sign * 2;
+                        if (nearIndex >= 0 && nearIndex < sensitiveAngles.anglesUnsorted.Count && farIndex >= 0 &&
+                            farIndex < sensitiveAngles.anglesUnsorted.Count)
                         {
-                            TSensitiveAngle tSensitiveAngle2 = sensitiveAngles.anglesUnsorted[index];
-                            TSensitiveAngle tSensitiveAngle3 = sensitiveAngles.anglesUnsorted[index2];
-                            if (AngleMath.InsideShortArc(thisAngle, tSensitiveAngle2.longitude,
-                                    tSensitiveAngle3.longitude))
+                            TSensitiveAngle nearAngle = sensitiveAngles.anglesUnsorted[nearIndex];
+                            TSensitiveAngle farAngle = sensitiveAngles.anglesUnsorted[farIndex];
+                            if (AngleMath.InsideShortArc(thisAngle, nearAngle.longitude,
+                                    farAngle.longitude))
                             {
-                                double num3 = AngleMath.range180(tSensitiveAngle3.longitude - tSensitiveAngle2.longitude);
+                                double arcDelta = AngleMath.range180(farAngle.longitude - nearAngle.longitude);
                                 TReportEvent dynEventType;
                                 TAspMotion aspMotion;
-                                bool flag = false;
-                                if (num3 > 0.0 ^ isDirect ^ sign == -1)
+                                bool skipEvent = false;
+                                if (arcDelta > 0.0 ^ isDirect ^ sign == -1)
                                 {
                                     dynEventType = TReportEvent.Hit_LeaveAsp;
                                     aspMotion = TAspMotion.AS_Separating;
@@ -1488,26 +1488,26 @@ namespace RalreVia.Common.Dynamic
                                     aspMotion = TAspMotion.AS_Applying;
                                 }
 
-                                double orb = AngleMath.range180(thisAngle - sensitiveAngles.angles[num2].longitude);
-                                TChartPoint tChartPoint3 = pointsFrom.points[pointFrom];
-                                TChartPoint tChartPoint4 = pointsTo.points[pointTo];
-                                addDynamicEventWithOrb(dynEventType, pointFrom, (int)tSensitiveAngle2.aspectID, pointTo,
-                                    thisJDUT, tChartPoint3.positionValue(positionCoordinate),
-                                    tChartPoint4.positionValue(positionCoordinate),
-                                    tChartPoint3.positionValue(positionCoordinate),
-                                    tChartPoint4.positionValue(positionCoordinate),
-                                    pointsFrom.isInHouse(tChartPoint3.positionValue(TPositionCoordinate.PC_Long)),
-                                    pointsTo.isInHouse(tChartPoint4.positionValue(TPositionCoordinate.PC_Long)),
-                                    tChartPoint3.pointWeight,
-                                    tChartPoint4.pointWeight, positionCoordinate, orb, aspMotion);
+                                double orb = AngleMath.range180(thisAngle - sensitiveAngles.angles[angleIndex].longitude);
+                                TChartPoint fromPoint = pointsFrom.points[pointFrom];
+                                TChartPoint toPoint = pointsTo.points[pointTo];
+                                addDynamicEventWithOrb(dynEventType, pointFrom, (int)nearAngle.aspectID, pointTo,
+                                    thisJDUT, fromPoint.positionValue(positionCoordinate),
+                                    toPoint.positionValue(positionCoordinate),
+                                    fromPoint.positionValue(positionCoordinate),
+                                    toPoint.positionValue(positionCoordinate),
+                                    pointsFrom.isInHouse(fromPoint.positionValue(TPositionCoordinate.PC_Long)),
+                                    pointsTo.isInHouse(toPoint.positionValue(TPositionCoordinate.PC_Long)),
+                                    fromPoint.pointWeight,
+                                    toPoint.pointWeight, positionCoordinate, orb, aspMotion);
                             }
                         }
                     }
 
-                    num2 += (int)Math.CopySign(1.0, sign);
-                    num2 = (num2 + sensitiveAngles.angles.Count) % sensitiveAngles.angles.Count;
-                    num2 = sensitiveAngles.nextExactAngle(num2, sign, thisAngle);
-                    if (num2 < 0 || num2 == num)
+                    angleIndex += (int)Math.CopySign(1.0, sign);
+                    angleIndex = (angleIndex + sensitiveAngles.angles.Count) % sensitiveAngles.angles.Count;
+                    angleIndex = sensitiveAngles.nextExactAngle(angleIndex, sign, thisAngle);
+                    if (angleIndex < 0 || angleIndex == startIndex)
                     {
                         break;
                     }
@@ -1525,33 +1525,33 @@ namespace RalreVia.Common.Dynamic
                 return;
             }
 
-            SensitiveRadixPoints sensitiveRadixPoints2 = sensitiveRadixPoints;
-            int num = sensitiveRadixPoints2.nearestSensitivePoint(thisPos);
+            SensitiveRadixPoints sensitivePointSet = sensitiveRadixPoints;
+            int nearestIndex = sensitivePointSet.nearestSensitivePoint(thisPos);
             for (int i = 0; i <= 1; i++)
             {
-                int num2;
-                int value;
+                int sign;
+                int pointIndex;
                 if (i == 0)
                 {
-                    num2 = 1;
-                    value = (num + 1) % sensitiveRadixPoints2.sensitivePoints.Count;
+                    sign = 1;
+                    pointIndex = (nearestIndex + 1) % sensitivePointSet.sensitivePoints.Count;
                 }
                 else
                 {
-                    num2 = -1;
-                    value = num;
+                    sign = -1;
+                    pointIndex = nearestIndex;
                 }
 
                 while (true)
                 {
-                    value = sensitiveRadixPoints2.nextExactAspect(value, num2, thisPos,
+                    pointIndex = sensitivePointSet.nextExactAspect(pointIndex, sign, thisPos,
                         dynamicAspects?.maxTransitOrb ?? 0.0);
-                    if (value < 0)
+                    if (pointIndex < 0)
                     {
                         break;
                     }
 
-                    int indexInUnsortedArray = sensitiveRadixPoints2.sensitivePoints[value].indexInUnsortedArray;
+                    int indexInUnsortedArray = sensitivePointSet.sensitivePoints[pointIndex].indexInUnsortedArray;
                     if (isReportStart || isReportEnd)
                     {
                         if (!extraEvents.Contains(TDynEvent.Evt_EnterLeave))
@@ -1559,53 +1559,53 @@ namespace RalreVia.Common.Dynamic
                             return;
                         }
 
-                        bool flag = true;
+                        bool outsideOrb = true;
                         if (dynamicAspects is { } && dynamicAspects.hasApplySepOrbsSameForChartType(TAspChartType.AS_Tran))
                         {
                             if (indexInUnsortedArray - 1 >= 0 &&
-                                indexInUnsortedArray + 1 < sensitiveRadixPoints2.sensitivePointsUnsorted.Count)
+                                indexInUnsortedArray + 1 < sensitivePointSet.sensitivePointsUnsorted.Count)
                             {
-                                double longitude = sensitiveRadixPoints2.sensitivePointsUnsorted[indexInUnsortedArray - 1].longitude;
-                                double longitude2 = sensitiveRadixPoints2.sensitivePointsUnsorted[indexInUnsortedArray + 1].longitude;
-                                if (AngleMath.InsideShortArc(thisPos, longitude, longitude2))
+                                double prevLongitude = sensitivePointSet.sensitivePointsUnsorted[indexInUnsortedArray - 1].longitude;
+                                double nextLongitude = sensitivePointSet.sensitivePointsUnsorted[indexInUnsortedArray + 1].longitude;
+                                if (AngleMath.InsideShortArc(thisPos, prevLongitude, nextLongitude))
                                 {
-                                    flag = false;
+                                    outsideOrb = false;
                                 }
                             }
                         }
                         else if (isDirect)
                         {
                             if (indexInUnsortedArray - 1 >= 0 &&
-                                indexInUnsortedArray + 1 < sensitiveRadixPoints2.sensitivePointsUnsorted.Count)
+                                indexInUnsortedArray + 1 < sensitivePointSet.sensitivePointsUnsorted.Count)
                             {
-                                double longitude3 =
-                                    sensitiveRadixPoints2.sensitivePointsUnsorted[indexInUnsortedArray - 1].longitude;
-                                double longitude4 =
-                                    sensitiveRadixPoints2.sensitivePointsUnsorted[indexInUnsortedArray + 1].longitude;
-                                if (AngleMath.InsideShortArc(thisPos, longitude3, longitude4))
+                                double prevLongitude =
+                                    sensitivePointSet.sensitivePointsUnsorted[indexInUnsortedArray - 1].longitude;
+                                double nextLongitude =
+                                    sensitivePointSet.sensitivePointsUnsorted[indexInUnsortedArray + 1].longitude;
+                                if (AngleMath.InsideShortArc(thisPos, prevLongitude, nextLongitude))
                                 {
-                                    flag = false;
+                                    outsideOrb = false;
                                 }
                             }
                         }
                         else if (indexInUnsortedArray - 2 >= 0 &&
-                                 indexInUnsortedArray + 2 < sensitiveRadixPoints2.sensitivePointsUnsorted.Count)
+                                 indexInUnsortedArray + 2 < sensitivePointSet.sensitivePointsUnsorted.Count)
                         {
-                            double longitude5 =
-                                sensitiveRadixPoints2.sensitivePointsUnsorted[indexInUnsortedArray - 2].longitude;
-                            double longitude6 =
-                                sensitiveRadixPoints2.sensitivePointsUnsorted[indexInUnsortedArray + 2].longitude;
-                            if (AngleMath.InsideShortArc(thisPos, longitude5, longitude6))
+                            double prevLongitude =
+                                sensitivePointSet.sensitivePointsUnsorted[indexInUnsortedArray - 2].longitude;
+                            double nextLongitude =
+                                sensitivePointSet.sensitivePointsUnsorted[indexInUnsortedArray + 2].longitude;
+                            if (AngleMath.InsideShortArc(thisPos, prevLongitude, nextLongitude))
                             {
-                                flag = false;
+                                outsideOrb = false;
                             }
                         }
 
-                        if (!flag)
+                        if (!outsideOrb)
                         {
                             TReportEvent dynEventType = isReportStart ? TReportEvent.Hit_InOrbAtStart : TReportEvent.Hit_InOrbAtEnd;
                             SensitiveRadixPoint sensitiveRadixPoint =
-                                sensitiveRadixPoints2.sensitivePoints[value];
+                                sensitivePointSet.sensitivePoints[pointIndex];
                             double orb = AngleMath.range180(thisPos - sensitiveRadixPoint.longitude);
                             TAspMotion aspMotion = (isDirect ^ (orb < 0.0)) ? TAspMotion.AS_Separating :
                                 TAspMotion.AS_Applying;
@@ -1622,20 +1622,20 @@ namespace RalreVia.Common.Dynamic
                     }
                     else
                     {
-                        int index = indexInUnsortedArray - num2;
-                        int index2 = indexInUnsortedArray - num2 * 2;
-                        if (index >= 0 && index < sensitiveRadixPoints2.sensitivePointsUnsorted.Count && index2 >= 0 &&
-                            index2 < sensitiveRadixPoints2.sensitivePointsUnsorted.Count)
+                        int nearIndex = indexInUnsortedArray - sign;
+                        int farIndex = indexInUnsortedArray - sign * 2;
+                        if (nearIndex >= 0 && nearIndex < sensitivePointSet.sensitivePointsUnsorted.Count && farIndex >= 0 &&
+                            farIndex < sensitivePointSet.sensitivePointsUnsorted.Count)
                         {
-                            double longitude7 = sensitiveRadixPoints2.sensitivePointsUnsorted[index].longitude;
-                            double longitude8 = sensitiveRadixPoints2.sensitivePointsUnsorted[index2].longitude;
-                            if (AngleMath.InsideShortArc(thisPos, longitude7, longitude8))
+                            double nearLongitude = sensitivePointSet.sensitivePointsUnsorted[nearIndex].longitude;
+                            double farLongitude = sensitivePointSet.sensitivePointsUnsorted[farIndex].longitude;
+                            if (AngleMath.InsideShortArc(thisPos, nearLongitude, farLongitude))
                             {
-                                double num3 = AngleMath.range180(longitude8 - longitude7);
-                                bool flag2 = false;
+                                double arcDelta = AngleMath.range180(farLongitude - nearLongitude);
+                                bool skipEvent = false;
                                 TReportEvent dynEventType;
                                 TAspMotion aspMotion;
-                                if (num3 > 0.0 ^ isDirect ^ num2 == -1)
+                                if (arcDelta > 0.0 ^ isDirect ^ sign == -1)
                                 {
                                     dynEventType = TReportEvent.Hit_LeaveAsp;
                                     aspMotion = TAspMotion.AS_Separating;
@@ -1646,32 +1646,32 @@ namespace RalreVia.Common.Dynamic
                                     aspMotion = TAspMotion.AS_Applying;
                                 }
 
-                                if (!flag2)
+                                if (!skipEvent)
                                 {
-                                    SensitiveRadixPoint sensitiveRadixPoint2 =
-                                        sensitiveRadixPoints2.sensitivePointsUnsorted[index];
-                                    double orb2 = AngleMath.range180(thisPos -
-                                                                     sensitiveRadixPoints2
+                                    SensitiveRadixPoint nearRadixPoint =
+                                        sensitivePointSet.sensitivePointsUnsorted[nearIndex];
+                                    double orb = AngleMath.range180(thisPos -
+                                                                     sensitivePointSet
                                                                          .sensitivePointsUnsorted[indexInUnsortedArray]
                                                                          .longitude);
                                     addDynamicEventWithOrb(dynEventType, point,
-                                        (int)sensitiveRadixPoint2.DynamicAspectID,
-                                        sensitiveRadixPoint2.RadixPointID, thisJDUT, thisPos,
-                                        radixPoints.points[sensitiveRadixPoint2.RadixPointID]
+                                        (int)nearRadixPoint.DynamicAspectID,
+                                        nearRadixPoint.RadixPointID, thisJDUT, thisPos,
+                                        radixPoints.points[nearRadixPoint.RadixPointID]
                                             .positionValue(positionCoordinate),
                                         thisSpeed,
-                                        radixPoints.points[sensitiveRadixPoint2.RadixPointID]
+                                        radixPoints.points[nearRadixPoint.RadixPointID]
                                             .speedValue(positionCoordinate), 0, 0, pointWeight,
-                                        radixPoints.points[sensitiveRadixPoint2.RadixPointID].pointWeight,
-                                        positionCoordinate, orb2, aspMotion);
+                                        radixPoints.points[nearRadixPoint.RadixPointID].pointWeight,
+                                        positionCoordinate, orb, aspMotion);
                                 }
                             }
                         }
                     }
 
-                    value += (int)Math.CopySign(1.0, num2);
-                    value = (value + sensitiveRadixPoints2.sensitivePoints.Count) %
-                            sensitiveRadixPoints2.sensitivePoints.Count;
+                    pointIndex += (int)Math.CopySign(1.0, sign);
+                    pointIndex = (pointIndex + sensitivePointSet.sensitivePoints.Count) %
+                            sensitivePointSet.sensitivePoints.Count;
                 }
             }
         }
@@ -1685,105 +1685,105 @@ namespace RalreVia.Common.Dynamic
             lock (DynamicRunLock)
             {
                 TPositionCoordinate positionCoordinate = DynMethodSelection.getPositionCoordinateFromDynType(dynPrimary);
-                List<TChartPoints> list = [];
+                List<TChartPoints> dynChartPoints = [];
                 for (int i = 0; i < 3; i++)
                 {
-                    list.Add(new TChartPoints());
-                    list[i].setPlace(dynReportRun.baseDynChart.chart.StoredChart.EventDetails.Place);
-                    list[i].calcOptions = dynReportRun.baseDynChart.options;
+                    dynChartPoints.Add(new TChartPoints());
+                    dynChartPoints[i].setPlace(dynReportRun.baseDynChart.chart.StoredChart.EventDetails.Place);
+                    dynChartPoints[i].calcOptions = dynReportRun.baseDynChart.options;
                     foreach (TChartPointDefinition dynamicPointDefinition in dynamicPointDefinitions)
                     {
-                        list[i].addPointDefinition(dynamicPointDefinition);
+                        dynChartPoints[i].addPointDefinition(dynamicPointDefinition);
                     }
 
                     if (dynPrimary.dynamicType == TDynamicType.Dyn_Dirns &&
                         dynPrimary.dirType == TDirType.Dir_PrimaryVD)
                     {
-                        list[i].calculateChartPointsForStoredChart(radixPoints.storedChart, radixPoints.calcOptions);
-                        calcDynPoints(dynPrimary, radixPoints.calcParameters.JDUTCalc, radixPoints, list[i]);
+                        dynChartPoints[i].calculateChartPointsForStoredChart(radixPoints.storedChart, radixPoints.calcOptions);
+                        calcDynPoints(dynPrimary, radixPoints.calcParameters.JDUTCalc, radixPoints, dynChartPoints[i]);
                     }
                 }
 
-                double num;
+                double jdutEnd;
                 if (isRunningBackward)
                 {
-                    num = jdutStart - durationDays;
+                    jdutEnd = jdutStart - durationDays;
                 }
                 else
                 {
-                    num = jdutStart + durationDays;
+                    jdutEnd = jdutStart + durationDays;
                 }
 
                 dynamicReport.jdut1 = jdutStart;
-                dynamicReport.jdut2 = num;
-                double num2 = getTimeStepDays(dynamicPointDefinitions, dynPrimary, dynGEphemEvents != null);
-                double num3 = jdutStart;
-                int num4 = 0;
-                int num5 = 1;
-                calcDynPoints(dynPrimary, num3, radixPoints, list[num4]);
+                dynamicReport.jdut2 = jdutEnd;
+                double stepDays = getTimeStepDays(dynamicPointDefinitions, dynPrimary, dynGEphemEvents != null);
+                double jdutCurrent = jdutStart;
+                int currentSlot = 0;
+                int nextSlot = 1;
+                calcDynPoints(dynPrimary, jdutCurrent, radixPoints, dynChartPoints[currentSlot]);
                 if (ephemEvents != null)
                 {
-                    double num10 = durationDays / 50.0;
-                    if (num2 > num10)
+                    double maxStepDays = durationDays / 50.0;
+                    if (stepDays > maxStepDays)
                     {
-                        num2 = num10;
+                        stepDays = maxStepDays;
                     }
 
                     ephemEvents.jdut1 = jdutStart;
-                    ephemEvents.jdut2 = num;
-                    for (int j = 0; j < list[num4].points.Count; j++)
+                    ephemEvents.jdut2 = jdutEnd;
+                    for (int j = 0; j < dynChartPoints[currentSlot].points.Count; j++)
                     {
-                        TChartPoint tChartPoint11 = list[num4].points[j];
+                        TChartPoint startPoint = dynChartPoints[currentSlot].points[j];
                         ephemEvents.ephemEvents.Add(new GEphemEvent
                         {
                             eventType = GEphemEventType.GEphemEvent_Point, itemID = j,
-                            positionValue = tChartPoint11.positionValue(positionCoordinate),
-                            julDayUT = num3, methodID = dynMethodIndex
+                            positionValue = startPoint.positionValue(positionCoordinate),
+                            julDayUT = jdutCurrent, methodID = dynMethodIndex
                         });
                     }
                 }
 
                 if (extraEvents.Contains(TDynEvent.Evt_EnterLeave))
                 {
-                    for (int k = 0; k < list[num4].points.Count; k++)
+                    for (int k = 0; k < dynChartPoints[currentSlot].points.Count; k++)
                     {
-                        TChartPoint tChartPoint12 = list[num4].points[k];
-                        double num19 = tChartPoint12.positionValue(positionCoordinate);
-                        double num22 = tChartPoint12.speedValue(positionCoordinate);
-                        if (num19 != -1.0)
+                        TChartPoint startPoint = dynChartPoints[currentSlot].points[k];
+                        double pointPos = startPoint.positionValue(positionCoordinate);
+                        double pointSpeed = startPoint.speedValue(positionCoordinate);
+                        if (pointPos != -1.0)
                         {
                             findPointInOrb(positionCoordinate, radixPoints, dynamicAspects, dynPrimary, extraEvents,
-                                sensitiveRadixPoints, num3, k, tChartPoint12.pointWeight, num19, num22,
-                                num22 >= 0.0, true, false, dynamicReport);
-                            double num23;
-                            double num24;
+                                sensitiveRadixPoints, jdutCurrent, k, startPoint.pointWeight, pointPos, pointSpeed,
+                                pointSpeed >= 0.0, true, false, dynamicReport);
+                            double parallelPos;
+                            double parallelSpeed;
                             if (extraEvents.Contains(TDynEvent.Evt_ParallelsDec))
                             {
-                                num23 = tChartPoint12.positionValue(TPositionCoordinate.PC_Decl);
-                                num24 = tChartPoint12.speedValue(TPositionCoordinate.PC_Decl);
+                                parallelPos = startPoint.positionValue(TPositionCoordinate.PC_Decl);
+                                parallelSpeed = startPoint.speedValue(TPositionCoordinate.PC_Decl);
                                 findPointInOrb(TPositionCoordinate.PC_Decl, radixPoints, dynamicAspects, dynPrimary,
-                                    extraEvents, sensitiveRadixPllDecs, num3, k,
-                                    tChartPoint12.pointWeight, num23, num24, num24 >= 0.0, true, false, dynamicReport);
+                                    extraEvents, sensitiveRadixPllDecs, jdutCurrent, k,
+                                    startPoint.pointWeight, parallelPos, parallelSpeed, parallelSpeed >= 0.0, true, false, dynamicReport);
                             }
 
                             if (extraEvents.Contains(TDynEvent.Evt_ParallelsLat))
                             {
-                                num23 = tChartPoint12.positionValue(TPositionCoordinate.PC_Lat);
-                                num24 = tChartPoint12.speedValue(TPositionCoordinate.PC_Lat);
+                                parallelPos = startPoint.positionValue(TPositionCoordinate.PC_Lat);
+                                parallelSpeed = startPoint.speedValue(TPositionCoordinate.PC_Lat);
                                 findPointInOrb(TPositionCoordinate.PC_Lat, radixPoints, dynamicAspects, dynPrimary,
-                                    extraEvents, sensitiveRadixPllLats, num3, k,
-                                    tChartPoint12.pointWeight, num23, num24, num24 >= 0.0, true, false, dynamicReport);
+                                    extraEvents, sensitiveRadixPllLats, jdutCurrent, k,
+                                    startPoint.pointWeight, parallelPos, parallelSpeed, parallelSpeed >= 0.0, true, false, dynamicReport);
                             }
                         }
 
                         if (extraEvents.Contains(TDynEvent.Evt_HousesAtStartEnd))
                         {
-                            double num29 = tChartPoint12.positionValue(TPositionCoordinate.PC_Long);
-                            double num30 = tChartPoint12.speedValue(TPositionCoordinate.PC_Long);
-                            int num31 = radixPoints.isInHouse(tChartPoint12.positionValue(TPositionCoordinate.PC_Long));
-                            addDynamicEvent(TReportEvent.Hit_HouseAtStart, k, 1, -1, num3, num29,
-                                radixPoints.getHouseCusp(num31), num30, 0.0, num31, num31, tChartPoint12.pointWeight,
-                                num31, TPositionCoordinate.PC_Long);
+                            double pointLong = startPoint.positionValue(TPositionCoordinate.PC_Long);
+                            double pointLongSpeed = startPoint.speedValue(TPositionCoordinate.PC_Long);
+                            int house = radixPoints.isInHouse(startPoint.positionValue(TPositionCoordinate.PC_Long));
+                            addDynamicEvent(TReportEvent.Hit_HouseAtStart, k, 1, -1, jdutCurrent, pointLong,
+                                radixPoints.getHouseCusp(house), pointLongSpeed, 0.0, house, house, startPoint.pointWeight,
+                                house, TPositionCoordinate.PC_Long);
                         }
 
                         if (!extraEvents.Contains(TDynEvent.Evt_SignsAtStartEnd))
@@ -1791,69 +1791,69 @@ namespace RalreVia.Common.Dynamic
                             continue;
                         }
 
-                        double num32 = tChartPoint12.positionValue(TPositionCoordinate.PC_Long);
-                        double dynSpeed = tChartPoint12.speedValue(TPositionCoordinate.PC_Long);
-                        int num33 = (int)Math.Truncate(num32 / 30.0);
-                        num33++;
-                        int num34 = radixPoints.isInHouse(tChartPoint12.positionValue(TPositionCoordinate.PC_Long));
-                        addDynamicEvent(TReportEvent.Hit_SignAtStart, k, 1, num33, num3, num32,
-                            (num33 - 1) * 30.0, dynSpeed, 0.0, num34, num34, tChartPoint12.pointWeight, num34,
+                        double longitude = startPoint.positionValue(TPositionCoordinate.PC_Long);
+                        double dynSpeed = startPoint.speedValue(TPositionCoordinate.PC_Long);
+                        int sign = (int)Math.Truncate(longitude / 30.0);
+                        sign++;
+                        int pointHouse = radixPoints.isInHouse(startPoint.positionValue(TPositionCoordinate.PC_Long));
+                        addDynamicEvent(TReportEvent.Hit_SignAtStart, k, 1, sign, jdutCurrent, longitude,
+                            (sign - 1) * 30.0, dynSpeed, 0.0, pointHouse, pointHouse, startPoint.pointWeight, pointHouse,
                             TPositionCoordinate.PC_Long);
                     }
                 }
 
-                while (isRunningBackward ? (num3 > num) : (num3 < num))
+                while (isRunningBackward ? (jdutCurrent > jdutEnd) : (jdutCurrent < jdutEnd))
                 {
-                    double num6;
-                    double lastPos;
-                    double thisPos;
-                    int num7;
-                    int num8;
+                    double jdutNext;
+                    double jdut1;
+                    double jdut2;
+                    int slot1;
+                    int slot2;
                     if (isRunningBackward)
                     {
-                        num6 = num3 - num2;
-                        if (num6 < num)
+                        jdutNext = jdutCurrent - stepDays;
+                        if (jdutNext < jdutEnd)
                         {
-                            num6 = num;
+                            jdutNext = jdutEnd;
                         }
 
-                        lastPos = num6;
-                        thisPos = num3;
-                        num7 = num5;
-                        num8 = num4;
+                        jdut1 = jdutNext;
+                        jdut2 = jdutCurrent;
+                        slot1 = nextSlot;
+                        slot2 = currentSlot;
                     }
                     else
                     {
-                        num6 = num3 + num2;
-                        if (num6 > num)
+                        jdutNext = jdutCurrent + stepDays;
+                        if (jdutNext > jdutEnd)
                         {
-                            num6 = num;
+                            jdutNext = jdutEnd;
                         }
 
-                        lastPos = num3;
-                        thisPos = num6;
-                        num7 = num4;
-                        num8 = num5;
+                        jdut1 = jdutCurrent;
+                        jdut2 = jdutNext;
+                        slot1 = currentSlot;
+                        slot2 = nextSlot;
                     }
 
-                    ETDateTime eTDateTime2 = new();
-                    eTDateTime2.setFromJD(num6);
-                    dynamicRunProgressUpdate("Dynamic Events", eTDateTime2.dateAsString(), (float)durationDays,
-                        (float)Math.Abs(num6 - jdutStart));
-                    calcDynPoints(dynPrimary, num6, radixPoints, list[num5]);
+                    ETDateTime stepDate = new();
+                    stepDate.setFromJD(jdutNext);
+                    dynamicRunProgressUpdate("Dynamic Events", stepDate.dateAsString(), (float)durationDays,
+                        (float)Math.Abs(jdutNext - jdutStart));
+                    calcDynPoints(dynPrimary, jdutNext, radixPoints, dynChartPoints[nextSlot]);
                     if (isInSearchMode)
                     {
-                        bool flag2 = false;
-                        foreach (TChartPoint point in list[num5].points)
+                        bool outOfBounds = false;
+                        foreach (TChartPoint point in dynChartPoints[nextSlot].points)
                         {
                             if (point.positionCelestial.longitude == -1.0)
                             {
-                                flag2 = true;
+                                outOfBounds = true;
                                 break;
                             }
                         }
 
-                        if (flag2)
+                        if (outOfBounds)
                         {
                             runStatus = DynamicRunStatus.DynamicRun_TerminatedEphemerisOutOfBounds;
                             break;
@@ -1862,104 +1862,104 @@ namespace RalreVia.Common.Dynamic
 
                     if (ephemEvents != null)
                     {
-                        for (int i3 = 0; i3 < list[num5].points.Count; i3++)
+                        for (int i3 = 0; i3 < dynChartPoints[nextSlot].points.Count; i3++)
                         {
-                            TChartPoint tChartPoint10 = list[num5].points[i3];
+                            TChartPoint nextPoint = dynChartPoints[nextSlot].points[i3];
                             ephemEvents.ephemEvents.Add(new GEphemEvent
                             {
                                 eventType = GEphemEventType.GEphemEvent_Point, itemID = i3,
-                                positionValue = tChartPoint10.positionValue(positionCoordinate),
-                                julDayUT = num6, methodID = dynMethodIndex
+                                positionValue = nextPoint.positionValue(positionCoordinate),
+                                julDayUT = jdutNext, methodID = dynMethodIndex
                             });
                         }
                     }
 
                     findDynToRadixHits(positionCoordinate, radixPoints, dynamicAspects, dynPrimary, extraEvents,
-                        sensitiveRadixPoints, true, -1, lastPos, thisPos, list[num7], list[num8], list[2],
+                        sensitiveRadixPoints, true, -1, jdut1, jdut2, dynChartPoints[slot1], dynChartPoints[slot2], dynChartPoints[2],
                         dynamicReport);
                     if (extraEvents.Contains(TDynEvent.Evt_ParallelsDec))
                     {
                         findDynToRadixHits(TPositionCoordinate.PC_Decl, radixPoints, dynamicAspects, dynPrimary,
-                            extraEvents, sensitiveRadixPllDecs, true, -1, lastPos, thisPos, list[num7],
-                            list[num8], list[2], dynamicReport);
+                            extraEvents, sensitiveRadixPllDecs, true, -1, jdut1, jdut2, dynChartPoints[slot1],
+                            dynChartPoints[slot2], dynChartPoints[2], dynamicReport);
                     }
 
                     if (extraEvents.Contains(TDynEvent.Evt_ParallelsLat))
                     {
                         findDynToRadixHits(TPositionCoordinate.PC_Lat, radixPoints, dynamicAspects, dynPrimary,
-                            extraEvents, sensitiveRadixPllLats, true, -1, lastPos, thisPos, list[num7],
-                            list[num8], list[2], dynamicReport);
+                            extraEvents, sensitiveRadixPllLats, true, -1, jdut1, jdut2, dynChartPoints[slot1],
+                            dynChartPoints[slot2], dynChartPoints[2], dynamicReport);
                     }
 
                     if (extraEvents.Contains(TDynEvent.Evt_PeriApo))
                     {
-                        findPeriApoHits(radixPoints, dynPrimary, lastPos, thisPos, list[num7], list[num8], true, list[2],
+                        findPeriApoHits(radixPoints, dynPrimary, jdut1, jdut2, dynChartPoints[slot1], dynChartPoints[slot2], true, dynChartPoints[2],
                             dynamicReport);
                     }
 
-                    if (num6 == num && extraEvents.Contains(TDynEvent.Evt_EnterLeave))
+                    if (jdutNext == jdutEnd && extraEvents.Contains(TDynEvent.Evt_EnterLeave))
                     {
-                        for (int l = 0; l < list[num4].points.Count; l++)
+                        for (int l = 0; l < dynChartPoints[currentSlot].points.Count; l++)
                         {
-                            TChartPoint tChartPoint = list[num5].points[l];
-                            double num12 = tChartPoint.positionValue(positionCoordinate);
-                            double num13 = tChartPoint.speedValue(positionCoordinate);
-                            if (num12 != -1.0)
+                            TChartPoint endPoint = dynChartPoints[nextSlot].points[l];
+                            double pointPos = endPoint.positionValue(positionCoordinate);
+                            double pointSpeed = endPoint.speedValue(positionCoordinate);
+                            if (pointPos != -1.0)
                             {
                                 findPointInOrb(positionCoordinate, radixPoints, dynamicAspects, dynPrimary, extraEvents,
-                                    sensitiveRadixPoints, num6, l, tChartPoint.pointWeight, num12, num13, num13 >= 0.0,
+                                    sensitiveRadixPoints, jdutNext, l, endPoint.pointWeight, pointPos, pointSpeed, pointSpeed >= 0.0,
                                     false, true, dynamicReport);
                                 if (extraEvents.Contains(TDynEvent.Evt_ParallelsDec))
                                 {
-                                    double positionValue =
-                                        tChartPoint.positionValue(TPositionCoordinate.PC_Decl);
-                                    double speedValue =
-                                        tChartPoint.speedValue(TPositionCoordinate.PC_Decl);
+                                    double parallelPos =
+                                        endPoint.positionValue(TPositionCoordinate.PC_Decl);
+                                    double parallelSpeed =
+                                        endPoint.speedValue(TPositionCoordinate.PC_Decl);
                                     findPointInOrb(TPositionCoordinate.PC_Decl, radixPoints, dynamicAspects, dynPrimary,
-                                        extraEvents, sensitiveRadixPllDecs, num6, l, tChartPoint.pointWeight,
-                                        positionValue, speedValue, speedValue >= 0.0, false, true, dynamicReport);
+                                        extraEvents, sensitiveRadixPllDecs, jdutNext, l, endPoint.pointWeight,
+                                        parallelPos, parallelSpeed, parallelSpeed >= 0.0, false, true, dynamicReport);
                                 }
 
                                 if (extraEvents.Contains(TDynEvent.Evt_ParallelsLat))
                                 {
-                                    double positionValue2 =
-                                        tChartPoint.positionValue(TPositionCoordinate.PC_Lat);
-                                    double speedValue2 = tChartPoint.speedValue(TPositionCoordinate.PC_Lat);
+                                    double parallelPos =
+                                        endPoint.positionValue(TPositionCoordinate.PC_Lat);
+                                    double parallelSpeed = endPoint.speedValue(TPositionCoordinate.PC_Lat);
                                     findPointInOrb(TPositionCoordinate.PC_Lat, radixPoints, dynamicAspects, dynPrimary,
-                                        extraEvents, sensitiveRadixPllLats, num6, l, tChartPoint.pointWeight,
-                                        positionValue2, speedValue2, speedValue2 >= 0.0, false, true, dynamicReport);
+                                        extraEvents, sensitiveRadixPllLats, jdutNext, l, endPoint.pointWeight,
+                                        parallelPos, parallelSpeed, parallelSpeed >= 0.0, false, true, dynamicReport);
                                 }
                             }
 
                             if (extraEvents.Contains(TDynEvent.Evt_HousesAtStartEnd))
                             {
-                                double num45 = tChartPoint.positionValue(TPositionCoordinate.PC_Long);
-                                double num46 = tChartPoint.speedValue(TPositionCoordinate.PC_Long);
-                                int num41 = radixPoints.isInHouse(
-                                    tChartPoint.positionValue(TPositionCoordinate.PC_Long));
-                                addDynamicEvent(TReportEvent.Hit_HouseAtEnd, l, 1, -1, num6, num45,
-                                    radixPoints.getHouseCusp(num41), num46, 0.0, num41, num41,
-                                    tChartPoint.pointWeight, num41, TPositionCoordinate.PC_Long);
+                                double pointLong = endPoint.positionValue(TPositionCoordinate.PC_Long);
+                                double pointLongSpeed = endPoint.speedValue(TPositionCoordinate.PC_Long);
+                                int house = radixPoints.isInHouse(
+                                    endPoint.positionValue(TPositionCoordinate.PC_Long));
+                                addDynamicEvent(TReportEvent.Hit_HouseAtEnd, l, 1, -1, jdutNext, pointLong,
+                                    radixPoints.getHouseCusp(house), pointLongSpeed, 0.0, house, house,
+                                    endPoint.pointWeight, house, TPositionCoordinate.PC_Long);
                             }
 
                             if (extraEvents.Contains(TDynEvent.Evt_SignsAtStartEnd))
                             {
-                                double num47 = tChartPoint.positionValue(TPositionCoordinate.PC_Long);
-                                double num48 = tChartPoint.speedValue(TPositionCoordinate.PC_Long);
-                                int num49 = (int)Math.Truncate(num47 / 30.0);
-                                num49++;
-                                int num50 = radixPoints.isInHouse(
-                                    tChartPoint.positionValue(TPositionCoordinate.PC_Long));
-                                addDynamicEvent(TReportEvent.Hit_SignAtEnd, l, 1, num49, num6, num47,
-                                    (num49 - 1) * 30.0, num48, 0.0, num50, num50, tChartPoint.pointWeight, num49,
+                                double longitude = endPoint.positionValue(TPositionCoordinate.PC_Long);
+                                double dynSpeed = endPoint.speedValue(TPositionCoordinate.PC_Long);
+                                int sign = (int)Math.Truncate(longitude / 30.0);
+                                sign++;
+                                int pointHouse = radixPoints.isInHouse(
+                                    endPoint.positionValue(TPositionCoordinate.PC_Long));
+                                addDynamicEvent(TReportEvent.Hit_SignAtEnd, l, 1, sign, jdutNext, longitude,
+                                    (sign - 1) * 30.0, dynSpeed, 0.0, pointHouse, pointHouse, endPoint.pointWeight, sign,
                                     TPositionCoordinate.PC_Long);
                             }
                         }
                     }
 
-                    num3 = num6;
-                    num4 = num5;
-                    num5 = 1 - num5;
+                    jdutCurrent = jdutNext;
+                    currentSlot = nextSlot;
+                    nextSlot = 1 - nextSlot;
                     if (isInSearchMode && dynReportEvents.dynamicEvents.Count > 0)
                     {
                         break;
@@ -1986,23 +1986,23 @@ namespace RalreVia.Common.Dynamic
                         break;
                     }
 
-                    if (isRunningBackward ? (eclipse.jdUT_exactPhase < num) : (eclipse.jdUT_exactPhase > num))
+                    if (isRunningBackward ? (eclipse.jdUT_exactPhase < jdutEnd) : (eclipse.jdUT_exactPhase > jdutEnd))
                     {
                         break;
                     }
 
                     jdut = eclipse.jdUT_exactPhase;
-                    TChartPoints tChartPoints = dynReportRun.radixPosChart.chartPoints;
+                    TChartPoints chartPoints = dynReportRun.radixPosChart.chartPoints;
                     double longitudeTropicalExactPhase = eclipse.longitudeTropicalExactPhase;
-                    int num51 = tChartPoints.isInHouse(longitudeTropicalExactPhase);
-                    double num52 = eclipse.longitudeTropicalExactPhase +
-                                   tChartPoints.getSDForZodiac(tChartPoints.calcOptions.Zodiac);
+                    int eclipseHouse = chartPoints.isInHouse(longitudeTropicalExactPhase);
+                    double eclipseLong = eclipse.longitudeTropicalExactPhase +
+                                   chartPoints.getSDForZodiac(chartPoints.calcOptions.Zodiac);
                     TReportEvent tReportEvent =
                         eclipse.isSolarEclipse ? TReportEvent.Hit_EclipseSolar : TReportEvent.Hit_EclipseLunar;
                     ChartPoint chartPoint =
                         eclipse.isSolarEclipse ? ChartPoint.SouthNode : ChartPoint.NorthNode;
-                    addDynamicEvent(tReportEvent, (int)chartPoint, -1, -1, jdut, num52, -1.0, 0.0, 0.0, num51,
-                        num51, 1f, 1f, TPositionCoordinate.PC_Long);
+                    addDynamicEvent(tReportEvent, (int)chartPoint, -1, -1, jdut, eclipseLong, -1.0, 0.0, 0.0, eclipseHouse,
+                        eclipseHouse, 1f, 1f, TPositionCoordinate.PC_Long);
                     jdut = isRunningBackward ? (jdut - 1.0) : (jdut + 1.0);
                 }
             }
@@ -2018,172 +2018,172 @@ namespace RalreVia.Common.Dynamic
             {
                 TPositionCoordinate positionCoordinateFromDynType =
                     DynMethodSelection.getPositionCoordinateFromDynType(dynTypeFrom);
-                TPositionCoordinate positionCoordinateFromDynType2 =
+                TPositionCoordinate positionCoordinateTo =
                     DynMethodSelection.getPositionCoordinateFromDynType(dynTypeTo);
-                if (positionCoordinateFromDynType != positionCoordinateFromDynType2)
+                if (positionCoordinateFromDynType != positionCoordinateTo)
                 {
                     return;
                 }
 
-                TChartPoints[] array = new TChartPoints[3];
-                TChartPoints[] array2 = new TChartPoints[3];
+                TChartPoints[] pointsFrom = new TChartPoints[3];
+                TChartPoints[] pointsTo = new TChartPoints[3];
                 for (int i = 0; i < 3; i++)
                 {
-                    array[i] = new TChartPoints();
-                    array2[i] = new TChartPoints();
+                    pointsFrom[i] = new TChartPoints();
+                    pointsTo[i] = new TChartPoints();
 
-                    array[i].setPlace(dynReportRun.baseDynChart.chart.StoredChart.EventDetails.Place);
-                    array[i].calcOptions = dynReportRun.baseDynChart.options;
+                    pointsFrom[i].setPlace(dynReportRun.baseDynChart.chart.StoredChart.EventDetails.Place);
+                    pointsFrom[i].calcOptions = dynReportRun.baseDynChart.options;
                     foreach (TChartPointDefinition fromPointDefinition in fromPointDefinitions)
                     {
-                        array[i].addPointDefinition(fromPointDefinition);
+                        pointsFrom[i].addPointDefinition(fromPointDefinition);
                     }
 
                     if (dynTypeFrom.dynamicType == TDynamicType.Dyn_Dirns &&
                         dynTypeFrom.dirType == TDirType.Dir_PrimaryVD)
                     {
-                        array[i].calculateChartPointsForStoredChart(radixPoints.storedChart, radixPoints.calcOptions);
-                        calcDynPoints(dynTypeFrom, radixPoints.calcParameters.JDUTCalc, radixPoints, array[i]);
+                        pointsFrom[i].calculateChartPointsForStoredChart(radixPoints.storedChart, radixPoints.calcOptions);
+                        calcDynPoints(dynTypeFrom, radixPoints.calcParameters.JDUTCalc, radixPoints, pointsFrom[i]);
                     }
 
-                    array2[i].setPlace(dynReportRun.baseDynChart.chart.StoredChart.EventDetails.Place);
-                    array2[i].calcOptions = dynReportRun.baseDynChart.options;
+                    pointsTo[i].setPlace(dynReportRun.baseDynChart.chart.StoredChart.EventDetails.Place);
+                    pointsTo[i].calcOptions = dynReportRun.baseDynChart.options;
                     foreach (TChartPointDefinition toPointDefinition in toPointDefinitions)
                     {
-                        array2[i].addPointDefinition(toPointDefinition);
+                        pointsTo[i].addPointDefinition(toPointDefinition);
                     }
 
                     if (dynTypeTo.dynamicType == TDynamicType.Dyn_Dirns && dynTypeTo.dirType == TDirType.Dir_PrimaryVD)
                     {
-                        array2[i].calculateChartPointsForStoredChart(radixPoints.storedChart, radixPoints.calcOptions);
-                        calcDynPoints(dynTypeTo, radixPoints.calcParameters.JDUTCalc, radixPoints, array2[i]);
+                        pointsTo[i].calculateChartPointsForStoredChart(radixPoints.storedChart, radixPoints.calcOptions);
+                        calcDynPoints(dynTypeTo, radixPoints.calcParameters.JDUTCalc, radixPoints, pointsTo[i]);
                     }
                 }
 
-                double num;
+                double jdutEnd;
                 if (isRunningBackward)
                 {
-                    num = jdutStart - durationDays;
+                    jdutEnd = jdutStart - durationDays;
                 }
                 else
                 {
-                    num = jdutStart + durationDays;
+                    jdutEnd = jdutStart + durationDays;
                 }
 
                 dynamicReport.jdut1 = jdutStart;
-                dynamicReport.jdut2 = num;
-                double num2 = Math.Min(getTimeStepDays(fromPointDefinitions, dynTypeFrom, dynGEphemEvents != null),
+                dynamicReport.jdut2 = jdutEnd;
+                double stepDays = Math.Min(getTimeStepDays(fromPointDefinitions, dynTypeFrom, dynGEphemEvents != null),
                     getTimeStepDays(toPointDefinitions, dynTypeTo, dynGEphemEvents != null));
-                double num3 = jdutStart;
-                int num4 = 0;
-                int num5 = 1;
-                calcDynPoints(dynTypeFrom, num3, dynReportRun.baseDynChart.chartPoints, array[num4]);
-                calcDynPoints(dynTypeTo, num3, dynReportRun.baseDynChart.chartPoints, array2[num4]);
+                double jdutCurrent = jdutStart;
+                int currentSlot = 0;
+                int nextSlot = 1;
+                calcDynPoints(dynTypeFrom, jdutCurrent, dynReportRun.baseDynChart.chartPoints, pointsFrom[currentSlot]);
+                calcDynPoints(dynTypeTo, jdutCurrent, dynReportRun.baseDynChart.chartPoints, pointsTo[currentSlot]);
                 if (ephemEvents != null)
                 {
-                    double num6 = durationDays / 50.0;
-                    if (num2 > num6)
+                    double maxStepDays = durationDays / 50.0;
+                    if (stepDays > maxStepDays)
                     {
-                        num2 = num6;
+                        stepDays = maxStepDays;
                     }
 
                     ephemEvents.jdut1 = jdutStart;
-                    ephemEvents.jdut2 = num;
-                    for (int j = 0; j < array[num4].points.Count; j++)
+                    ephemEvents.jdut2 = jdutEnd;
+                    for (int j = 0; j < pointsFrom[currentSlot].points.Count; j++)
                     {
-                        TChartPoint tChartPoint = array[num4].points[j];
+                        TChartPoint startPoint = pointsFrom[currentSlot].points[j];
                         ephemEvents.ephemEvents.Add(new GEphemEvent
                         {
                             eventType = GEphemEventType.GEphemEvent_Point, itemID = j,
-                            positionValue = tChartPoint.positionValue(positionCoordinateFromDynType),
-                            julDayUT = num3, methodID = dynMethodIndex
+                            positionValue = startPoint.positionValue(positionCoordinateFromDynType),
+                            julDayUT = jdutCurrent, methodID = dynMethodIndex
                         });
                     }
                 }
 
                 if (extraEvents.Contains(TDynEvent.Evt_EnterLeave))
                 {
-                    for (int k = 0; k < array[num4].points.Count; k++)
+                    for (int k = 0; k < pointsFrom[currentSlot].points.Count; k++)
                     {
-                        TChartPoint tChartPoint2 = array[num4].points[k];
-                        double num9 = tChartPoint2.positionValue(positionCoordinateFromDynType);
-                        double num10 = tChartPoint2.speedValue(positionCoordinateFromDynType);
-                        if (num9 == -1.0)
+                        TChartPoint fromPoint = pointsFrom[currentSlot].points[k];
+                        double fromPos = fromPoint.positionValue(positionCoordinateFromDynType);
+                        double fromSpeed = fromPoint.speedValue(positionCoordinateFromDynType);
+                        if (fromPos == -1.0)
                         {
                             continue;
                         }
 
-                        int num11;
+                        int firstTo;
                         if (fromToIdentical)
                         {
-                            num11 = k + 1;
+                            firstTo = k + 1;
                         }
                         else
                         {
-                            num11 = 0;
+                            firstTo = 0;
                         }
 
-                        for (int l = num11; l < array2[num4].points.Count; l++)
+                        for (int l = firstTo; l < pointsTo[currentSlot].points.Count; l++)
                         {
-                            TChartPoint tChartPoint3 = array2[num4].points[l];
-                            double num12 = tChartPoint3.positionValue(positionCoordinateFromDynType);
-                            double num13 = tChartPoint3.speedValue(positionCoordinateFromDynType);
-                            if (num12 == -1.0)
+                            TChartPoint toPoint = pointsTo[currentSlot].points[l];
+                            double toPos = toPoint.positionValue(positionCoordinateFromDynType);
+                            double toSpeed = toPoint.speedValue(positionCoordinateFromDynType);
+                            if (toPos == -1.0)
                             {
                                 continue;
                             }
 
-                            double num14 = AngleMath.mod360(num12 - num9);
-                            double num15 = num13 - num10;
-                            findAspectInOrb(positionCoordinateFromDynType, array[num4], array2[num4], dynamicAspects,
-                                extraEvents, num3, k, l, num14, num15, num15 >= 0.0, true, false,
+                            double angle = AngleMath.mod360(toPos - fromPos);
+                            double relativeSpeed = toSpeed - fromSpeed;
+                            findAspectInOrb(positionCoordinateFromDynType, pointsFrom[currentSlot], pointsTo[currentSlot], dynamicAspects,
+                                extraEvents, jdutCurrent, k, l, angle, relativeSpeed, relativeSpeed >= 0.0, true, false,
                                 dynamicReport);
                         }
                     }
                 }
 
-                while (isRunningBackward ? (num3 > num) : (num3 < num))
+                while (isRunningBackward ? (jdutCurrent > jdutEnd) : (jdutCurrent < jdutEnd))
                 {
-                    double requiredHitPos;
-                    double num36;
-                    double num37;
-                    int num25;
-                    int num26;
+                    double jdutNext;
+                    double jdut1;
+                    double jdut2;
+                    int slot1;
+                    int slot2;
                     if (isRunningBackward)
                     {
-                        requiredHitPos = num3 - num2;
-                        if (requiredHitPos < num)
+                        jdutNext = jdutCurrent - stepDays;
+                        if (jdutNext < jdutEnd)
                         {
-                            requiredHitPos = num;
+                            jdutNext = jdutEnd;
                         }
 
-                        num36 = requiredHitPos;
-                        num37 = num3;
-                        num25 = num5;
-                        num26 = num4;
+                        jdut1 = jdutNext;
+                        jdut2 = jdutCurrent;
+                        slot1 = nextSlot;
+                        slot2 = currentSlot;
                     }
                     else
                     {
-                        requiredHitPos = num3 + num2;
-                        if (requiredHitPos > num)
+                        jdutNext = jdutCurrent + stepDays;
+                        if (jdutNext > jdutEnd)
                         {
-                            requiredHitPos = num;
+                            jdutNext = jdutEnd;
                         }
 
-                        num36 = num3;
-                        num37 = requiredHitPos;
-                        num25 = num4;
-                        num26 = num5;
+                        jdut1 = jdutCurrent;
+                        jdut2 = jdutNext;
+                        slot1 = currentSlot;
+                        slot2 = nextSlot;
                     }
 
-                    ETDateTime eTDateTime = new();
-                    eTDateTime.setFromJD(requiredHitPos);
-                    dynamicRunProgressUpdate("Dynamic Events", eTDateTime.dateAsString(), (float)durationDays,
-                        (float)Math.Abs(requiredHitPos - jdutStart));
-                    calcDynPoints(dynTypeFrom, requiredHitPos, dynReportRun.baseDynChart.chartPoints, array[num5]);
-                    calcDynPoints(dynTypeTo, requiredHitPos, dynReportRun.baseDynChart.chartPoints, array2[num5]);
+                    ETDateTime stepDate = new();
+                    stepDate.setFromJD(jdutNext);
+                    dynamicRunProgressUpdate("Dynamic Events", stepDate.dateAsString(), (float)durationDays,
+                        (float)Math.Abs(jdutNext - jdutStart));
+                    calcDynPoints(dynTypeFrom, jdutNext, dynReportRun.baseDynChart.chartPoints, pointsFrom[nextSlot]);
+                    calcDynPoints(dynTypeTo, jdutNext, dynReportRun.baseDynChart.chartPoints, pointsTo[nextSlot]);
                     bool outOfBounds = false;
-                    foreach (TChartPoint fromPoint in array[num5].points)
+                    foreach (TChartPoint fromPoint in pointsFrom[nextSlot].points)
                     {
                         if (fromPoint.positionCelestial.longitude == -1.0)
                         {
@@ -2192,7 +2192,7 @@ namespace RalreVia.Common.Dynamic
                         }
                     }
 
-                    foreach (TChartPoint toPoint in array2[num5].points)
+                    foreach (TChartPoint toPoint in pointsTo[nextSlot].points)
                     {
                         if (toPoint.positionCelestial.longitude == -1.0)
                         {
@@ -2209,77 +2209,77 @@ namespace RalreVia.Common.Dynamic
 
                     if (ephemEvents != null)
                     {
-                        for (int m = 0; m < array[num5].points.Count; m++)
+                        for (int m = 0; m < pointsFrom[nextSlot].points.Count; m++)
                         {
-                            TChartPoint tChartPoint4 = array[num5].points[m];
+                            TChartPoint nextPoint = pointsFrom[nextSlot].points[m];
                             ephemEvents.ephemEvents.Add(new GEphemEvent
                             {
                                 eventType = GEphemEventType.GEphemEvent_Point, itemID = m,
-                                positionValue = tChartPoint4.positionValue(positionCoordinateFromDynType),
-                                julDayUT = requiredHitPos, methodID = dynMethodIndex
+                                positionValue = nextPoint.positionValue(positionCoordinateFromDynType),
+                                julDayUT = jdutNext, methodID = dynMethodIndex
                             });
                         }
                     }
 
                     findDynToDynHits(positionCoordinateFromDynType, radixPoints, dynReportRun.baseDynChart.chartPoints,
                         dynamicAspects, dynReportRun.baseDynChart.chartPoints, dynTypeFrom, dynTypeTo, fromToIdentical,
-                        extraEvents, true, -1, -1, num36, num37, array[num25], array[num26], array2[num25],
-                        array2[num26], array[2], array2[2], dynamicReport);
+                        extraEvents, true, -1, -1, jdut1, jdut2, pointsFrom[slot1], pointsFrom[slot2], pointsTo[slot1],
+                        pointsTo[slot2], pointsFrom[2], pointsTo[2], dynamicReport);
                     if (extraEvents.Contains(TDynEvent.Evt_PeriApo))
                     {
-                        findPeriApoHits(dynReportRun.baseDynChart.chartPoints, dynTypeFrom, num36, num37,
-                            array[num25], array[num26], true, array[2], dynamicReport);
+                        findPeriApoHits(dynReportRun.baseDynChart.chartPoints, dynTypeFrom, jdut1, jdut2,
+                            pointsFrom[slot1], pointsFrom[slot2], true, pointsFrom[2], dynamicReport);
                         if (!fromToIdentical)
                         {
-                            findPeriApoHits(dynReportRun.baseDynChart.chartPoints, dynTypeTo, num36, num37,
-                                array2[num25], array2[num26], false, array2[2], dynamicReport);
+                            findPeriApoHits(dynReportRun.baseDynChart.chartPoints, dynTypeTo, jdut1, jdut2,
+                                pointsTo[slot1], pointsTo[slot2], false, pointsTo[2], dynamicReport);
                         }
                     }
 
-                    if (requiredHitPos == num && extraEvents.Contains(TDynEvent.Evt_EnterLeave))
+                    if (jdutNext == jdutEnd && extraEvents.Contains(TDynEvent.Evt_EnterLeave))
                     {
-                        for (int n = 0; n < array[num5].points.Count; n++)
+                        for (int n = 0; n < pointsFrom[nextSlot].points.Count; n++)
                         {
-                            TChartPoint tChartPoint5 = array[num5].points[n];
-                            double num42 = tChartPoint5.positionValue(positionCoordinateFromDynType);
-                            double num43 = tChartPoint5.speedValue(positionCoordinateFromDynType);
-                            if (num42 == -1.0)
+                            TChartPoint fromPoint = pointsFrom[nextSlot].points[n];
+                            double fromPos = fromPoint.positionValue(positionCoordinateFromDynType);
+                            double fromSpeed = fromPoint.speedValue(positionCoordinateFromDynType);
+                            if (fromPos == -1.0)
                             {
                                 continue;
                             }
 
-                            int num44;
+                            int firstTo;
                             if (fromToIdentical)
                             {
-                                num44 = n + 1;
+                                firstTo = n + 1;
                             }
                             else
                             {
-                                num44 = 0;
+                                firstTo = 0;
                             }
 
-                            for (int num45 = num44; num45 < array2[num5].points.Count; num45++)
+                            for (int toIndex = firstTo; toIndex < pointsTo[nextSlot].points.Count; toIndex++)
                             {
-                                TChartPoint tChartPoint6 = array2[num5].points[num45];
-                                double num46 = tChartPoint6.positionValue(positionCoordinateFromDynType);
-                                double num47 = tChartPoint6.speedValue(positionCoordinateFromDynType);
-                                if (num46 == -1.0)
+                                TChartPoint toPoint = pointsTo[nextSlot].points[toIndex];
+                                double toPos = toPoint.positionValue(positionCoordinateFromDynType);
+                                double toSpeed = toPoint.speedValue(positionCoordinateFromDynType);
+                                if (toPos == -1.0)
                                 {
                                     continue;
                                 }
 
-                                double num48 = AngleMath.mod360(num46 - num42);
-                                double num49 = num47 - num43;
-                                findAspectInOrb(positionCoordinateFromDynType, array[num5], array2[num5],
-                                    dynamicAspects, extraEvents, requiredHitPos, n, num45, num48, num49, num49 >= 0.0,
+                                double angle = AngleMath.mod360(toPos - fromPos);
+                                double relativeSpeed = toSpeed - fromSpeed;
+                                findAspectInOrb(positionCoordinateFromDynType, pointsFrom[nextSlot], pointsTo[nextSlot],
+                                    dynamicAspects, extraEvents, jdutNext, n, toIndex, angle, relativeSpeed, relativeSpeed >= 0.0,
                                     false, true, dynamicReport);
                             }
                         }
                     }
 
-                    num3 = requiredHitPos;
-                    num4 = num5;
-                    num5 = 1 - num5;
+                    jdutCurrent = jdutNext;
+                    currentSlot = nextSlot;
+                    nextSlot = 1 - nextSlot;
                     if ((isInSearchMode && dynReportEvents.dynamicEvents.Count > 0) || abortRun())
                     {
                         break;
@@ -2301,7 +2301,7 @@ namespace RalreVia.Common.Dynamic
                         return;
                     }
 
-                    if (isRunningBackward ? (eclipse.jdUT_exactPhase < num) : (eclipse.jdUT_exactPhase > num))
+                    if (isRunningBackward ? (eclipse.jdUT_exactPhase < jdutEnd) : (eclipse.jdUT_exactPhase > jdutEnd))
                     {
                         return;
                     }
@@ -2309,15 +2309,15 @@ namespace RalreVia.Common.Dynamic
                     jdut = eclipse.jdUT_exactPhase;
                     TChartPoints chartPoints = dynReportRun.radixPosChart.chartPoints;
                     double longitudeTropicalExactPhase = eclipse.longitudeTropicalExactPhase;
-                    int num50 = chartPoints.isInHouse(longitudeTropicalExactPhase);
-                    double num51 = eclipse.longitudeTropicalExactPhase +
+                    int eclipseHouse = chartPoints.isInHouse(longitudeTropicalExactPhase);
+                    double eclipseLong = eclipse.longitudeTropicalExactPhase +
                                    chartPoints.getSDForZodiac(chartPoints.calcOptions.Zodiac);
                     TReportEvent tReportEvent =
                         eclipse.isSolarEclipse ? TReportEvent.Hit_EclipseSolar : TReportEvent.Hit_EclipseLunar;
                     ChartPoint chartPoint =
                         eclipse.isSolarEclipse ? ChartPoint.SouthNode : ChartPoint.NorthNode;
-                    addDynamicEvent(tReportEvent, -1, (int)chartPoint, -1, jdut, num51, -1.0, 0.0, 0.0, num50,
-                        num50, 1f, 1f, TPositionCoordinate.PC_Long);
+                    addDynamicEvent(tReportEvent, -1, (int)chartPoint, -1, jdut, eclipseLong, -1.0, 0.0, 0.0, eclipseHouse,
+                        eclipseHouse, 1f, 1f, TPositionCoordinate.PC_Long);
                     jdut = isRunningBackward ? (jdut - 1.0) : (jdut + 1.0);
                 }
             }
