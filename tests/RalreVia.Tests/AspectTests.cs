@@ -46,21 +46,22 @@ public class AspectTests
         Assert.Equal(TAspectID.Opposition, sunToSun.aspectID);
     }
 
+    /// <summary>How often the pattern stands among points fixed at the given longitudes, with the given aspect set.</summary>
+    private static int PatternsFor(string abbr, TAspectSet set, params double[] positions)
+    {
+        var points = new TChartPoints();
+        points.addPointDefinitions(positions.Select(TChartPointDefinition.AsFixedPos));
+        var chart = new CalculatedChart();
+        chart.calculateChart(TestCharts.Chart("Greenwich", 2000, 1, 1, 12, 0, 51.48, 0), AppDefaults.shared.defPlanetOptions, points, set);
+        return new AspectPatternSearch(AspectPatternCollection.aspectPatternDefinitionByAbbr(abbr)!, chart.aspectInfoGrid,
+            chart.chartPoints).patternInstances.Count;
+    }
+
     [Fact]
     public void GrandTrineNeedsThreePointsInTrine()
     {
-        var grandTrine = AspectPatternCollection.aspectPatternDefinitionByAbbr("GTr")!;
-        int PatternsFor(params double[] positions)
-        {
-            var points = new TChartPoints();
-            points.addPointDefinitions(positions.Select(TChartPointDefinition.AsFixedPos));
-            var chart = new CalculatedChart();
-            chart.calculateChart(TestCharts.Chart("Greenwich", 2000, 1, 1, 12, 0, 51.48, 0), AppDefaults.shared.defPlanetOptions, points,
-                Aspects.shared.defaultAspectSet);
-            return new AspectPatternSearch(grandTrine, chart.aspectInfoGrid, chart.chartPoints).patternInstances.Count;
-        }
-        Assert.Equal(1, PatternsFor(10, 131, 248));
-        Assert.Equal(0, PatternsFor(10, 131, 200));
+        Assert.Equal(1, PatternsFor("GTr", Aspects.shared.defaultAspectSet, 10, 131, 248));
+        Assert.Equal(0, PatternsFor("GTr", Aspects.shared.defaultAspectSet, 10, 131, 200));
     }
 
     [Fact]
@@ -72,17 +73,8 @@ public class AspectTests
             .Where(a => a.AspectID is TAspectID.Trine or TAspectID.Square or TAspectID.Sextile));
         foreach (var a in set.AspectRecs.Where(a => a.AspectID is TAspectID.Quincunx or TAspectID.Semisextile))
             a.setIsOn(true);
-        int PatternsFor(string abbr, params double[] positions)
-        {
-            var points = new TChartPoints();
-            points.addPointDefinitions(positions.Select(TChartPointDefinition.AsFixedPos));
-            var chart = new CalculatedChart();
-            chart.calculateChart(TestCharts.Chart("Greenwich", 2000, 1, 1, 12, 0, 51.48, 0), AppDefaults.shared.defPlanetOptions, points, set);
-            return new AspectPatternSearch(AspectPatternCollection.aspectPatternDefinitionByAbbr(abbr)!, chart.aspectInfoGrid,
-                chart.chartPoints).patternInstances.Count;
-        }
-        Assert.Equal(1, PatternsFor("SqK", 10, 160, 250, 280));
-        Assert.Equal(1, PatternsFor("DYd", 10, 160, 220, 310));
+        Assert.Equal(1, PatternsFor("SqK", set, 10, 160, 250, 280));
+        Assert.Equal(1, PatternsFor("DYd", set, 10, 160, 220, 310));
     }
 
     [Fact]
