@@ -24,6 +24,7 @@ public class ChartFileTests
         var july = TestCharts.Chart("July", 1990, 7, 15, 14, 30, 51.5, -0.12);
         var january = TestCharts.Chart("January", 1985, 1, 10, 8, 0, 40.71, -74.0);
         july.Comments = "Born on a Sunday";
+        july.StoredChart.isPrecessed = true;
         string path = WriteChartFile(folder, "family", july, january);
 
         var read = TSF6ChartCollection.FromFile(path)!;
@@ -31,6 +32,7 @@ public class ChartFileTests
         Assert.True(read.SF6Charts[0].isEqual(july));
         Assert.True(read.SF6Charts[1].isEqual(january));
         Assert.Equal("Born on a Sunday", read.SF6Charts[0].Comments);
+        Assert.True(read.SF6Charts[0].StoredChart.isPrecessed && !read.SF6Charts[1].StoredChart.isPrecessed && !read.SF6Charts[0].StoredChart.isConverse);
         Assert.Equal(2, TSF6ChartCollection.FromFileHeaderOnly(path)!.Header.NumCharts);
         var slot = new SelectedChart(0);   // a chart opened into a slot, as AppController.setChartInSlotFromFile does
         slot.setFromFilename(path, 1);

@@ -26,6 +26,9 @@ public class ReportTests
         Assert.NotEmpty(aspectRows);
         var orbs = aspectRows.Select(r => Math.Abs(chart.aspectInfoGrid.foundSortedAspectOfLongitudeForIndex(r.itemId).orbDegs)).ToList();
         Assert.Equal(orbs.Order(), orbs);
+        chart.aspectInfoGrid.sortIntoOrder(AspectSortOrder.AspectSort_ByOrbAbsolute);
+        var absoluteOrbs = Enumerable.Range(0, aspectRows.Count).Select(i => Math.Abs(chart.aspectInfoGrid.foundSortedAspectOfLongitudeForIndex(i).orbDegs)).ToList();
+        Assert.Equal(absoluteOrbs.Order(), absoluteOrbs);
         Assert.Equal(default, report.reportRowItemForRow(report.numItems));
 
         report.reportSortOrderBasic = ReportSortOrderBasic.RSOB_ByDeclination;

@@ -707,10 +707,10 @@ public sealed class GEphemView : FrameworkElement
                 prevSign = sign;
                 prevDpos2 = dpos;
             }
-
-            stream.Freeze();
-            dc.DrawGeometry(null, linePen, stream);
         }
+
+        stream.Freeze();
+        dc.DrawGeometry(null, linePen, stream);
     }
 
     private void DrawSignIngressMarker(

@@ -89,7 +89,7 @@ public class TAspectInfoGrid
                 StableSort((a, b) => Math.Abs(a.orbDegs).CompareTo(Math.Abs(b.orbDegs)));
                 break;
             case AspectSortOrder.AspectSort_ByOrbAbsolute:
-                StableSort((a, b) => a.orbDegs.CompareTo(b.orbDegs));
+                StableSort((a, b) => Math.Abs(a.orbDegs).CompareTo(Math.Abs(b.orbDegs)));
                 break;
             case AspectSortOrder.AspectSort_ByPoint1:
                 StableSort((a, b) => (a.pointIndex2 * 1000 + a.pointIndex1)

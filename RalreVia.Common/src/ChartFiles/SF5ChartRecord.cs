@@ -200,8 +200,8 @@ namespace RalreVia.Common.ChartFiles
         /// </summary>
         public bool isPrecessed
         {
-            get => (ChartFlags & 0) == 0;
-            set => ChartFlags |= 0;
+            get => (ChartFlags & 2) == 2;
+            set => ChartFlags = (byte) (value ? ChartFlags | 2 : ChartFlags & ~2);
         }
 
         /// <summary>
